@@ -1,0 +1,1090 @@
+using System;
+using System.Collections.Concurrent;
+using System.Drawing;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using ATAS.DataFeedsCore;
+using OFT.Attributes;
+using ATAS.Indicators;
+
+using OFT.Rendering.Context;
+using OFT.Rendering.Settings;
+using OFT.Rendering.Tools;
+using Color = System.Drawing.Color;
+
+using System.ComponentModel;
+using System.ComponentModel.DataAnnotations;
+using ATAS.Strategies;
+using ATAS.Strategies.Chart;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace ATAS.Indicators
+{
+    public partial class ZenrilioReverse : SmaChartStrategy
+    {
+        #region === 3+4 Drawing Chart Additions (properties) ===
+        
+        #region === 3+4 Chart Annotation Visibility (new) ===
+
+        [Display(Name = "Show Trade Labels", GroupName = "Display", Order = 113)]
+        [Parameter]
+        public bool ShowTradeLabels
+        {
+            get => _showTradeLabels;
+            set
+            {
+                if (value != _showTradeLabels)
+                {
+                    _showTradeLabels = value;
+                    RedrawChart();
+                }
+            }
+        }
+
+        [Display(Name = "Show Historical Trade Cards", GroupName = "Display", Order = 114)]
+        [Parameter]
+        public bool ShowHistoricalTradeCards
+        {
+            get => _showHistoricalTradeCards;
+            set
+            {
+                if (value != _showHistoricalTradeCards)
+                {
+                    _showHistoricalTradeCards = value;
+                    RedrawChart();
+                }
+            }
+        }
+
+        [Display(Name = "Show Live Trade Cards", GroupName = "Display", Order = 115)]
+        [Parameter]
+        public bool ShowLiveTradeCards
+        {
+            get => _showLiveTradeCards;
+            set
+            {
+                if (value != _showLiveTradeCards)
+                {
+                    _showLiveTradeCards = value;
+                    RedrawChart();
+                }
+            }
+        }
+
+        [Display(Name = "Show Open Trade Cards", GroupName = "Display", Order = 116)]
+        [Parameter]
+        public bool ShowOpenTradeCards
+        {
+            get => _showOpenTradeCards;
+            set
+            {
+                if (value != _showOpenTradeCards)
+                {
+                    _showOpenTradeCards = value;
+                    RedrawChart();
+                }
+            }
+        }
+
+        [Display(Name = "Show Closed Trade Cards", GroupName = "Display", Order = 117)]
+        [Parameter]
+        public bool ShowClosedTradeCards
+        {
+            get => _showClosedTradeCards;
+            set
+            {
+                if (value != _showClosedTradeCards)
+                {
+                    _showClosedTradeCards = value;
+                    RedrawChart();
+                }
+            }
+        }
+
+        [Display(Name = "Max Visible Trade Cards", GroupName = "Display", Order = 118)]
+        [Parameter]
+        public int MaxVisibleTradeCards
+        {
+            get => _maxVisibleTradeCards;
+            set
+            {
+                // Negative values are stored as 0.
+                var v = value < 0 ? 0 : value;
+                if (v != _maxVisibleTradeCards)
+                {
+                    _maxVisibleTradeCards = v;
+                    RedrawChart();
+                }
+            }
+        }
+
+        [Display(Name = "Card Horizontal Offset (px)", GroupName = "Display", Order = 119)]
+        [Parameter]
+        public int CardHorizontalOffset
+        {
+            get => _cardHorizontalOffset;
+            set
+            {
+                // Unlike the other display setters, this does not redraw. The new offset shows on
+                // the next repaint.
+                _cardHorizontalOffset = value;
+            }
+        }
+
+        [Display(Name = "Trade Card Detail", GroupName = "Display", Order = 120)]
+        [Parameter]
+        public AnnotationDetailMode TradeCardDetail
+        {
+            get => _tradeCardDetail;
+            set
+            {
+                if (value != _tradeCardDetail)
+                {
+                    _tradeCardDetail = value;
+                    RedrawChart();
+                }
+            }
+        }
+
+        [Display(Name = "Show Model vs Fill On Cards", GroupName = "Display", Order = 121)]
+        [Parameter]
+        public bool ShowModelVsFillOnCards
+        {
+            get => _showModelVsFillOnCards;
+            set
+            {
+                if (value != _showModelVsFillOnCards)
+                {
+                    _showModelVsFillOnCards = value;
+                    RedrawChart();
+                }
+            }
+        }
+
+        [Display(Name = "Show Ambiguous Marker", GroupName = "Display", Order = 122)]
+        [Parameter]
+        public bool ShowAmbiguousMarker
+        {
+            get => _showAmbiguousMarker;
+            set
+            {
+                if (value != _showAmbiguousMarker)
+                {
+                    _showAmbiguousMarker = value;
+                    RedrawChart();
+                }
+            }
+        }
+
+        [Display(Name = "Auto Compact When Crowded", GroupName = "Display", Order = 123)]
+        [Parameter]
+        public bool AutoCompactWhenCrowded
+        {
+            get => _autoCompactWhenCrowded;
+            set
+            {
+                if (value != _autoCompactWhenCrowded)
+                {
+                    _autoCompactWhenCrowded = value;
+                    RedrawChart();
+                }
+            }
+        }
+
+        [Display(Name = "Auto Compact Threshold", GroupName = "Display", Order = 124)]
+        [Parameter]
+        public int AutoCompactThreshold
+        {
+            get => _autoCompactThreshold;
+            set
+            {
+                // The threshold is at least 1.
+                var v = value < 1 ? 1 : value;
+                if (v != _autoCompactThreshold)
+                {
+                    _autoCompactThreshold = v;
+                    RedrawChart();
+                }
+            }
+        }
+
+        #endregion
+
+        #region === 3+4 Commission & Exchange Fees (MNQ defaults) ===
+
+        /// <summary>
+        /// Commission per contract per side (per fill), in USD.
+        /// </summary>
+        [Display(Name = "Commission / Contract / Side $", GroupName = "Display", Order = 125)]
+        [Parameter]
+        public decimal CommissionPerContractPerSideUsd
+        {
+            get => _commissionPerContractPerSideUsd;
+            set
+            {
+                // Negative fees are stored as 0. A change triggers a recalculation, not just a
+                // redraw, because fees affect the computed values.
+                var v = value < 0m ? 0m : value;
+                if (v != _commissionPerContractPerSideUsd)
+                {
+                    _commissionPerContractPerSideUsd = v;
+                    RecalculateValues();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Exchange fees per contract per side in USD.
+        /// </summary>
+        [Display(Name = "Exchange Fees / Contract / Side $", GroupName = "Display", Order = 126)]
+        [Parameter]
+        public decimal ExchangeFeesPerContractPerSideUsd
+        {
+            get => _exchangeFeesPerContractPerSideUsd;
+            set
+            {
+                var v = value < 0m ? 0m : value;
+                if (v != _exchangeFeesPerContractPerSideUsd)
+                {
+                    _exchangeFeesPerContractPerSideUsd = v;
+                    RecalculateValues();
+                }
+            }
+        }
+
+        #endregion
+        #region === 3+4 Legal Parameters ===
+
+        [Display(Name = "Copyright", GroupName = "Legal", Order = 10000)]
+        [ReadOnly(true)]
+        [Parameter]
+        public string Copyright => "© 2026 Example Author. All rights reserved.";
+
+        [Display(Name = "Disclaimer", GroupName = "Legal", Order = 10001)]
+        [ReadOnly(true)]
+        [Parameter]
+        public string Disclaimer => "This indicator is for informational purposes only and does not constitute financial advice. Trading involves substantial risk of loss. Past performance is not indicative of future results. The author assumes no liability for any trading decisions made based on this indicator.";
+        #endregion
+
+        #endregion
+
+        #region === 3+4 License ===
+        private LicenseValidationResult _licenseResult = new LicenseValidationResult
+            { Message = "Not initialized" };
+        #endregion
+
+        public ZenrilioReverse()
+            : base()
+        {
+            // Default order size is one contract. ClosePositionOnStopping asks the base strategy
+            // to flatten when it stops.
+            Volume = 1m;
+            ClosePositionOnStopping = true;
+            Panel = IndicatorDataProvider.CandlesPanel;
+
+            DataSeries.Add(_vwapSeries);
+            DataSeries.Add(_vwap1Series);
+            DataSeries.Add(_vwap2Series);
+            DataSeries.Add(_vwap3Series);
+            DataSeries.Add(_vwapNeg1Series);
+            DataSeries.Add(_vwapNeg2Series);
+            DataSeries.Add(_vwapNeg3Series);
+            DataSeries.Add(_vwapStdSeries);
+            DataSeries.Add(_equityCurveSeries);
+
+            DataSeries.Add(_longSignalSeries);
+            DataSeries.Add(_shortSignalSeries);
+            DataSeries.Add(_longEntrySeries);
+            DataSeries.Add(_shortEntrySeries);
+            DataSeries.Add(_longSLSeries);
+            DataSeries.Add(_longTPSeries);
+            DataSeries.Add(_shortSLSeries);
+            DataSeries.Add(_shortTPSeries);
+
+            _longSignalSeries.DrawAbovePrice  = true;
+            _shortSignalSeries.DrawAbovePrice = true;
+            _longEntrySeries.DrawAbovePrice   = true;
+            _shortEntrySeries.DrawAbovePrice  = true;
+            _longSLSeries.DrawAbovePrice      = true;
+            _longTPSeries.DrawAbovePrice      = true;
+            _shortSLSeries.DrawAbovePrice     = true;
+            _shortTPSeries.DrawAbovePrice     = true;
+
+            EnableCustomDrawing = true;
+            // Custom drawing runs both on the latest bar and in the final layout pass.
+            SubscribeToDrawingEvents(DrawingLayouts.LatestBar | DrawingLayouts.Final);
+
+            RunDiagnostics();
+            QueueDelayedRedrawSequence();
+        }
+
+        private bool StateIsRunning() => State == StrategyStates.Started;
+
+        private void ExitRealPositionIfNeeded()
+        {
+            if (!StateIsRunning())
+                return;
+
+            if (CurrentPosition == 0)
+                return;
+
+            try
+            {
+                var order = new Order
+                {
+                    Portfolio = Portfolio,
+                    Security = Security,
+                    Direction = CurrentPosition > 0 ? OrderDirections.Sell : OrderDirections.Buy,
+                    Type = OrderTypes.Market,
+                    QuantityToFill = Math.Abs(CurrentPosition)
+                };
+
+                OpenOrder(order);
+
+                // Logged after OpenOrder returns, so a REAL_EXIT line means the order was handed
+                // over, not that it filled.
+                SessionLog($"REAL_EXIT | pos={CurrentPosition} | dir={order.Direction} | qty={order.QuantityToFill}");
+            }
+            catch (Exception ex)
+            {
+                SessionLog("REAL_EXIT_ERROR | " + ex.Message);
+            }
+        }
+        /// <summary>
+        /// Tries each property name in turn and returns the first one that exists and yields a
+        /// value. Numeric types are cast toward zero, so 2.9 lots reads as 2. Any other type is
+        /// parsed from its text, giving 0 when that fails. A name that throws is skipped. A null
+        /// order or no match gives 0.
+        /// </summary>
+        private static int TryReadIntProperty(Order order, params string[] propertyNames)
+        {
+            if (order == null)
+                return 0;
+
+            foreach (var propertyName in propertyNames)
+            {
+                try
+                {
+                    var property = order.GetType().GetProperty(propertyName,
+                        BindingFlags.Instance | BindingFlags.Public);
+
+                    if (property == null)
+                        continue;
+
+                    var value = property.GetValue(order);
+
+                    if (value == null)
+                        continue;
+
+                    if (value is int intValue)
+                        return intValue;
+
+                    if (value is long longValue)
+                        return (int)longValue;
+
+                    if (value is short shortValue)
+                        return shortValue;
+
+                    if (value is byte byteValue)
+                        return byteValue;
+
+                    if (value is decimal decimalValue)
+                        return (int)decimalValue;
+
+                    if (value is double doubleValue)
+                        return (int)doubleValue;
+
+                    if (value is float floatValue)
+                        return (int)floatValue;
+
+                    // A value that is present but unparsable returns 0 right away, and later names
+                    // in the list are not tried.
+                    return int.TryParse(value.ToString(), out var parsed) ? parsed : 0;
+                }
+                catch
+                {
+                    continue;
+                }
+            }
+
+            return 0;
+        }
+
+        /// <summary>
+        /// Returns the first non-blank identifier among the candidate property names. This is read
+        /// straight after submission, so it may be null or a client-side id if the order has not
+        /// been acknowledged yet.
+        /// </summary>
+        private static string TryReadNativeOrderId(Order order)
+        {
+            if (order == null)
+                return null;
+
+            var candidates = new[] { "Id", "OrderId", "ExchangeId", "NativeId", "ClientOrderId" };
+
+            foreach (var candidate in candidates)
+            {
+                try
+                {
+                    var prop = order.GetType().GetProperty(candidate, BindingFlags.Instance | BindingFlags.Public);
+
+                    if (prop == null)
+                        continue;
+
+                    var value = prop.GetValue(order)?.ToString();
+
+                    if (!string.IsNullOrWhiteSpace(value))
+                        return value;
+                }
+                catch
+                {
+                }
+            }
+
+            return null;
+        }
+
+        private void SetOrderQuantity(Order order, int qty)
+        {
+            // Quantities below 1 are raised to 1, so a protective order never goes out with zero
+            // size.
+            order.QuantityToFill = Math.Max(1, qty);
+            OpenOrder(order);
+        }
+
+        private string BuildSessionOrderId(string role, ZenrilioReverse.TradeDirection direction, int qty)
+        {
+            // The comment tags each order with instance, role, direction, OCO group and size, for
+            // example "3+4|abc|SL|Long|OCO-NA|Q2". Missing ids fall back to UNKNOWN or OCO-NA so
+            // the format stays the same.
+            return $"3+4|{_strategyInstanceId ?? "UNKNOWN"}|{role}|{direction}|{_activeOcoGroupId ?? "OCO-NA"}|Q{Math.Max(1, qty)}";
+        }
+
+        private Order BuildOrder(OrderDirections direction, decimal price, int qty)
+        {
+            Order order;
+
+            // Both branches set Price to the stop trigger. Only the order type differs, so the
+            // reference-price step below applies to both.
+            if (ProtectiveStopOrderType == ProtectiveStopOrderType.StopLimit)
+            {
+                order = new Order
+                {
+                    Portfolio = Portfolio,
+                    Security = Security,
+                    Direction = direction,
+                    Type = OrderTypes.StopLimit,
+                    Price = price,           // stop trigger
+                    QuantityToFill = qty
+                };
+            }
+            else
+            {
+                order = new Order
+                {
+                    Portfolio = Portfolio,
+                    Security = Security,
+                    Direction = direction,
+                    Type = OrderTypes.Stop,
+                    Price = price,           // stop trigger
+                    QuantityToFill = qty
+                };
+            }
+
+            // The same trigger is also copied to every writable decimal stop-price property the
+            // Order type exposes, so platforms that read a separate trigger field get the same
+            // level.
+            TryApplyStopReferencePrice(order, price);
+            return order;
+        }
+
+        private static void TryApplyStopReferencePrice(Order order, decimal price)
+        {
+            var propertyNames = new[]
+            {
+                "StopPrice",
+                "TriggerPrice",
+                "ActivationPrice",
+                "ConditionPrice"
+            };
+
+            foreach (var propertyName in propertyNames)
+            {
+                try
+                {
+                    var property = order.GetType().GetProperty(propertyName, BindingFlags.Instance | BindingFlags.Public);
+
+                    if (property == null)
+                        continue;
+                    if (!property.CanWrite)
+                        continue;
+
+                    // Nullable decimal properties are accepted as well. Any other type is skipped,
+                    // so the decimal price is never forced into an int or double field.
+                    var targetType = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+                    if (targetType != typeof(decimal))
+                        continue;
+
+                    property.SetValue(order, price);
+                }
+                catch
+                {
+                }
+            }
+        }
+
+        private Order BuildLimitOrder(OrderDirections direction, decimal price, int qty)
+        {
+            return new Order
+            {
+                Portfolio = Portfolio,
+                Security = Security,
+                Direction = direction,
+                Type = OrderTypes.Limit,
+                Price = price,
+                QuantityToFill = qty
+            };
+        }
+
+        /// <summary>
+        /// Despite the name, this reads the order's requested size (QuantityToFill first), not the
+        /// executed amount. Negative values are raised to 0.
+        /// </summary>
+        private int GetFilledQuantity(Order order)
+        {
+            if (order == null)
+                return 0;
+
+            var filled = TryReadIntProperty(order, "QuantityToFill", "Quantity", "Volume", "Lots");
+
+            return Math.Max(0, filled);
+        }
+
+        /// <summary>
+        /// Outside the running state this always reports healthy, so no reconciliation happens
+        /// while stopped. When no lots are expected, it is healthy only when both protective
+        /// references are empty.
+        /// </summary>
+        private bool ProtectionIsHealthy()
+        {
+            if (!StateIsRunning())
+                return true;
+
+            var expected = ExpectedProtectiveLots();
+
+            if (expected <= 0)
+                return _slOrder == null && _tpOrder == null;
+
+            var slQty = GetFilledQuantity(_slOrder);
+            var tpQty = GetFilledQuantity(_tpOrder);
+
+            // A missing order counts as fine here. Only an order whose size differs from the
+            // expected lots makes protection unhealthy, so a trade with no TP stays healthy.
+            var slOk = _slOrder == null || slQty == expected;
+            var tpOk = _tpOrder == null || tpQty == expected;
+
+            return slOk && tpOk;
+        }
+
+        /// <summary>
+        /// Each cancel is wrapped on its own, so a failure on the stop does not stop the
+        /// take-profit from being cancelled. The references are cleared either way.
+        /// </summary>
+        private void ClearProtectiveOrderReferences()
+        {
+            try
+            {
+                if (_slOrder != null)
+                    CancelOrder(_slOrder);
+            }
+            catch
+            {
+            }
+
+            try
+            {
+                if (_tpOrder != null)
+                    CancelOrder(_tpOrder);
+            }
+            catch
+            {
+            }
+
+            _slOrder = null;
+            _tpOrder = null;
+            _slNativeOrderId = null;
+            _tpNativeOrderId = null;
+
+            // Resetting this flag is what lets SubmitProtectionOrders send a new set afterwards.
+            // Without it, the guard at the top of that method would return early.
+            if (_currentTrade != null)
+                _currentTrade.ExitOrderSubmitted = false;
+        }
+
+        private void SubmitProtectionOrders(string reason)
+        {
+            if (!StateIsRunning() || _currentTrade == null)
+                return;
+
+            // Guards against sending a second stop. Either an existing stop reference or the
+            // submitted flag is enough to skip.
+            if (_slOrder != null || _currentTrade.ExitOrderSubmitted)
+            {
+                SetState(ZenrilioReverse.TradeState.Protected, "protection already present");
+                return;
+            }
+
+            var side = _currentTrade.Direction == ZenrilioReverse.TradeDirection.Long
+                ? OrderDirections.Sell
+                : OrderDirections.Buy;
+
+            // Uses the filled lots when known, otherwise the planned lots, and never less than 1.
+            var qty = Math.Max(1, _currentTrade.ActualFilledLots > 0 ? _currentTrade.ActualFilledLots : _currentTrade.Lots);
+
+            try
+            {
+                // The state passes through Protected and ends at Open once the orders are placed.
+                // Each change is logged and refreshes the trade card.
+                SetState(ZenrilioReverse.TradeState.Protected, "submitting protection");
+
+                var sl = BuildOrder(side, _currentTrade.StopLoss, qty);
+                sl.Comment = BuildSessionOrderId("SL", _currentTrade.Direction, qty);
+
+                SetOrderQuantity(sl, qty);
+                _slOrder = sl;
+                _slNativeOrderId = TryReadNativeOrderId(sl);
+
+                // A take-profit order is sent only in Limit mode. In other modes _tpOrder stays
+                // null, and the health check accepts that.
+                if (ProtectiveTakeProfit == ProtectiveTakeProfitOrderType.Limit)
+                {
+                    var tp = BuildLimitOrder(side, _currentTrade.TakeProfit, qty);
+                    tp.Comment = BuildSessionOrderId("TP", _currentTrade.Direction, qty);
+
+                    SetOrderQuantity(tp, qty);
+                    _tpOrder = tp;
+                    _tpNativeOrderId = TryReadNativeOrderId(tp);
+                }
+
+                _currentTrade.ExitOrderSubmitted = true;
+                // Marks that the orders just sent still need checking against fills.
+                _awaitingProtectionReconcile = true;
+
+                SetState(ZenrilioReverse.TradeState.Open, "protection submitted");
+                SessionLog($"PROTECTION_SUBMITTED | {reason} | {_strategyInstanceId} | qty={qty}");
+            }
+            catch (Exception ex)
+            {
+                LogError("Protection order failed: " + ex.Message);
+                // If SL submission throws, the TP is never sent. A TP failure after the SL was
+                // placed leaves _slOrder set while the trade is marked as an error.
+                MarkTradeError(CurrentBar > 0 ? CurrentBar : 0, _currentTrade.EntryPrice, TerminalTradeState.Error, "ProtectionFailed");
+            }
+        }
+
+        /// <summary>
+        /// Rebuilds protection only when a protective order's size no longer matches the expected
+        /// lots. Old orders are cancelled and new ones are submitted at the current StopLoss and
+        /// TakeProfit.
+        /// </summary>
+        private void ReconcileFillsAndProtection(string reason)
+        {
+            if (!StateIsRunning() || _currentTrade == null)
+                return;
+
+            if (ProtectionIsHealthy())
+                return;
+
+            var actual = ExpectedProtectiveLots();
+
+            // With no lots left, the trade is treated as stopped out rather than re-protected, and
+            // the reconcile flag stays set.
+            if (actual <= 0)
+            {
+                SetState(ZenrilioReverse.TradeState.StopLossHit, "no actual lots during reconcile");
+                _awaitingProtectionReconcile = true;
+                return;
+            }
+
+            // This must be stored before resubmitting, because SubmitProtectionOrders sizes its
+            // orders from ActualFilledLots.
+            _currentTrade.ActualFilledLots = actual;
+            ClearProtectiveOrderReferences();
+            SubmitProtectionOrders(reason);
+        }
+
+        /// <summary>
+        /// Cancels the current stop and places a new one at the entry price. It changes only the
+        /// stop and leaves any TP order as it is.
+        /// </summary>
+        private void MoveStopToBreakEven()
+        {
+            if (_currentTrade == null || !StateIsRunning())
+                return;
+
+            var qty = Math.Max(1, _currentTrade.ActualFilledLots > 0 ? _currentTrade.ActualFilledLots : _currentTrade.Lots);
+            var side = _currentTrade.Direction == ZenrilioReverse.TradeDirection.Long ? OrderDirections.Sell : OrderDirections.Buy;
+
+            try
+            {
+                if (_slOrder != null)
+                    CancelOrder(_slOrder);
+            }
+            catch
+            {
+            }
+
+            // The replacement is sent even if the cancel above threw. _currentTrade.StopLoss is
+            // not updated here.
+            var be = BuildOrder(side, _currentTrade.EntryPrice, qty);
+            be.Comment = BuildSessionOrderId("BE-SL", _currentTrade.Direction, qty);
+
+            SetOrderQuantity(be, qty);
+            _slOrder = be;
+            _slNativeOrderId = TryReadNativeOrderId(be);
+        }
+
+        /// <summary>
+        /// This works like MoveStopToBreakEven but places the stop at the given price. The caller
+        /// chooses a price on the protective side of the market.
+        /// </summary>
+        private void MoveStopToPrice(decimal stopPrice)
+        {
+            if (_currentTrade == null || !StateIsRunning())
+                return;
+
+            var qty = Math.Max(1, _currentTrade.ActualFilledLots > 0 ? _currentTrade.ActualFilledLots : _currentTrade.Lots);
+            var side = _currentTrade.Direction == ZenrilioReverse.TradeDirection.Long ? OrderDirections.Sell : OrderDirections.Buy;
+
+            try
+            {
+                if (_slOrder != null)
+                    CancelOrder(_slOrder);
+            }
+            catch
+            {
+            }
+
+            var trailingOrder = BuildOrder(side, stopPrice, qty);
+            trailingOrder.Comment = BuildSessionOrderId("TR-SL", _currentTrade.Direction, qty);
+
+            SetOrderQuantity(trailingOrder, qty);
+            _slOrder = trailingOrder;
+            _slNativeOrderId = TryReadNativeOrderId(trailingOrder);
+        }
+
+        protected override void OnStopping()
+        {
+            try
+            {
+                // Closing the live position comes before the base stopping logic.
+                // ExitRealPositionIfNeeded only acts while State is still Started.
+                if (CurrentPosition != 0)
+                {
+                    SessionLog($"STOPPING | open position detected pos={CurrentPosition} — sending real close");
+                    ExitRealPositionIfNeeded();
+                }
+                else
+                {
+                    SessionLog("STOPPING | flat — no action needed");
+                }
+            }
+            catch (Exception)
+            {
+            }
+            finally
+            {
+                // This is in finally, so visual caches are cleared and the base handler runs even
+                // if the exit throws.
+                ClearAllVisualCaches();
+                base.OnStopping();
+            }
+        }
+
+
+        /// <summary>
+        /// Probes ChartInfo and TimeFrame once to detect range/renko charts and the bar period.
+        /// Silent on subsequent calls.
+        /// </summary>
+        private void EnsureChartMeta()
+        {
+            // The flag is set only after a successful probe or an exception. A null ChartInfo
+            // returns without setting it, so the probe is retried on the next call.
+            if (_chartMetaResolved)
+                return;
+
+            try
+            {
+                var ci = ChartInfo;
+                if (ci == null)
+                    return;
+
+                var tf = ci.TimeFrame;
+                var tfStr = tf == null ? "(null)" : tf.ToString();
+
+                var diag = new System.Text.StringBuilder();
+                diag.AppendLine("[3+4] ── ChartInfo Dump ──");
+                diag.AppendLine($"  TimeFrame.ToString()   = '{tfStr}'");
+                diag.AppendLine($"  TimeFrame.GetType()    = '{tf?.GetType().FullName ?? "null"}'");
+
+                // Dump every public property on TimeFrame
+                if (tf != null)
+                {
+                    foreach (var p in tf.GetType()
+                        .GetProperties(System.Reflection.BindingFlags.Instance |
+                                       System.Reflection.BindingFlags.Public))
+                    {
+                        try { diag.AppendLine($"  tf.{p.Name} = '{p.GetValue(tf)}'"); }
+                        catch { diag.AppendLine($"  tf.{p.Name} = [error]"); }
+                    }
+                }
+
+                // Also dump every public property on ChartInfo itself
+                foreach (var p in ci.GetType()
+                    .GetProperties(System.Reflection.BindingFlags.Instance |
+                                   System.Reflection.BindingFlags.Public))
+                {
+                    if (p.Name == "TimeFrame") continue;  // already dumped above
+                    try { diag.AppendLine($"  ci.{p.Name} = '{p.GetValue(ci)}'"); }
+                    catch { diag.AppendLine($"  ci.{p.Name} = [error]"); }
+                }
+
+                // Score: RANGE / RENKO / RNG keyword match
+                var up = tfStr.ToUpperInvariant();
+                // Matching is by substring on the upper-cased TimeFrame text. Any text containing
+                // RANGE, RENKO or RNG counts as a range chart.
+                _chartIsRangeBars = up.Contains("RANGE") || up.Contains("RENKO") || up.Contains("RNG");
+                _chartPeriod = 0;
+
+                // Try to extract the numeric prefix (e.g., "200" from "200 RANGE")
+                var m = Regex.Match(up, @"(\d+)\s*(RANGE|RENKO|RNG)");
+                // Takes the number written right before the keyword, for example "200 RANGE" gives
+                // 200. Without such a number the period stays 0 until the property scan below.
+                if (m.Success && int.TryParse(m.Groups[1].Value, out var p2))
+                    _chartPeriod = p2;
+
+                // Secondary heuristic: inspect every TimeFrame property for the same keywords
+                if (tf != null)
+                {
+                    foreach (var p in tf.GetType().GetProperties(
+                        System.Reflection.BindingFlags.Instance |
+                        System.Reflection.BindingFlags.Public))
+                    {
+                        try
+                        {
+                            var val = p.GetValue(tf)?.ToString() ?? "";
+                            var vu = val.ToUpperInvariant();
+                            if (vu.Contains("RANGE") || vu.Contains("RENKO") || vu.Contains("RNG"))
+                                _chartIsRangeBars = true;
+
+                            // If any numeric property has a value that looks like a bar
+                            // size (e.g., 125, 200, 400), use it as _chartPeriod
+                            // unless we already captured one from the string parse.
+                            if (_chartPeriod <= 0)
+                            {
+                                // Only properties whose names contain Value, Period or Range are
+                                // used, and the first whole-number value found becomes the period.
+                                if (p.Name.Contains("Value", StringComparison.OrdinalIgnoreCase) ||
+                                    p.Name.Contains("Period", StringComparison.OrdinalIgnoreCase) ||
+                                    p.Name.Contains("Range",  StringComparison.OrdinalIgnoreCase))
+                                {
+                                    if (int.TryParse(val, out int fromProp))
+                                        _chartPeriod = fromProp;
+                                }
+                            }
+                        }
+                        catch { }
+                    }
+                }
+
+                _chartMetaResolved = true;
+            }
+            catch (Exception)
+            {
+                // If the whole probe blows up, keep defaults
+                _chartIsRangeBars = false;
+                _chartPeriod      = 0;
+                _chartMetaResolved = true;
+            }
+        }
+        /// <summary>
+        /// Despite the name, this checks elapsed bars since entry. It is true once TimeStopBars
+        /// bars have passed, for example entry 100 with TimeStopBars 5 gives true from bar 105. It
+        /// is false when there is no trade.
+        /// </summary>
+        private bool TimestampIsInSession(int barIndex)
+        {
+            if (_currentTrade == null)
+                return false;
+
+            return barIndex > _currentTrade.EntryBar + (TimeStopBars - 1);
+        }
+        private bool IsEntryContextWarmedUp(int barIndex)
+        {
+            return TimestampIsInSession(barIndex);
+        }
+        protected override void OnInitialize()
+        {
+            base.OnInitialize();
+
+            RunDiagnostics();
+
+            // Entry, SL and TP lines are dashed, while signal series keep their default style.
+            foreach (var ls in new[]
+            {
+                _longEntrySeries, _shortEntrySeries,
+                _longSLSeries, _shortSLSeries,
+                _longTPSeries, _shortTPSeries
+            })
+                ls.LineDashStyle = OFT.Rendering.Settings.LineDashStyle.Dash;
+
+            TryLoadAtsCapabilityCallback();
+            ResetCachedChartGeometry();
+            // The position is loaded before the licence check, so an unlicensed start still knows
+            // about an existing position.
+            LoadPosition();
+
+            if (MarkPastLabelsWithMarkerIcon)
+                LoadPastSignalIcons();
+
+            // LICENSE CHECK
+            _licenseResult = License.Validate(LicenseKey);
+            SessionLog($"[License] {_licenseResult.Message}");
+            // Warns during the last seven days of a valid licence.
+            if (_licenseResult.IsValid && _licenseResult.DaysLeft <= 7)
+                SessionLog($"[License] ⚠️ Expires in {_licenseResult.DaysLeft} day(s) - please renew soon!");
+            // An invalid licence stops initialisation here. Weekly overlay settings are not
+            // restored, values are not recalculated and no redraw is queued.
+            if (!_licenseResult.IsValid)
+            {
+                SetUnlicensedMode();
+                ClearAllVisualCaches();
+                return;
+            }
+
+            RestorePersistedWeeklyOverlaySettings();
+            
+            UpdatePropertyDrivenValues(recalculateStrategy: true);
+            QueueDelayedRedrawSequence();
+        }
+        
+
+        
+        private void SetState(ZenrilioReverse.TradeState state, string reason = "")
+        {
+            // Re-entering the same state is ignored, so there is no duplicate log line and the
+            // timestamp does not change.
+            if (_tradeState == state)
+                return;
+
+            _tradeState = state;
+            _lastStateChangedUtc = DateTime.UtcNow;
+
+            SessionLog($"STATE | {state} | {reason}");
+            RefreshCurrentTradeStatus();
+        }
+
+        private void RefreshCurrentTradeStatus()
+        {
+            if (_currentTrade == null)
+                return;
+            var viewModel = FindTradeViewModel();
+            if (viewModel == null)
+                return;
+
+            var annotation = viewModel;
+            AnnotationStatus mappedStatus;
+
+            // All three exit-hit states map to Closing on the card. States not listed keep the
+            // card's current status.
+            switch (_tradeState)
+            {
+                case ZenrilioReverse.TradeState.Signal:
+                    mappedStatus = AnnotationStatus.Signal;
+                    break;
+                case ZenrilioReverse.TradeState.EntrySubmitted:
+                    mappedStatus = AnnotationStatus.EntrySubmitted;
+                    break;
+                case ZenrilioReverse.TradeState.EntryFilled:
+                    mappedStatus = AnnotationStatus.EntryFilled;
+                    break;
+                case ZenrilioReverse.TradeState.Protected:
+                    mappedStatus = AnnotationStatus.Protected;
+                    break;
+                case ZenrilioReverse.TradeState.Open:
+                    mappedStatus = AnnotationStatus.Open;
+                    break;
+                case ZenrilioReverse.TradeState.TakeProfitHit:
+                    mappedStatus = AnnotationStatus.Closing;
+                    break;
+                case ZenrilioReverse.TradeState.StopLossHit:
+                    mappedStatus = AnnotationStatus.Closing;
+                    break;
+                case ZenrilioReverse.TradeState.TimeStopHit:
+                    mappedStatus = AnnotationStatus.Closing;
+                    break;
+                case ZenrilioReverse.TradeState.Cancelled:
+                    mappedStatus = AnnotationStatus.Cancelled;
+                    break;
+                case ZenrilioReverse.TradeState.Error:
+                    mappedStatus = AnnotationStatus.Error;
+                    break;
+                default:
+                    mappedStatus = viewModel.Status;
+                    break;
+            }
+
+            annotation.Status = mappedStatus;
+        }
+
+        private ZenrilioReverse.TradeViewModel FindTradeViewModel()
+        {
+            if (_currentTrade == null)
+                return null;
+
+            // Looks up the card by instance id first. If that fails, it takes the newest open card
+            // with the same entry bar. Closed cards are never returned.
+            if (!string.IsNullOrWhiteSpace(_strategyInstanceId))
+            {
+                var viewModel = GetTradeViewModel(_strategyInstanceId);
+                if (viewModel != null && !viewModel.IsClosed)
+                    return viewModel;
+            }
+
+            for (var i = _allTradeViewModels.Count - 1; i >= 0; i--)
+            {
+                var candidate = _allTradeViewModels[i];
+                if (candidate.EntryBar == _currentTrade.EntryBar && !candidate.IsClosed)
+                    return candidate;
+            }
+
+            return null;
+        }
+            
+        /// <summary>
+        /// Trailing takes priority over break-even. Break-even counts as no-risk only when the stop
+        /// lies within half a tick of entry, for example within 0.125 for a 0.25 tick, or within
+        /// 0.0001 when the tick is unknown.
+        /// </summary>
+        private ZenrilioReverse.TerminalTradeState ClassifyTradeForCompactViz()
+        {
+        	if (_currentTrade == null)
+            	return ZenrilioReverse.TerminalTradeState.Open;
+        
+        	if (_currentTrade.TrailingActivated)
+            	return ZenrilioReverse.TerminalTradeState.TrailingActive;
+        
+        	if (!_currentTrade.BreakEvenApplied)
+            	return ZenrilioReverse.TerminalTradeState.Open;
+        
+        	var tick = TickSafe();
+        	var tolerance = tick > 0m ? tick / 2m : 0.0001m;
+        	if (Math.Abs(_currentTrade.StopLoss - _currentTrade.EntryPrice) <= tolerance)
+            	return ZenrilioReverse.TerminalTradeState.ProtectedNoRisk;
+        
+        	return ZenrilioReverse.TerminalTradeState.Open;
+        }
+    }
+}

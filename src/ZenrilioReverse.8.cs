@@ -1,0 +1,476 @@
+#region Using declarations
+using ATAS.Indicators.Filters;
+using OFT.Attributes;
+using OFT.Attributes.Editors;
+using OFT.Rendering.Context;
+using OFT.Rendering.Settings;
+using OFT.Rendering.Settings.Legacy;
+using OFT.Rendering.Tools;
+using ATAS.Indicators.Attributes;
+using ATAS.DataFeedsCore;
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Reflection;
+using System.Windows;
+using System.Windows.Media;
+using Utils.Common;
+using Cryptolens.Licensing;
+using System.Text.RegularExpressions;
+using ATAS.Strategies.Chart;
+#endregion
+
+namespace ATAS.Indicators
+{
+    public partial class ZenrilioReverse : SmaChartStrategy
+    {
+        #region Stats panel
+
+        private List<(string Label, string Value)> BuildStatsRows()
+        {
+            var rows = new List<(string Label, string Value)>();
+            decimal capital = cq;
+            int decided = hk + hl;
+            // Win rate counts only wins and losses; breakevens and timeouts are left out of the
+            // denominator, so 6 wins, 4 losses and 5 breakevens give 60.0%.
+            decimal winRate = decided > 0 ? 100m * hk / decided : 0m;
+
+            // Compact mode returns early with a short fixed set of rows; every section below
+            // appears only in full mode.
+            if (fv == StatsDisplayMode.Compact)
+            {
+                // A tracked position wins over the broker position; the broker figure is shown
+                // only in live execution, otherwise Flat.
+                string compactPos = gn != null
+                    ? $"{gn.Direction} {gn.Lots}L"
+                    : IsLiveExecution() ? $"REAL:{CurrentPosition}" : "Flat";
+
+                rows.Add(("State", gu.ToString()));
+                rows.Add(("Pos", compactPos));
+                rows.Add(("Real Pos", IsLiveExecution() ? CurrentPosition.ToString() : "n/a"));
+                rows.Add(("PnL", $"${hr:F0}"));
+                rows.Add(("Trades", $"{hj} / WR {winRate:F1}%"));
+                rows.Add(("FP", dj.ToString()));
+                rows.Add(("FP Status", string.IsNullOrWhiteSpace(eb) ? "—" : eb));
+                rows.Add(("FP Markers", ed.Count.ToString()));
+                return rows;
+            }
+
+            // Chart
+            rows.Add(("── Chart ──", ""));
+            string tfRaw = ChartInfo?.TimeFrame?.ToString() ?? "(null)";
+            rows.Add(("TF Raw", tfRaw));
+            rows.Add(("TF Type", ChartInfo?.TimeFrame?.GetType().Name ?? "(null)"));
+            string chartType = hi
+                ? (hg ? $"{hh}-Range  Buffer:{bw}" : $"Time  Buffer:{bw}")
+                : "Detecting...";
+            rows.Add(("Type", chartType));
+            rows.Add(("IsRange", hg ? "YES ★" : "No"));
+            rows.Add(("Run Mode", GetRunMode().ToString()));
+            rows.Add(("BT Exec", GetRunMode() == StrategyRunMode.Backtest ? ay.ToString() : "—"));
+            rows.Add(("Pred FP", bn.ToString()));
+            rows.Add(("Pred Vol/D", bk.ToString()));
+            rows.Add(("Pred Ord", bi.ToString()));
+            rows.Add(("Pred LimOff", $"{bj}t"));
+            rows.Add(("Pred Pend", bq != null ? $"{bq.Status} B{bq.SetupBarIndex}" : "No"));
+            rows.Add(("SameBar", ch.ToString()));
+            rows.Add(("Execution", IsLiveExecution() ? "LIVE (ChartStrategy)" : "Simulation"));
+            rows.Add(("Real Pos", IsLiveExecution() ? CurrentPosition.ToString() : "n/a"));
+            rows.Add(("VWAP Store", $"BarIdx {jr.Count}"));
+
+            // Footprint
+            rows.Add(("── Footprint ──", ""));
+            rows.Add(("FP Mode", dj.ToString()));
+            rows.Add(("FP Data", dx ? "OK" : "Unavailable"));
+            rows.Add(("FP Status", string.IsNullOrWhiteSpace(eb) ? "—" : Truncate(eb, 32)));
+            rows.Add(("FP FailOpen", dv ? "Yes" : "No"));
+            rows.Add(("FP Marker LB", dw <= 0 ? "Full" : dw.ToString()));
+            rows.Add(("FP Markers", ed.Count.ToString()));
+            rows.Add(("Imb", $"{dk:F0}% / Vol {dl:F0} / Stack {dm}"));
+            rows.Add(("Abs", $"Vol {dr:F0} / Edge {dq:F0}% / Reject {ds:F0}%"));
+
+            if (CurrentBar >= 4 && dj != FootprintFilterMode.Off)
+            {
+                try
+                {
+                    // The panel reads the five bars ending at the last closed bar (CurrentBar -
+                    // 1), so C1 is four bars earlier; the CurrentBar >= 4 guard keeps C1 at index
+                    // 0 or above only when CurrentBar >= 5, so at CurrentBar 4 C1 is -1 and the
+                    // check relies on HasFootprintData rejecting it.
+                    int c5 = CurrentBar > 0 ? CurrentBar - 1 : CurrentBar;
+                    int c1 = c5 - 4;
+                    int c2 = c5 - 3;
+                    int c3 = c5 - 2;
+                    int c4 = c5 - 1;
+
+                    // Only the ends of the window are checked for footprint data; C2 to C4 are
+                    // passed on without their own check, and any exception from the checks is
+                    // caught below.
+                    if (HasFootprintData(c1) && HasFootprintData(c5))
+                    {
+                        CheckLongAbsorption(c1, c2, c3, c4, c5, out string longAbsorption);
+                        CheckShortAbsorption(c1, c2, c3, c4, c5, out string shortAbsorption);
+                        CheckBuyImbalance(c1, c2, c3, c4, c5, out string buyImbalance, out _);
+                        CheckSellImbalance(c1, c2, c3, c4, c5, out string sellImbalance, out _);
+
+                        rows.Add(("FP C1-C5 L", "Abs:" + longAbsorption + " BI:" + buyImbalance));
+                        rows.Add(("FP C1-C5 S", "Abs:" + shortAbsorption + " SI:" + sellImbalance));
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // A failing footprint check shows the exception type instead of breaking the
+                    // whole panel, since this runs on every render.
+                    rows.Add(("FP C1-C5", "n/a (" + ex.GetType().Name + ")"));
+                }
+            }
+
+            // Position
+            rows.Add(("── Position ──", ""));
+            rows.Add(("Runtime", gu.ToString()));
+            rows.Add(("Health", gz));
+            if (!string.IsNullOrWhiteSpace(ha))
+                rows.Add(("Health Act", ha));
+            rows.Add(("Pending", gs ? "YES" : "No"));
+            rows.Add(("VirtualPos", $"{GetVirtualPosition()}"));
+            rows.Add(("RealPos", IsLiveExecution() ? CurrentPosition.ToString() : "n/a"));
+            rows.Add(("Protection", GetProtectionStatus()));
+            rows.Add(("Lock", DateTime.UtcNow < gw ? "ON" : "off"));
+            if (!string.IsNullOrWhiteSpace(gv))
+                rows.Add(("TradeId", gv.Length <= 24 ? gv : gv.Substring(gv.Length - 24)));
+
+            if (gn != null)
+            {
+                rows.Add(("Dir", gn.Direction.ToString()));
+                rows.Add(("Entry", $"{gn.EntryPrice:F2}"));
+                rows.Add(("SL", $"{gn.StopLoss:F2}"));
+                rows.Add(("TP", $"{gn.TakeProfit:F2}"));
+                rows.Add(("Lots", $"{gn.Lots}"));
+                rows.Add(("BE", gn.BreakEvenApplied ? "✓" : "—"));
+                if (gn.TrailingActivated)
+                    rows.Add(("Trail SL", $"{gn.TrailingStopPrice:F2}"));
+                if (gn.SameBarExit)
+                    rows.Add(("⚠ Same-bar", "Range exit"));
+            }
+            else
+            {
+                rows.Add(("Pos Status", "Flat"));
+            }
+
+            // Position limit
+            if (bz > 0)
+            {
+                int usedLots = GetUsedLots();
+                rows.Add(("── Position Limit ──", ""));
+                rows.Add(("Max Lots", $"{bz}"));
+                rows.Add(("Used Lots", $"{usedLots}"));
+                // Remaining lots never goes below zero, even when used lots exceed the configured
+                // maximum.
+                rows.Add(("Remaining", $"{Math.Max(0, bz - usedLots)}"));
+            }
+
+            // Daily risk
+            if (cp > 0m)
+            {
+                rows.Add(("── Daily Risk ──", ""));
+                rows.Add(("Daily Loss", $"${jo:F0}"));
+                rows.Add(("Daily Limit", $"${cp:F0}"));
+                rows.Add(("Risk Status", jp ? "⚠ HALTED" : "OK"));
+            }
+
+            // Sessions
+            rows.Add(("── Sessions ──", ""));
+            if (db.Count == 0)
+            {
+                rows.Add(("Trading", "All hours"));
+            }
+            else
+            {
+                for (int i = 0; i < db.Count; i++)
+                {
+                    var session = db[i];
+                    rows.Add(($"S{i + 1}", $"{session.Start:hh\\:mm}–{session.End:hh\\:mm}"));
+                }
+            }
+
+            // Stats
+            rows.Add(("── Stats ──", ""));
+            rows.Add(("Trades", $"{hj}"));
+            rows.Add(("W / L / BE", $"{hk} / {hl} / {hm}"));
+            rows.Add(("Timeout", $"{hn}"));
+            // The ambiguous share is shown only once at least one trade exists, to avoid dividing
+            // by zero.
+            rows.Add(("Ambiguous", hj > 0 ? $"{ip} / {hj} = {100m * ip / hj:F1}%" : $"{ip}"));
+            rows.Add(("Win Rate", $"{winRate:F1}%"));
+            rows.Add(("Net Ticks", $"{ho}  (total×lots)"));
+            rows.Add(("Sim Net $", $"{hr:F2}"));
+            rows.Add(("Fill Net $", $"{hs:F2}"));
+            rows.Add(("Slippage $", $"{ht:F2}"));
+            rows.Add(("Fees $", $"{hu:F2}"));
+            // Fill net minus fees; with a fill net of 120.00 and fees of 15.00 this shows 105.00.
+            rows.Add(("Net Fees $", $"{hs - hu:F2}"));
+            if (capital > 0m)
+            {
+                string sign = hr >= 0m ? "+" : "";
+                // Profit percent is relative to starting capital: 250 profit on 5000 capital shows
+                // +5.00%. A minus sign comes from the number itself, so only the plus is added.
+                rows.Add(("Profit %", $"{sign}{100m * hr / capital:F2}%"));
+            }
+
+            // Expectancy (ticks per lot)
+            var (evAll, _, avgWin, avgLoss, sampleAll) = ComputeExpectancy(hk, hl, hp, hq);
+            var (evLong, wrLong, avgWinLong, avgLossLong, sampleLong) = ComputeExpectancy(jb, jc, jf, jg);
+            var (evShort, wrShort, avgWinShort, avgLossShort, sampleShort) = ComputeExpectancy(jd, je, jh, ji);
+
+            // Fewer than 30 decided trades flags the expectancy as a small sample, for example "
+            // ⚠n=12".
+            string sampleWarning = sampleAll < 30 ? $" ⚠n={sampleAll}" : "";
+            rows.Add(("── EV (t/lot) ──", ""));
+            rows.Add(("EV All", $"{evAll:F2}t{sampleWarning}"));
+            rows.Add(("EV All Model", hw > 0 ? $"{(decimal)hv / hw:F2}t" : "0.00t"));
+            rows.Add(("EV Fill", hy > 0 ? $"${hx / hy:F2}/tr" : "$0.00/tr"));
+            rows.Add(("EV Ex-Amb", ia > 0 ? $"{(decimal)hz / ia:F2}t" : "0.00t"));
+            rows.Add(("EV AmbOnly", ic > 0 ? $"{(decimal)ib / ic:F2}t" : "0.00t"));
+            rows.Add(("AvgWin", $"+{avgWin:F1}t"));
+            rows.Add(("AvgLoss", $"{avgLoss:F1}t"));
+
+            if (ih > 0)
+            {
+                rows.Add(("Avg MFE", $"{(decimal)id / ih:F1}t"));
+                rows.Add(("Avg MAE", $"{(decimal)ie / ih:F1}t"));
+                rows.Add(("Avg Giveback", $"{(decimal)ig / ih:F1}t"));
+                // MFE capture is the share of favourable excursion that was kept: total MFE 400
+                // and giveback 100 give 75.0%.
+                rows.Add(("MFE Capture", id > 0 ? $"{100m * (id - ig) / id:F1}%" : "0.0%"));
+            }
+
+            if (sampleLong > 0)
+            {
+                string longWarning = sampleLong < 30 ? $" ⚠n={sampleLong}" : "";
+                rows.Add(("EV Long", $"{evLong:F2}t{longWarning}"));
+                rows.Add(("  L WR", $"{wrLong:F1}%  W:{jb} L:{jc}"));
+                rows.Add(("  L AvgW", $"+{avgWinLong:F1}t  AvgL:{avgLossLong:F1}t"));
+            }
+
+            if (sampleShort > 0)
+            {
+                string shortWarning = sampleShort < 30 ? $" ⚠n={sampleShort}" : "";
+                rows.Add(("EV Short", $"{evShort:F2}t{shortWarning}"));
+                rows.Add(("  S WR", $"{wrShort:F1}%  W:{jd} L:{je}"));
+                rows.Add(("  S AvgW", $"+{avgWinShort:F1}t  AvgL:{avgLossShort:F1}t"));
+            }
+
+            // Sizing
+            rows.Add(("── Sizing ──", ""));
+            rows.Add(("Mode", dc.ToString()));
+            rows.Add(("SL Ticks", (av > 0 ? av.ToString() : "off") + "–" + (aw > 0 ? aw.ToString() : "off")));
+            if (dc == SizingMode.Martingale)
+            {
+                rows.Add(("Mart. Debt", $"${iq:F2}"));
+                rows.Add(("Mart. Max", $"{df} lots / ${dg:F0}"));
+                rows.Add(("Mart. Halt", jp ? "YES" : "No"));
+            }
+            if (dc == SizingMode.Kelly)
+            {
+                int kellySample = jj.Count;
+                // The Kelly win rate uses the size of the rolling sample, not the overall trade
+                // count, and is shown against the configured window.
+                decimal kellyWinRate = kellySample > 0 ? 100m * jk / kellySample : 0m;
+                rows.Add(("Kelly WR", $"{kellyWinRate:F1}% ({kellySample}/{dd})"));
+                rows.Add(("Kelly f*", $"{jl:F3}"));
+                rows.Add(("Kelly Lots", $"{jm}"));
+                rows.Add(("Kelly Skip", dh ? "Allowed" : "Min 1 lot"));
+            }
+            if (!string.IsNullOrWhiteSpace(di))
+                rows.Add(("Sizing Skip", di));
+            rows.Add(("Peak Lots", $"{io}"));
+            rows.Add(("Total Lots", $"{im}"));
+            if (MarginPerContract > 0m)
+                rows.Add(("Peak Margin", $"${io * MarginPerContract:F0}"));
+
+            // Streaks
+            rows.Add(("── Streaks ──", ""));
+            rows.Add(("Max Win Str.", $"{ii}"));
+            rows.Add(("Max Loss Str.", $"{ij}"));
+            rows.Add(("Max DD%", capital > 0m ? $"{ir:F2}%" : "—"));
+
+            // Loss streak distribution
+            if (ix > 0)
+            {
+                int len1 = 0;
+                int len2to3 = 0;
+                int len4 = 0;
+                int len5to6 = 0;
+                int len7plus = 0;
+
+                foreach (var entry in iw)
+                {
+                    // Keys of 1 or less all fall into the first bucket, and every longer streak
+                    // beyond 6 is pooled into 7+; each bucket is a share of the total in ix.
+                    if (entry.Key <= 1) len1 += entry.Value;
+                    else if (entry.Key <= 3) len2to3 += entry.Value;
+                    else if (entry.Key == 4) len4 += entry.Value;
+                    else if (entry.Key <= 6) len5to6 += entry.Value;
+                    else len7plus += entry.Value;
+                }
+
+                rows.Add(("── Loss Dist ──", ""));
+                rows.Add(("1", $"{100m * len1 / ix:F1}%"));
+                rows.Add(("2–3", $"{100m * len2to3 / ix:F1}%"));
+                rows.Add(("4", $"{100m * len4 / ix:F1}%"));
+                rows.Add(("5–6", $"{100m * len5to6 / ix:F1}%"));
+                rows.Add(("7+", $"{100m * len7plus / ix:F1}%"));
+            }
+
+            // Balance doublings
+            if (capital > 0m && iy > 0)
+            {
+                rows.Add(("── Doubling ──", ""));
+                rows.Add(("# Doubles", $"{iy}"));
+
+                // The average gap needs at least two doubling bar indexes; bars 100, 250 and 460
+                // give gaps of 150 and 210, an average of 180.
+                if (ja.Count >= 2)
+                {
+                    double avgInterval = 0d;
+                    for (int i = 1; i < ja.Count; i++)
+                        avgInterval += ja[i] - ja[i - 1];
+                    avgInterval /= ja.Count - 1;
+                    rows.Add(("Avg Interval", $"{avgInterval:F0} bars"));
+                }
+
+                // At most six doubling times are listed, limited by the shorter of the two lists
+                // so the indexes stay in range; the rest are summed up in one row.
+                int shown = Math.Min(6, Math.Min(iz.Count, ja.Count));
+                for (int i = 0; i < shown; i++)
+                    rows.Add(($"  x{i + 1}", iz[i].ToString("MM/dd HH:mm")));
+
+                if (iz.Count > 6)
+                    rows.Add(($"  +{iz.Count - 6} more", ""));
+            }
+
+            return rows;
+        }
+
+        #endregion
+
+        #region Footprint markers
+
+        private void DrawFootprintMarkers(RenderContext context)
+        {
+            if (!du)
+                return;
+
+            var container = ChartInfo?.PriceChartContainer;
+            if (container == null)
+                return;
+
+            var region = container.Region;
+            if (region.IsEmpty)
+                return;
+
+            // The marker font is two points smaller than the label size but never below 7.
+            var font = new RenderFont("Consolas", Math.Max(7, LabelSize - 2));
+            var background = System.Drawing.Color.FromArgb(130, 10, 10, 10);
+            int firstVisible = GetFirstVisibleBar(container);
+            int lastVisible = GetLastVisibleBar(container);
+            decimal tickSize = GetTickSize();
+
+            // Only markers on visible bars are drawn; they are grouped per bar so that several
+            // labels on one bar stack instead of overlapping.
+            var groups = ed
+                .Where(m => m.BarIndex >= firstVisible && m.BarIndex <= lastVisible)
+                .GroupBy(m => m.BarIndex)
+                .OrderBy(g => g.Key);
+
+            foreach (var group in groups)
+            {
+                int bar = group.Key;
+                int x;
+                try
+                {
+                    // Bars the container cannot map to an x position are skipped rather than
+                    // aborting the whole draw.
+                    x = container.GetXByBar(bar, true);
+                }
+                catch
+                {
+                    continue;
+                }
+
+                // A 50 pixel margin keeps labels whose centre is just off screen, so a
+                // half-visible label at the edge is still drawn.
+                if (x < region.Left - 50 || x > region.Right + 50)
+                    continue;
+
+                var candle = GetCandle(bar);
+                // Labels sit two ticks beyond the candle's high or low so they do not touch the
+                // wick.
+                int topY = container.GetYByPrice(candle.High + 2 * tickSize, false);
+                int bottomY = container.GetYByPrice(candle.Low - 2 * tickSize, false);
+                int topOffset = 0;
+                int bottomOffset = 0;
+
+                // Sorting by priority, then text, keeps the stacking order stable between renders.
+                foreach (var marker in group.OrderBy(m => m.Priority).ThenBy(m => m.Text))
+                {
+                    var textSize = context.MeasureString(marker.Text, font);
+                    int width = textSize.Width + 6;
+                    int height = textSize.Height + 4;
+                    // Top labels grow upward from above the high and bottom labels grow downward
+                    // from below the low; each placed label pushes the next one out by its height
+                    // plus 2 pixels.
+                    int y = marker.Top ? topY - height - topOffset : bottomY + bottomOffset;
+                    int left = x - width / 2;
+                    var rect = new Rectangle(left, y, width, height);
+
+                    context.FillRectangle(background, rect);
+                    context.DrawRectangle(new RenderPen(marker.Color, 1f), rect);
+                    context.DrawString(marker.Text, font, marker.Color, left + 3, y + 2);
+
+                    if (marker.Top)
+                        topOffset += height + 2;
+                    else
+                        bottomOffset += height + 2;
+                }
+            }
+        }
+
+        private static int GetFirstVisibleBar(object container)
+        {
+            try
+            {
+                // The first visible bar is read by reflection under either property name; when
+                // neither exists or reading fails, drawing starts from bar 0.
+                PropertyInfo property = container.GetType().GetProperty("FirstVisibleBarNumber")
+                    ?? container.GetType().GetProperty("FirstVisibleBar");
+                if (property?.GetValue(container) is int bar)
+                    return bar;
+            }
+            catch
+            {
+            }
+            return 0;
+        }
+
+        private int GetLastVisibleBar(object container)
+        {
+            try
+            {
+                // When the last visible bar cannot be read, the current bar is used as the right
+                // edge.
+                PropertyInfo property = container.GetType().GetProperty("LastVisibleBarNumber")
+                    ?? container.GetType().GetProperty("LastVisibleBar");
+                if (property?.GetValue(container) is int bar)
+                    return bar;
+            }
+            catch
+            {
+            }
+            return CurrentBar;
+        }
+
+        #endregion
+    }
+}
