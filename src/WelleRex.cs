@@ -212,6 +212,11 @@ public enum StatsDisplayMode
     Compact,
     [Display(Name = "Full")]
     Full,
+    /// <summary>
+    /// Chooses the layout when the stats are built; the floating window shows it as Compact.
+    /// </summary>
+    [Display(Name = "Auto")]
+    Auto,
 }
 
 public enum StatsWindowMode
@@ -220,4 +225,20 @@ public enum StatsWindowMode
     Off,
     [Display(Name = "Floating")]
     Floating,
+}
+
+public enum AnnotationSource
+{
+    Live,
+    Model,
+}
+
+public enum AnnotationDetailMode
+{
+    [Display(Name = "Compact")]
+    Compact,
+    [Display(Name = "Full")]
+    Full,
+    [Display(Name = "Result Only")]
+    ResultOnly,
 }

@@ -2,6 +2,8 @@ using ATAS.Strategies.Chart;
 using ATAS.Indicators;
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
 using System.ComponentModel.DataAnnotations;
 using System.Drawing;
 using System.Security.Cryptography;
@@ -13,7 +15,7 @@ namespace ATAS.Indicators
 {
     public partial class ZenrilioReverse : ATAS.Strategies.Chart.SmaChartStrategy
     {
-        private sealed partial class g
+        private sealed partial class VirtualTrade
         {
             /// <summary>
             /// Per-position state. TakeProfit and Lots are init-only, so they stay fixed for the
@@ -47,12 +49,26 @@ namespace ATAS.Indicators
             public int MaeTicks { get => nz; set => nz = value; }
 
             public int GivebackTicks { get => oa; set => oa = value; }
+
+            private decimal no;
+            private int np;
+            private bool nq;
+            private decimal nr;
+            private bool ns;
+            private int nt;
+            private int nu;
+            private bool nv;
+            private bool nw;
+            private bool nx;
+            private int ny;
+            private int nz;
+            private int oa;
         }
 
         /// <summary>
         /// A time-of-day window given by Start and End, which is enabled by default.
         /// </summary>
-        private sealed class h
+        private sealed class SessionWindow
         {
             public TimeSpan Start { get; set; }
 
@@ -65,7 +81,7 @@ namespace ATAS.Indicators
         /// Per-trade annotation record. Its required members have to be set when it is created. The
         /// nullable exit and statistics members stay null until the trade closes.
         /// </summary>
-        private sealed class i
+        private sealed class TradeAnnotation
         {
             public string TradeId { get; set; } = "";
 
@@ -81,7 +97,7 @@ namespace ATAS.Indicators
             public DateTime? ExitTime { get; set; }
 
 
-            public required Direction Direction { get; init; }
+            public required TradeDirection Direction { get; init; }
             public required decimal EntryPrice { get; set; }
             public required decimal StopLoss { get; init; }
             public required decimal TakeProfit { get; set; }
@@ -97,7 +113,7 @@ namespace ATAS.Indicators
 
 
             public int? ExitBar { get; set; }
-            public ExitType? ExitType { get; set; }
+            public ExitReason? ExitType { get; set; }
             public int? ProfitLossTicksPerLot { get; set; }
             public int? ProfitLossTicksTotal { get; set; }
             public decimal? DollarProfit { get; set; }
@@ -151,12 +167,12 @@ namespace ATAS.Indicators
         /// A predictive entry that is waiting to fill. It is set up from the C4 bar and points to
         /// its annotation through Annotation and TradeId.
         /// </summary>
-        private sealed class k
+        private sealed class PredictivePendingOrder
         {
             public string Id { get; set; } = "";
 
             public string TradeId { get; set; } = "";
-            public Direction Direction { get; set; }
+            public TradeDirection Direction { get; set; }
             public int SetupBarIndex { get; set; }
             public int ExpectedTriggerBarIndex { get; set; }
             /// <summary>
@@ -176,7 +192,7 @@ namespace ATAS.Indicators
             /// This stays null until a live order is submitted, because it has no default value.
             /// </summary>
             public string EntryOrderId { get; set; }
-            public i Annotation { get; set; }
+            public TradeAnnotation Annotation { get; set; }
             public bool LiveOrderSubmitted { get; set; }
             public PredictivePendingStatus Status { get; set; } = PredictivePendingStatus.Pending;
             public PredictiveCancelReason CancelReason { get; set; }
@@ -215,7 +231,7 @@ namespace ATAS.Indicators
         /// <summary>
         /// Price and volume for one segment, grouped by SegmentId.
         /// </summary>
-        private sealed class l
+        private sealed class BandSample
         {
             public int SegmentId { get; set; }
 
@@ -228,7 +244,7 @@ namespace ATAS.Indicators
         /// One footprint price level. Volume is not stored separately; it is always worked out as
         /// Bid plus Ask, for example 12 + 30 = 42.
         /// </summary>
-        private sealed class m
+        private sealed class ParsedPriceLevel
         {
             public decimal Price { get; init; }
 
@@ -246,7 +262,7 @@ namespace ATAS.Indicators
         /// A text label for a given bar. Top chooses whether the label is drawn above or below the
         /// bar.
         /// </summary>
-        private sealed class n
+        private sealed class FootprintMarker
         {
             public int Bar { get; init; }
 
@@ -255,6 +271,272 @@ namespace ATAS.Indicators
             public Color Color { get; init; }
 
             public bool Top { get; init; }
+
+            public int Priority { get; init; }
+        }
+
+        /// <summary>
+        /// Handles the strategy keeps for platform subscriptions, executions and per-bar records;
+        /// they are only held and cleared.
+        /// </summary>
+        private sealed class StrategySubscription
+        {
+        }
+
+        private sealed class TradeExecution
+        {
+        }
+
+        private sealed class BarRecord
+        {
+        }
+
+        public enum TradeDirection
+        {
+            Long,
+            Short,
+        }
+
+        /// <summary>
+        /// Why a trade was closed. CandleExit is the candle-count exit and ForcedExit covers the
+        /// timeout and the session-end close.
+        /// </summary>
+        private enum ExitReason
+        {
+            TakeProfit,
+            StopLoss,
+            BreakEven,
+            CandleExit,
+            TrailingStop,
+            ForcedExit,
+            SlExternal,
+        }
+
+        /// <summary>
+        /// Idle accepts new entries; InTrade holds one open trade; Halted blocks entries until a
+        /// reset.
+        /// </summary>
+        private enum EngineState
+        {
+            Idle,
+            InTrade,
+            Halted,
+        }
+
+        /// <summary>
+        /// Lifecycle of the live trade, from the signal to its terminal state.
+        /// </summary>
+        private enum TradeState
+        {
+            Signal,
+            EntrySubmitted,
+            EntryFilled,
+            Protected,
+            Open,
+            TakeProfitHit,
+            StopLossHit,
+            TimeStopHit,
+            Cancelled,
+            Error,
+        }
+
+        private enum TerminalTradeState
+        {
+            Open,
+            TrailingActive,
+            ProtectedNoRisk,
+            Error,
+        }
+
+        /// <summary>
+        /// One point of the equity curve: the equity after trade TradeIndex closed on bar BarIndex.
+        /// </summary>
+        private sealed class EquityPoint
+        {
+            public int TradeIndex { get; init; }
+
+            public int BarIndex { get; init; }
+
+            public double Equity { get; init; }
+        }
+
+        /// <summary>
+        /// Outcome of a footprint check over the signal window, with the patterns that were found.
+        /// </summary>
+        private sealed class FootprintCheckResult
+        {
+            public FootprintCheckStatus Status { get; set; }
+
+            public string Reason { get; set; } = "";
+
+            public int BarIndex { get; set; }
+
+            public TradeDirection Direction { get; set; }
+
+            public bool HasLowAbsorption { get; set; }
+
+            public bool HasHighAbsorption { get; set; }
+
+            public bool HasBullishImbalance { get; set; }
+
+            public bool HasBearishImbalance { get; set; }
+
+            public bool HasAbsorption { get; set; }
+
+            public bool HasImbalance { get; set; }
+        }
+
+        /// <summary>
+        /// A signal whose footprint was not ready yet; it waits in the retry queue until the check
+        /// passes, fails or runs out of time.
+        /// </summary>
+        private sealed class PendingSignal
+        {
+            public string Id { get; set; } = "";
+
+            public int SignalBar { get; set; }
+
+            public int CreatedAtBar { get; set; }
+
+            public DateTime CreatedAtTime { get; set; }
+
+            public TradeDirection Direction { get; set; }
+
+            public decimal PlannedEntryPrice { get; set; }
+
+            public decimal StopLossPrice { get; set; }
+
+            public decimal TakeProfitPrice { get; set; }
+
+            public int RetryCount { get; set; }
+
+            public DateTime LastRetryTime { get; set; }
+
+            public bool PatternConfirmed { get; set; }
+
+            public string Reason { get; set; } = "";
+
+            public decimal ArrowOffset { get; set; }
+
+            public bool FootprintConfirmed { get; set; }
+
+            public bool MarkerDrawn { get; set; }
+        }
+
+        /// <summary>
+        /// Result of a licence check. DaysLeft is 0 when the licence server gave no expiry.
+        /// </summary>
+        private sealed class LicenseStatus
+        {
+            public bool IsValid { get; init; }
+
+            public string Message { get; init; } = "";
+
+            public int DaysLeft { get; init; }
+        }
+
+        /// <summary>
+        /// Asks the licence server about a key; a key it does not accept leaves the strategy
+        /// unlicensed.
+        /// </summary>
+        private static class LicenseValidator
+        {
+            public static LicenseStatus Validate(string key)
+            {
+                try
+                {
+                    Cryptolens.Licensing.LicenseServerResponse response = Cryptolens.Licensing.LicenseServer.Activate(key ?? "");
+                    if (!response.Accepted)
+                        return new LicenseStatus { IsValid = false, Message = response.Message };
+
+                    int daysLeft = response.ExpiresUtc.HasValue ? Math.Max(0, (int)(response.ExpiresUtc.Value - DateTime.UtcNow).TotalDays) : 0;
+                    if (response.ExpiresUtc.HasValue && response.ExpiresUtc.Value <= DateTime.UtcNow)
+                        return new LicenseStatus { IsValid = false, Message = "License expired." };
+
+                    return new LicenseStatus { IsValid = true, Message = "License active.", DaysLeft = daysLeft };
+                }
+                catch (Exception ex)
+                {
+                    return new LicenseStatus { IsValid = false, Message = "License check failed: " + ex.Message };
+                }
+            }
+        }
+
+        /// <summary>
+        /// Floating stats window: Compact, Full and Close buttons over the stats rows and the
+        /// equity curve. Built in code, so it needs no XAML. The WPF window is held in a field of
+        /// its own, so the strategy can read and null-check this class where WPF is not loaded.
+        /// </summary>
+        private sealed class StatsWindow
+        {
+            private readonly Window window;
+            private readonly StackPanel rowsPanel;
+            private readonly System.Windows.Controls.Canvas curveCanvas;
+            private readonly TextBlock footer;
+
+            public StatsWindow(string title, Action onCompact, Action onFull, Action onClose)
+            {
+                rowsPanel = new StackPanel();
+                curveCanvas = new System.Windows.Controls.Canvas { Height = 120 };
+                footer = new TextBlock();
+                var buttons = new StackPanel { Orientation = Orientation.Horizontal };
+                buttons.Children.Add(MakeButton("Compact", onCompact));
+                buttons.Children.Add(MakeButton("Full", onFull));
+                buttons.Children.Add(MakeButton("Close", onClose));
+
+                var root = new DockPanel();
+                DockPanel.SetDock(buttons, Dock.Top);
+                DockPanel.SetDock(curveCanvas, Dock.Bottom);
+                DockPanel.SetDock(footer, Dock.Bottom);
+                root.Children.Add(buttons);
+                root.Children.Add(curveCanvas);
+                root.Children.Add(footer);
+                root.Children.Add(new ScrollViewer { Content = rowsPanel });
+                window = new Window { Title = title, Width = 360, Height = 520, Topmost = true, Content = root };
+            }
+
+            public string Title
+            {
+                get => window.Title;
+                set => window.Title = value;
+            }
+
+            public void Show() => window.Show();
+
+            public void Close() => window.Close();
+
+            private static Button MakeButton(string text, Action action)
+            {
+                var button = new Button { Content = text, Margin = new Thickness(2), Padding = new Thickness(8, 2, 8, 2) };
+                button.Click += (sender, args) => action?.Invoke();
+                return button;
+            }
+
+            public void Update(List<(string Label, string Value)> rows, List<double> equityCurve, int lastTradeBar, string barLabel)
+            {
+                rowsPanel.Children.Clear();
+                foreach (var row in rows)
+                    rowsPanel.Children.Add(new TextBlock { Text = row.Label + ": " + row.Value, FontFamily = new System.Windows.Media.FontFamily("Consolas") });
+
+                footer.Text = $"Bars: {barLabel}  Last trade bar: {lastTradeBar}";
+                curveCanvas.Children.Clear();
+                if (equityCurve == null || equityCurve.Count < 2)
+                    return;
+
+                double width = Math.Max(1, window.ActualWidth - 20);
+                double min = equityCurve.Min();
+                double max = equityCurve.Max();
+                double range = Math.Max(1e-9, max - min);
+                var line = new System.Windows.Shapes.Polyline { Stroke = System.Windows.Media.Brushes.DeepSkyBlue, StrokeThickness = 1.5 };
+                for (int index = 0; index < equityCurve.Count; index++)
+                {
+                    double x = index * width / (equityCurve.Count - 1);
+                    double y = (max - equityCurve[index]) / range * (curveCanvas.Height - 4) + 2;
+                    line.Points.Add(new System.Windows.Point(x, y));
+                }
+
+                curveCanvas.Children.Add(line);
+            }
         }
     }
 }

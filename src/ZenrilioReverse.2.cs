@@ -10,6 +10,31 @@ namespace ATAS.Indicators
 
     public partial class ZenrilioReverse : SmaChartStrategy
     {
+        // Backing fields of the properties below, in the same order.
+        private decimal _marginPerContract;
+        private bool _session1Enabled, _session2Enabled, _session3Enabled;
+        private string _session1Start, _session1End, _session2Start, _session2End, _session3Start, _session3End;
+        private int _kellyLookbackTrades, _maxMartingaleLots;
+        private decimal _kellyMaxRiskPct, _maxMartingaleDebtUsd;
+        private bool _kellyCanSkipTrade;
+        private bool _enableVwapFilter, _showVwap;
+        private string _vwapSessionStart, _vwapSessionEnd;
+        private decimal _vwapStdLevel1, _vwapStdLevel2, _vwapStdLevel3, _vwapZoneTolerance;
+        private bool _vwapPlusInnerLong, _vwapPlusInnerShort, _vwapMinusInnerLong, _vwapMinusInnerShort;
+        private bool _vwapPlus12Long, _vwapPlus12Short, _vwapMinus12Long, _vwapMinus12Short;
+        private bool _vwapPlus23Long, _vwapPlus23Short, _vwapMinus23Long, _vwapMinus23Short;
+        private bool _vwapPlusBeyondLong, _vwapPlusBeyondShort, _vwapMinusBeyondLong, _vwapMinusBeyondShort;
+        private bool _enableVolumeFilter, _enableDeltaLongFilter, _enableDeltaShortFilter;
+        private decimal _minTotalVolume, _deltaLongMinThreshold, _deltaShortMaxThreshold;
+        private decimal _imbalanceRatioPct, _minImbalanceVolume, _absorptionEdgePct, _minAbsorptionVolume, _absorptionCloseRejectPct;
+        private int _stackedImbalanceLevels, _imbalanceLookbackBars, _absorptionLookbackBars, _footprintMarkerLookbackBars;
+        private bool _useDeltaConfirmForAbsorption, _showFootprintMarkers, _footprintFailOpen;
+        private bool _enableFastFootprintRetry, _treatEmptyClusterAsDataNotReady, _drawDelayedFootprintMarkers, _allowDelayedFootprintEntry;
+        private int _footprintRetryIntervalMs, _maxFootprintRetryCount, _maxDelayedEntryBars, _footprintRetryRecentBars, _maxDelayedEntryDeviationTicks;
+        private Color _labelColor;
+        private int _labelSize, _tradeLineWidth;
+        private bool _showTradeLines;
+
         #region CONFIGURABLE PARAMETERS
 
         // ===== Public Properties =====
@@ -17,12 +42,12 @@ namespace ATAS.Indicators
         [Display(Name = "Stats Window", GroupName = "Display", Order = 5), Parameter]
         public StatsWindowMode StatsWindowMode
         {
-            get => _statsWindowMode;
+            get => statsWindowMode;
             set
             {
-                if (_statsWindowMode == value) return;
-                _statsWindowMode = value;
-                ResetGlobalLabelLayout();
+                if (statsWindowMode == value) return;
+                statsWindowMode = value;
+                ApplyStatsWindowMode();
                 RedrawChart();
             }
         }
@@ -76,7 +101,7 @@ namespace ATAS.Indicators
                 var parts = new System.Collections.Generic.List<string>();
                 if (_initialCapital > 0) parts.Add($"Capital: ${_initialCapital:F0}");
                 if (_marginPerContract > 0) parts.Add($"Margin: ${_marginPerContract:F0}");
-                if (_tickSize > 0) parts.Add($"Tick$: ${_tickSize}");
+                if (tickSize > 0) parts.Add($"Tick$: ${tickSize}");
                 return parts.Count > 0 ? string.Join("  |  ", parts) : "Not detected";
             }
             // The setter accepts and discards any value so the settings grid can still bind the
@@ -88,10 +113,10 @@ namespace ATAS.Indicators
         public bool Session1Enabled
         {
             get => _session1Enabled;
-            // Every session setting re-runs ValidateAndClampInputs rather than RecalculateValues,
+            // Every session setting re-runs RebuildSessionWindows rather than RecalculateValues,
             // so turning a session on or off goes through the same checking path as editing its
             // times.
-            set { if (value != _session1Enabled) { _session1Enabled = value; ValidateAndClampInputs(); } }
+            set { if (value != _session1Enabled) { _session1Enabled = value; RebuildSessionWindows(); } }
         }
 
         [Display(Name = "Session 1 Start (HH:mm)", GroupName = "Trading Sessions (GMT+8)", Order = 41), Parameter]
@@ -100,8 +125,8 @@ namespace ATAS.Indicators
             get => _session1Start;
             // A null assignment falls back to "21:30" instead of storing null. The text is kept
             // exactly as typed, and any checking of the HH:mm form is left to
-            // ValidateAndClampInputs.
-            set { if (value != _session1Start) { _session1Start = value ?? "21:30"; ValidateAndClampInputs(); } }
+            // RebuildSessionWindows.
+            set { if (value != _session1Start) { _session1Start = value ?? "21:30"; RebuildSessionWindows(); } }
         }
 
         [Display(Name = "Session 1 End (HH:mm)", GroupName = "Trading Sessions (GMT+8)", Order = 42), Parameter]
@@ -110,49 +135,49 @@ namespace ATAS.Indicators
             get => _session1End;
             // Each session start and end has its own null fallback; keep each pair in step if the
             // defaults change.
-            set { if (value != _session1End) { _session1End = value ?? "04:00"; ValidateAndClampInputs(); } }
+            set { if (value != _session1End) { _session1End = value ?? "04:00"; RebuildSessionWindows(); } }
         }
 
         [Display(Name = "Enable Session 2", GroupName = "Trading Sessions (GMT+8)", Order = 43), Parameter]
         public bool Session2Enabled
         {
             get => _session2Enabled;
-            set { if (value != _session2Enabled) { _session2Enabled = value; ValidateAndClampInputs(); } }
+            set { if (value != _session2Enabled) { _session2Enabled = value; RebuildSessionWindows(); } }
         }
 
         [Display(Name = "Session 2 Start (HH:mm)", GroupName = "Trading Sessions (GMT+8)", Order = 44), Parameter]
         public string Session2Start
         {
             get => _session2Start;
-            set { if (value != _session2Start) { _session2Start = value ?? "09:30"; ValidateAndClampInputs(); } }
+            set { if (value != _session2Start) { _session2Start = value ?? "09:30"; RebuildSessionWindows(); } }
         }
 
         [Display(Name = "Session 2 End (HH:mm)", GroupName = "Trading Sessions (GMT+8)", Order = 45), Parameter]
         public string Session2End
         {
             get => _session2End;
-            set { if (value != _session2End) { _session2End = value ?? "16:00"; ValidateAndClampInputs(); } }
+            set { if (value != _session2End) { _session2End = value ?? "16:00"; RebuildSessionWindows(); } }
         }
 
         [Display(Name = "Enable Session 3", GroupName = "Trading Sessions (GMT+8)", Order = 46), Parameter]
         public bool Session3Enabled
         {
             get => _session3Enabled;
-            set { if (value != _session3Enabled) { _session3Enabled = value; ValidateAndClampInputs(); } }
+            set { if (value != _session3Enabled) { _session3Enabled = value; RebuildSessionWindows(); } }
         }
 
         [Display(Name = "Session 3 Start (HH:mm)", GroupName = "Trading Sessions (GMT+8)", Order = 47), Parameter]
         public string Session3Start
         {
             get => _session3Start;
-            set { if (value != _session3Start) { _session3Start = value ?? "00:00"; ValidateAndClampInputs(); } }
+            set { if (value != _session3Start) { _session3Start = value ?? "00:00"; RebuildSessionWindows(); } }
         }
 
         [Display(Name = "Session 3 End (HH:mm)", GroupName = "Trading Sessions (GMT+8)", Order = 48), Parameter]
         public string Session3End
         {
             get => _session3End;
-            set { if (value != _session3End) { _session3End = value ?? "08:00"; ValidateAndClampInputs(); } }
+            set { if (value != _session3End) { _session3End = value ?? "08:00"; RebuildSessionWindows(); } }
         }
 
         // ===== Position Sizing =====
@@ -217,7 +242,7 @@ namespace ATAS.Indicators
                     _showVwap = value;
                     // The VWAP drawing is refreshed before the recalculation so the new visibility
                     // is in place when values are rebuilt.
-                    RefreshVwapRender();
+                    UpdateBandVisibility();
                     RecalculateValues();
                 }
             }
@@ -357,13 +382,13 @@ namespace ATAS.Indicators
             get => _footprintFilterMode;
             set
             {
-                // Footprint settings call ApplyFootprintRenderSettings instead of
+                // Footprint settings call ResetFootprintCache instead of
                 // RecalculateValues, so changing them does not trigger a full recalculation from
                 // these setters.
                 if (value != _footprintFilterMode)
                 {
                     _footprintFilterMode = value;
-                    ApplyFootprintRenderSettings();
+                    ResetFootprintCache();
                 }
             }
         }
@@ -379,7 +404,7 @@ namespace ATAS.Indicators
                 if (v != _imbalanceRatioPct)
                 {
                     _imbalanceRatioPct = v;
-                    ApplyFootprintRenderSettings();
+                    ResetFootprintCache();
                 }
             }
         }
@@ -394,7 +419,7 @@ namespace ATAS.Indicators
                 if (v != _minImbalanceVolume)
                 {
                     _minImbalanceVolume = v;
-                    ApplyFootprintRenderSettings();
+                    ResetFootprintCache();
                 }
             }
         }
@@ -413,7 +438,7 @@ namespace ATAS.Indicators
                 if (v != _stackedImbalanceLevels)
                 {
                     _stackedImbalanceLevels = v;
-                    ApplyFootprintRenderSettings();
+                    ResetFootprintCache();
                 }
             }
         }
@@ -422,14 +447,14 @@ namespace ATAS.Indicators
         public int ImbalanceLookbackBars
         {
             get => _imbalanceLookbackBars;
-            set { int v = value < 1 ? 1 : value; if (v != _imbalanceLookbackBars) { _imbalanceLookbackBars = v; ApplyFootprintRenderSettings(); } }
+            set { int v = value < 1 ? 1 : value; if (v != _imbalanceLookbackBars) { _imbalanceLookbackBars = v; ResetFootprintCache(); } }
         }
 
         [Display(Name = "Absorption Lookback Bars", GroupName = "Footprint Filters", Order = 135), Parameter]
         public int AbsorptionLookbackBars
         {
             get => _absorptionLookbackBars;
-            set { int v = value < 1 ? 1 : value; if (v != _absorptionLookbackBars) { _absorptionLookbackBars = v; ApplyFootprintRenderSettings(); } }
+            set { int v = value < 1 ? 1 : value; if (v != _absorptionLookbackBars) { _absorptionLookbackBars = v; ResetFootprintCache(); } }
         }
 
         [Display(Name = "Absorption Edge %", GroupName = "Footprint Filters", Order = 136), Parameter]
@@ -444,7 +469,7 @@ namespace ATAS.Indicators
                 if (v != _absorptionEdgePct)
                 {
                     _absorptionEdgePct = v;
-                    ApplyFootprintRenderSettings();
+                    ResetFootprintCache();
                 }
             }
         }
@@ -453,7 +478,7 @@ namespace ATAS.Indicators
         public decimal MinAbsorptionVolume
         {
             get => _minAbsorptionVolume;
-            set { decimal v = value < 0 ? 0 : value; if (v != _minAbsorptionVolume) { _minAbsorptionVolume = v; ApplyFootprintRenderSettings(); } }
+            set { decimal v = value < 0 ? 0 : value; if (v != _minAbsorptionVolume) { _minAbsorptionVolume = v; ResetFootprintCache(); } }
         }
 
         [Display(Name = "Absorption Close Reject %", GroupName = "Footprint Filters", Order = 138), Parameter]
@@ -461,7 +486,7 @@ namespace ATAS.Indicators
         {
             get => _absorptionCloseRejectPct;
             // Held within 0 to 100 percent; 120 becomes 100 and -5 becomes 0.
-            set { decimal v = value < 0 ? 0 : value > 100 ? 100 : value; if (v != _absorptionCloseRejectPct) { _absorptionCloseRejectPct = v; ApplyFootprintRenderSettings(); } }
+            set { decimal v = value < 0 ? 0 : value > 100 ? 100 : value; if (v != _absorptionCloseRejectPct) { _absorptionCloseRejectPct = v; ResetFootprintCache(); } }
         }
 
         [Display(Name = "Use Delta Confirm For Absorption", GroupName = "Footprint Filters", Order = 139), Parameter]
@@ -473,7 +498,7 @@ namespace ATAS.Indicators
                 if (value != _useDeltaConfirmForAbsorption)
                 {
                     _useDeltaConfirmForAbsorption = value;
-                    ApplyFootprintRenderSettings();
+                    ResetFootprintCache();
                 }
             }
         }
@@ -489,7 +514,7 @@ namespace ATAS.Indicators
                     _showFootprintMarkers = value;
                     // Marker visibility and lookback only invalidate the marker drawings; filter
                     // evaluation is left untouched.
-                    InvalidateFootprintMarkerDrawings();
+                    PruneOldMarkers();
                 }
             }
         }
@@ -504,7 +529,7 @@ namespace ATAS.Indicators
                 if (value != _footprintFailOpen)
                 {
                     _footprintFailOpen = value;
-                    ApplyFootprintRenderSettings();
+                    ResetFootprintCache();
                 }
             }
         }
@@ -523,7 +548,7 @@ namespace ATAS.Indicators
                 if (_footprintMarkerLookbackBars != v)
                 {
                     _footprintMarkerLookbackBars = v;
-                    InvalidateFootprintMarkerDrawings();
+                    PruneOldMarkers();
                 }
             }
         }
@@ -611,8 +636,8 @@ namespace ATAS.Indicators
         [Display(Name = "Stats Display Mode", GroupName = "Display", Order = 10), Parameter]
         public StatsDisplayMode StatsDisplayMode
         {
-            get => _statsDisplayMode;
-            set { if (_statsDisplayMode != value) { _statsDisplayMode = value; RedrawChart(); } }
+            get => statsDisplayMode;
+            set { if (statsDisplayMode != value) { statsDisplayMode = value; RedrawChart(); } }
         }
 
         [Display(Name = "Label Color", GroupName = "Display", Order = 100), Parameter]
@@ -624,15 +649,15 @@ namespace ATAS.Indicators
         [Display(Name = "Equity Curve", GroupName = "Display", Order = 102), Parameter]
         public EquityCurveDisplayMode EquityCurveDisplay
         {
-            get => _equityCurveDisplayMode;
+            get => cardChartMode;
             set
             {
-                if (value != _equityCurveDisplayMode)
+                if (value != cardChartMode)
                 {
-                    _equityCurveDisplayMode = value;
+                    cardChartMode = value;
                     // The curve mode is applied before the recalculation so values are rebuilt
                     // under the new mode.
-                    ApplyEquityCurveDisplayMode();
+                    ApplyPanelLayout();
                     RecalculateValues();
                 }
             }
@@ -667,7 +692,7 @@ namespace ATAS.Indicators
             get => _showTradeLines;
             // Trade-line visibility reapplies the equity curve display mode, since the curve
             // display also depends on this flag, and then recalculates.
-            set { if (value != _showTradeLines) { _showTradeLines = value; ApplyEquityCurveDisplayMode(); RecalculateValues(); } }
+            set { if (value != _showTradeLines) { _showTradeLines = value; ApplyPanelLayout(); RecalculateValues(); } }
         }
 
         #endregion

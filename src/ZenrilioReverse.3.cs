@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
@@ -24,6 +25,73 @@ namespace ATAS.Indicators
 {
     public partial class ZenrilioReverse : SmaChartStrategy
     {
+        // Backing fields of the display and fee settings below.
+        private bool _showHistoricalTradeCards = true;
+        private bool _showLiveTradeCards = true;
+        private bool _showOpenTradeCards = true;
+        private bool _showClosedTradeCards = true;
+        private int _maxVisibleTradeCards = 20;
+        private int _cardHorizontalOffset;
+        private bool _showModelVsFillOnCards;
+        private bool _showAmbiguousMarker = true;
+        private bool _autoCompactWhenCrowded = true;
+        private int _autoCompactThreshold = 8;
+        private decimal _commissionPerContractPerSideUsd = 0.35m;
+        private decimal _exchangeFeesPerContractPerSideUsd = 0.37m;
+
+        // VWAP mean, +/-1..3 sigma bands, sigma itself, and the equity curve.
+        private readonly ValueDataSeries _vwapSeries = new ValueDataSeries("VWAP");
+        private readonly ValueDataSeries _vwap1Series = new ValueDataSeries("VWAP +1SD");
+        private readonly ValueDataSeries _vwap2Series = new ValueDataSeries("VWAP +2SD");
+        private readonly ValueDataSeries _vwap3Series = new ValueDataSeries("VWAP +3SD");
+        private readonly ValueDataSeries _vwapNeg1Series = new ValueDataSeries("VWAP -1SD");
+        private readonly ValueDataSeries _vwapNeg2Series = new ValueDataSeries("VWAP -2SD");
+        private readonly ValueDataSeries _vwapNeg3Series = new ValueDataSeries("VWAP -3SD");
+        private readonly ValueDataSeries _vwapStdSeries = new ValueDataSeries("VWAP SD");
+        private readonly ValueDataSeries _equityCurveSeries = new ValueDataSeries("Equity Curve");
+
+        // Live trade and its real protective orders.
+        private VirtualTrade activeTrade;
+        private Order _slOrder;
+        private Order _tpOrder;
+        private string _slNativeOrderId;
+        private string _tpNativeOrderId;
+        private readonly string _strategyInstanceId = Guid.NewGuid().ToString("N").Substring(0, 8);
+        private string _activeOcoGroupId;
+        private bool _awaitingProtectionReconcile;
+        private TradeState _tradeState;
+        private DateTime _lastStateChangedUtc;
+
+        // Chart type probe (EnsureChartMeta).
+        private bool _chartMetaResolved;
+        private bool _chartIsRangeBars;
+        private int _chartPeriod;
+
+        private readonly List<string> sessionLog = new();
+
+        /// <summary>
+        /// Appends a timestamped line to the in-memory session log, which keeps the newest 5000
+        /// lines.
+        /// </summary>
+        private void LogStr(string message)
+        {
+            lock (sessionLog)
+            {
+                sessionLog.Add($"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss.fff} | {message}");
+                if (sessionLog.Count > 5000)
+                    sessionLog.RemoveRange(0, sessionLog.Count - 5000);
+            }
+        }
+
+        [Browsable(false)]
+        public bool MarkPastLabelsWithMarkerIcon { get; set; }
+
+        [Browsable(false)]
+        public bool UseTradingSession { get; set; } = true;
+
+        [Browsable(false)]
+        public bool AllowCriticalSlTpAdjustments { get; set; }
+
         #region === 3+4 Drawing Chart Additions (properties) ===
         
         #region === 3+4 Chart Annotation Visibility (new) ===
@@ -32,12 +100,12 @@ namespace ATAS.Indicators
         [Parameter]
         public bool ShowTradeLabels
         {
-            get => _showTradeLabels;
+            get => showTradeLabels;
             set
             {
-                if (value != _showTradeLabels)
+                if (value != showTradeLabels)
                 {
-                    _showTradeLabels = value;
+                    showTradeLabels = value;
                     RedrawChart();
                 }
             }
@@ -137,12 +205,12 @@ namespace ATAS.Indicators
         [Parameter]
         public AnnotationDetailMode TradeCardDetail
         {
-            get => _tradeCardDetail;
+            get => annotationDetailMode;
             set
             {
-                if (value != _tradeCardDetail)
+                if (value != annotationDetailMode)
                 {
-                    _tradeCardDetail = value;
+                    annotationDetailMode = value;
                     RedrawChart();
                 }
             }
@@ -271,8 +339,6 @@ namespace ATAS.Indicators
         #endregion
 
         #region === 3+4 License ===
-        private LicenseValidationResult _licenseResult = new LicenseValidationResult
-            { Message = "Not initialized" };
         #endregion
 
         public ZenrilioReverse()
@@ -284,6 +350,37 @@ namespace ATAS.Indicators
             ClosePositionOnStopping = true;
             Panel = IndicatorDataProvider.CandlesPanel;
 
+            tradingWindows = new List<SessionWindow>();
+            strategySubscriptions = new List<StrategySubscription>();
+            processedSignalBars = new HashSet<int>();
+            processedSignalBarOrder = new Queue<int>();
+            skipReasonCounts = new Dictionary<int, int>();
+            entryTimesUtc = new List<DateTime>();
+            entryBars = new List<int>();
+            recentTradeOutcomes = new Queue<bool>();
+            barRecords = new Dictionary<int, BarRecord>();
+            markers = new List<FootprintMarker>();
+            markersLock = new object();
+            pendingMarkers = new List<FootprintMarker>();
+
+            signalLineSeries = new ValueDataSeries("Signal Line");
+            rangeHighSeries = new ValueDataSeries("Range High");
+            rangeLowSeries = new ValueDataSeries("Range Low");
+            rangeMidSeries = new ValueDataSeries("Range Mid");
+            trendHighSeries = new ValueDataSeries("Trend High");
+            trendLowSeries = new ValueDataSeries("Trend Low");
+            trendMidSeries = new ValueDataSeries("Trend Mid");
+            hiddenAnchorSeries = new ValueDataSeries("Anchor");
+            signalOverlaySeries = new ValueDataSeries("Signal Overlay");
+            longSignalSeries = new ValueDataSeries("Long Signal");
+            shortSignalSeries = new ValueDataSeries("Short Signal");
+            longEntrySeries = new ValueDataSeries("Long Entry");
+            shortEntrySeries = new ValueDataSeries("Short Entry");
+            longStopSeries = new ValueDataSeries("Long SL");
+            longTargetSeries = new ValueDataSeries("Long TP");
+            shortStopSeries = new ValueDataSeries("Short SL");
+            shortTargetSeries = new ValueDataSeries("Short TP");
+
             DataSeries.Add(_vwapSeries);
             DataSeries.Add(_vwap1Series);
             DataSeries.Add(_vwap2Series);
@@ -294,23 +391,23 @@ namespace ATAS.Indicators
             DataSeries.Add(_vwapStdSeries);
             DataSeries.Add(_equityCurveSeries);
 
-            DataSeries.Add(_longSignalSeries);
-            DataSeries.Add(_shortSignalSeries);
-            DataSeries.Add(_longEntrySeries);
-            DataSeries.Add(_shortEntrySeries);
-            DataSeries.Add(_longSLSeries);
-            DataSeries.Add(_longTPSeries);
-            DataSeries.Add(_shortSLSeries);
-            DataSeries.Add(_shortTPSeries);
+            DataSeries.Add(longSignalSeries);
+            DataSeries.Add(shortSignalSeries);
+            DataSeries.Add(longEntrySeries);
+            DataSeries.Add(shortEntrySeries);
+            DataSeries.Add(longStopSeries);
+            DataSeries.Add(longTargetSeries);
+            DataSeries.Add(shortStopSeries);
+            DataSeries.Add(shortTargetSeries);
 
-            _longSignalSeries.DrawAbovePrice  = true;
-            _shortSignalSeries.DrawAbovePrice = true;
-            _longEntrySeries.DrawAbovePrice   = true;
-            _shortEntrySeries.DrawAbovePrice  = true;
-            _longSLSeries.DrawAbovePrice      = true;
-            _longTPSeries.DrawAbovePrice      = true;
-            _shortSLSeries.DrawAbovePrice     = true;
-            _shortTPSeries.DrawAbovePrice     = true;
+            longSignalSeries.DrawAbovePrice  = true;
+            shortSignalSeries.DrawAbovePrice = true;
+            longEntrySeries.DrawAbovePrice   = true;
+            shortEntrySeries.DrawAbovePrice  = true;
+            longStopSeries.DrawAbovePrice    = true;
+            longTargetSeries.DrawAbovePrice  = true;
+            shortStopSeries.DrawAbovePrice   = true;
+            shortTargetSeries.DrawAbovePrice = true;
 
             EnableCustomDrawing = true;
             // Custom drawing runs both on the latest bar and in the final layout pass.
@@ -345,11 +442,11 @@ namespace ATAS.Indicators
 
                 // Logged after OpenOrder returns, so a REAL_EXIT line means the order was handed
                 // over, not that it filled.
-                SessionLog($"REAL_EXIT | pos={CurrentPosition} | dir={order.Direction} | qty={order.QuantityToFill}");
+                LogStr($"REAL_EXIT | pos={CurrentPosition} | dir={order.Direction} | qty={order.QuantityToFill}");
             }
             catch (Exception ex)
             {
-                SessionLog("REAL_EXIT_ERROR | " + ex.Message);
+                LogStr("REAL_EXIT_ERROR | " + ex.Message);
             }
         }
         /// <summary>
@@ -468,7 +565,7 @@ namespace ATAS.Indicators
 
             // Both branches set Price to the stop trigger. Only the order type differs, so the
             // reference-price step below applies to both.
-            if (ProtectiveStopOrderType == ProtectiveStopOrderType.StopLimit)
+            if (SlOrderType == ProtectiveStopOrderType.StopLimit)
             {
                 order = new Order
                 {
@@ -572,7 +669,7 @@ namespace ATAS.Indicators
             if (!StateIsRunning())
                 return true;
 
-            var expected = ExpectedProtectiveLots();
+            var expected = GetOpenPositionLots();
 
             if (expected <= 0)
                 return _slOrder == null && _tpOrder == null;
@@ -619,29 +716,29 @@ namespace ATAS.Indicators
 
             // Resetting this flag is what lets SubmitProtectionOrders send a new set afterwards.
             // Without it, the guard at the top of that method would return early.
-            if (_currentTrade != null)
-                _currentTrade.ExitOrderSubmitted = false;
+            if (activeTrade != null)
+                activeTrade.ExitOrderSubmitted = false;
         }
 
         private void SubmitProtectionOrders(string reason)
         {
-            if (!StateIsRunning() || _currentTrade == null)
+            if (!StateIsRunning() || activeTrade == null)
                 return;
 
             // Guards against sending a second stop. Either an existing stop reference or the
             // submitted flag is enough to skip.
-            if (_slOrder != null || _currentTrade.ExitOrderSubmitted)
+            if (_slOrder != null || activeTrade.ExitOrderSubmitted)
             {
                 SetState(ZenrilioReverse.TradeState.Protected, "protection already present");
                 return;
             }
 
-            var side = _currentTrade.Direction == ZenrilioReverse.TradeDirection.Long
+            var side = activeTrade.Direction == ZenrilioReverse.TradeDirection.Long
                 ? OrderDirections.Sell
                 : OrderDirections.Buy;
 
             // Uses the filled lots when known, otherwise the planned lots, and never less than 1.
-            var qty = Math.Max(1, _currentTrade.ActualFilledLots > 0 ? _currentTrade.ActualFilledLots : _currentTrade.Lots);
+            var qty = Math.Max(1, activeTrade.ActualFilledLots > 0 ? activeTrade.ActualFilledLots : activeTrade.Lots);
 
             try
             {
@@ -649,8 +746,8 @@ namespace ATAS.Indicators
                 // Each change is logged and refreshes the trade card.
                 SetState(ZenrilioReverse.TradeState.Protected, "submitting protection");
 
-                var sl = BuildOrder(side, _currentTrade.StopLoss, qty);
-                sl.Comment = BuildSessionOrderId("SL", _currentTrade.Direction, qty);
+                var sl = BuildOrder(side, activeTrade.StopLoss, qty);
+                sl.Comment = BuildSessionOrderId("SL", activeTrade.Direction, qty);
 
                 SetOrderQuantity(sl, qty);
                 _slOrder = sl;
@@ -658,29 +755,29 @@ namespace ATAS.Indicators
 
                 // A take-profit order is sent only in Limit mode. In other modes _tpOrder stays
                 // null, and the health check accepts that.
-                if (ProtectiveTakeProfit == ProtectiveTakeProfitOrderType.Limit)
+                if (TpOrderType == ProtectiveTargetOrderType.Limit)
                 {
-                    var tp = BuildLimitOrder(side, _currentTrade.TakeProfit, qty);
-                    tp.Comment = BuildSessionOrderId("TP", _currentTrade.Direction, qty);
+                    var tp = BuildLimitOrder(side, activeTrade.TakeProfit, qty);
+                    tp.Comment = BuildSessionOrderId("TP", activeTrade.Direction, qty);
 
                     SetOrderQuantity(tp, qty);
                     _tpOrder = tp;
                     _tpNativeOrderId = TryReadNativeOrderId(tp);
                 }
 
-                _currentTrade.ExitOrderSubmitted = true;
+                activeTrade.ExitOrderSubmitted = true;
                 // Marks that the orders just sent still need checking against fills.
                 _awaitingProtectionReconcile = true;
 
                 SetState(ZenrilioReverse.TradeState.Open, "protection submitted");
-                SessionLog($"PROTECTION_SUBMITTED | {reason} | {_strategyInstanceId} | qty={qty}");
+                LogStr($"PROTECTION_SUBMITTED | {reason} | {_strategyInstanceId} | qty={qty}");
             }
             catch (Exception ex)
             {
                 LogError("Protection order failed: " + ex.Message);
                 // If SL submission throws, the TP is never sent. A TP failure after the SL was
                 // placed leaves _slOrder set while the trade is marked as an error.
-                MarkTradeError(CurrentBar > 0 ? CurrentBar : 0, _currentTrade.EntryPrice, TerminalTradeState.Error, "ProtectionFailed");
+                MarkTradeError(CurrentBar > 0 ? CurrentBar : 0, activeTrade.EntryPrice, TerminalTradeState.Error, "ProtectionFailed");
             }
         }
 
@@ -691,13 +788,13 @@ namespace ATAS.Indicators
         /// </summary>
         private void ReconcileFillsAndProtection(string reason)
         {
-            if (!StateIsRunning() || _currentTrade == null)
+            if (!StateIsRunning() || activeTrade == null)
                 return;
 
             if (ProtectionIsHealthy())
                 return;
 
-            var actual = ExpectedProtectiveLots();
+            var actual = GetOpenPositionLots();
 
             // With no lots left, the trade is treated as stopped out rather than re-protected, and
             // the reconcile flag stays set.
@@ -710,7 +807,7 @@ namespace ATAS.Indicators
 
             // This must be stored before resubmitting, because SubmitProtectionOrders sizes its
             // orders from ActualFilledLots.
-            _currentTrade.ActualFilledLots = actual;
+            activeTrade.ActualFilledLots = actual;
             ClearProtectiveOrderReferences();
             SubmitProtectionOrders(reason);
         }
@@ -721,11 +818,11 @@ namespace ATAS.Indicators
         /// </summary>
         private void MoveStopToBreakEven()
         {
-            if (_currentTrade == null || !StateIsRunning())
+            if (activeTrade == null || !StateIsRunning())
                 return;
 
-            var qty = Math.Max(1, _currentTrade.ActualFilledLots > 0 ? _currentTrade.ActualFilledLots : _currentTrade.Lots);
-            var side = _currentTrade.Direction == ZenrilioReverse.TradeDirection.Long ? OrderDirections.Sell : OrderDirections.Buy;
+            var qty = Math.Max(1, activeTrade.ActualFilledLots > 0 ? activeTrade.ActualFilledLots : activeTrade.Lots);
+            var side = activeTrade.Direction == ZenrilioReverse.TradeDirection.Long ? OrderDirections.Sell : OrderDirections.Buy;
 
             try
             {
@@ -736,10 +833,10 @@ namespace ATAS.Indicators
             {
             }
 
-            // The replacement is sent even if the cancel above threw. _currentTrade.StopLoss is
+            // The replacement is sent even if the cancel above threw. activeTrade.StopLoss is
             // not updated here.
-            var be = BuildOrder(side, _currentTrade.EntryPrice, qty);
-            be.Comment = BuildSessionOrderId("BE-SL", _currentTrade.Direction, qty);
+            var be = BuildOrder(side, activeTrade.EntryPrice, qty);
+            be.Comment = BuildSessionOrderId("BE-SL", activeTrade.Direction, qty);
 
             SetOrderQuantity(be, qty);
             _slOrder = be;
@@ -752,11 +849,11 @@ namespace ATAS.Indicators
         /// </summary>
         private void MoveStopToPrice(decimal stopPrice)
         {
-            if (_currentTrade == null || !StateIsRunning())
+            if (activeTrade == null || !StateIsRunning())
                 return;
 
-            var qty = Math.Max(1, _currentTrade.ActualFilledLots > 0 ? _currentTrade.ActualFilledLots : _currentTrade.Lots);
-            var side = _currentTrade.Direction == ZenrilioReverse.TradeDirection.Long ? OrderDirections.Sell : OrderDirections.Buy;
+            var qty = Math.Max(1, activeTrade.ActualFilledLots > 0 ? activeTrade.ActualFilledLots : activeTrade.Lots);
+            var side = activeTrade.Direction == ZenrilioReverse.TradeDirection.Long ? OrderDirections.Sell : OrderDirections.Buy;
 
             try
             {
@@ -768,7 +865,7 @@ namespace ATAS.Indicators
             }
 
             var trailingOrder = BuildOrder(side, stopPrice, qty);
-            trailingOrder.Comment = BuildSessionOrderId("TR-SL", _currentTrade.Direction, qty);
+            trailingOrder.Comment = BuildSessionOrderId("TR-SL", activeTrade.Direction, qty);
 
             SetOrderQuantity(trailingOrder, qty);
             _slOrder = trailingOrder;
@@ -783,12 +880,12 @@ namespace ATAS.Indicators
                 // ExitRealPositionIfNeeded only acts while State is still Started.
                 if (CurrentPosition != 0)
                 {
-                    SessionLog($"STOPPING | open position detected pos={CurrentPosition} — sending real close");
+                    LogStr($"STOPPING | open position detected pos={CurrentPosition} — sending real close");
                     ExitRealPositionIfNeeded();
                 }
                 else
                 {
-                    SessionLog("STOPPING | flat — no action needed");
+                    LogStr("STOPPING | flat — no action needed");
                 }
             }
             catch (Exception)
@@ -899,6 +996,7 @@ namespace ATAS.Indicators
                     }
                 }
 
+                LogStr(diag.ToString());
                 _chartMetaResolved = true;
             }
             catch (Exception)
@@ -910,16 +1008,16 @@ namespace ATAS.Indicators
             }
         }
         /// <summary>
-        /// Despite the name, this checks elapsed bars since entry. It is true once TimeStopBars
-        /// bars have passed, for example entry 100 with TimeStopBars 5 gives true from bar 105. It
+        /// Despite the name, this checks elapsed bars since entry. It is true once MaxLookaheadBars
+        /// bars have passed, for example entry 100 with MaxLookaheadBars 5 gives true from bar 105. It
         /// is false when there is no trade.
         /// </summary>
         private bool TimestampIsInSession(int barIndex)
         {
-            if (_currentTrade == null)
+            if (activeTrade == null)
                 return false;
 
-            return barIndex > _currentTrade.EntryBar + (TimeStopBars - 1);
+            return barIndex > activeTrade.EntryBar + (MaxLookaheadBars - 1);
         }
         private bool IsEntryContextWarmedUp(int barIndex)
         {
@@ -934,9 +1032,9 @@ namespace ATAS.Indicators
             // Entry, SL and TP lines are dashed, while signal series keep their default style.
             foreach (var ls in new[]
             {
-                _longEntrySeries, _shortEntrySeries,
-                _longSLSeries, _shortSLSeries,
-                _longTPSeries, _shortTPSeries
+                longEntrySeries, shortEntrySeries,
+                longStopSeries, shortStopSeries,
+                longTargetSeries, shortTargetSeries
             })
                 ls.LineDashStyle = OFT.Rendering.Settings.LineDashStyle.Dash;
 
@@ -950,16 +1048,16 @@ namespace ATAS.Indicators
                 LoadPastSignalIcons();
 
             // LICENSE CHECK
-            _licenseResult = License.Validate(LicenseKey);
-            SessionLog($"[License] {_licenseResult.Message}");
+            license = LicenseValidator.Validate(LicenseKey);
+            LogStr($"[License] {license.Message}");
             // Warns during the last seven days of a valid licence.
-            if (_licenseResult.IsValid && _licenseResult.DaysLeft <= 7)
-                SessionLog($"[License] ⚠️ Expires in {_licenseResult.DaysLeft} day(s) - please renew soon!");
+            if (license.IsValid && license.DaysLeft <= 7)
+                LogStr($"[License] ⚠️ Expires in {license.DaysLeft} day(s) - please renew soon!");
             // An invalid licence stops initialisation here. Weekly overlay settings are not
             // restored, values are not recalculated and no redraw is queued.
-            if (!_licenseResult.IsValid)
+            if (!license.IsValid)
             {
-                SetUnlicensedMode();
+                DisableStrategyInternal();
                 ClearAllVisualCaches();
                 return;
             }
@@ -968,6 +1066,82 @@ namespace ATAS.Indicators
             
             UpdatePropertyDrivenValues(recalculateStrategy: true);
             QueueDelayedRedrawSequence();
+        }
+
+        // Start-up steps. Nothing is persisted by this strategy, so the load/restore steps only
+        // record what they found.
+        private void RunDiagnostics()
+        {
+            LogStr($"STARTUP | instance={_strategyInstanceId} | state={State} | licensed={IsLicenseActive} | series={DataSeries.Count}");
+        }
+
+        private void QueueDelayedRedrawSequence()
+        {
+            RedrawChart();
+        }
+
+        private void TryLoadAtsCapabilityCallback()
+        {
+            // No platform capability callback is used: chart geometry is read by reflection where
+            // it is needed (GetTickSize, the visible-bar helpers).
+        }
+
+        /// <summary>
+        /// Forgets the detected chart type (range/renko and bar period) and probes it again.
+        /// </summary>
+        private void ResetCachedChartGeometry()
+        {
+            _chartMetaResolved = false;
+            _chartIsRangeBars = false;
+            _chartPeriod = 0;
+            EnsureChartMeta();
+        }
+
+        /// <summary>
+        /// Records the broker position found at start-up. It is not adopted as a trade: only
+        /// positions opened by this instance are managed.
+        /// </summary>
+        private void LoadPosition()
+        {
+            LogStr($"POSITION | startup pos={CurrentPosition}");
+        }
+
+        private void LoadPastSignalIcons()
+        {
+            // Past signal icons are not stored; the history pass redraws the signal series.
+            LogStr("PAST_SIGNALS | rebuilt by the history calculation");
+        }
+
+        private void RestorePersistedWeeklyOverlaySettings()
+        {
+            // There is no weekly overlay and nothing persisted to restore.
+        }
+
+        /// <summary>
+        /// Applies the values that the property setters derive (session windows, tick value, panel
+        /// and series visibility), then optionally recalculates.
+        /// </summary>
+        private void UpdatePropertyDrivenValues(bool recalculateStrategy)
+        {
+            RebuildSessionWindows();
+            ApplyResolvedPricePerTick();
+            ApplyPanelLayout();
+            if (recalculateStrategy)
+                RecalculateValues();
+        }
+
+        /// <summary>
+        /// Drops cached drawing inputs (footprint levels and markers) so nothing stale is drawn
+        /// after a stop or while unlicensed.
+        /// </summary>
+        private void ClearAllVisualCaches()
+        {
+            ResetFootprintCache();
+            lock (markersLock)
+            {
+                markers.Clear();
+                pendingMarkers.Clear();
+            }
         }
         
 
@@ -982,13 +1156,26 @@ namespace ATAS.Indicators
             _tradeState = state;
             _lastStateChangedUtc = DateTime.UtcNow;
 
-            SessionLog($"STATE | {state} | {reason}");
+            LogStr($"STATE | {state} | {reason}");
             RefreshCurrentTradeStatus();
+        }
+
+        /// <summary>
+        /// Marks the live trade as failed: state Error, the reason on its card and in the log.
+        /// The trade and any order already placed are left as they are.
+        /// </summary>
+        private void MarkTradeError(int bar, decimal price, TerminalTradeState terminalState, string reason)
+        {
+            SetState(TradeState.Error, reason);
+            var annotation = FindTradeViewModel();
+            if (annotation != null)
+                annotation.ErrorText = reason;
+            LogStr($"TRADE_ERROR | {terminalState} | {reason} | bar={bar} | price={price}");
         }
 
         private void RefreshCurrentTradeStatus()
         {
-            if (_currentTrade == null)
+            if (activeTrade == null)
                 return;
             var viewModel = FindTradeViewModel();
             if (viewModel == null)
@@ -1039,24 +1226,24 @@ namespace ATAS.Indicators
             annotation.Status = mappedStatus;
         }
 
-        private ZenrilioReverse.TradeViewModel FindTradeViewModel()
+        private TradeAnnotation FindTradeViewModel()
         {
-            if (_currentTrade == null)
+            if (activeTrade == null)
                 return null;
 
             // Looks up the card by instance id first. If that fails, it takes the newest open card
             // with the same entry bar. Closed cards are never returned.
             if (!string.IsNullOrWhiteSpace(_strategyInstanceId))
             {
-                var viewModel = GetTradeViewModel(_strategyInstanceId);
+                var viewModel = FindTradeAnnotation(_strategyInstanceId);
                 if (viewModel != null && !viewModel.IsClosed)
                     return viewModel;
             }
 
-            for (var i = _allTradeViewModels.Count - 1; i >= 0; i--)
+            for (var i = liveTradeAnnotations.Count - 1; i >= 0; i--)
             {
-                var candidate = _allTradeViewModels[i];
-                if (candidate.EntryBar == _currentTrade.EntryBar && !candidate.IsClosed)
+                var candidate = liveTradeAnnotations[i];
+                if (candidate.EntryBar == activeTrade.EntryBar && !candidate.IsClosed)
                     return candidate;
             }
 
@@ -1070,18 +1257,18 @@ namespace ATAS.Indicators
         /// </summary>
         private ZenrilioReverse.TerminalTradeState ClassifyTradeForCompactViz()
         {
-        	if (_currentTrade == null)
+        	if (activeTrade == null)
             	return ZenrilioReverse.TerminalTradeState.Open;
         
-        	if (_currentTrade.TrailingActivated)
+        	if (activeTrade.TrailingActivated)
             	return ZenrilioReverse.TerminalTradeState.TrailingActive;
         
-        	if (!_currentTrade.BreakEvenApplied)
+        	if (!activeTrade.BreakEvenApplied)
             	return ZenrilioReverse.TerminalTradeState.Open;
         
-        	var tick = TickSafe();
+        	var tick = GetTickSize();
         	var tolerance = tick > 0m ? tick / 2m : 0.0001m;
-        	if (Math.Abs(_currentTrade.StopLoss - _currentTrade.EntryPrice) <= tolerance)
+        	if (Math.Abs(activeTrade.StopLoss - activeTrade.EntryPrice) <= tolerance)
             	return ZenrilioReverse.TerminalTradeState.ProtectedNoRisk;
         
         	return ZenrilioReverse.TerminalTradeState.Open;

@@ -16,6 +16,71 @@ namespace ATAS.Indicators
 {
     public partial class ZenrilioReverse : SmaChartStrategy
     {
+        private PredictivePendingOrder _pendingPredictive;
+        private readonly HashSet<string> _queuedPredictiveSetupIds = new();
+        private readonly HashSet<string> _livePredictiveDelayedEntryCooldown = new();
+        private readonly List<PendingSignal> _orderRetryState = new();
+        private readonly HashSet<string> _passedSetups = new();
+        private int _lastProcessedSetupBar = -1;
+        private bool _isFirstCalculation = true;
+        private bool _modeStartupLogged;
+        private readonly HashSet<string> _startupLoggedReasons = new();
+        private PendingSignal _activeSignal;
+        private bool _startTradingAllowed;
+        private Order _shortStopOrder;
+        private Order _stopBuyOrder;
+        private Order _stopSellOrder;
+        private DateTime _brokerServerTimeEstimate;
+        private DateTime _brokerTimeSampleUtc;
+        private DateTime _lastBrokerTimeSource;
+        private string _lastEntryGuardReason = "";
+        private int _entryGuardLogCount;
+        private string _lastPositionIdWithoutTradeId;
+        private bool _alwaysOnline;
+        private int _sessionWinCount;
+        private int _lastSessionResetBar = -1;
+        private decimal _dailyDrawdown;
+        private long _dailyTicksNet;
+        private int _dailyTradeCount;
+        private decimal _weeklyRealizedPnl;
+        private int _weeklyTradeCount;
+        private long _weeklyTicksNet;
+        private int _monthlyTradeCount;
+        private long _monthlyTicksNet;
+        private decimal _largestWin;
+        private decimal _largestLoss;
+        private int _cancelledSetupCount;
+        private readonly Dictionary<int, decimal> _dailyStatsByDay = new();
+        private readonly List<int> _longSetupBars = new();
+        private readonly List<int> _shortSetupBars = new();
+        private readonly List<FootprintMarker> _tradeMarkers = new();
+        private int _todayTradeCount;
+        private decimal _todayPnl;
+        private int _todayDayIndex;
+        private int _lastTradeDayIndex = -1;
+        private decimal _todayPeakPnl;
+        private bool _todayProfitTargetReached;
+        private bool _predictiveDailyCounterInitialized;
+        private bool _predictiveDailyCounterLogged;
+        private readonly Dictionary<int, int> _predictivePassSeqByDay = new();
+        private int _predictivePassSeqDay = int.MinValue;
+        private int _predictiveLongSetupCount;
+        private int _predictiveShortSetupCount;
+        private int _predictiveFilledCount;
+        private int _predictiveCancelledCount;
+        private long _predictiveLongTicks;
+        private long _predictiveShortTicks;
+        private long _predictiveWinTicks;
+        private long _predictiveLossTicks;
+        private string _lastStatusMessage = "";
+        private int _licenseCheckCount;
+        private decimal _licenseBalanceLimit = -1;
+        private int _licenseDaysLeft = -1;
+        private string _licenseStatus = "Not checked";
+        private readonly Dictionary<string, string> _writtenTakeProfitKeyByTradeId = new();
+        private readonly Dictionary<string, System.Drawing.Rectangle> _chartRectanglesByTakeProfitKey = new();
+        private readonly Dictionary<int, string> _writtenFinalPredictiveSkipByBar = new();
+
         /// <summary>
         /// Recalculation replays history from scratch. Every order reference, counter, daily,
         /// weekly and monthly statistic, annotation and predictive queue is reset so that nothing
@@ -26,34 +91,39 @@ namespace ATAS.Indicators
         {
             if (!IsLicenseActive) { ResetStrategyState(); return; }
             base.OnRecalculate();
+            ResetStrategyState();
+        }
+
+        private void ResetStrategyState()
+        {
             // Order and trade references are cleared before any bar is processed, so no stale
             // order can be matched to new fills.
-            _trade = null;
+            activeTrade = null;
             _shortStopOrder = null;
             _stopBuyOrder = null;
             _stopSellOrder = null;
-            _marketOrder = null;
+            entryOrder = null;
             _startTradingAllowed = false;
-            _lastLiveEntryBar = -1;
+            lastEntryBar = -1;
             LogStartupOnce("recalculate");
             _activeSignal = null;
             _brokerServerTimeEstimate = DateTime.MinValue;
             _brokerTimeSampleUtc = DateTime.UtcNow;
             _lastBrokerTimeSource = DateTime.MinValue;
-            _lastEntryGuardStatus = "OK";
+            liveCheckStatus = "OK";
             _lastEntryGuardReason = "";
             _entryGuardLogCount = 0;
             _lastPositionIdWithoutTradeId = null;
-            _lastBacktestEntryBar = -1;
+            lastEntryBar = -1;
             _orderRetryState.Clear();
             _passedSetups.Clear();
             _alwaysOnline = false;
-            _sessionTradeCount = _sessionWinCount = _sessionLossCount = _consecutiveWins = _consecutiveLosses = 0;
-            _sessionTicksNet = _sessionTicksWon = _sessionTicksLost = 0L;
-            _sessionRealizedPnl = default(decimal);
+            sessionTradeCount = _sessionWinCount = sessionLosses = currentWinStreak = consecutiveLosses = 0;
+            sessionNetTicks = totalTicksWon = totalTicksLost = 0L;
+            sessionNetProfit = default(decimal);
             _lastSessionResetBar = -1;
-            _dailyRealizedPnl = default(decimal);
-            _dailyPeakPnl = default(decimal);
+            dailyLossTotal = default(decimal);
+            sessionPeakProfit = default(decimal);
             _dailyDrawdown = default(decimal);
             _dailyTicksNet = 0L;
             _dailyTradeCount = 0;
@@ -62,23 +132,23 @@ namespace ATAS.Indicators
             _weeklyTicksNet = 0L;
             _monthlyTradeCount = 0;
             _monthlyTicksNet = 0L;
-            _totalTradeCount = 0;
-            _totalTicksWon = 0L;
-            _totalTicksLost = 0L;
-            _totalTicksNet = 0L;
-            _totalWinCount = 0;
-            _longTradeCount = _shortTradeCount = 0;
-            _longWinCount = _shortWinCount = 0;
-            _maxDrawdownTicks = 0L;
-            _maxConsecutiveWins = 0;
-            _maxConsecutiveLosses = 0;
-            _grossProfit = default(decimal);
-            _grossLoss = default(decimal);
+            totalTrades = 0;
+            totalTicksWon = 0L;
+            totalTicksLost = 0L;
+            netTicks = 0L;
+            wins = 0;
+            longTrades = shortTrades = 0;
+            longWins = shortWins = 0;
+            maxDrawdownTicks = 0L;
+            maxWinStreak = 0;
+            maxLossStreak = 0;
+            grossProfit = default(decimal);
+            grossLoss = default(decimal);
             _largestWin = _largestLoss = decimal.Zero;
             _cancelledSetupCount = 0;
             _dailyStatsByDay.Clear();
-            _skippedSetupCount = 0;
-            _filteredSetupCount = 0;
+            skippedSignals = 0;
+            filteredLongSignals = filteredShortSignals = 0;
             _longSetupBars.Clear();
             _shortSetupBars.Clear();
             _tradeMarkers.Clear();
@@ -87,11 +157,11 @@ namespace ATAS.Indicators
             _todayDayIndex = 0;
             _lastTradeDayIndex = -1;
             _todayPeakPnl = default(decimal);
-            _todayLimitReached = false;
+            simHalted = false;
             _todayProfitTargetReached = false;
-            _allAnnotations.Clear();
-            _trades.Clear();
-            _tradeNo = 0;
+            liveTradeAnnotations.Clear();
+            modelTradeAnnotations.Clear();
+            tradeCounter = 0;
             _predictiveDailyCounterInitialized = false;
             _predictiveDailyCounterLogged = false;
             _predictiveLongSetupCount = 0;
@@ -116,6 +186,8 @@ namespace ATAS.Indicators
             _pendingPredictive = null;
             _lastProcessedSetupBar = -1;
             _modeStartupLogged = false;
+            // The replay is history again; OnCalculate marks where it ends and live bars begin.
+            historyLoadCompleted = liveBarsStarted = false;
         }
 
         /// <summary>
@@ -139,11 +211,49 @@ namespace ATAS.Indicators
             _predictiveDailyCounterInitialized = true;
         }
 
+        /// <summary>
+        /// Counts, per session day, the C4 bars whose predictive setup passes the filters and has
+        /// the C1 to C4 candle pattern on a side that passed.
+        /// </summary>
+        private void CountValidPredictiveSetupsPassingFiltersForL1Day(int barIndex)
+        {
+            var c4 = GetCandle(barIndex);
+            var day = (int)(ToChinaTime(c4.Time).Date.Ticks / TimeSpan.TicksPerDay);
+            if (day != _predictivePassSeqDay)
+            {
+                _predictivePassSeqDay = day;
+                _predictivePassSeqByDay[day] = 0;
+            }
+
+            if (barIndex < 3)
+                return;
+
+            var c1 = GetCandle(barIndex - 3);
+            var c2 = GetCandle(barIndex - 2);
+            var c3 = GetCandle(barIndex - 1);
+            if (!TryValidatePredictiveSetup(barIndex, c1, c2, c3, c4, out var longOk, out var shortOk))
+                return;
+
+            if ((longOk && IsClearBullishC1ToC4DownCandles(c1, c2, c3, c4)) || (shortOk && IsClearBearishC1ToC4UpCandles(c1, c2, c3, c4)))
+                _predictivePassSeqByDay[day]++;
+        }
+
         private StrategyRunMode GetEffectiveRunMode()
         {
             // Outside the realtime portion the strategy always behaves as a backtest, whatever
             // RunMode is set to.
-            return !IsRealtimePortionOfMixedProcess() ? StrategyRunMode.Backtest : RunMode;
+            return !IsRealtimePortionOfMixedProcess() ? StrategyRunMode.Backtest : StrategyRunMode;
+        }
+
+        /// <summary>
+        /// True when the bar being processed is a realtime bar that arrived after the history
+        /// pass. OnCalculate sets historyLoadCompleted and historyBarCount (the number of history
+        /// bars) when the history pass reaches its last bar, and liveBarsStarted on the first bar
+        /// past it; a recalculation clears both flags.
+        /// </summary>
+        private bool IsRealtimePortionOfMixedProcess()
+        {
+            return historyLoadCompleted && liveBarsStarted && CurrentBar >= historyBarCount;
         }
 
         private bool UseLivePredictiveModel()
@@ -246,12 +356,12 @@ namespace ATAS.Indicators
         /// </summary>
         private void ApplyRunModeAndRemapLivePredictive()
         {
-            if (RunMode == StrategyRunMode.LivePredictive)
+            if (StrategyRunMode == StrategyRunMode.LivePredictive)
             {
-                RunMode = StrategyRunMode.LiveStrict;
+                StrategyRunMode = StrategyRunMode.LiveStrict;
                 LogStartup("RunMode remapped: LivePredictive -> LiveStrict");
             }
-            LogStartup($"RunMode applied: {RunMode}");
+            LogStartup($"RunMode applied: {StrategyRunMode}");
         }
 
         private void LogModeStartup(bool forceDetectionLabel = false)
@@ -262,7 +372,7 @@ namespace ATAS.Indicators
                 return;
             _modeStartupLogged = true;
             var mode = GetEffectiveRunMode();
-            var detection = mode == StrategyRunMode.Backtest ? BacktestPredictiveModel.ToString() : "n/a";
+            var detection = mode == StrategyRunMode.Backtest ? BacktestExecutionModel.ToString() : "n/a";
             LogPredictive(
                 $"Mode selected: {mode} | BacktestModel={detection} | FootprintMode={PredictiveFootprintMode}");
         }
@@ -271,27 +381,27 @@ namespace ATAS.Indicators
         /// The id holds the C4 bar and the direction, so one bar can queue at most one setup per
         /// side.
         /// </summary>
-        private static string BuildSetupId(int setupBarIndex, PredictiveDirection direction)
+        private static string BuildSetupId(int setupBarIndex, TradeDirection direction)
         {
             return $"PRED-C4-{setupBarIndex}-{direction}";
         }
 
         /// <summary>
-        /// Places the stop beyond the C4 close by EntryOffsetTicks. Example: a tick of 0.25, 2
+        /// Places the stop beyond the C4 close by PredictiveEntryOffsetTicks. Example: a tick of 0.25, 2
         /// offset ticks and a long C4 close of 100 give an entry of 100.50.
         /// </summary>
-        private decimal CalculatePredictedEntryPrice(PredictiveDirection direction, decimal c4Price)
+        private decimal CalculatePredictedEntryPrice(TradeDirection direction, decimal c4Price)
         {
             var tickSize = GetTickSize();
-            var offset = EntryOffsetTicks * tickSize;
-            return RoundToTick(direction == PredictiveDirection.Long
+            var offset = PredictiveEntryOffsetTicks * tickSize;
+            return RoundToTick(direction == TradeDirection.Long
                 ? c4Price + offset
                 : c4Price - offset);
         }
 
-        private decimal CalculatePredictedTakeProfitPrice(PredictiveDirection direction, decimal predictedEntryPrice, decimal stopPrice)
+        private decimal CalculatePredictedTakeProfitPrice(TradeDirection direction, decimal predictedEntryPrice, decimal stopPrice)
         {
-            if (direction == PredictiveDirection.Long)
+            if (direction == TradeDirection.Long)
                 return predictedEntryPrice + (predictedEntryPrice - stopPrice) * RiskRewardRatio;
 
             return predictedEntryPrice - (stopPrice - predictedEntryPrice) * RiskRewardRatio;
@@ -301,12 +411,12 @@ namespace ATAS.Indicators
         /// A positive PredictiveStopLimitOffsetTicks takes priority; otherwise the slippage cap
         /// sets the limit distance. Negative values are clamped to 0.
         /// </summary>
-        private decimal ComputePredictiveStopLimitPrice(PredictiveDirection direction, decimal predictedEntryPrice)
+        private decimal ComputePredictiveStopLimitPrice(TradeDirection direction, decimal predictedEntryPrice)
         {
             var tickSize = GetTickSize();
             var limitTicks = PredictiveStopLimitOffsetTicks > 0 ? PredictiveStopLimitOffsetTicks : MaxPredictiveEntrySlippageTicks;
             var offset = (decimal)Math.Max(0, limitTicks) * tickSize;
-            return RoundToTick(direction == PredictiveDirection.Long
+            return RoundToTick(direction == TradeDirection.Long
                 ? predictedEntryPrice + offset
                 : predictedEntryPrice - offset);
         }
@@ -315,7 +425,7 @@ namespace ATAS.Indicators
         /// A tick size that is not positive returns the price unrounded. The clamp toward one tick
         /// inside C4 applies only to critical adjustments made in realtime.
         /// </summary>
-        private decimal AdjustBuyStopPriceToTickSize(PredictiveDirection direction, decimal predictedC3Entry, IndicatorCandle c4)
+        private decimal AdjustBuyStopPriceToTickSize(TradeDirection direction, decimal predictedC3Entry, IndicatorCandle c4)
         {
             var tickSize = GetTickSize();
             if (tickSize <= 0m)
@@ -324,7 +434,7 @@ namespace ATAS.Indicators
             var adjustedPrice = predictedC3Entry;
             if (AllowCriticalSlTpAdjustments && IsRealtimePortionOfMixedProcess())
             {
-                adjustedPrice = direction == PredictiveDirection.Long
+                adjustedPrice = direction == TradeDirection.Long
                     ? Math.Min(predictedC3Entry, c4.Low + tickSize)
                     : Math.Max(predictedC3Entry, c4.High - tickSize);
             }
@@ -373,20 +483,29 @@ namespace ATAS.Indicators
 
         private bool HasMinimumBarsBetweenTrades(int barIndex)
         {
-            // A difference of exactly DuplicateSetupSuppressionBars still counts as too close; the
+            // A difference of exactly MinBarsBetweenEntries still counts as too close; the
             // gap must be strictly greater.
-            if (_lastProcessedSetupBar >= 0 && barIndex - _lastProcessedSetupBar <= DuplicateSetupSuppressionBars)
+            if (_lastProcessedSetupBar >= 0 && barIndex - _lastProcessedSetupBar <= MinBarsBetweenEntries)
                 return false;
 
             if (IsRealtimePortionOfMixedProcess())
             {
-                if (_lastBacktestEntryBar >= 0 && barIndex - _lastBacktestEntryBar <= DuplicateSetupSuppressionBars)
+                if (lastEntryBar >= 0 && barIndex - lastEntryBar <= MinBarsBetweenEntries)
                     return false;
             }
-            else if (_lastLiveEntryBar >= 0 && barIndex - _lastLiveEntryBar <= DuplicateSetupSuppressionBars)
+            else if (lastEntryBar >= 0 && barIndex - lastEntryBar <= MinBarsBetweenEntries)
                 return false;
 
             return true;
+        }
+
+        /// <summary>
+        /// True once no new entry may start: the daily limit has halted trading, or a trade is
+        /// already open.
+        /// </summary>
+        private bool HasReachedTradingStart()
+        {
+            return simHalted || activeTrade != null;
         }
 
         /// <summary>
@@ -412,7 +531,7 @@ namespace ATAS.Indicators
                 // Partial C5 volume and delta are added only when footprint data exists for the
                 // next bar. Without it, the totals cover C1 to C4.
                 if (PredictiveVolumeDeltaScope == PredictiveVolumeDeltaScope.C1ToC4PlusPartialC5
-                    && HasFootprintBars(barIndex + 1))
+                    && IsValidBar(barIndex + 1))
                 {
                     var c5 = GetCandle(barIndex + 1);
                     totalVolume += c5.Volume;
@@ -421,16 +540,16 @@ namespace ATAS.Indicators
 
                 // The minimum volume is exclusive: a total equal to the threshold still rejects
                 // both sides.
-                if (UsePredictiveMinimumTotalVolumeFilter
-                    && PredictiveMinimumTotalVolume > 0m
-                    && totalVolume <= PredictiveMinimumTotalVolume)
+                if (EnableVolumeFilter
+                    && MinTotalVolume > 0m
+                    && totalVolume <= MinTotalVolume)
                 {
                     return false;
                 }
 
-                if (UsePredictiveLongMinimumTotalDeltaFilter && totalDelta < PredictiveLongMinimumTotalDelta)
+                if (EnableDeltaLongFilter && totalDelta < DeltaLongMinThreshold)
                     longSideValidPass = false;
-                if (UsePredictiveShortMaximumTotalDeltaFilter && totalDelta > PredictiveShortMaximumTotalDelta)
+                if (EnableDeltaShortFilter && totalDelta > DeltaShortMaxThreshold)
                     shortSideValidPass = false;
             }
 
@@ -438,7 +557,7 @@ namespace ATAS.Indicators
             if (!longSideValidPass && !shortSideValidPass)
                 return false;
 
-            ApplyPredictiveSideFilters(barIndex, ref longSideValidPass, ref shortSideValidPass);
+            ApplyZScoreBandFilter(barIndex, ref longSideValidPass, ref shortSideValidPass);
             ApplyFootprintModeAdjustment(barIndex, c1, c2, c3, c4, ref longSideValidPass, ref shortSideValidPass);
             return longSideValidPass || shortSideValidPass;
         }
@@ -452,7 +571,7 @@ namespace ATAS.Indicators
             ref bool longSideValidPass,
             ref bool shortSideValidPass)
         {
-            if (FootprintMode == FootprintFilterMode.NoFilter)
+            if (FootprintFilterMode == FootprintFilterMode.Off)
                 return;
 
             switch (PredictiveFootprintMode)
@@ -474,8 +593,8 @@ namespace ATAS.Indicators
                         return;
                     }
 
-                    var longFoot = BuildC4FootprintPatternCheck(c4BarIndex, PredictiveDirection.Long, c4);
-                    var shortFoot = BuildC4FootprintPatternCheck(c4BarIndex, PredictiveDirection.Short, c4);
+                    var longFoot = BuildC4FootprintPatternCheck(c4BarIndex, TradeDirection.Long, c4);
+                    var shortFoot = BuildC4FootprintPatternCheck(c4BarIndex, TradeDirection.Short, c4);
                     if (longFoot.Status != FootprintCheckStatus.Pass)
                         longSideValidPass = false;
                     if (shortFoot.Status != FootprintCheckStatus.Pass)
@@ -494,7 +613,7 @@ namespace ATAS.Indicators
             ref bool longSideValidPass,
             ref bool shortSideValidPass)
         {
-            if (FootprintMode == FootprintFilterMode.NoFilter)
+            if (FootprintFilterMode == FootprintFilterMode.Off)
                 return;
 
             var c1Bar = c4BarIndex - 3;
@@ -502,18 +621,18 @@ namespace ATAS.Indicators
             var c3Bar = c4BarIndex - 1;
             // Missing bars leave both flags unchanged, so the setup passes rather than being
             // rejected.
-            if (!HasFootprintBars(c1Bar) || !HasFootprintBars(c4BarIndex))
+            if (!IsValidBar(c1Bar) || !IsValidBar(c4BarIndex))
                 return;
 
-            var anyProfile = BarHasFootprintProfile(c1Bar).Count > 0
-                || BarHasFootprintProfile(c2Bar).Count > 0
-                || BarHasFootprintProfile(c3Bar).Count > 0
-                || BarHasFootprintProfile(c4BarIndex).Count > 0;
+            var anyProfile = GetPriceLevels(c1Bar).Count > 0
+                || GetPriceLevels(c2Bar).Count > 0
+                || GetPriceLevels(c3Bar).Count > 0
+                || GetPriceLevels(c4BarIndex).Count > 0;
             // When none of the four bars has a profile, both sides fail unless
-            // StrictFootprintConfirmation is set, in which case both are left as they were.
+            // FootprintFailOpen is set, in which case both are left as they were.
             if (!anyProfile)
             {
-                if (!StrictFootprintConfirmation)
+                if (!FootprintFailOpen)
                 {
                     longSideValidPass = false;
                     shortSideValidPass = false;
@@ -521,16 +640,16 @@ namespace ATAS.Indicators
                 return;
             }
 
-            var longAbsorption = IsLongAbsorptionPatternHistorical(c1Bar, c2Bar, c3Bar, c4BarIndex, c4BarIndex, out _);
-            var shortAbsorption = IsShortAbsorptionPatternHistorical(c1Bar, c2Bar, c3Bar, c4BarIndex, c4BarIndex, out _);
-            var longImbalance = IsLongImbalancePatternHistorical(c1Bar, c2Bar, c3Bar, c4BarIndex, c4BarIndex, out _, out _);
-            var shortImbalance = IsShortImbalancePatternHistorical(c1Bar, c2Bar, c3Bar, c4BarIndex, c4BarIndex, out _, out _);
+            var longAbsorption = FindLowAbsorption(c1Bar, c2Bar, c3Bar, c4BarIndex, c4BarIndex, out _);
+            var shortAbsorption = FindHighAbsorption(c1Bar, c2Bar, c3Bar, c4BarIndex, c4BarIndex, out _);
+            var longImbalance = FindBullishImbalance(c1Bar, c2Bar, c3Bar, c4BarIndex, c4BarIndex, out _, out _);
+            var shortImbalance = FindBearishImbalance(c1Bar, c2Bar, c3Bar, c4BarIndex, c4BarIndex, out _, out _);
             var longPa = c4.Delta > 0m;
             var shortPa = c4.Delta < 0m;
 
             var longOk = true;
             var shortOk = true;
-            switch (FootprintMode)
+            switch (FootprintFilterMode)
             {
                 case FootprintFilterMode.ImbalanceOnly:
                     longOk = longImbalance;
@@ -558,30 +677,30 @@ namespace ATAS.Indicators
                 shortSideValidPass = false;
         }
 
-        private FootprintCheck BuildC4FootprintPatternCheck(int c4BarIndex, PredictiveDirection direction, IndicatorCandle c4)
+        private FootprintCheckResult BuildC4FootprintPatternCheck(int c4BarIndex, TradeDirection direction, IndicatorCandle c4)
         {
-            var result = new FootprintCheck
+            var result = new FootprintCheckResult
             {
                 BarIndex = c4BarIndex,
                 Direction = direction
             };
 
-            if (FootprintMode == FootprintFilterMode.NoFilter)
+            if (FootprintFilterMode == FootprintFilterMode.Off)
             {
-                // The NoFilter result does not set BarIndex or Direction.
-                return new FootprintCheck { Status = FootprintCheckStatus.Pass, Reason = "FilterOff" };
+                // The Off result does not set BarIndex or Direction.
+                return new FootprintCheckResult { Status = FootprintCheckStatus.Pass, Reason = "FilterOff" };
             }
 
             var bar = c4BarIndex - 3;
-            if (!HasFootprintBars(bar) || !HasFootprintBars(c4BarIndex))
-                return new FootprintCheck { Status = FootprintCheckStatus.DataNotReady, Reason = "InvalidBars" };
+            if (!IsValidBar(bar) || !IsValidBar(c4BarIndex))
+                return new FootprintCheckResult { Status = FootprintCheckStatus.DataNotReady, Reason = "InvalidBars" };
 
             // P2 SM8: predictive setup context must wait for C1-C4 to be ready, not only C4.
             for (var b = bar; b <= c4BarIndex; b++)
             {
                 string reason;
-                if (!IsRealtimeBarReadyForFootprintCheck(b, out reason))
-                    return new FootprintCheck { Status = FootprintCheckStatus.DataNotReady, Reason = $"Bar{b}:{reason}" };
+                if (!ValidateFootprintData(b, out reason))
+                    return new FootprintCheckResult { Status = FootprintCheckStatus.DataNotReady, Reason = $"Bar{b}:{reason}" };
             }
 
             var longOk = true;
@@ -595,7 +714,7 @@ namespace ATAS.Indicators
                 ref longOk,
                 ref shortOk);
 
-            var passed = direction == PredictiveDirection.Long ? longOk : shortOk;
+            var passed = direction == TradeDirection.Long ? longOk : shortOk;
             result.Status = passed ? FootprintCheckStatus.Pass : FootprintCheckStatus.Fail;
             result.Reason = passed ? "Pass" : "ConditionsNotMet";
             return result;
@@ -631,18 +750,18 @@ namespace ATAS.Indicators
             if (EnableLong && longSideValid && IsClearBullishC1ToC4DownCandles(c1, c2, c3, c4))
             {
                 LogPredictive("Predictive setup detected | LONG");
-                TryQueueLivePredictiveSetup(barIndex, PredictiveDirection.Long, c4);
+                TryQueueLivePredictiveSetup(barIndex, TradeDirection.Long, c4);
                 return;
             }
 
             if (EnableShort && shortSideValid && IsClearBearishC1ToC4UpCandles(c1, c2, c3, c4))
             {
                 LogPredictive("Predictive setup detected | SHORT");
-                TryQueueLivePredictiveSetup(barIndex, PredictiveDirection.Short, c4);
+                TryQueueLivePredictiveSetup(barIndex, TradeDirection.Short, c4);
             }
         }
 
-        private void TryQueueLivePredictiveSetup(int setupBarIndex, PredictiveDirection direction, IndicatorCandle c4)
+        private void TryQueueLivePredictiveSetup(int setupBarIndex, TradeDirection direction, IndicatorCandle c4)
         {
             if (!IsLicenseActive) return;
             var setupId = BuildSetupId(setupBarIndex, direction);
@@ -661,32 +780,32 @@ namespace ATAS.Indicators
                 return;
 
             var predictedEntryPrice = CalculatePredictedEntryPrice(direction, c4.Close);
-            var predictedStopPrice = direction == PredictiveDirection.Long ? c4.Low : c4.High;
+            var predictedStopPrice = direction == TradeDirection.Long ? c4.Low : c4.High;
             predictedEntryPrice = AdjustBuyStopPriceToTickSize(direction, predictedEntryPrice, c4);
             predictedStopPrice = RoundToTick(predictedStopPrice);
             var predictedTakeProfitPrice = RoundToTick(CalculatePredictedTakeProfitPrice(direction, predictedEntryPrice, predictedStopPrice));
 
             // P1 SL0: cancel the virtual model instead of drawing 0-tick geometry.
             var tickSize = GetTickSize();
-            var slTicks = direction == PredictiveDirection.Long
-                ? ConvertPriceDistanceToTicks(predictedEntryPrice - predictedStopPrice, tickSize)
-                : ConvertPriceDistanceToTicks(predictedStopPrice - predictedEntryPrice, tickSize);
-            var tpTicks = direction == PredictiveDirection.Long
-                ? ConvertPriceDistanceToTicks(predictedTakeProfitPrice - predictedEntryPrice, tickSize)
-                : ConvertPriceDistanceToTicks(predictedEntryPrice - predictedTakeProfitPrice, tickSize);
+            var slTicks = direction == TradeDirection.Long
+                ? PriceToTicks(predictedEntryPrice - predictedStopPrice, tickSize)
+                : PriceToTicks(predictedStopPrice - predictedEntryPrice, tickSize);
+            var tpTicks = direction == TradeDirection.Long
+                ? PriceToTicks(predictedTakeProfitPrice - predictedEntryPrice, tickSize)
+                : PriceToTicks(predictedEntryPrice - predictedTakeProfitPrice, tickSize);
             // A zero-tick stop or target would draw empty geometry, so the setup is dropped
             // instead.
             if (slTicks <= 0 || tpTicks <= 0)
                 return;
 
-            // A stop shorter than FixedSlTicks, or longer than MaxSlTicks, rejects the setup; 0
+            // A stop shorter than MinStopTicks, or longer than MaxStopTicks, rejects the setup; 0
             // disables either bound.
-            if (FixedSlTicks > 0 && slTicks < FixedSlTicks)
+            if (MinStopTicks > 0 && slTicks < MinStopTicks)
                 return;
-            if (MaxSlTicks > 0 && slTicks > MaxSlTicks)
+            if (MaxStopTicks > 0 && slTicks > MaxStopTicks)
                 return;
 
-            var plannedLots = GetConfiguredPositionSizeLots(slTicks, tpTicks);
+            var plannedLots = GetOrderQuantity(slTicks, tpTicks);
             if (plannedLots <= 0)
                 return;
 
@@ -699,8 +818,8 @@ namespace ATAS.Indicators
                 Direction          = direction,
                 SetupBarIndex      = setupBarIndex,
                 ExpectedTriggerBarIndex = setupBarIndex + 1,
-                ExpiryBar          = setupBarIndex + PredictiveOrderValidityBars,
-                ExpiryBars         = PredictiveOrderValidityBars,
+                ExpiryBar          = setupBarIndex + PredictiveOrderExpiryBars,
+                ExpiryBars         = PredictiveOrderExpiryBars,
                 C4High             = c4.High,
                 C4Low              = c4.Low,
                 C4Close            = c4.Close,
@@ -712,7 +831,7 @@ namespace ATAS.Indicators
                 Status             = PredictivePendingStatus.Pending,
                 TradeId            = IsRealtimePortionOfMixedProcess()
                     ? $"3+4-PRED-{DateTime.UtcNow:yyyyMMddHHmmssfff}-B{setupBarIndex}"
-                    : $"HIST-PRED-{setupBarIndex}-{direction}-{_tradeNo + 1}"
+                    : $"HIST-PRED-{setupBarIndex}-{direction}-{tradeCounter + 1}"
             };
 
             // Only one virtual order exists at a time. TryDetectLivePredictiveSetup refuses new
@@ -720,10 +839,10 @@ namespace ATAS.Indicators
             _pendingPredictive = virtualOrder;
             _queuedPredictiveSetupIds.Add(setupId);
 
-            if (direction == PredictiveDirection.Long)
-                _longSetupArrow[setupBarIndex] = c4.Low - arrowOffset;
+            if (direction == TradeDirection.Long)
+                longSignalSeries[setupBarIndex] = c4.Low - arrowOffset;
             else
-                _shortSetupArrow[setupBarIndex] = c4.High + arrowOffset;
+                shortSignalSeries[setupBarIndex] = c4.High + arrowOffset;
 
             UpdatePredictiveDebugCounters(setupBarIndex, direction, false);
             QueueOrUpdatePredictiveModelCard(virtualOrder);
@@ -733,21 +852,21 @@ namespace ATAS.Indicators
 
         private void QueueOrUpdatePredictiveModelCard(PredictivePendingOrder order)
         {
-            if (!ShowPredictiveModelCards)
+            if (!ShowPredictivePendingCards)
                 return;
 
             var tickSize = GetTickSize();
-            var slTicks = order.Direction == PredictiveDirection.Long
-                ? ConvertPriceDistanceToTicks(order.PredictedEntry - order.StopLoss, tickSize)
-                : ConvertPriceDistanceToTicks(order.StopLoss - order.PredictedEntry, tickSize);
-            var tpTicks = order.Direction == PredictiveDirection.Long
-                ? ConvertPriceDistanceToTicks(order.TakeProfit - order.PredictedEntry, tickSize)
-                : ConvertPriceDistanceToTicks(order.PredictedEntry - order.TakeProfit, tickSize);
+            var slTicks = order.Direction == TradeDirection.Long
+                ? PriceToTicks(order.PredictedEntry - order.StopLoss, tickSize)
+                : PriceToTicks(order.StopLoss - order.PredictedEntry, tickSize);
+            var tpTicks = order.Direction == TradeDirection.Long
+                ? PriceToTicks(order.TakeProfit - order.PredictedEntry, tickSize)
+                : PriceToTicks(order.PredictedEntry - order.TakeProfit, tickSize);
             var annotation = new TradeAnnotation
             {
                 TradeId = order.TradeId,
-                TradeNo = ++_tradeNo,
-                Source = AnnotationSource.Historical,
+                TradeNo = ++tradeCounter,
+                Source = AnnotationSource.Model,
                 Status = AnnotationStatus.EntrySubmitted,
                 EntryBar = order.SetupBar,
                 EntryTime = GetCandle(order.SetupBar).Time,
@@ -758,20 +877,31 @@ namespace ATAS.Indicators
                 Lots = order.PlannedLots,
                 StopLossTicks = slTicks,
                 TakeProfitTicks = tpTicks,
-                SumWinTicksAtEntry = _sessionTicksWon,
-                SumLossTicksAtEntry = _sessionTicksLost,
+                SumWinTicksAtEntry = totalTicksWon,
+                SumLossTicksAtEntry = totalTicksLost,
                 RunModeUsed = StrategyRunMode.LivePredictive,
                 CardLabel = "MODEL",
                 PredictedEntryPrice = order.PredictedEntryPrice,
                 C4ReferencePrice = order.C4Close,
-                EntryOrderType = $"Virtual {(order.Direction == PredictiveDirection.Long ? "Buy Stop" : "Sell Stop")}",
+                EntryOrderType = $"Virtual {(order.Direction == TradeDirection.Long ? "Buy Stop" : "Sell Stop")}",
                 ExpiryBar = order.ExpiryBar,
                 IsPredictivePending = true
             };
 
             order.Annotation = annotation;
-            _allAnnotations.Add(annotation);
+            modelTradeAnnotations.Add(annotation);
             RedrawChart();
+        }
+
+        private void UpdatePredictiveDebugCounters(int setupBarIndex, TradeDirection direction, bool filled)
+        {
+            if (filled)
+                _predictiveFilledCount++;
+            else if (direction == TradeDirection.Long)
+                _predictiveLongSetupCount++;
+            else
+                _predictiveShortSetupCount++;
+            LogPredictive($"Predictive counters | bar={setupBarIndex} L={_predictiveLongSetupCount} S={_predictiveShortSetupCount} F={_predictiveFilledCount}");
         }
 
         /// <summary>
@@ -811,23 +941,23 @@ namespace ATAS.Indicators
             if (_pendingPredictive == null)
                 return;
 
-            var candle = GetCandleOrNull(barIndex);
+            var candle = TryGetCandle(barIndex);
             if (candle == null)
                 return;
 
             var tickSize = GetTickSize();
-            var breakClearance = (decimal)PredictiveStructureBreakClearanceTicks * tickSize;
+            var breakClearance = (decimal)OppositeBreakBufferTicks * tickSize;
             // The structure break needs price to move a clearance beyond the C4 extreme. With a
             // tick of 0.25 and 2 clearance ticks, a long breaks when Low <= C4Low - 0.50.
-            var opposite = UsePredictiveStructureBreakCancel
-                && (pending.Direction == PredictiveDirection.Long
+            var opposite = CancelPredictiveOrderOnOppositeBreak
+                && (pending.Direction == TradeDirection.Long
                     ? candle.Low <= pending.C4Low - breakClearance
                     : candle.High >= pending.C4High + breakClearance);
 
             bool trigger;
             bool limitReachable;
             decimal limitPrice;
-            if (pending.Direction == PredictiveDirection.Long)
+            if (pending.Direction == TradeDirection.Long)
             {
                 trigger = candle.High >= pending.PredictedEntry;
                 // The stop-limit cap uses PredictiveStopLimitOffsetTicks directly, with no
@@ -859,13 +989,13 @@ namespace ATAS.Indicators
                     return;
                 }
 
-                if (AmbiguousPredictiveFillPolicy == SameBarFillPolicy.Conservative)
+                if (SameBarFillPolicy == SameBarFillPolicy.ConservativeStopFirst)
                 {
                     CancelPredictivePendingOrTrade(PredictiveCancelReason.OppositeBreak, "backtest break+trigger same bar (Conservative)");
                     return;
                 }
 
-                if (AmbiguousPredictiveFillPolicy == SameBarFillPolicy.IgnoreAmbiguous)
+                if (SameBarFillPolicy == SameBarFillPolicy.IgnoreAmbiguous)
                 {
                     CancelPredictivePendingOrTrade(PredictiveCancelReason.OppositeBreak, "backtest break+trigger same bar (IgnoreAmbiguous)");
                     return;
@@ -895,13 +1025,13 @@ namespace ATAS.Indicators
             // stop at 100.00 with the bar opening at 100.75 fills at 100.75, unless a stop-limit
             // caps it at the limit below.
             var fillPrice = pending.PredictedEntry;
-            if (pending.Direction == PredictiveDirection.Long && candle.Open > pending.PredictedEntry)
+            if (pending.Direction == TradeDirection.Long && candle.Open > pending.PredictedEntry)
                 fillPrice = candle.Open;
-            if (pending.Direction == PredictiveDirection.Short && candle.Open < pending.PredictedEntry)
+            if (pending.Direction == TradeDirection.Short && candle.Open < pending.PredictedEntry)
                 fillPrice = candle.Open;
             if (isStopLimit)
             {
-                fillPrice = pending.Direction == PredictiveDirection.Long
+                fillPrice = pending.Direction == TradeDirection.Long
                     ? Math.Min(fillPrice, limitPrice)
                     : Math.Max(fillPrice, limitPrice);
             }
@@ -912,13 +1042,13 @@ namespace ATAS.Indicators
         private void EvaluatePredictivePendingCandle(int barIndex, PredictivePendingOrder pending)
         {
             var candle = GetCandle(barIndex);
-            if (UseTradingSession && !IsWithinTradingSession(candle.Time))
+            if (UseTradingSession && !IsWithinSessionTime(candle.Time))
             {
                 CancelPredictivePendingOrTrade(PredictiveCancelReason.SessionEnd, "session end");
                 return;
             }
 
-            if (_todayLimitReached)
+            if (simHalted)
             {
                 CancelPredictivePendingOrTrade(PredictiveCancelReason.RiskLimit, "daily limit");
                 return;
@@ -934,18 +1064,18 @@ namespace ATAS.Indicators
         {
             // Only orders flagged LiveOrderSubmitted are checked here. The backtest path computes
             // its own break inside TryFillPredictiveVirtualOrder.
-            if (!UsePredictiveStructureBreakCancel)
+            if (!CancelPredictiveOrderOnOppositeBreak)
                 return;
             if (!pending.LiveOrderSubmitted)
                 return;
 
             var candle = GetCandle(barIndex);
-            var breakClearance = (decimal)PredictiveStructureBreakClearanceTicks * GetTickSize();
-            if (pending.Direction == PredictiveDirection.Long && candle.Low <= pending.C4Low - breakClearance)
+            var breakClearance = (decimal)OppositeBreakBufferTicks * GetTickSize();
+            if (pending.Direction == TradeDirection.Long && candle.Low <= pending.C4Low - breakClearance)
             {
                 CancelPredictivePendingOrTrade(PredictiveCancelReason.OppositeBreak, "structure break");
             }
-            else if (pending.Direction == PredictiveDirection.Short && candle.High >= pending.C4High + breakClearance)
+            else if (pending.Direction == TradeDirection.Short && candle.High >= pending.C4High + breakClearance)
             {
                 CancelPredictivePendingOrTrade(PredictiveCancelReason.OppositeBreak, "structure break");
             }
@@ -988,7 +1118,7 @@ namespace ATAS.Indicators
                 // The card is always marked closed, but it stays on the chart only when
                 // ShowCancelledPredictiveCards is set.
                 if (!ShowCancelledPredictiveCards)
-                    _allAnnotations.Remove(pending.Annotation);
+                    modelTradeAnnotations.Remove(pending.Annotation);
             }
 
             _pendingPredictive = null;
@@ -1010,7 +1140,7 @@ namespace ATAS.Indicators
             var actualFill = fillPrice;
             var tickSize = GetTickSize();
             var slippageTicks = tickSize > 0m
-                ? ConvertPriceDistanceToTicks(Math.Abs(actualFill - pending.PredictedEntry), tickSize)
+                ? PriceToTicks(Math.Abs(actualFill - pending.PredictedEntry), tickSize)
                 : 0;
             if (MaxPredictiveEntrySlippageTicks > 0 && slippageTicks > MaxPredictiveEntrySlippageTicks)
             {
@@ -1045,22 +1175,22 @@ namespace ATAS.Indicators
                 pending.Annotation.EntryPrice = actualFill;
                 pending.Annotation.EntryBar = barIndex;
                 pending.Annotation.TakeProfit = tpPrice;
-                pending.Annotation.TakeProfitTicks = pending.Direction == PredictiveDirection.Long
-                    ? ConvertPriceDistanceToTicks(tpPrice - actualFill, tickSize)
-                    : ConvertPriceDistanceToTicks(actualFill - tpPrice, tickSize);
+                pending.Annotation.TakeProfitTicks = pending.Direction == TradeDirection.Long
+                    ? PriceToTicks(tpPrice - actualFill, tickSize)
+                    : PriceToTicks(actualFill - tpPrice, tickSize);
             }
 
             pending.Status = PredictivePendingStatus.Filled;
             // These bar markers feed HasMinimumBarsBetweenTrades, so the next setup is suppressed
-            // for DuplicateSetupSuppressionBars bars after this fill.
-            _lastLiveEntryBar = barIndex;
+            // for MinBarsBetweenEntries bars after this fill.
+            lastEntryBar = barIndex;
             _lastProcessedSetupBar = barIndex;
             _pendingPredictive = null;
             // Carried orders only update the model and the card; they never open a position here.
             if (carried)
                 return;
 
-            OpenMarketEntryNow(barIndex, pending.Direction, actualFill, pending.StopLoss, tpPrice, pending.PredictedEntry);
+            OpenVirtualTrade(barIndex, pending.Direction, actualFill, pending.StopLoss, tpPrice, pending.PredictedEntry);
             // The market position opens before the post-fill validation, so a failed C5 footprint
             // check can only exit the trade, never prevent it.
             UpdateFillBaseline(barIndex);
@@ -1070,13 +1200,23 @@ namespace ATAS.Indicators
             }
         }
 
+        /// <summary>
+        /// The trade is managed from its fill bar on, so the post-fill C5 check that follows can
+        /// still close it on that bar.
+        /// </summary>
+        private void UpdateFillBaseline(int fillBarIndex)
+        {
+            if (activeTrade != null)
+                activeTrade.LastProcessedBar = fillBarIndex;
+        }
+
         private void RunPostFillPredictiveFootprintValidationNow(int fillBarIndex, PredictivePendingOrder pending)
         {
-            var c5 = GetCandleOrNull(fillBarIndex);
+            var c5 = TryGetCandle(fillBarIndex);
             if (c5 == null)
                 return;
 
-            var check = BuildC5PostFillFootprintCheck(fillBarIndex, pending.Direction, c5);
+            var check = CheckFootprint(fillBarIndex, pending.Direction, c5);
             var passed = check.Status == FootprintCheckStatus.Pass;
             pending.PostFillC5FootprintOk = passed;
 
@@ -1084,14 +1224,14 @@ namespace ATAS.Indicators
             if (annotation != null)
                 annotation.PostFillC5FootprintOk = passed;
 
-            // A failed check leads to an exit only when UsePostFillValidationExit is set and a
+            // A failed check leads to an exit only when PostFillValidationExit is set and a
             // trade is actually open.
-            if (!passed && UsePostFillValidationExit)
+            if (!passed && PostFillValidationExit)
             {
-                if (_trade != null)
+                if (activeTrade != null)
                 {
                     LogPredictive("PostFillValidationExit enabled — requesting exit (C5 FP fail)");
-                    RequestExitLocked(fillBarIndex, GetCandle(fillBarIndex).Close, ExitReason.SlExternal, "C5 FP Validation Fail");
+                    CloseVirtualTrade(fillBarIndex, GetCandle(fillBarIndex).Close, ExitReason.SlExternal, "C5 FP Validation Fail");
                 }
             }
         }
@@ -1102,16 +1242,30 @@ namespace ATAS.Indicators
         /// </summary>
         private TradeAnnotation FindTradeAnnotation(string tradeId)
         {
-            for (var i = _trades.Count - 1; i >= 0; i--)
+            for (var i = modelTradeAnnotations.Count - 1; i >= 0; i--)
             {
-                if (_trades[i].TradeId == tradeId)
-                    return _trades[i];
+                if (modelTradeAnnotations[i].TradeId == tradeId)
+                    return modelTradeAnnotations[i];
             }
 
-            for (var i = _allAnnotations.Count - 1; i >= 0; i--)
+            for (var i = liveTradeAnnotations.Count - 1; i >= 0; i--)
             {
-                if (_allAnnotations[i].TradeId == tradeId)
-                    return _allAnnotations[i];
+                if (liveTradeAnnotations[i].TradeId == tradeId)
+                    return liveTradeAnnotations[i];
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// The newest live annotation that is still open, or null.
+        /// </summary>
+        private TradeAnnotation FindOpenLiveTradeAnnotation()
+        {
+            for (var i = liveTradeAnnotations.Count - 1; i >= 0; i--)
+            {
+                if (!liveTradeAnnotations[i].IsClosed)
+                    return liveTradeAnnotations[i];
             }
 
             return null;
@@ -1122,7 +1276,7 @@ namespace ATAS.Indicators
             if (!IsLicenseActive) return;
             if (GetEffectiveRunMode() != StrategyRunMode.LivePredictive)
                 return;
-            if (!UseFootprintFilter || !EnableFootprintDelayedEntry)
+            if (!_useFootprintFilter || !AllowDelayedFootprintEntry)
                 return;
             // Only bars that are already closed are handled; the current bar (CurrentBar) and
             // anything beyond it are skipped.
@@ -1134,7 +1288,7 @@ namespace ATAS.Indicators
             if (confirmBar < 3)
                 return;
 
-            foreach (var direction in new[] { PredictiveDirection.Long, PredictiveDirection.Short })
+            foreach (var direction in new[] { TradeDirection.Long, TradeDirection.Short })
             {
                 // The setup id uses the previous bar as C4, so it must match the id queued by
                 // TryQueueLivePredictiveSetup for that bar.
@@ -1142,18 +1296,18 @@ namespace ATAS.Indicators
                 if (!_queuedPredictiveSetupIds.Contains(setupId))
                     continue;
 
-                var cooldownKey = BuildLivePredictiveDelayedEntryCooldownKey(barIndex, direction);
+                var cooldownKey = BuildMarkerRefreshKey(barIndex, direction);
                 // The cooldown key prevents a second delayed entry for the same bar and direction.
                 // It is added only after an attempt, so a DataNotReady result retries on the next
                 // call.
                 if (_livePredictiveDelayedEntryCooldown.Contains("DELAY-" + cooldownKey))
                     continue;
 
-                var c5 = GetCandleOrNull(barIndex);
+                var c5 = TryGetCandle(barIndex);
                 if (c5 == null)
                     continue;
 
-                var realtimeCheck = BuildC5PostFillFootprintCheck(barIndex, direction, c5);
+                var realtimeCheck = CheckFootprint(barIndex, direction, c5);
                 if (realtimeCheck.Status == FootprintCheckStatus.DataNotReady)
                 {
                     LogVerbose($"FP delay wait B{barIndex}");
@@ -1172,6 +1326,24 @@ namespace ATAS.Indicators
             }
         }
 
+        /// <summary>
+        /// Opens the delayed footprint entry at market on the closed C5 bar: entry at the C5 close,
+        /// stop at the C4 extreme and the target at RiskRewardRatio times that risk.
+        /// </summary>
+        private void TryOpenDelayedFootprintMarketEntry(int barIndex, TradeDirection direction, bool livePredictive)
+        {
+            var c4 = TryGetCandle(barIndex - 1);
+            var c5 = TryGetCandle(barIndex);
+            if (c4 == null || c5 == null || HasReachedTradingStart())
+                return;
+
+            var entry = c5.Close;
+            var sl = direction == TradeDirection.Long ? c4.Low : c4.High;
+            var tp = RoundToTick(CalculatePredictedTakeProfitPrice(direction, entry, sl));
+            LogPredictive($"Delayed FP market entry | {direction} | bar={barIndex} | live={livePredictive}");
+            OpenVirtualTrade(barIndex, direction, entry, sl, tp);
+        }
+
         private void TryOpenStraightPredictiveSignal(int barIndex)
         {
             if (!IsLicenseActive) return;
@@ -1187,7 +1359,7 @@ namespace ATAS.Indicators
             bool longSideValid;
             bool shortSideValid;
             // Only sides that passed the volume, delta, side and footprint filters may open below.
-            if (!TryValidatePredictiveSetup(barIndex, c1, c2, c3, c4, c5, out longSideValid, out shortSideValid))
+            if (!EvaluateFootprintFilters(barIndex, c1, c2, c3, c4, c5, out longSideValid, out shortSideValid))
                 return;
 
             if (EnableLong && longSideValid && IsClearBullishC1ToC4DownCandles(c1, c2, c3, c4) && IsC5ConfirmingLongBreak(c1, c5))
@@ -1203,7 +1375,7 @@ namespace ATAS.Indicators
                 var tp       = entry + (entry - sl) * RiskRewardRatio;
                 var barHeight= c5.High - c5.Low;
 
-                OpenStraightPredictivePosition(barIndex, PredictiveDirection.Long, entry, sl, tp, c5, barHeight * 0.4m);
+                EvaluateFootprintSignal(barIndex, TradeDirection.Long, entry, sl, tp, c5, barHeight * 0.4m);
             }
             else if (EnableShort && shortSideValid && IsClearBearishC1ToC4UpCandles(c1, c2, c3, c4) && IsC5ConfirmingShortBreak(c1, c5))
             {
@@ -1215,12 +1387,21 @@ namespace ATAS.Indicators
                 var tp        = entry - (sl - entry) * RiskRewardRatio;
                 var barHeight = c5.High - c5.Low;
 
-                OpenStraightPredictivePosition(barIndex, PredictiveDirection.Short, entry, sl, tp, c5, barHeight * 0.4m);
+                EvaluateFootprintSignal(barIndex, TradeDirection.Short, entry, sl, tp, c5, barHeight * 0.4m);
             }
         }
 
         private void LogPredictive(string message)
         {
+        }
+
+        /// <summary>
+        /// Writes a startup log line the first time a reason is seen.
+        /// </summary>
+        private void LogStartupOnce(string reason)
+        {
+            if (_startupLoggedReasons.Add(reason))
+                LogStr($"STARTUP | {reason}");
         }
     }
 }

@@ -9,10 +9,64 @@ using System.Reflection;
 
 namespace ATAS.Indicators
 {
-    [DisplayName("ZenrilioReverse")]
-    [Category("Custom Indicators")]
     public partial class ZenrilioReverse : SmaChartStrategy
     {
+        // Engine and virtual-trade state.
+        private EngineState engineState = EngineState.Idle;
+        private bool simHalted;
+        private decimal dailyLossTotal;
+        private bool waitLiveFillConfirm;
+        private int tradeCounter;
+        private string activeTradeId;
+        private string lastSizingMessage = "";
+        private string liveCheckStatus = "Not checked";
+        private string lastAlertText = "";
+        private DateTime lastProtectionCheckTime = DateTime.MinValue;
+        private int entryRetryCount;
+        // When set, a live stop or target hit leaves the trade open for the broker's fill to close.
+        private bool brokerOwnsExits;
+
+        // Exit statistics.
+        private int otherExitCount;
+        private int ambiguousBarCount;
+        private int totalContractsTraded;
+        private int maxLotsUsed;
+        private decimal actualGrossPnl;
+        private decimal slippagePnl;
+        private decimal totalCommission;
+        private long sumExitTicks;
+        private int exitCount;
+        private decimal sumNetActualPnl;
+        private int netActualPnlCount;
+        private long sameBarExitTicks;
+        private int sameBarExitCount;
+        private long laterBarExitTicks;
+        private int laterBarExitCount;
+        private long sumMfeTicks;
+        private long sumMaeTicks;
+        private long sumGivebackTicks;
+        private int excursionSampleCount;
+        private int maxWinStreak;
+        private int maxLossStreak;
+        private int endedLossStreak;
+        private decimal martingaleLossPool;
+        private decimal drawdownPeakEquity;
+        private decimal drawdownDepth;
+        private decimal maxDrawdownPercent;
+
+        // Per-run caches, dropped at bar 0 of every full pass.
+        private readonly HashSet<int> signalBarCache = new HashSet<int>();
+        private readonly HashSet<int> entryBarCache = new HashSet<int>();
+        private readonly List<int> entryMarkers = new List<int>();
+        private readonly List<int> exitMarkers = new List<int>();
+        private readonly List<(int EntryBar, int ExitBar)> tradeSegments = new List<(int EntryBar, int ExitBar)>();
+
+        // 15-minute base window polled at the top of OnCalculate (see update15mState).
+        private bool needsMultiframeRecalc;
+        private bool base15mValid = true;
+        private int baseCandleCount;
+        private int baseWindowStartBar = -1;
+
         /// <summary>
         /// Runs once per bar pass. Open-trade management always wins over new entries, and new
         /// entries are only weighed on closed bars (bar &lt; CurrentBar).
@@ -23,6 +77,16 @@ namespace ATAS.Indicators
 
             try
             {
+                // The first call on the last bar (bar == CurrentBar) ends the history pass; a bar
+                // past the history bars is realtime.
+                if (!historyLoadCompleted && bar == CurrentBar)
+                {
+                    historyLoadCompleted = true;
+                    historyBarCount = CurrentBar + 1;
+                }
+                else if (historyLoadCompleted && bar >= historyBarCount)
+                    liveBarsStarted = true;
+
                 // A pass starting again at bar 0 is a full recalculation. Every per-run cache and
                 // order reference is dropped here so nothing from the previous run carries into
                 // the rebuilt ledger.
@@ -35,16 +99,22 @@ namespace ATAS.Indicators
                     tradeSegments.Clear();
                     baseCandleCount = 0;
                     baseWindowStartBar = -1;
-                    lastSignalBar = -1;
-                    firstCalculationPass = true;
+                    _lastProcessedSetupBar = -1;
+                    _isFirstCalculation = true;
                     liveCheckStatus = "Not checked";
-                    stopOrder = null;
-                    takeProfitOrder = null;
+                    _slOrder = null;
+                    _tpOrder = null;
                     entryOrder = null;
                     exitOrder = null;
+                    // The ledger totals this file books start again from zero as well.
+                    floatingPnL = martingaleLossPool = actualGrossPnl = slippagePnl = totalCommission = sumNetActualPnl = drawdownPeakEquity = drawdownDepth = maxDrawdownPercent = 0m;
+                    losses = breakevens = otherExitCount = ambiguousBarCount = totalContractsTraded = maxLotsUsed = exitCount = netActualPnlCount = sameBarExitCount = laterBarExitCount = excursionSampleCount = currentLossStreak = endedLossStreak = 0;
+                    sumExitTicks = sameBarExitTicks = laterBarExitTicks = sumMfeTicks = sumMaeTicks = sumGivebackTicks = 0L;
+                    waitLiveFillConfirm = false;
+                    engineState = EngineState.Idle;
                 }
 
-                if (needsMultiframeRecalc && IsIntrabarRefreshBar(bar) && update15mState(bar))
+                if (needsMultiframeRecalc && IsValidBar(bar) && update15mState(bar))
                 {
                     updateConfirmedCprLines(bar);
                     if (bar >= Math.Max(0, CurrentBar - 1))
@@ -60,8 +130,8 @@ namespace ATAS.Indicators
 
                 refreshWickStatsCache();
                 updateLiveSessionAnchor(false);
-                ProcessFloatingReset(bar);
-                PromoteNoFillPresetToOrderIfDue(bar);
+                UpdateDailyReset(bar);
+                TryFillPredictiveVirtualOrder(bar);
                 CheckDailyLossIncludingUnrealized(bar);
 
                 // The exit and entry logic below reads earlier candles, so the first four bars
@@ -81,12 +151,14 @@ namespace ATAS.Indicators
                     UpdateTradeRuntime(bar);
                     // In trailing modes the trailing stop owns the stop price, so break-even is
                     // skipped to keep the two from fighting over StopLoss.
-                    if (!(exitMode == ExitMode.TrailingStop || exitMode == ExitMode.CandleAndTrail))
+                    if (!(_exitMode == ExitMode.TrailingStop || _exitMode == ExitMode.CandleAndTrail))
                         ApplyBreakEven(bar);
                     if (IsLiveExecution())
-                        EnforceLiveProtectiveTickBoundary("on-calculate");
+                        ReconcileFillsAndProtection("on-calculate");
 
                     ProcessTradeBounds(bar);
+                    if (activeTrade == null)
+                        SetEngineState(simHalted ? EngineState.Halted : EngineState.Idle, "trade closed");
                     // Returning here means that on a bar that closes the trade, no new entry is
                     // evaluated in the same pass.
                     return; // lifecycle handled; skip new-entry evaluation below.
@@ -94,15 +166,15 @@ namespace ATAS.Indicators
 
                 // This is only reached when the open trade is not handled by the primary block
                 // above. The timeout exit then books at entry price, which is a zero-tick result.
-                if (activeTrade != null && maxTradeBars > 0 && bar - activeTrade.EntryBar > maxTradeBars)
+                if (activeTrade != null && _maxLookaheadBars > 0 && bar - activeTrade.EntryBar > _maxLookaheadBars)
                 {
                     CloseVirtualTrade(bar, activeTrade.EntryPrice, ExitReason.ForcedExit, "Timeout");
                     return;
                 }
 
-                if (predictivePreset != null)
+                if (_pendingPredictive != null)
                 {
-                    EvaluatePredictiveCancel(bar);
+                    EvaluatePredictiveOpenTrade(bar, _pendingPredictive);
                 }
 
                 if (activeTrade != null)
@@ -110,7 +182,7 @@ namespace ATAS.Indicators
 
                 if (simHalted) return;
 
-                bool liveOrderSubmitted = predictivePreset != null && predictivePreset.LiveOrderSubmitted;
+                bool liveOrderSubmitted = _pendingPredictive != null && _pendingPredictive.LiveOrderSubmitted;
                 // While a live fill is awaited and no preset order has been sent, new entries stay
                 // blocked so a second position cannot open.
                 if (waitLiveFillConfirm && !liveOrderSubmitted)
@@ -122,34 +194,46 @@ namespace ATAS.Indicators
 
                 IndicatorCandle candle = GetCandle(bar);
 
-                if (!IsTradeWindowOpen(candle.Time))
+                if (!IsWithinSessionTime(candle.Time))
                     return;
 
-                // Example: with maxConcurrentTrades = 1 and one lot open, entries are blocked. A
+                // Example: with _maxPositionLots = 1 and one lot open, entries are blocked. A
                 // value of 0 disables the cap.
-                if (maxConcurrentTrades > 0 && GetOpenPositionLots() >= maxConcurrentTrades)
+                if (_maxPositionLots > 0 && GetOpenPositionLots() >= _maxPositionLots)
                     return;
 
-                if (IsPredictiveModeEnabled() && predictivePreset == null && !IsBarProcessed(bar) && bar >= 3)
-                    TryPlacePredictivePreset(bar);
+                if (UseLivePredictiveModel() && _pendingPredictive == null && !IsBarProcessed(bar) && bar >= 3)
+                    TryDetectLivePredictiveSetup(bar);
 
-                if (ShouldEvaluateMarketEntry())
-                    TryEnterOnBar(bar);
+                if (UsesCarriedPredictiveArtifacts())
+                    TryOpenStraightPredictiveSignal(bar);
             }
             finally
             {
                 // Equity tail and floating stats redraw live on every pass, BarsRequired or not.
-                EquitySeries[bar] = realizedEquity + floatingPnL;
-                if (bar > equityLatestBar)
-                    equityLatestBar = bar;
-                if (statsMode == StatsWindowMode.Floating && panelFrozen != null && bar >= base.CurrentBar - 1)
-                    RefreshStatsFloatingLive();
+                // UpdateEquityCurveWindow itself skips a closed window; the WPF-typed window field
+                // stays out of this method so the bar path never loads WPF.
+                _equityCurveSeries[bar] = _initialCapital + floatingPnL;
+                if (bar > cardChartLastBar)
+                    cardChartLastBar = bar;
+                if (statsWindowMode == StatsWindowMode.Floating && bar >= base.CurrentBar - 1)
+                    UpdateEquityCurveWindow();
             }
         }
 
         // =================================================================================
         // HELPERS
         // =================================================================================
+
+        // The 15-minute / CPR / gap hooks polled at the top of OnCalculate. This strategy keeps no
+        // 15-minute base, CPR lines, gap flags or wick statistics, so no multiframe recalculation
+        // is ever requested, the base always counts as valid and the hooks have nothing to update.
+        private bool update15mState(int bar) => false;
+        private void updateConfirmedCprLines(int bar = -1) { }
+        private void updateGapFlags(int bar) { }
+        private void evaluateNoTradeBase() { }
+        private void refreshWickStatsCache() { }
+        private void updateLiveSessionAnchor(bool force) { }
 
         // Builds the equity curve from closed model trades, ending at the current equity.
         private List<EquityPoint> BuildEquityCurvePoints()
@@ -160,10 +244,10 @@ namespace ATAS.Indicators
                 List<TradeAnnotation> snapshot;
                 // The snapshot is taken under the lock so iteration is not disturbed by trades
                 // being added elsewhere.
-                lock (annotationLock) snapshot = modelTradeAnnotations.ToList();
+                lock (markersLock) snapshot = modelTradeAnnotations.ToList();
                 List<TradeAnnotation> ordered = snapshot.Where(t => t.Status == AnnotationStatus.Closed).OrderBy(t => t.TradeNo).ToList();
 
-                double equity = (double)realizedEquity;
+                double equity = (double)_initialCapital;
                 int tradeIndex = 0;
 
                 points.Add(new EquityPoint { Equity = equity, TradeIndex = 0 });
@@ -172,7 +256,7 @@ namespace ATAS.Indicators
                 // by more than one cent. This keeps a flat curve from gaining a duplicate point.
                 if (ordered.Count == 0)
                 {
-                    double currentEquity = (double)(realizedEquity + floatingPnL);
+                    double currentEquity = (double)(_initialCapital + floatingPnL);
                     if (Math.Abs(currentEquity - equity) > 0.01)
                         points.Add(new EquityPoint { Equity = currentEquity, TradeIndex = 0 });
                     return points;
@@ -183,10 +267,10 @@ namespace ATAS.Indicators
                     // An annotation without a profit adds 0, so it still advances the trade index.
                     equity += (double)trade.DollarProfit.GetValueOrDefault();
                     tradeIndex++;
-                    points.Add(new EquityPoint { Equity = equity, TradeIndex = tradeIndex });
+                    points.Add(new EquityPoint { Equity = equity, TradeIndex = tradeIndex, BarIndex = trade.ExitBar ?? trade.EntryBar });
                 }
 
-                points[points.Count - 1] = new EquityPoint { Equity = (double)(realizedEquity + floatingPnL), TradeIndex = tradeIndex };
+                points[points.Count - 1] = new EquityPoint { Equity = (double)(_initialCapital + floatingPnL), TradeIndex = tradeIndex, BarIndex = points[points.Count - 1].BarIndex };
                 return points;
             }
             catch (Exception) { return new List<EquityPoint>(); }
@@ -247,16 +331,17 @@ namespace ATAS.Indicators
         private void EnforceVirtualSessionLifecycle(int bar)
         {
             IndicatorCandle candle = GetCandle(bar);
-            if (IsTradeWindowOpen(candle.Time))
+            if (IsWithinSessionTime(candle.Time))
                 return;
 
-            if (predictivePreset != null && cancelPresetOnSessionEnd)
-                CancelPredictivePreset(PredictiveCancelReason.SessionEnd, "virtual session boundary");
+            if (_pendingPredictive != null && _cancelPredictiveOrderOnSessionEnd)
+                CancelPredictivePendingOrTrade(PredictiveCancelReason.SessionEnd, "virtual session boundary");
 
             if (activeTrade != null)
             {
                 LogStr($"VIRTUAL_SESSION_EXIT | bar={bar}");
-                FlattenLivePosition();
+                ClearProtectiveOrderReferences();
+                ExitRealPositionIfNeeded();
                 // The exit is booked at the candle close of the first bar outside the window.
                 CloseTradeLedger(bar, candle.Close, ExitReason.ForcedExit);
                 // The engine goes back to Halted rather than Idle if the daily loss limit tripped
@@ -315,16 +400,16 @@ namespace ATAS.Indicators
             if ((direction == TradeDirection.Long && stopLoss >= entryPrice) || (direction == TradeDirection.Short && stopLoss <= entryPrice) || stopTicks <= 0 || targetTicks <= 0)
                 return;
 
-            if ((minStopTicks > 0 && stopTicks < minStopTicks) || (maxStopTicks > 0 && stopTicks > maxStopTicks))
+            if ((_minStopTicks > 0 && stopTicks < _minStopTicks) || (_maxStopTicks > 0 && stopTicks > _maxStopTicks))
                 return;
 
             // The retry counter is reset once the levels pass validation, even if sizing then
             // returns 0.
             entryRetryCount = 0;
-            int lots = CalculateLots(stopTicks, targetTicks);
+            int lots = GetOrderQuantity(stopTicks, targetTicks);
             if (lots <= 0)
             {
-                lastSizingMessage = $"Sizing returned 0 lots | Mode={sizingMode} SL={stopTicks} TP={targetTicks}";
+                lastSizingMessage = $"Sizing returned 0 lots | Mode={_sizingMode} SL={stopTicks} TP={targetTicks}";
                 LogStr("ENTRY_SKIPPED | " + lastSizingMessage);
                 return;
             }
@@ -349,35 +434,35 @@ namespace ATAS.Indicators
                 SameBarExit = false
             };
 
-            if (showTradeLevels)
+            if (_showTradeLines)
             {
                 if (direction == TradeDirection.Long)
-                    DrawTradeLevels(longEntrySeries, longStopSeries, longTargetSeries, bar, entryPrice, stopLoss, takeProfit);
+                    FillBracketSeries(longEntrySeries, longStopSeries, longTargetSeries, bar, entryPrice, stopLoss, takeProfit);
                 else
-                    DrawTradeLevels(shortEntrySeries, shortStopSeries, shortTargetSeries, bar, entryPrice, stopLoss, takeProfit);
+                    FillBracketSeries(shortEntrySeries, shortStopSeries, shortTargetSeries, bar, entryPrice, stopLoss, takeProfit);
             }
 
             bool isLive = IsLiveExecution();
             TradeAnnotation annotation = new TradeAnnotation
             {
-                TradeId = isLive ? $"LIVE-{bar}-{direction}-{tradeCounter + 1}" : $"HIST-{bar}-{direction}-{tradeCounter + 1}"
+                TradeId = isLive ? $"LIVE-{bar}-{direction}-{tradeCounter + 1}" : $"HIST-{bar}-{direction}-{tradeCounter + 1}",
+                EntryBar = bar,
+                Direction = direction,
+                EntryPrice = entryPrice,
+                StopLoss = stopLoss,
+                TakeProfit = takeProfit,
+                Lots = lots,
+                StopLossTicks = stopTicks,
+                TakeProfitTicks = targetTicks,
+                SumWinTicksAtEntry = totalTicksWon,
+                SumLossTicksAtEntry = totalTicksLost
             };
             tradeCounter++;
             annotation.TradeNo = tradeCounter;
             annotation.Source = isLive ? AnnotationSource.Live : AnnotationSource.Model;
             annotation.Status = AnnotationStatus.Open;
-            annotation.EntryBar = bar;
             annotation.EntryTime = GetCandle(bar).Time;
-            annotation.Direction = direction;
-            annotation.EntryPrice = entryPrice;
-            annotation.StopLoss = stopLoss;
-            annotation.TakeProfit = takeProfit;
-            annotation.Lots = lots;
-            annotation.StopLossTicks = stopTicks;
-            annotation.TakeProfitTicks = targetTicks;
-            annotation.SumWinTicksAtEntry = sumWinTicks;
-            annotation.SumLossTicksAtEntry = sumLossTicks;
-            annotation.RunModeUsed = GetRunMode();
+            annotation.RunModeUsed = GetEffectiveRunMode();
             annotation.CardLabel = isLive ? "LIVE" : "MODEL";
             annotation.PredictedEntryPrice = predictedEntryPrice ?? entryPrice;
             annotation.ActualFillPrice = entryPrice;
@@ -394,7 +479,6 @@ namespace ATAS.Indicators
             // The virtual trade now exists, so the fill wait that blocks new entries is released.
             waitLiveFillConfirm = false;
             lastEntryBar = bar;
-            lastTradeBar = bar;
             activeTradeId = annotation.TradeId;
             LogStr($"VIRTUAL_ENTRY | {direction} | entry={entryPrice:F2} | sl={stopLoss:F2} | tp={takeProfit:F2} | lots={lots}");
 
@@ -402,7 +486,7 @@ namespace ATAS.Indicators
             {
                 try
                 {
-                    ocoGroupId = $"OCO-{Guid.NewGuid():N}".Substring(0, 10).ToUpperInvariant();
+                    _activeOcoGroupId = $"OCO-{Guid.NewGuid():N}".Substring(0, 10).ToUpperInvariant();
                     Order order = new Order
                     {
                         Portfolio = base.Portfolio,
@@ -411,13 +495,13 @@ namespace ATAS.Indicators
                         Type = OrderTypes.Market,
                         QuantityToFill = lots
                     };
-                    SubmitEntryOrder(order, lots);
+                    SetOrderQuantity(order, lots);
                     LogStr($"REAL_ENTRY | {direction} | lots={lots}");
                     // The fill is recorded as the full requested size right after submission.
                     // Protective orders are sized from this value.
                     activeTrade.ActualFilledLots = lots;
-                    PlaceProtectiveOrders("entry-filled");
-                    EnforceLiveProtectiveTickBoundary("post-entry");
+                    SubmitProtectionOrders("entry-filled");
+                    ReconcileFillsAndProtection("post-entry");
                 }
                 catch (Exception ex)
                 {
@@ -434,23 +518,28 @@ namespace ATAS.Indicators
                 return "n/a";
 
             int position = GetOpenPositionLots();
-            int stopQty = GetOrderQuantity(stopOrder);
-            int targetQty = GetOrderQuantity(takeProfitOrder);
-            if (!AreProtectiveOrdersInSync())
+            int stopQty = GetFilledQuantity(_slOrder);
+            int targetQty = GetFilledQuantity(_tpOrder);
+            if (!ProtectionIsHealthy())
                 return $"MISMATCH pos:{position} SL:{stopQty} TP:{targetQty}";
             return $"OK pos:{position} SL:{stopQty} TP:{targetQty}";
+        }
+
+        private bool IsBarProcessed(int bar)
+        {
+            return processedSignalBars.Contains(bar);
         }
 
         // Remembers a processed bar; the set is capped at the 2000 most recent bars.
         private void MarkBarProcessed(int bar)
         {
-            if (processedBars.Add(bar))
-                processedBarQueue.Enqueue(bar);
+            if (processedSignalBars.Add(bar))
+                processedSignalBarOrder.Enqueue(bar);
 
-            while (processedBarQueue.Count > 2000)
+            while (processedSignalBarOrder.Count > 2000)
             {
-                int oldest = processedBarQueue.Dequeue();
-                processedBars.Remove(oldest);
+                int oldest = processedSignalBarOrder.Dequeue();
+                processedSignalBars.Remove(oldest);
             }
         }
 
@@ -458,23 +547,29 @@ namespace ATAS.Indicators
         // ACTIVE TRADE MANAGEMENT
         // =================================================================================
 
+        // The open trade is managed on every bar from its entry bar on.
+        private bool IsPrimaryTradeStateBar(int bar)
+        {
+            return activeTrade != null && bar >= activeTrade.EntryBar;
+        }
+
         private void ApplyBreakEven(int bar)
         {
-            if (activeTrade == null || breakEvenTicks <= 0 || activeTrade.BreakEvenApplied)
+            if (activeTrade == null || _breakEvenTicks <= 0 || activeTrade.BreakEvenApplied)
                 return;
 
             decimal tickSize = GetTickSize();
             IndicatorCandle candle = GetCandle(bar);
             bool reached = activeTrade.Direction == TradeDirection.Long
-                ? candle.High >= activeTrade.EntryPrice + breakEvenTicks * tickSize
-                : candle.Low <= activeTrade.EntryPrice - breakEvenTicks * tickSize;
+                ? candle.High >= activeTrade.EntryPrice + _breakEvenTicks * tickSize
+                : candle.Low <= activeTrade.EntryPrice - _breakEvenTicks * tickSize;
             if (!reached)
                 return;
 
             activeTrade.StopLoss = activeTrade.EntryPrice;
             activeTrade.BreakEvenApplied = true;
             if (IsLiveExecution())
-                SyncLiveStopOrder();
+                MoveStopToBreakEven();
             LogStr($"VIRTUAL_BE | bar={bar} | stop={activeTrade.StopLoss}");
             RedrawChart();
         }
@@ -518,12 +613,12 @@ namespace ATAS.Indicators
             bool improves;
             if (activeTrade.Direction == TradeDirection.Long)
             {
-                newStop = candle.Close - trailingStopTicks * tickSize;
+                newStop = candle.Close - _trailingStopTicks * tickSize;
                 improves = newStop > activeTrade.TrailingStopPrice;
             }
             else
             {
-                newStop = candle.Close + trailingStopTicks * tickSize;
+                newStop = candle.Close + _trailingStopTicks * tickSize;
                 improves = newStop < activeTrade.TrailingStopPrice;
             }
 
@@ -534,7 +629,7 @@ namespace ATAS.Indicators
             activeTrade.TrailingActivated = true;
             activeTrade.StopLoss = newStop;
             if (IsLiveExecution())
-                MoveLiveStopOrder(newStop);
+                MoveStopToPrice(newStop);
             LogStr($"VIRTUAL_TRAIL | bar={bar} | stop={newStop}");
             RedrawChart();
         }
@@ -574,9 +669,9 @@ namespace ATAS.Indicators
             if (lots > maxLotsUsed)
                 maxLotsUsed = lots;
 
-            decimal dollarPnl = totalTicks * tickValue;
+            decimal dollarPnl = totalTicks * _pricePerTick;
             // The closed trade's dollar result is added to floatingPnL, and equity is read as
-            // realizedEquity + floatingPnL.
+            // _initialCapital + floatingPnL.
             floatingPnL += dollarPnl;
             if (bar == activeTrade.EntryBar)
                 activeTrade.SameBarExit = true;
@@ -588,8 +683,8 @@ namespace ATAS.Indicators
             CheckCompoundMilestone(bar);
             UpdateOutcomeCounters(reason, tradeTicks, totalTicks, dollarPnl);
             RecordExitMetrics(tradeTicks, dollarPnl, null);
-            RecordDirectionalResult(activeTrade.Direction, reason, tradeTicks);
-            CloseTradeAnnotation(bar, reason, tradeTicks, totalTicks, dollarPnl);
+            RecordExitStatistics(activeTrade.Direction, reason, tradeTicks);
+            CloseActiveAnnotation(bar, reason, tradeTicks, totalTicks, dollarPnl);
             activeTrade = null;
         }
 
@@ -615,7 +710,7 @@ namespace ATAS.Indicators
             if (lots > maxLotsUsed)
                 maxLotsUsed = lots;
 
-            decimal dollarPnl = totalTicks * tickValue;
+            decimal dollarPnl = totalTicks * _pricePerTick;
             floatingPnL += dollarPnl;
 
             decimal actualPnl = CalculateActualDollarPnl(exitPrice);
@@ -638,8 +733,8 @@ namespace ATAS.Indicators
             // The net actual figure passed on here is after commissions, so live averages differ
             // from model averages.
             RecordExitMetrics(tradeTicks, dollarPnl, actualPnl - commission);
-            RecordDirectionalResult(activeTrade.Direction, reason, tradeTicks);
-            CloseTradeAnnotation(bar, reason, tradeTicks, totalTicks, dollarPnl);
+            RecordExitStatistics(activeTrade.Direction, reason, tradeTicks);
+            CloseActiveAnnotation(bar, reason, tradeTicks, totalTicks, dollarPnl);
         }
 
         private void CloseVirtualTrade(int bar, decimal exitPrice, ExitReason reason, string label)
@@ -647,8 +742,8 @@ namespace ATAS.Indicators
             if (activeTrade == null)
                 return;
 
-            CancelLiveProtectiveOrders();
-            FlattenLivePosition();
+            ClearProtectiveOrderReferences();
+            ExitRealPositionIfNeeded();
             CloseTradeLedger(bar, exitPrice, reason);
             LogStr($"VIRTUAL_EXIT | Reason={label} | Type={reason}");
             SetEngineState(simHalted ? EngineState.Halted : EngineState.Idle, label);
@@ -657,9 +752,19 @@ namespace ATAS.Indicators
             RedrawChart();
         }
 
+        // Moves the engine to a new state and logs why; setting the current state again logs nothing.
+        private void SetEngineState(EngineState state, string reason)
+        {
+            if (engineState == state)
+                return;
+
+            engineState = state;
+            LogStr($"ENGINE_STATE | {state} | {reason}");
+        }
+
         private decimal CalculateActualDollarPnl(decimal fallbackExitPrice)
         {
-            if (activeTrade == null || tickValue <= 0m)
+            if (activeTrade == null || _pricePerTick <= 0m)
                 return 0m;
 
             decimal tickSize = GetTickSize();
@@ -677,13 +782,13 @@ namespace ATAS.Indicators
                 : activeTrade.Lots);
 
             int ticks = activeTrade.Direction == TradeDirection.Long ? PriceToTicks(exit - entry, tickSize) : PriceToTicks(entry - exit, tickSize);
-            return ticks * quantity * tickValue;
+            return ticks * quantity * _pricePerTick;
         }
 
         // Round-turn commission: both sides, per lot.
         private decimal CalculateCommission(int lots)
         {
-            return Math.Max(1, lots) * 2m * (commissionPerSide + exchangeFeePerSide);
+            return Math.Max(1, lots) * 2m * (_commissionPerContractPerSideUsd + _exchangeFeesPerContractPerSideUsd);
         }
 
         private void RecordExitMetrics(int tradeTicks, decimal dollarPnl, decimal? netActualPnl)
@@ -733,13 +838,13 @@ namespace ATAS.Indicators
             decimal exitPrice = activeTrade.EntryPrice;
             try
             {
-                if (IsIntrabarRefreshBar(bar))
+                if (IsValidBar(bar))
                     exitPrice = GetCandle(bar).Close;
             }
             catch (Exception) { }
 
-            CancelLiveProtectiveOrders();
-            FlattenLivePosition();
+            ClearProtectiveOrderReferences();
+            ExitRealPositionIfNeeded();
             CloseTradeLedger(bar, exitPrice, reason);
             LogStr($"VIRTUAL_EXIT | Reason={label} | Type={reason}");
             SetEngineState(simHalted ? EngineState.Halted : EngineState.Idle, label);
@@ -758,20 +863,20 @@ namespace ATAS.Indicators
                 return;
 
             IndicatorCandle candle = GetCandle(bar);
-            if (!IsTradeWindowOpen(candle.Time))
+            if (!IsWithinSessionTime(candle.Time))
             {
                 CloseVirtualTrade(bar, candle.Close, ExitReason.ForcedExit, "Session End");
                 return;
             }
 
-            if (maxTradeBars > 0 && bar - activeTrade.EntryBar > maxTradeBars)
+            if (_maxLookaheadBars > 0 && bar - activeTrade.EntryBar > _maxLookaheadBars)
             {
                 CloseVirtualTrade(bar, activeTrade.EntryPrice, ExitReason.ForcedExit, "Timeout");
                 return;
             }
 
-            bool useTrailing = exitMode == ExitMode.TrailingStop || exitMode == ExitMode.CandleAndTrail;
-            bool useCandleExit = exitMode == ExitMode.CandleCount || exitMode == ExitMode.CandleAndTrail;
+            bool useTrailing = _exitMode == ExitMode.TrailingStop || _exitMode == ExitMode.CandleAndTrail;
+            bool useCandleExit = _exitMode == ExitMode.CandleCount || _exitMode == ExitMode.CandleAndTrail;
             if (useCandleExit)
                 UpdateReversalCount(bar);
             if (useTrailing)
@@ -781,7 +886,7 @@ namespace ATAS.Indicators
                 return;
 
             IndicatorCandle current = GetCandle(bar);
-            if (useCandleExit && activeTrade.ReversalCount >= reversalCandlesToExit)
+            if (useCandleExit && activeTrade.ReversalCount >= _reversalCandlesRequired)
             {
                 CloseVirtualTrade(bar, current.Close, ExitReason.CandleExit, "CandleExit");
                 return;
@@ -794,10 +899,10 @@ namespace ATAS.Indicators
                 if (current.Open <= activeTrade.StopLoss || current.Low <= activeTrade.StopLoss)
                 {
                     if (!brokerOwnsExits)
-                        CloseVirtualTrade(bar, activeTrade.StopLoss, GetLiveStopExitReason(), "StopLoss");
+                        CloseVirtualTrade(bar, activeTrade.StopLoss, ClassifyStopExitOnClose(), "StopLoss");
                     return;
                 }
-                if (exitMode == ExitMode.TakeProfit && (current.Open >= activeTrade.TakeProfit || current.High >= activeTrade.TakeProfit))
+                if (_exitMode == ExitMode.FixedTpSl && (current.Open >= activeTrade.TakeProfit || current.High >= activeTrade.TakeProfit))
                 {
                     if (!brokerOwnsExits)
                         CloseVirtualTrade(bar, activeTrade.TakeProfit, ExitReason.TakeProfit, "TakeProfit");
@@ -809,10 +914,10 @@ namespace ATAS.Indicators
                 if (current.Open >= activeTrade.StopLoss || current.High >= activeTrade.StopLoss)
                 {
                     if (!brokerOwnsExits)
-                        CloseVirtualTrade(bar, activeTrade.StopLoss, GetLiveStopExitReason(), "StopLoss");
+                        CloseVirtualTrade(bar, activeTrade.StopLoss, ClassifyStopExitOnClose(), "StopLoss");
                     return;
                 }
-                if (exitMode == ExitMode.TakeProfit && (current.Open <= activeTrade.TakeProfit || current.Low <= activeTrade.TakeProfit))
+                if (_exitMode == ExitMode.FixedTpSl && (current.Open <= activeTrade.TakeProfit || current.Low <= activeTrade.TakeProfit))
                 {
                     if (!brokerOwnsExits)
                         CloseVirtualTrade(bar, activeTrade.TakeProfit, ExitReason.TakeProfit, "TakeProfit");
@@ -822,7 +927,7 @@ namespace ATAS.Indicators
         }
 
         /// <summary>
-        /// Stop is tested before target. When one bar touches both, sameBarFillPolicy decides the
+        /// Stop is tested before target. When one bar touches both, _sameBarFillPolicy decides the
         /// outcome, and IgnoreAmbiguous leaves the trade open for the next bar. Every exit cancels
         /// protective orders and flattens before booking.
         /// </summary>
@@ -832,24 +937,24 @@ namespace ATAS.Indicators
                 return;
 
             IndicatorCandle candle = GetCandle(bar);
-            if (!IsTradeWindowOpen(candle.Time))
+            if (!IsWithinSessionTime(candle.Time))
             {
-                CancelLiveProtectiveOrders();
-                FlattenLivePosition();
+                ClearProtectiveOrderReferences();
+                ExitRealPositionIfNeeded();
                 CloseTradeLedger(bar, candle.Close, ExitReason.ForcedExit);
                 return;
             }
 
-            if (maxTradeBars > 0 && bar - activeTrade.EntryBar > maxTradeBars)
+            if (_maxLookaheadBars > 0 && bar - activeTrade.EntryBar > _maxLookaheadBars)
             {
-                CancelLiveProtectiveOrders();
-                FlattenLivePosition();
+                ClearProtectiveOrderReferences();
+                ExitRealPositionIfNeeded();
                 CloseTradeLedger(bar, activeTrade.EntryPrice, ExitReason.ForcedExit);
                 return;
             }
 
-            bool useTrailing = exitMode == ExitMode.TrailingStop || exitMode == ExitMode.CandleAndTrail;
-            bool useCandleExit = exitMode == ExitMode.CandleCount || exitMode == ExitMode.CandleAndTrail;
+            bool useTrailing = _exitMode == ExitMode.TrailingStop || _exitMode == ExitMode.CandleAndTrail;
+            bool useCandleExit = _exitMode == ExitMode.CandleCount || _exitMode == ExitMode.CandleAndTrail;
             if (useCandleExit)
                 UpdateReversalCount(bar);
             if (useTrailing)
@@ -859,10 +964,10 @@ namespace ATAS.Indicators
                 return;
 
             IndicatorCandle current = GetCandle(bar);
-            if (useCandleExit && activeTrade.ReversalCount >= reversalCandlesToExit)
+            if (useCandleExit && activeTrade.ReversalCount >= _reversalCandlesRequired)
             {
-                CancelLiveProtectiveOrders();
-                FlattenLivePosition();
+                ClearProtectiveOrderReferences();
+                ExitRealPositionIfNeeded();
                 CloseTradeLedger(bar, current.Close, ExitReason.CandleExit);
                 return;
             }
@@ -872,12 +977,12 @@ namespace ATAS.Indicators
             if (activeTrade.Direction == TradeDirection.Long)
             {
                 stopHit = current.Open <= activeTrade.StopLoss || current.Low <= activeTrade.StopLoss;
-                targetHit = exitMode == ExitMode.TakeProfit && (current.Open >= activeTrade.TakeProfit || current.High >= activeTrade.TakeProfit);
+                targetHit = _exitMode == ExitMode.FixedTpSl && (current.Open >= activeTrade.TakeProfit || current.High >= activeTrade.TakeProfit);
             }
             else
             {
                 stopHit = current.Open >= activeTrade.StopLoss || current.High >= activeTrade.StopLoss;
-                targetHit = exitMode == ExitMode.TakeProfit && (current.Open <= activeTrade.TakeProfit || current.Low <= activeTrade.TakeProfit);
+                targetHit = _exitMode == ExitMode.FixedTpSl && (current.Open <= activeTrade.TakeProfit || current.Low <= activeTrade.TakeProfit);
             }
 
             if (stopHit && targetHit)
@@ -885,30 +990,30 @@ namespace ATAS.Indicators
                 // This is counted under every policy, including ignored bars, so the same
                 // ambiguous trade can be counted on several bars.
                 ambiguousBarCount++;
-                if (sameBarFillPolicy == SameBarFillPolicy.IgnoreAmbiguous)
+                if (_sameBarFillPolicy == SameBarFillPolicy.IgnoreAmbiguous)
                     return;
 
-                CancelLiveProtectiveOrders();
-                FlattenLivePosition();
-                if (sameBarFillPolicy == SameBarFillPolicy.OptimisticTargetFirst)
+                ClearProtectiveOrderReferences();
+                ExitRealPositionIfNeeded();
+                if (_sameBarFillPolicy == SameBarFillPolicy.OptimisticTargetFirst)
                     CloseTradeLedger(bar, activeTrade.TakeProfit, ExitReason.TakeProfit);
                 else
-                    CloseTradeLedger(bar, activeTrade.StopLoss, GetStopExitReason());
+                    CloseTradeLedger(bar, activeTrade.StopLoss, ClassifyStopExit());
                 return;
             }
 
             if (stopHit)
             {
-                CancelLiveProtectiveOrders();
-                FlattenLivePosition();
-                CloseTradeLedger(bar, activeTrade.StopLoss, GetStopExitReason());
+                ClearProtectiveOrderReferences();
+                ExitRealPositionIfNeeded();
+                CloseTradeLedger(bar, activeTrade.StopLoss, ClassifyStopExit());
                 return;
             }
 
             if (targetHit)
             {
-                CancelLiveProtectiveOrders();
-                FlattenLivePosition();
+                ClearProtectiveOrderReferences();
+                ExitRealPositionIfNeeded();
                 CloseTradeLedger(bar, activeTrade.TakeProfit, ExitReason.TakeProfit);
             }
         }
@@ -923,12 +1028,19 @@ namespace ATAS.Indicators
                 return;
 
             dailyLossTotal += -dollarPnl;
-            if (dailyMaxLoss > 0m && dailyLossTotal >= dailyMaxLoss)
+            if (_dailyMaxLoss > 0m && dailyLossTotal >= _dailyMaxLoss)
             {
                 simHalted = true;
-                ShowAlert($"⚠\uFE0F Sim daily loss limit ${dailyMaxLoss:F0} reached.");
+                ShowAlert($"⚠\uFE0F Sim daily loss limit ${_dailyMaxLoss:F0} reached.");
                 LogStr("SIM_HALTED | Daily Max Loss");
             }
+        }
+
+        // Raises an alert: it is logged and kept as the last alert text.
+        private void ShowAlert(string message)
+        {
+            lastAlertText = message;
+            LogStr("ALERT | " + message);
         }
 
         /// <summary>
@@ -937,20 +1049,20 @@ namespace ATAS.Indicators
         /// </summary>
         private void CheckDailyLossIncludingUnrealized(int bar)
         {
-            if (dailyMaxLoss <= 0m || simHalted)
+            if (_dailyMaxLoss <= 0m || simHalted)
                 return;
 
-            if (dailyLossTotal + GetUnrealizedLoss(bar) < dailyMaxLoss)
+            if (dailyLossTotal + GetUnrealizedLoss(bar) < _dailyMaxLoss)
                 return;
 
             simHalted = true;
-            ShowAlert($"⚠\uFE0F Sim daily loss limit ${dailyMaxLoss:F0} reached incl. unrealized.");
+            ShowAlert($"⚠\uFE0F Sim daily loss limit ${_dailyMaxLoss:F0} reached incl. unrealized.");
             LogStr("SIM_HALTED | Daily Max Loss incl unrealized");
         }
 
         private decimal GetUnrealizedLoss(int bar)
         {
-            if (activeTrade == null || tickValue <= 0m)
+            if (activeTrade == null || _pricePerTick <= 0m)
                 return 0m;
 
             decimal tickSize = GetTickSize();
@@ -961,7 +1073,7 @@ namespace ATAS.Indicators
             int ticks = activeTrade.Direction == TradeDirection.Long
                 ? PriceToTicks(close - activeTrade.EntryPrice, tickSize)
                 : PriceToTicks(activeTrade.EntryPrice - close, tickSize);
-            decimal openPnl = ticks * Math.Max(1, activeTrade.Lots) * tickValue;
+            decimal openPnl = ticks * Math.Max(1, activeTrade.Lots) * _pricePerTick;
             if (!(openPnl < 0m))
                 return 0m;
             return -openPnl;
@@ -1015,11 +1127,11 @@ namespace ATAS.Indicators
             bool isWin = IsWinningExit(reason);
             bool isLoss = reason == ExitReason.StopLoss;
             if (isWin)
-                RecordMartingaleOutcome(true);
+                RecordTradeResult(true);
             if (isLoss)
-                RecordMartingaleOutcome(false);
+                RecordTradeResult(false);
 
-            if (sizingMode == SizingMode.Martingale)
+            if (_sizingMode == SizingMode.Martingale)
             {
                 if (isWin)
                 {
@@ -1042,7 +1154,7 @@ namespace ATAS.Indicators
             {
                 if (currentLossStreak == 1)
                 {
-                    drawdownPeakEquity = (realizedEquity > 0m ? realizedEquity : 0m) + (floatingPnL - dollarPnl);
+                    drawdownPeakEquity = (_initialCapital > 0m ? _initialCapital : 0m) + (floatingPnL - dollarPnl);
                     drawdownDepth = 0m;
                 }
                 drawdownDepth += -dollarPnl;
@@ -1068,15 +1180,15 @@ namespace ATAS.Indicators
         // Records each time equity doubles again relative to the starting equity.
         private void CheckCompoundMilestone(int bar)
         {
-            if (realizedEquity <= 0m)
+            if (_initialCapital <= 0m)
                 return;
 
-            decimal equity = realizedEquity + floatingPnL;
-            decimal target = realizedEquity * (decimal)Math.Pow(2d, compoundDoublings + 1);
+            decimal equity = _initialCapital + floatingPnL;
+            decimal target = _initialCapital * (decimal)Math.Pow(2d, compoundDoublings + 1);
             if (equity >= target)
             {
                 compoundDoublings++;
-                compoundMilestoneTimes.Add(FormatMilestoneTime(GetCandle(bar).Time));
+                compoundMilestoneTimes.Add(ToChinaTime(GetCandle(bar).Time));
                 compoundMilestoneBars.Add(bar);
             }
         }
@@ -1084,30 +1196,30 @@ namespace ATAS.Indicators
         private void UpdateOutcomeCounters(ExitReason reason, int tradeTicks, int totalTicks, decimal dollarPnl)
         {
             totalTrades++;
-            totalTradeTicks += totalTicks;
+            netTicks += totalTicks;
 
             bool isWin = IsWinningExit(reason);
             bool isLoss = reason == ExitReason.StopLoss;
             // A winning exit with zero or negative ticks still counts as a win but adds nothing to
-            // sumWinTicks.
+            // totalTicksWon.
             if (isWin && tradeTicks > 0)
-                sumWinTicks += tradeTicks;
+                totalTicksWon += tradeTicks;
             if (isLoss && tradeTicks < 0)
-                sumLossTicks += tradeTicks;
+                totalTicksLost += tradeTicks;
 
             if (isWin)
             {
-                winCount++;
+                wins++;
                 return;
             }
             if (isLoss)
             {
-                lossCount++;
+                losses++;
                 return;
             }
             if (reason == ExitReason.BreakEven)
             {
-                breakEvenCount++;
+                breakevens++;
                 return;
             }
             otherExitCount++;

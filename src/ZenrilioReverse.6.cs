@@ -8,16 +8,25 @@ namespace ATAS.Indicators
 {
     public partial class ZenrilioReverse : SmaChartStrategy
     {
+        // Parsed footprint levels per bar (non-empty only), the shared empty list, parse
+        // bookkeeping, and the bar/direction keys whose markers were already built.
+        private readonly Dictionary<int, List<ParsedPriceLevel>> footprintLevelCache = new Dictionary<int, List<ParsedPriceLevel>>();
+        private readonly List<ParsedPriceLevel> emptyPriceLevels = new List<ParsedPriceLevel>();
+        private int footprintParseErrorCount;
+        private int lastFootprintOkBar = -1;
+        private int lastFootprintErrorBar = -1;
+        private readonly HashSet<string> refreshedMarkerKeys = new HashSet<string>();
+
         #region Trade statistics and annotations
 
-        private void RecordExitStatistics(TradeDirection direction, TradeExitType exitType, int ticks)
+        private void RecordExitStatistics(TradeDirection direction, ExitReason exitType, int ticks)
         {
             // TrailingStop and SignalExit count as profit exits only when ticks are positive. A
             // trailing stop that closes at a loss is recorded in neither bucket.
-            bool isProfitExit = exitType == TradeExitType.TakeProfit
-                                || exitType == TradeExitType.TrailingStop
-                                || exitType == TradeExitType.SignalExit;
-            bool isStopExit = exitType == TradeExitType.StopLoss;
+            bool isProfitExit = exitType == ExitReason.TakeProfit
+                                || exitType == ExitReason.TrailingStop
+                                || exitType == ExitReason.CandleExit;
+            bool isStopExit = exitType == ExitReason.StopLoss;
 
             if (direction == TradeDirection.Long)
             {
@@ -25,28 +34,28 @@ namespace ATAS.Indicators
                 // counts or sums.
                 if (isProfitExit && ticks > 0)
                 {
-                    jb++;
-                    jf += ticks;
+                    longWins++;
+                    longWinTicks += ticks;
                 }
                 // Only StopLoss exits with negative ticks feed the loss counters. Other negative
                 // exits are left out of these statistics.
                 if (isStopExit && ticks < 0)
                 {
-                    jc++;
-                    jg += ticks;
+                    longLosses++;
+                    longLossTicks += ticks;
                 }
             }
             else
             {
                 if (isProfitExit && ticks > 0)
                 {
-                    jd++;
-                    jh += ticks;
+                    shortWins++;
+                    shortWinTicks += ticks;
                 }
                 if (isStopExit && ticks < 0)
                 {
-                    je++;
-                    ji += ticks;
+                    shortLosses++;
+                    shortLossTicks += ticks;
                 }
             }
         }
@@ -72,15 +81,15 @@ namespace ATAS.Indicators
             return (winRate * averageWin + (1m - winRate) * averageLoss, winRate * 100m, averageWin, averageLoss, total);
         }
 
-        private void CloseActiveAnnotation(int exitBar, TradeExitType exitType, int ticksPerLot, int ticksTotal, decimal dollarProfit)
+        private void CloseActiveAnnotation(int exitBar, ExitReason exitType, int ticksPerLot, int ticksTotal, decimal dollarProfit)
         {
-            var trade = gn;
+            var trade = activeTrade;
             if (trade == null)
                 return;
 
             // Backtest and live annotations are kept in separate lists. The list searched here
             // depends on the current mode.
-            var annotations = IsBacktestMode() ? jx : jv;
+            var annotations = !IsLiveExecution() ? modelTradeAnnotations : liveTradeAnnotations;
             // The list is searched from the end, so the newest open annotation for this entry bar
             // is closed first. At most one annotation is closed per call because of the return
             // below.
@@ -119,23 +128,23 @@ namespace ATAS.Indicators
                 // dollar figure.
                 int lots = Math.Max(1, trade.ActualFilledLots > 0 ? trade.ActualFilledLots : trade.Lots);
 
-                annotation.ModelPnLUsd = modelTicks * cb * lots;
+                annotation.ModelPnLUsd = modelTicks * _pricePerTick * lots;
                 // Fill P&L exists only for live annotations. For other sources it is null, so
                 // SlippageUsd is null as well through lifted decimal arithmetic.
-                annotation.FillPnLUsd = annotation.Source == AnnotationSource.Live ? fillTicks * cb * lots : (decimal?)null;
+                annotation.FillPnLUsd = annotation.Source == AnnotationSource.Live ? fillTicks * _pricePerTick * lots : (decimal?)null;
                 annotation.SlippageUsd = annotation.FillPnLUsd - annotation.ModelPnLUsd;
-                annotation.CommissionUsd = annotation.Source == AnnotationSource.Live ? CalculateCommissionUsd(lots) : 0m;
+                annotation.CommissionUsd = annotation.Source == AnnotationSource.Live ? CalculateCommission(lots) : 0m;
                 annotation.MfeTicks = trade.MfeTicks;
                 annotation.MaeTicks = trade.MaeTicks;
                 annotation.GivebackTicks = trade.GivebackTicks;
                 // Capture is the percentage of the best excursion kept. Losses are floored to 0,
                 // so the value never goes negative. Example: 6 ticks kept of an MFE of 8 gives 75.
                 annotation.MfeCapturePct = trade.MfeTicks > 0 ? 100m * Math.Max(0, ticksPerLot) / trade.MfeTicks : 0m;
-                annotation.SumWinTicksAfter = hp;
-                annotation.SumLossTicksAfter = hq;
-                int closedTrades = hk + hl;
+                annotation.SumWinTicksAfter = totalTicksWon;
+                annotation.SumLossTicksAfter = totalTicksLost;
+                int closedTrades = wins + losses;
                 // Win rate here is a 0..1 fraction, not a percentage, unlike ComputeExpectancy.
-                annotation.WinRateAfter = closedTrades > 0 ? (decimal)hk / closedTrades : 0m;
+                annotation.WinRateAfter = closedTrades > 0 ? (decimal)wins / closedTrades : 0m;
                 return;
             }
         }
@@ -148,10 +157,10 @@ namespace ATAS.Indicators
         {
             // Windows are rebuilt from scratch, so a disabled or unparsable window simply drops
             // out.
-            db.Clear();
-            AddSessionWindow(cs, ct, cu);
-            AddSessionWindow(cv, cw, cx);
-            AddSessionWindow(cy, cz, da);
+            tradingWindows.Clear();
+            AddSessionWindow(_session1Enabled, _session1Start, _session1End);
+            AddSessionWindow(_session2Enabled, _session2Start, _session2End);
+            AddSessionWindow(_session3Enabled, _session3Start, _session3End);
         }
 
         private void AddSessionWindow(bool enabled, string start, string end)
@@ -160,21 +169,21 @@ namespace ATAS.Indicators
                 return;
 
             // If either time fails to parse, the whole window is skipped rather than half-applied.
-            if (!TryParseTimeOfDay(start, out TimeSpan startTime) || !TryParseTimeOfDay(end, out TimeSpan endTime))
+            if (!TryParseTime(start, out TimeSpan startTime) || !TryParseTime(end, out TimeSpan endTime))
                 return;
 
-            db.Add(new SessionWindow { Start = startTime, End = endTime, Enabled = true });
+            tradingWindows.Add(new SessionWindow { Start = startTime, End = endTime, Enabled = true });
         }
 
         private bool IsWithinSessionTime(DateTime time)
         {
             // With no valid windows, trading is allowed at all hours.
-            if (db.Count == 0) return true;
+            if (tradingWindows.Count == 0) return true;
 
-            DateTime marketTime = ConvertToSelectedSessionTimeZoneTime(time);
+            DateTime marketTime = ToChinaTime(time);
             TimeSpan currentTod = marketTime.TimeOfDay;
 
-            foreach (var window in db)
+            foreach (var window in tradingWindows)
             {
                 // Start before End is a same-day window with an exclusive end. Otherwise the
                 // window wraps past midnight. Example: 22:00-02:00 accepts 23:00 and 01:00. Equal
@@ -193,23 +202,26 @@ namespace ATAS.Indicators
 
         private void UpdateDailyReset(int currentBar)
         {
-            // On the first bar the reset anchor is set to bar 0, so later bars have a valid candle
-            // to compare dates against.
-            if (currentBar == 0)
+            // On the first bar (or after a state reset) the reset anchor is set to this bar, so
+            // later bars have a valid candle to compare dates against.
+            if (currentBar == 0 || _lastSessionResetBar < 0)
             {
-                jn = 0;
+                _lastSessionResetBar = currentBar;
                 return;
             }
 
-            DateTime lastResetTime = ConvertToSelectedSessionTimeZoneTime(GetCandle(jn).Time);
+            DateTime lastResetTime = ToChinaTime(GetCandle(_lastSessionResetBar).Time);
             // Daily totals reset on the first bar whose session-time-zone date is later than the
             // anchor bar's date. Dates are compared after conversion, not in raw candle time.
-            if (ConvertToSelectedSessionTimeZoneTime(GetCandle(currentBar).Time).Date > lastResetTime.Date)
+            if (ToChinaTime(GetCandle(currentBar).Time).Date > lastResetTime.Date)
             {
-                jo = 0m;
-                jp = false;
-                jq = false;
-                jn = currentBar;
+                dailyLossTotal = 0m;
+                simHalted = false;
+                _todayProfitTargetReached = false;
+                _lastSessionResetBar = currentBar;
+                // The halt ends with the day: a halted (flat) engine goes back to Idle.
+                if (engineState == EngineState.Halted)
+                    SetEngineState(EngineState.Idle, "daily reset");
             }
         }
 
@@ -233,13 +245,13 @@ namespace ATAS.Indicators
             decimal totalWindowVol = c1.Volume + c2.Volume + c3.Volume + c4.Volume + window5.Volume;
             // Returning false here rejects both directions when the five-bar window volume is at
             // or below the minimum. The check is active only when the threshold is positive.
-            if (fp && fq > 0m && totalWindowVol <= fq) return false;
+            if (_enableVolumeFilter && _minTotalVolume > 0m && totalWindowVol <= _minTotalVolume) return false;
 
             decimal totalWindowDelta = c1.Delta + c2.Delta + c3.Delta + c4.Delta + window5.Delta;
-            if (fr && totalWindowDelta < fs)
+            if (_enableDeltaLongFilter && totalWindowDelta < _deltaLongMinThreshold)
                 longOk = false;
 
-            if (ft && totalWindowDelta > fu)
+            if (_enableDeltaShortFilter && totalWindowDelta > _deltaShortMaxThreshold)
                 shortOk = false;
 
             // Exit early once both sides are blocked, which avoids the costlier z-score and
@@ -250,7 +262,7 @@ namespace ATAS.Indicators
 
             // In backtests with fast footprint retry enabled, the footprint filter is skipped
             // here.
-            if (!EffectiveEnableFastFootprintRetry || !IsBacktestMode())
+            if (!EffectiveEnableFastFootprintRetry || IsLiveExecution())
                 ApplyFootprintFilter(currentBar, c1, c2, c3, c4, window5, ref longOk, ref shortOk);
 
             return longOk || shortOk;
@@ -259,63 +271,63 @@ namespace ATAS.Indicators
         // Each band (1..3 and beyond) has its own long/short permission per side of the mean.
         private void ApplyZScoreBandFilter(int bar, ref bool longOk, ref bool shortOk)
         {
-            if (!er)
+            if (!_enableVwapFilter)
                 return;
 
             // A zero or negative deviation would make the z-score undefined, so the band filter is
             // skipped and leaves both flags unchanged.
-            decimal stdDev = kg[bar];
+            decimal stdDev = _vwapStdSeries[bar];
             if (stdDev <= 0m)
                 return;
 
-            decimal mean = jz[bar];
+            decimal mean = _vwapSeries[bar];
             decimal zScore = (GetCandle(bar).Close - mean) / stdDev;
             decimal absZScore = Math.Abs(zScore);
-            GetZScoreBandThresholds(out decimal band1, out decimal band2, out decimal band3);
-            decimal tolerance = ey;
+            GetBandMultipliers(out decimal band1, out decimal band2, out decimal band3);
+            decimal tolerance = _vwapZoneTolerance;
 
             // Each band boundary is widened by the tolerance. A z-score of exactly 0 falls in the
             // upper-side first band. Bands are tested from inner to outer, so the first match
             // wins.
             if (zScore >= 0m && absZScore <= band1 + tolerance)
             {
-                if (!ez) longOk = false;
-                if (!fa) shortOk = false;
+                if (!_vwapPlusInnerLong) longOk = false;
+                if (!_vwapPlusInnerShort) shortOk = false;
             }
             else if (zScore < 0m && absZScore <= band1 + tolerance)
             {
-                if (!fb) longOk = false;
-                if (!fc) shortOk = false;
+                if (!_vwapMinusInnerLong) longOk = false;
+                if (!_vwapMinusInnerShort) shortOk = false;
             }
             else if (zScore > 0m && absZScore <= band2 + tolerance)
             {
-                if (!fd) longOk = false;
-                if (!fe) shortOk = false;
+                if (!_vwapPlus12Long) longOk = false;
+                if (!_vwapPlus12Short) shortOk = false;
             }
             else if (zScore < 0m && absZScore <= band2 + tolerance)
             {
-                if (!ff) longOk = false;
-                if (!fg) shortOk = false;
+                if (!_vwapMinus12Long) longOk = false;
+                if (!_vwapMinus12Short) shortOk = false;
             }
             else if (zScore > 0m && absZScore <= band3 + tolerance)
             {
-                if (!fh) longOk = false;
-                if (!fi) shortOk = false;
+                if (!_vwapPlus23Long) longOk = false;
+                if (!_vwapPlus23Short) shortOk = false;
             }
             else if (zScore < 0m && absZScore <= band3 + tolerance)
             {
-                if (!fj) longOk = false;
-                if (!fk) shortOk = false;
+                if (!_vwapMinus23Long) longOk = false;
+                if (!_vwapMinus23Short) shortOk = false;
             }
             else if (zScore > 0m)
             {
-                if (!fl) longOk = false;
-                if (!fm) shortOk = false;
+                if (!_vwapPlusBeyondLong) longOk = false;
+                if (!_vwapPlusBeyondShort) shortOk = false;
             }
             else
             {
-                if (!fn) longOk = false;
-                if (!fo) shortOk = false;
+                if (!_vwapMinusBeyondLong) longOk = false;
+                if (!_vwapMinusBeyondShort) shortOk = false;
             }
         }
 
@@ -325,8 +337,9 @@ namespace ATAS.Indicators
 
         private void ResetFootprintCache()
         {
-            ec.Clear();
-            ed.Clear();
+            footprintLevelCache.Clear();
+            markers.Clear();
+            refreshedMarkerKeys.Clear();
             SetFootprintStatus("FP reset");
             RedrawChart(null);
         }
@@ -341,13 +354,13 @@ namespace ATAS.Indicators
         {
             if (string.IsNullOrWhiteSpace(status))
             {
-                eb = "";
+                footprintStatus = "";
                 return;
             }
 
             status = status.Replace("\r", " ").Replace("\n", " ");
             // The status is capped at 36 characters: 33 kept plus "...".
-            eb = status.Length > 36 ? status.Substring(0, 33) + "..." : status;
+            footprintStatus = status.Length > 36 ? status.Substring(0, 33) + "..." : status;
         }
 
         private static string Truncate(object value, int maxLength = 32)
@@ -385,7 +398,7 @@ namespace ATAS.Indicators
         private List<ParsedPriceLevel> GetEmptyLevels()
         {
             // The same shared list instance is returned every time, so callers must not modify it.
-            return ee;
+            return emptyPriceLevels;
         }
 
         private List<ParsedPriceLevel> GetPriceLevels(int bar)
@@ -398,7 +411,7 @@ namespace ATAS.Indicators
 
             // Only non-empty results are cached, so bars without footprint data are fetched again
             // on every call.
-            if (ec.TryGetValue(bar, out var cached))
+            if (footprintLevelCache.TryGetValue(bar, out var cached))
                 return cached;
 
             var levels = new List<ParsedPriceLevel>();
@@ -408,7 +421,7 @@ namespace ATAS.Indicators
                 if (candle == null)
                 {
                     SetFootprintStatus($"No candle {bar}");
-                    ec.Remove(bar);
+                    footprintLevelCache.Remove(bar);
                     return levels;
                 }
 
@@ -416,7 +429,7 @@ namespace ATAS.Indicators
                 if (priceLevels == null)
                 {
                     SetFootprintStatus($"No FP {bar}");
-                    ec.Remove(bar);
+                    footprintLevelCache.Remove(bar);
                     return levels;
                 }
 
@@ -444,8 +457,8 @@ namespace ATAS.Indicators
                 levels = levels.OrderBy(l => l.Price).ToList();
                 if (levels.Count > 0)
                 {
-                    dx = true;
-                    dz = bar;
+                    footprintDataAvailable = true;
+                    lastFootprintOkBar = bar;
                     SetFootprintStatus($"OK {bar} lvls {levels.Count}");
                 }
                 else
@@ -457,15 +470,15 @@ namespace ATAS.Indicators
             {
                 // On an exception the count of levels parsed so far decides what is cached below,
                 // so a partial list can be stored.
-                dy++;
-                ea = bar;
+                footprintParseErrorCount++;
+                lastFootprintErrorBar = bar;
                 SetFootprintStatus($"Err FP {bar}");
             }
 
             if (levels.Count > 0)
-                ec[bar] = levels;
+                footprintLevelCache[bar] = levels;
             else
-                ec.Remove(bar);
+                footprintLevelCache.Remove(bar);
 
             return levels;
         }
@@ -482,17 +495,17 @@ namespace ATAS.Indicators
             if (levels.Count < 2)
                 return false;
 
-            // Ratio is a percentage. With dk = 300, the ask must exceed 3 times the bid one level
-            // down. dl is the minimum ask volume at the level.
-            decimal ratio = dk / 100m;
+            // Ratio is a percentage. With _imbalanceRatioPct = 300, the ask must exceed 3 times the bid one level
+            // down. _minImbalanceVolume is the minimum ask volume at the level.
+            decimal ratio = _imbalanceRatioPct / 100m;
             int stack = 0;
             for (int i = 0; i < levels.Count - 1; i++)
             {
                 var lower = levels[i];
                 var upper = levels[i + 1];
                 // The stack counts consecutive qualifying level pairs. Any break resets it, and
-                // only the longest run is compared against dm.
-                if (upper.Ask >= dl && lower.Bid > 0m && upper.Ask > lower.Bid * ratio)
+                // only the longest run is compared against _stackedImbalanceLevels.
+                if (upper.Ask >= _minImbalanceVolume && lower.Bid > 0m && upper.Ask > lower.Bid * ratio)
                 {
                     stack++;
                     maxStack = Math.Max(maxStack, stack);
@@ -502,7 +515,7 @@ namespace ATAS.Indicators
                     stack = 0;
                 }
             }
-            return maxStack >= dm;
+            return maxStack >= _stackedImbalanceLevels;
         }
 
         // Diagonal sell imbalance: bid at the lower level against ask at the level above.
@@ -513,7 +526,7 @@ namespace ATAS.Indicators
             if (levels.Count < 2)
                 return false;
 
-            decimal ratio = dk / 100m;
+            decimal ratio = _imbalanceRatioPct / 100m;
             int stack = 0;
             for (int i = 0; i < levels.Count - 1; i++)
             {
@@ -521,7 +534,7 @@ namespace ATAS.Indicators
                 var upper = levels[i + 1];
                 // This mirrors the bullish scan. Here the lower bid must exceed the upper ask
                 // times the ratio.
-                if (lower.Bid >= dl && upper.Ask > 0m && lower.Bid > upper.Ask * ratio)
+                if (lower.Bid >= _minImbalanceVolume && upper.Ask > 0m && lower.Bid > upper.Ask * ratio)
                 {
                     stack++;
                     maxStack = Math.Max(maxStack, stack);
@@ -531,7 +544,7 @@ namespace ATAS.Indicators
                     stack = 0;
                 }
             }
-            return maxStack >= dm;
+            return maxStack >= _stackedImbalanceLevels;
         }
 
         private bool HasLowAbsorption(int bar)
@@ -554,9 +567,9 @@ namespace ATAS.Indicators
             if (tickSize <= 0m)
                 return false;
 
-            // The zone is the bottom dq percent of the range. Example: low 100, high 110, dq 20
+            // The zone is the bottom _absorptionEdgePct percent of the range. Example: low 100, high 110, _absorptionEdgePct 20
             // gives levels at or below 102.
-            decimal zoneLimit = candle.Low + range * (dq / 100m);
+            decimal zoneLimit = candle.Low + range * (_absorptionEdgePct / 100m);
             decimal zoneBid = 0m;
             decimal zoneAsk = 0m;
             decimal zoneVolume = 0m;
@@ -574,13 +587,13 @@ namespace ATAS.Indicators
             // A POC within half a tick of the low stands in for the volume, dominance and delta
             // tests on its own. The close-position test still applies.
             bool pocAtExtreme = poc != null && Math.Abs(poc.Price - candle.Low) <= tickSize / 2m;
-            bool volumeOk = zoneVolume >= dr || pocAtExtreme;
+            bool volumeOk = zoneVolume >= _minAbsorptionVolume || pocAtExtreme;
             bool sideDominant = zoneBid > zoneAsk || pocAtExtreme;
-            // The close must sit at least ds percent up the range.
-            bool closeOk = (candle.Close - candle.Low) / range >= ds / 100m;
-            // With the delta check enabled, negative candle delta passes only if zone bids are at
+            // The close must sit at least _absorptionCloseRejectPct percent up the range.
+            bool closeOk = (candle.Close - candle.Low) / range >= _absorptionCloseRejectPct / 100m;
+            // With the delta check enabled, positive candle delta passes only if zone bids are at
             // least 1.5 times zone asks.
-            bool deltaOk = !dt || candle.Delta <= 0m || zoneBid >= zoneAsk * 1.5m || pocAtExtreme;
+            bool deltaOk = !_useDeltaConfirmForAbsorption || candle.Delta <= 0m || zoneBid >= zoneAsk * 1.5m || pocAtExtreme;
             return volumeOk && sideDominant && closeOk && deltaOk;
         }
 
@@ -602,7 +615,7 @@ namespace ATAS.Indicators
             if (tickSize <= 0m)
                 return false;
 
-            decimal zoneLimit = candle.High - range * (dq / 100m);
+            decimal zoneLimit = candle.High - range * (_absorptionEdgePct / 100m);
             decimal zoneBid = 0m;
             decimal zoneAsk = 0m;
             decimal zoneVolume = 0m;
@@ -618,12 +631,12 @@ namespace ATAS.Indicators
 
             var poc = levels.OrderByDescending(l => l.Bid + l.Ask).FirstOrDefault();
             bool pocAtExtreme = poc != null && Math.Abs(poc.Price - candle.High) <= tickSize / 2m;
-            bool volumeOk = zoneVolume >= dr || pocAtExtreme;
+            bool volumeOk = zoneVolume >= _minAbsorptionVolume || pocAtExtreme;
             bool sideDominant = zoneAsk > zoneBid || pocAtExtreme;
-            // This mirrors the low case. The close must be in the bottom (100 - ds) percent of the
+            // This mirrors the low case. The close must be in the bottom (100 - _absorptionCloseRejectPct) percent of the
             // range, which means near the high end it is rejected.
-            bool closeOk = (candle.Close - candle.Low) / range <= 1m - ds / 100m;
-            bool deltaOk = !dt || candle.Delta >= 0m || zoneAsk >= zoneBid * 1.5m || pocAtExtreme;
+            bool closeOk = (candle.Close - candle.Low) / range <= 1m - _absorptionCloseRejectPct / 100m;
+            bool deltaOk = !_useDeltaConfirmForAbsorption || candle.Delta >= 0m || zoneAsk >= zoneBid * 1.5m || pocAtExtreme;
             return volumeOk && sideDominant && closeOk && deltaOk;
         }
 
@@ -699,7 +712,7 @@ namespace ATAS.Indicators
             ref bool longOk,
             ref bool shortOk)
         {
-            if (dj == FootprintFilterMode.Off)
+            if (_footprintFilterMode == FootprintFilterMode.Off)
                 return;
 
             int bar1 = currentBar - 4;
@@ -720,9 +733,9 @@ namespace ATAS.Indicators
             if (!hasClusterData)
             {
                 LogDebug($"FOOTPRINT_BYPASS | no cluster data in C1-C5 | bar={currentBar}");
-                // With no footprint data in the window, both sides are blocked unless dv allows
+                // With no footprint data in the window, both sides are blocked unless _footprintFailOpen allows
                 // entries to pass.
-                if (!dv)
+                if (!_footprintFailOpen)
                 {
                     longOk = false;
                     shortOk = false;
@@ -734,12 +747,10 @@ namespace ATAS.Indicators
             bool highAbsorption = FindHighAbsorption(bar1, bar2, bar3, bar4, bar5, out _);
             bool bullishImbalance = FindBullishImbalance(bar1, bar2, bar3, bar4, bar5, out _, out _);
             bool bearishImbalance = FindBearishImbalance(bar1, bar2, bar3, bar4, bar5, out _, out _);
-            bool positiveDelta = c5.Delta > 0m;
-            bool negativeDelta = c5.Delta < 0m;
 
             bool longPass = true;
             bool shortPass = true;
-            switch (dj)
+            switch (_footprintFilterMode)
             {
                 case FootprintFilterMode.ImbalanceOnly:
                     longPass = bullishImbalance;
@@ -750,9 +761,8 @@ namespace ATAS.Indicators
                     shortPass = highAbsorption;
                     break;
                 case FootprintFilterMode.ImbalanceOrAbsorption:
-                    // In the Or mode, the signal bar's delta sign alone is enough to pass.
-                    longPass = bullishImbalance || lowAbsorption || positiveDelta;
-                    shortPass = bearishImbalance || highAbsorption || negativeDelta;
+                    longPass = bullishImbalance || lowAbsorption;
+                    shortPass = bearishImbalance || highAbsorption;
                     break;
                 case FootprintFilterMode.ImbalanceAndAbsorption:
                     longPass = bullishImbalance && lowAbsorption;
@@ -773,21 +783,21 @@ namespace ATAS.Indicators
         private bool IsWithinMarkerLookback(int bar)
         {
             // A lookback of zero or less means unlimited.
-            return dw <= 0 || bar >= CurrentBar - dw;
+            return _footprintMarkerLookbackBars <= 0 || bar >= CurrentBar - _footprintMarkerLookbackBars;
         }
 
         private void PruneOldMarkers()
         {
-            if (dw <= 0)
+            if (_footprintMarkerLookbackBars <= 0)
                 return;
 
-            int cutoff = CurrentBar - dw;
-            ed.RemoveAll(marker => marker.Bar < cutoff);
+            int cutoff = CurrentBar - _footprintMarkerLookbackBars;
+            markers.RemoveAll(marker => marker.Bar < cutoff);
         }
 
         private void RefreshRecentMarkers(int bar)
         {
-            if (!IsLicenseActive || !du || !IsValidBar(bar))
+            if (!IsLicenseActive || !_showFootprintMarkers || !IsValidBar(bar))
                 return;
 
             // The cache is cleared and markers rebuilt for the last 40 bars, so footprint data
@@ -796,7 +806,7 @@ namespace ATAS.Indicators
             {
                 if (IsValidBar(i) && IsWithinMarkerLookback(i))
                 {
-                    ec.Remove(i);
+                    footprintLevelCache.Remove(i);
                     BuildMarkersForBar(i);
                 }
             }
@@ -804,12 +814,12 @@ namespace ATAS.Indicators
 
         private void BuildMarkersForBar(int bar)
         {
-            if (!IsLicenseActive || !du || !IsValidBar(bar))
+            if (!IsLicenseActive || !_showFootprintMarkers || !IsValidBar(bar))
                 return;
 
             // Old markers for the bar are removed before the lookback check, so bars that fall out
             // of range lose their markers.
-            ed.RemoveAll(marker => marker.Bar == bar);
+            markers.RemoveAll(marker => marker.Bar == bar);
             if (!IsWithinMarkerLookback(bar))
                 return;
 
@@ -826,13 +836,13 @@ namespace ATAS.Indicators
             Color lowAbsorptionColor = Color.FromArgb(230, 255, 193, 7);
 
             if (bullishImbalance)
-                ed.Add(new FootprintMarker { Bar = bar, Text = $"BIx{bullishCount}", Color = bullishColor, Top = false });
+                markers.Add(new FootprintMarker { Bar = bar, Text = $"BIx{bullishCount}", Color = bullishColor, Top = false });
             if (bearishImbalance)
-                ed.Add(new FootprintMarker { Bar = bar, Text = $"SIx{bearishCount}", Color = bearishColor, Top = true });
+                markers.Add(new FootprintMarker { Bar = bar, Text = $"SIx{bearishCount}", Color = bearishColor, Top = true });
             if (lowAbsorption)
-                ed.Add(new FootprintMarker { Bar = bar, Text = "ABS-L", Color = lowAbsorptionColor, Top = false });
+                markers.Add(new FootprintMarker { Bar = bar, Text = "ABS-L", Color = lowAbsorptionColor, Top = false });
             if (highAbsorption)
-                ed.Add(new FootprintMarker { Bar = bar, Text = "ABS-H", Color = highAbsorptionColor, Top = true });
+                markers.Add(new FootprintMarker { Bar = bar, Text = "ABS-H", Color = highAbsorptionColor, Top = true });
         }
 
         private static string BuildMarkerRefreshKey(int bar, TradeDirection direction)
@@ -845,7 +855,7 @@ namespace ATAS.Indicators
             for (int i = bar - 4; i <= bar; i++)
             {
                 if (i >= 0)
-                    ec.Remove(i);
+                    footprintLevelCache.Remove(i);
             }
         }
 
@@ -925,7 +935,7 @@ namespace ATAS.Indicators
 
             longPass = true;
             shortPass = true;
-            switch (dj)
+            switch (_footprintFilterMode)
             {
                 case FootprintFilterMode.ImbalanceOnly:
                     longPass = bullishImbalance;
@@ -936,8 +946,8 @@ namespace ATAS.Indicators
                     shortPass = highAbsorption;
                     break;
                 case FootprintFilterMode.ImbalanceOrAbsorption:
-                    longPass = bullishImbalance || lowAbsorption || positiveDelta;
-                    shortPass = bearishImbalance || highAbsorption || negativeDelta;
+                    longPass = bullishImbalance || lowAbsorption;
+                    shortPass = bearishImbalance || highAbsorption;
                     break;
                 case FootprintFilterMode.ImbalanceAndAbsorption:
                     longPass = bullishImbalance && lowAbsorption;
@@ -951,18 +961,12 @@ namespace ATAS.Indicators
             var result = new FootprintCheckResult { BarIndex = bar, Direction = direction };
 
             // These early results do not carry the bar or direction from the result built above.
-            if (dj == FootprintFilterMode.Off)
+            if (_footprintFilterMode == FootprintFilterMode.Off)
                 return new FootprintCheckResult { Status = FootprintCheckStatus.Pass, Reason = "FilterOff" };
 
             int firstBar = bar - 4;
             if (!IsValidBar(firstBar) || !IsValidBar(bar))
                 return new FootprintCheckResult { Status = FootprintCheckStatus.DataNotReady, Reason = "InvalidBars" };
-
-            for (int i = firstBar; i <= bar; i++)
-            {
-                if (!ValidateFootprintData(i, out string reason))
-                    return new FootprintCheckResult { Status = FootprintCheckStatus.DataNotReady, Reason = $"Bar{i}:{reason}" };
-            }
 
             bool hasClusterData = false;
             for (int i = firstBar; i <= bar; i++)
@@ -976,13 +980,19 @@ namespace ATAS.Indicators
 
             if (!hasClusterData)
             {
-                // ek turns missing data into not-ready, for a later retry. This takes priority
-                // over passing through with dv.
-                if (ek)
+                // _treatEmptyClusterAsDataNotReady turns missing data into not-ready, for a later retry. This takes priority
+                // over passing through with _footprintFailOpen.
+                if (_treatEmptyClusterAsDataNotReady)
                     return new FootprintCheckResult { Status = FootprintCheckStatus.DataNotReady, Reason = "NoClusterData" };
-                if (dv)
+                if (_footprintFailOpen)
                     return new FootprintCheckResult { Status = FootprintCheckStatus.Pass, Reason = "FailOpen" };
                 return new FootprintCheckResult { Status = FootprintCheckStatus.Fail, Reason = "NoClusterData" };
+            }
+
+            for (int i = firstBar; i <= bar; i++)
+            {
+                if (!ValidateFootprintData(i, out string reason))
+                    return new FootprintCheckResult { Status = FootprintCheckStatus.DataNotReady, Reason = $"Bar{i}:{reason}" };
             }
 
             EvaluateFootprintComponents(bar, signalCandle,
@@ -1007,13 +1017,13 @@ namespace ATAS.Indicators
 
         private void RefreshMarkersForSignal(int bar, TradeDirection direction, bool force)
         {
-            if (!IsLicenseActive || !du)
+            if (!IsLicenseActive || !_showFootprintMarkers)
                 return;
 
             string key = BuildMarkerRefreshKey(bar, direction);
             // Markers are refreshed once per bar and direction unless forced, and the key set is
             // never cleared here.
-            if (eq.Contains(key) && !force)
+            if (refreshedMarkerKeys.Contains(key) && !force)
                 return;
 
             // The cache is cleared for the five-bar window so the rebuilt markers read fresh
@@ -1026,7 +1036,7 @@ namespace ATAS.Indicators
                     BuildMarkersForBar(i);
             }
 
-            eq.Add(key);
+            refreshedMarkerKeys.Add(key);
         }
 
         #endregion

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using OFT.Rendering.Context;
@@ -8,19 +9,29 @@ namespace ATAS.Indicators
 {
     public partial class ZenrilioReverse
     {
-        private void EvaluateFootprintSignal(int bar, Direction direction, decimal entryPrice, decimal stopLoss, decimal takeProfit, IndicatorCandle candle, decimal arrowOffset)
+        // Delayed entries are refused until this time (UTC); MinValue means no lock.
+        private DateTime entryLockUntilUtc = DateTime.MinValue;
+        // Kelly state: wins in the rolling window, the Kelly fraction f* and the last lot count.
+        private int kellyWindowWins;
+        private decimal kellyFraction;
+        private int kellyLots;
+        // VWAP band samples by bar, and the session segment they belong to.
+        private readonly Dictionary<int, BandSample> vwapSamples = new Dictionary<int, BandSample>();
+        private int vwapSegmentId = -1;
+
+        private void EvaluateFootprintSignal(int bar, TradeDirection direction, decimal entryPrice, decimal stopLoss, decimal takeProfit, IndicatorCandle candle, decimal arrowOffset)
         {
             if (!IsLicenseActive)
                 return;
 
-            // ep holds every signal id already resolved, whether accepted, failed or expired, so
+            // _queuedPredictiveSetupIds holds every signal id already resolved, whether accepted, failed or expired, so
             // each bar and direction is decided only once.
-            string signalId = ks(bar, direction);
+            string signalId = BuildMarkerRefreshKey(bar, direction);
 
-            if (ep.Contains(signalId))
+            if (_queuedPredictiveSetupIds.Contains(signalId))
                 return;
 
-            FootprintCheckResult check = kt(bar, direction, candle);
+            FootprintCheckResult check = CheckFootprint(bar, direction, candle);
 
             if (check.Status == FootprintCheckStatus.Pass)
             {
@@ -30,70 +41,70 @@ namespace ATAS.Indicators
 
             if (check.Status == FootprintCheckStatus.Fail)
             {
-                ep.Add(signalId);
+                _queuedPredictiveSetupIds.Add(signalId);
                 return;
             }
 
-            // When data is not ready and dv is set, the signal is accepted without a footprint
+            // When data is not ready and _footprintFailOpen is set, the signal is accepted without a footprint
             // confirmation; otherwise it is marked resolved without entering.
             if (check.Status == FootprintCheckStatus.DataNotReady)
             {
-                if (dv)
+                if (_footprintFailOpen)
                 {
                     AcceptFootprintSignal(bar, direction, entryPrice, stopLoss, takeProfit, arrowOffset, check, signalId);
                     return;
                 }
 
-                ep.Add(signalId);
+                _queuedPredictiveSetupIds.Add(signalId);
             }
         }
 
-        private void AcceptFootprintSignal(int bar, Direction direction, decimal entryPrice, decimal stopLoss, decimal takeProfit, decimal arrowOffset, FootprintCheckResult check, string signalId)
+        private void AcceptFootprintSignal(int bar, TradeDirection direction, decimal entryPrice, decimal stopLoss, decimal takeProfit, decimal arrowOffset, FootprintCheckResult check, string signalId)
         {
             // Checked again here because the retry path calls this method directly, without going
             // through EvaluateFootprintSignal.
-            if (!IsLicenseActive || ep.Contains(signalId))
+            if (!IsLicenseActive || _queuedPredictiveSetupIds.Contains(signalId))
                 return;
 
             // The id is recorded before any order work, so a re-entrant or repeated call returns
             // early.
-            ep.Add(signalId);
+            _queuedPredictiveSetupIds.Add(signalId);
 
-            if (direction == Direction.Buy)
-                ((BaseDataSeries<decimal>)kj)[bar] = GetCandle(bar).Low - arrowOffset;
+            if (direction == TradeDirection.Long)
+                ((BaseDataSeries<decimal>)longSignalSeries)[bar] = GetCandle(bar).Low - arrowOffset;
             else
-                ((BaseDataSeries<decimal>)kk)[bar] = GetCandle(bar).High + arrowOffset;
+                ((BaseDataSeries<decimal>)shortSignalSeries)[bar] = GetCandle(bar).High + arrowOffset;
 
-            if (!ku(bar))
+            if (!HasMinimumBarsBetweenTrades(bar))
                 return;
 
-            IndicatorCandle candle = lo(bar);
+            IndicatorCandle candle = TryGetCandle(bar);
 
             if (candle != null)
             {
                 // Prices are recomputed from the candle: entry first, then take-profit from the
                 // adjusted entry and stop, so that order must be kept.
-                entryPrice = kr(direction, entryPrice, candle);
-                stopLoss = ku(stopLoss);
-                takeProfit = ku(kr(direction, entryPrice, stopLoss));
+                entryPrice = AdjustBuyStopPriceToTickSize(direction, entryPrice, candle);
+                stopLoss = RoundToTick(stopLoss);
+                takeProfit = RoundToTick(CalculatePredictedTakeProfitPrice(direction, entryPrice, stopLoss));
             }
 
-            gt = bar;
+            _lastProcessedSetupBar = bar;
 
-            kr(bar, direction, entryPrice, stopLoss, takeProfit, null);
-            kr(bar, direction, false);
+            OpenVirtualTrade(bar, direction, entryPrice, stopLoss, takeProfit, null);
+            RefreshMarkersForSignal(bar, direction, false);
         }
 
-        private void QueuePendingSignal(int bar, Direction direction, decimal entryPrice, decimal stopLoss, decimal takeProfit, decimal arrowOffset, string reason)
+        private void QueuePendingSignal(int bar, TradeDirection direction, decimal entryPrice, decimal stopLoss, decimal takeProfit, decimal arrowOffset, string reason)
         {
-            string signalId = ks(bar, direction);
+            string signalId = BuildMarkerRefreshKey(bar, direction);
 
             // Duplicates are rejected both for resolved ids and for ids already waiting in the
             // queue.
-            if (ep.Contains(signalId) || eo.Any(pending => pending.Id == signalId))
+            if (_queuedPredictiveSetupIds.Contains(signalId) || _orderRetryState.Any(pending => pending.Id == signalId))
                 return;
 
-            eo.Add(new PendingSignal
+            _orderRetryState.Add(new PendingSignal
             {
                 Id = signalId,
                 SignalBar = bar,
@@ -119,10 +130,10 @@ namespace ATAS.Indicators
         {
             try
             {
-                if (ln(CurrentBar))
+                if (IsValidBar(CurrentBar))
                     return GetCandle(CurrentBar).Close;
 
-                if (CurrentBar > 0 && ln(CurrentBar - 1))
+                if (CurrentBar > 0 && IsValidBar(CurrentBar - 1))
                     return GetCandle(CurrentBar - 1).Close;
             }
             catch
@@ -140,43 +151,43 @@ namespace ATAS.Indicators
         {
             reason = "";
 
-            if (gn != null || gs)
+            if (activeTrade != null || waitLiveFillConfirm)
             {
                 reason = "PositionOpen";
                 return false;
             }
 
-            if (jp)
+            if (simHalted)
             {
                 reason = "DailyLimit";
                 return false;
             }
 
-            if (kw() && lm())
+            if (IsLiveExecution() && CurrentPosition != 0)
             {
                 reason = "BrokerPosition";
                 return false;
             }
 
-            if (gu != Runtime.Ready)
+            if (engineState != EngineState.Idle)
             {
-                reason = $"Runtime={gu}";
+                reason = $"Runtime={engineState}";
                 return false;
             }
 
-            if (DateTime.UtcNow < gw)
+            if (DateTime.UtcNow < entryLockUntilUtc)
             {
                 reason = "EntryLock";
                 return false;
             }
 
-            if (he.Contains(signal.SignalBar))
+            if (processedSignalBars.Contains(signal.SignalBar))
             {
                 reason = "AlreadySubmitted";
                 return false;
             }
 
-            decimal tickSize = mb();
+            decimal tickSize = GetTickSize();
 
             if (tickSize > 0m && EffectiveMaxDelayedEntryDeviationTicks > 0)
             {
@@ -201,45 +212,45 @@ namespace ATAS.Indicators
 
         private void SubmitDelayedEntry(PendingSignal signal, FootprintCheckResult check)
         {
-            if (!IsLicenseActive || ep.Contains(signal.Id))
+            if (!IsLicenseActive || _queuedPredictiveSetupIds.Contains(signal.Id))
                 return;
 
-            IndicatorCandle candle = lo(signal.SignalBar);
+            IndicatorCandle candle = TryGetCandle(signal.SignalBar);
 
             if (candle == null)
                 return;
 
-            if (signal.Direction == Direction.Buy)
-                ((BaseDataSeries<decimal>)kj)[signal.SignalBar] = candle.Low - signal.ArrowOffset;
+            if (signal.Direction == TradeDirection.Long)
+                ((BaseDataSeries<decimal>)longSignalSeries)[signal.SignalBar] = candle.Low - signal.ArrowOffset;
             else
-                ((BaseDataSeries<decimal>)kk)[signal.SignalBar] = candle.High + signal.ArrowOffset;
+                ((BaseDataSeries<decimal>)shortSignalSeries)[signal.SignalBar] = candle.High + signal.ArrowOffset;
 
-            gt = signal.SignalBar;
+            _lastProcessedSetupBar = signal.SignalBar;
 
-            kr(signal.SignalBar, signal.Direction, signal.PlannedEntryPrice, signal.StopLossPrice, signal.TakeProfitPrice, null);
+            OpenVirtualTrade(signal.SignalBar, signal.Direction, signal.PlannedEntryPrice, signal.StopLossPrice, signal.TakeProfitPrice, null);
             // Here the id is added after the order, unlike AcceptFootprintSignal, so the guard at
             // the top is the only duplicate check before submission.
-            ep.Add(signal.Id);
+            _queuedPredictiveSetupIds.Add(signal.Id);
         }
 
         private void ProcessFootprintRetries()
         {
-            if (!IsLicenseActive || !EffectiveEnableFastFootprintRetry || eo.Count == 0)
+            if (!IsLicenseActive || !EffectiveEnableFastFootprintRetry || _orderRetryState.Count == 0)
                 return;
 
             DateTime now = DateTime.UtcNow;
 
             // The loop runs backwards so RemoveAt(index) does not shift entries that are still to
             // be visited.
-            for (int index = eo.Count - 1; index >= 0; index--)
+            for (int index = _orderRetryState.Count - 1; index >= 0; index--)
             {
-                PendingSignal pending = eo[index];
+                PendingSignal pending = _orderRetryState[index];
 
-                // Throttles each pending signal to one check per eg milliseconds;
+                // Throttles each pending signal to one check per _footprintRetryIntervalMs milliseconds;
                 // DateTime.MinValue marks a signal that has never been retried, so its first pass
                 // is immediate.
                 if (pending.LastRetryTime != DateTime.MinValue &&
-                    (now - pending.LastRetryTime).TotalMilliseconds < eg)
+                    (now - pending.LastRetryTime).TotalMilliseconds < _footprintRetryIntervalMs)
                 {
                     continue;
                 }
@@ -251,9 +262,9 @@ namespace ATAS.Indicators
                 // delay.
                 int barsSinceCreated = Math.Max(0, CurrentBar - pending.CreatedAtBar);
 
-                lv(pending.SignalBar);
+                InvalidateFootprintWindow(pending.SignalBar);
 
-                IndicatorCandle candle = lo(pending.SignalBar);
+                IndicatorCandle candle = TryGetCandle(pending.SignalBar);
 
                 // A missing candle counts as a retry, and the signal is dropped only after the
                 // retry budget is spent.
@@ -261,14 +272,14 @@ namespace ATAS.Indicators
                 {
                     if (pending.RetryCount >= EffectiveMaxFootprintRetryCount)
                     {
-                        ep.Add(pending.Id);
-                        eo.RemoveAt(index);
+                        _queuedPredictiveSetupIds.Add(pending.Id);
+                        _orderRetryState.RemoveAt(index);
                     }
 
                     continue;
                 }
 
-                FootprintCheckResult check = kt(pending.SignalBar, pending.Direction, candle);
+                FootprintCheckResult check = CheckFootprint(pending.SignalBar, pending.Direction, candle);
 
                 // On Pass the signal leaves the queue whether or not an entry was made, so one
                 // confirmed signal never triggers a second entry.
@@ -276,9 +287,9 @@ namespace ATAS.Indicators
                 {
                     pending.FootprintConfirmed = true;
 
-                    if (el && !pending.MarkerDrawn)
+                    if (_drawDelayedFootprintMarkers && !pending.MarkerDrawn)
                     {
-                        kr(pending.SignalBar, pending.Direction, true);
+                        RefreshMarkersForSignal(pending.SignalBar, pending.Direction, true);
                         pending.MarkerDrawn = true;
                     }
 
@@ -300,9 +311,9 @@ namespace ATAS.Indicators
 
                     if (canEnter)
                     {
-                        // When kw() is true the order goes through SubmitDelayedEntry at the
+                        // When IsLiveExecution() is true the order goes through SubmitDelayedEntry at the
                         // planned prices; otherwise AcceptFootprintSignal runs its normal flow.
-                        if (kw())
+                        if (IsLiveExecution())
                         {
                             SubmitDelayedEntry(pending, check);
                         }
@@ -312,34 +323,34 @@ namespace ATAS.Indicators
                         }
                     }
 
-                    // Marking the id in ep after submission also blocks QueuePendingSignal and
+                    // Marking the id in _queuedPredictiveSetupIds after submission also blocks QueuePendingSignal and
                     // EvaluateFootprintSignal from handling this bar and direction again.
-                    ep.Add(pending.Id);
-                    eo.RemoveAt(index);
+                    _queuedPredictiveSetupIds.Add(pending.Id);
+                    _orderRetryState.RemoveAt(index);
                     continue;
                 }
 
                 if (check.Status == FootprintCheckStatus.Fail)
                 {
-                    ep.Add(pending.Id);
-                    eo.RemoveAt(index);
+                    _queuedPredictiveSetupIds.Add(pending.Id);
+                    _orderRetryState.RemoveAt(index);
                     continue;
                 }
 
                 if (pending.RetryCount >= EffectiveMaxFootprintRetryCount)
                 {
-                    ep.Add(pending.Id);
-                    eo.RemoveAt(index);
+                    _queuedPredictiveSetupIds.Add(pending.Id);
+                    _orderRetryState.RemoveAt(index);
                 }
             }
         }
 
         private int GetOrderQuantity(int stopTicks, int martingaleStopTicks)
         {
-            // Base size is at least 1 even when bx is zero or negative.
-            int baseQuantity = Math.Max(1, bx);
+            // Base size is at least 1 even when _lotSize is zero or negative.
+            int baseQuantity = Math.Max(1, _lotSize);
 
-            return dc switch
+            return _sizingMode switch
             {
                 SizingMode.Martingale => GetMartingaleQuantity(martingaleStopTicks, baseQuantity),
                 SizingMode.Kelly => GetKellyQuantity(stopTicks),
@@ -349,108 +360,108 @@ namespace ATAS.Indicators
 
         private int GetKellyQuantity(int stopTicks)
         {
-            // Equity is cq plus hr only when cq is positive; otherwise sizing cannot use equity
+            // Equity is _initialCapital plus floatingPnL only when _initialCapital is positive; otherwise sizing cannot use equity
             // and falls back.
-            decimal equity = cq > 0m ? cq + hr : 0m;
+            decimal equity = _initialCapital > 0m ? _initialCapital + floatingPnL : 0m;
 
-            if (equity <= 0m || stopTicks <= 0 || cb <= 0m)
+            if (equity <= 0m || stopTicks <= 0 || _pricePerTick <= 0m)
             {
-                jm = Math.Max(1, bx);
-                return dh ? 0 : jm;
+                kellyLots = Math.Max(1, _lotSize);
+                return _kellyCanSkipTrade ? 0 : kellyLots;
             }
 
-            // A full window with no positive edge zeroes jm and either blocks the entry (dh) or
+            // A full window with no positive edge zeroes kellyLots and either blocks the entry (_kellyCanSkipTrade) or
             // trades the base size.
-            if (jj.Count >= dd && jl <= 0m)
+            if (recentTradeOutcomes.Count >= _kellyLookbackTrades && kellyFraction <= 0m)
             {
-                jm = 0;
-                return dh ? 0 : Math.Max(1, bx);
+                kellyLots = 0;
+                return _kellyCanSkipTrade ? 0 : Math.Max(1, _lotSize);
             }
 
-            // Risk per contract is stop distance in ticks times cb. Example: 20 ticks at 12.5 is
+            // Risk per contract is stop distance in ticks times _pricePerTick. Example: 20 ticks at 12.5 is
             // 250 per contract; equity 10000 with a 2% cap allows 200, and Floor gives 0, lifted
             // to the minimum of 1.
-            decimal riskPerContract = stopTicks * cb;
-            decimal kellyRisk = equity * Math.Max(0m, jl);
-            decimal maxRisk = equity * (de / 100m);
-            decimal allowedRisk = jl > 0m ? Math.Min(kellyRisk, maxRisk) : maxRisk;
+            decimal riskPerContract = stopTicks * _pricePerTick;
+            decimal kellyRisk = equity * Math.Max(0m, kellyFraction);
+            decimal maxRisk = equity * (_kellyMaxRiskPct / 100m);
+            decimal allowedRisk = kellyFraction > 0m ? Math.Min(kellyRisk, maxRisk) : maxRisk;
             int quantity = Math.Max(1, (int)Math.Floor(allowedRisk / riskPerContract));
 
-            jm = quantity;
+            kellyLots = quantity;
 
             return quantity;
         }
 
         private int GetMartingaleQuantity(int stopTicks, int baseQuantity)
         {
-            if (iq <= 0m || stopTicks <= 0)
+            if (martingaleLossPool <= 0m || stopTicks <= 0)
                 return baseQuantity;
 
-            // Once iq exceeds the cap dg, trading is halted and the daily-limit flag jp is set, so
+            // Once martingaleLossPool exceeds the cap _maxMartingaleDebtUsd, trading is halted and the daily-limit flag simHalted is set, so
             // CanSubmitDelayedEntry rejects later entries as well.
-            if (dg > 0m && iq > dg)
+            if (_maxMartingaleDebtUsd > 0m && martingaleLossPool > _maxMartingaleDebtUsd)
             {
-                jp = true;
-                kr(Runtime.Halted, "martingale debt cap");
-                kx("HALTED_ENTERED | Martingale debt cap");
-                kw("⚠️ Martingale debt cap reached. Trading halted.");
+                simHalted = true;
+                SetEngineState(EngineState.Halted, "martingale debt cap");
+                LogStr("HALTED_ENTERED | Martingale debt cap");
+                ShowAlert("⚠️ Martingale debt cap reached. Trading halted.");
                 return 0;
             }
 
-            decimal riskPerContract = stopTicks * cb;
+            decimal riskPerContract = stopTicks * _pricePerTick;
 
             if (riskPerContract <= 0m)
                 return baseQuantity;
 
-            // Size is enough contracts to cover iq in one stop, never below the base size and
-            // capped at df. Example: iq 600, 250 per contract gives Ceiling 2.4 = 3.
-            return Math.Min(Math.Max(baseQuantity, (int)Math.Ceiling(iq / riskPerContract)), df);
+            // Size is enough contracts to cover martingaleLossPool in one stop, never below the base size and
+            // capped at _maxMartingaleLots. Example: martingaleLossPool 600, 250 per contract gives Ceiling 2.4 = 3.
+            return Math.Min(Math.Max(baseQuantity, (int)Math.Ceiling(martingaleLossPool / riskPerContract)), _maxMartingaleLots);
         }
 
         private void UpdateKellyFraction()
         {
-            // Below dd recorded trades the fraction stays 0, so Kelly sizing falls back to the
-            // percentage cap in de.
-            if (jj.Count < dd)
+            // Below _kellyLookbackTrades recorded trades the fraction stays 0, so Kelly sizing falls back to the
+            // percentage cap in _kellyMaxRiskPct.
+            if (recentTradeOutcomes.Count < _kellyLookbackTrades)
             {
-                jl = 0m;
+                kellyFraction = 0m;
                 return;
             }
 
-            decimal winRate = (decimal)jk / jj.Count;
+            decimal winRate = (decimal)kellyWindowWins / recentTradeOutcomes.Count;
 
             // A non-positive payoff ratio would divide by zero or flip the sign, so it is treated
             // as 1.
-            decimal payoff = at <= 0.0m
+            decimal payoff = _riskRewardRatio <= 0.0m
                 ? 1m
-                : at;
+                : _riskRewardRatio;
 
             // Kelly fraction f = (b*p - (1-p)) / b. Example: win rate 0.6 with payoff 1.5 gives
             // (0.9 - 0.4) / 1.5 ≈ 0.333; a negative result means no edge.
-            jl = (payoff * winRate - (1m - winRate)) / payoff;
+            kellyFraction = (payoff * winRate - (1m - winRate)) / payoff;
         }
 
         /// <summary>
-        /// Keeps a rolling window of at most dd results: once full, the oldest is dequeued first
-        /// and jk drops only if that oldest result was a win, so jk always equals the number of
+        /// Keeps a rolling window of at most _kellyLookbackTrades results: once full, the oldest is dequeued first
+        /// and kellyWindowWins drops only if that oldest result was a win, so kellyWindowWins always equals the number of
         /// wins in the window.
         /// </summary>
         private void RecordTradeResult(bool isWin)
         {
-            if (jj.Count >= dd && jj.Dequeue())
-                jk--;
+            if (recentTradeOutcomes.Count >= _kellyLookbackTrades && recentTradeOutcomes.Dequeue())
+                kellyWindowWins--;
 
-            jj.Enqueue(isWin);
+            recentTradeOutcomes.Enqueue(isWin);
 
             if (isWin)
-                jk++;
+                kellyWindowWins++;
 
             UpdateKellyFraction();
         }
 
         private void UpdateDeviationBands(int bar)
         {
-            if (!er && !es)
+            if (!_enableVwapFilter && !_showVwap)
             {
                 ClearBands(bar);
                 return;
@@ -460,15 +471,15 @@ namespace ATAS.Indicators
 
             // Sessions default to 21:30–04:00 when the setting cannot be parsed; this range
             // crosses midnight.
-            DateTime candleTime = ks(candle.Time);
+            DateTime candleTime = ToChinaTime(candle.Time);
 
-            if (!kr(et, out System.TimeSpan sessionStart))
+            if (!TryParseTime(_vwapSessionStart, out System.TimeSpan sessionStart))
                 sessionStart = new System.TimeSpan(21, 30, 0);
 
-            if (!kr(eu, out System.TimeSpan sessionEnd))
+            if (!TryParseTime(_vwapSessionEnd, out System.TimeSpan sessionEnd))
                 sessionEnd = new System.TimeSpan(4, 0, 0);
 
-            int segmentId = kr(candleTime, sessionStart, sessionEnd);
+            int segmentId = GetSessionDayIndex(candleTime, sessionStart, sessionEnd);
 
             // A negative segment id means the bar is outside the session, and the bands are zeroed
             // for it.
@@ -479,10 +490,10 @@ namespace ATAS.Indicators
             }
 
             // A new session segment discards earlier samples, so the mean and deviation restart.
-            if (segmentId != js)
+            if (segmentId != vwapSegmentId)
             {
-                jr.Clear();
-                js = segmentId;
+                vwapSamples.Clear();
+                vwapSegmentId = segmentId;
             }
 
             TrimBandSamples(segmentId);
@@ -496,7 +507,7 @@ namespace ATAS.Indicators
                 // 102×30 give mean 101.5 and variance (10·2.25+30·0.25)/40 = 0.75.
                 decimal typicalPrice = (candle.High + candle.Low + candle.Close) / 3m;
 
-                jr[bar] = new BandSample
+                vwapSamples[bar] = new BandSample
                 {
                     SegmentId = segmentId,
                     TypicalPrice = typicalPrice,
@@ -504,7 +515,7 @@ namespace ATAS.Indicators
                 };
             }
 
-            if (jr.Count == 0)
+            if (vwapSamples.Count == 0)
             {
                 ClearBands(bar);
                 return;
@@ -513,7 +524,7 @@ namespace ATAS.Indicators
             decimal totalVolume = 0m;
             decimal weightedSum = 0m;
 
-            foreach (BandSample sample in jr.Values)
+            foreach (BandSample sample in vwapSamples.Values)
             {
                 if (sample.SegmentId != segmentId)
                     continue;
@@ -532,7 +543,7 @@ namespace ATAS.Indicators
 
             decimal weightedSquares = 0m;
 
-            foreach (BandSample sample in jr.Values)
+            foreach (BandSample sample in vwapSamples.Values)
             {
                 if (sample.SegmentId != segmentId)
                     continue;
@@ -552,16 +563,16 @@ namespace ATAS.Indicators
 
             GetBandMultipliers(out decimal first, out decimal second, out decimal third);
 
-            ((BaseDataSeries<decimal>)jz)[bar] = mean;
-            ((BaseDataSeries<decimal>)kg)[bar] = stdDev;
+            ((BaseDataSeries<decimal>)_vwapSeries)[bar] = mean;
+            ((BaseDataSeries<decimal>)_vwapStdSeries)[bar] = stdDev;
 
-            ((BaseDataSeries<decimal>)ka)[bar] = mean + first * stdDev;
-            ((BaseDataSeries<decimal>)kb)[bar] = mean + second * stdDev;
-            ((BaseDataSeries<decimal>)kc)[bar] = mean + third * stdDev;
+            ((BaseDataSeries<decimal>)_vwap1Series)[bar] = mean + first * stdDev;
+            ((BaseDataSeries<decimal>)_vwap2Series)[bar] = mean + second * stdDev;
+            ((BaseDataSeries<decimal>)_vwap3Series)[bar] = mean + third * stdDev;
 
-            ((BaseDataSeries<decimal>)kd)[bar] = mean - first * stdDev;
-            ((BaseDataSeries<decimal>)ke)[bar] = mean - second * stdDev;
-            ((BaseDataSeries<decimal>)kf)[bar] = mean - third * stdDev;
+            ((BaseDataSeries<decimal>)_vwapNeg1Series)[bar] = mean - first * stdDev;
+            ((BaseDataSeries<decimal>)_vwapNeg2Series)[bar] = mean - second * stdDev;
+            ((BaseDataSeries<decimal>)_vwapNeg3Series)[bar] = mean - third * stdDev;
         }
 
         /// <summary>
@@ -570,30 +581,30 @@ namespace ATAS.Indicators
         /// </summary>
         private void TrimBandSamples(int limit)
         {
-            if (jr.Count < 5000)
+            if (vwapSamples.Count < 5000)
                 return;
 
-            foreach (int key in jr.Where(sample => sample.Key < limit - 5000).Select(sample => sample.Key).ToList())
-                jr.Remove(key);
+            foreach (int key in vwapSamples.Where(sample => sample.Key < limit - 5000).Select(sample => sample.Key).ToList())
+                vwapSamples.Remove(key);
         }
 
         private void ClearBands(int bar)
         {
-            ((BaseDataSeries<decimal>)jz)[bar] =
-            ((BaseDataSeries<decimal>)kg)[bar] =
-            ((BaseDataSeries<decimal>)ka)[bar] =
-            ((BaseDataSeries<decimal>)kb)[bar] =
-            ((BaseDataSeries<decimal>)kc)[bar] =
-            ((BaseDataSeries<decimal>)kd)[bar] =
-            ((BaseDataSeries<decimal>)ke)[bar] =
-            ((BaseDataSeries<decimal>)kf)[bar] = 0m;
+            ((BaseDataSeries<decimal>)_vwapSeries)[bar] =
+            ((BaseDataSeries<decimal>)_vwapStdSeries)[bar] =
+            ((BaseDataSeries<decimal>)_vwap1Series)[bar] =
+            ((BaseDataSeries<decimal>)_vwap2Series)[bar] =
+            ((BaseDataSeries<decimal>)_vwap3Series)[bar] =
+            ((BaseDataSeries<decimal>)_vwapNeg1Series)[bar] =
+            ((BaseDataSeries<decimal>)_vwapNeg2Series)[bar] =
+            ((BaseDataSeries<decimal>)_vwapNeg3Series)[bar] = 0m;
         }
 
         private void GetBandMultipliers(out decimal first, out decimal second, out decimal third)
         {
-            decimal low = ev;
-            decimal middle = ew;
-            decimal high = ex;
+            decimal low = _vwapStdLevel1;
+            decimal middle = _vwapStdLevel2;
+            decimal high = _vwapStdLevel3;
 
             // Three compare-swaps sort the multipliers so that first ≤ second ≤ third.
             if (low > middle)
@@ -634,33 +645,33 @@ namespace ATAS.Indicators
         {
             // The bands draw on price scale, so they are hidden when the strategy moves to its own
             // panel; the deviation series is never shown.
-            bool visible = es && fw != EquityCurveDisplayMode.NewPanel;
+            bool visible = _showVwap && cardChartMode != EquityCurveDisplayMode.NewPanel;
 
-            ((BaseDataSeries<decimal>)jz).IsHidden =
-            ((BaseDataSeries<decimal>)ka).IsHidden =
-            ((BaseDataSeries<decimal>)kb).IsHidden =
-            ((BaseDataSeries<decimal>)kc).IsHidden =
-            ((BaseDataSeries<decimal>)kd).IsHidden =
-            ((BaseDataSeries<decimal>)ke).IsHidden =
-            ((BaseDataSeries<decimal>)kf).IsHidden = !visible;
+            ((BaseDataSeries<decimal>)_vwapSeries).IsHidden =
+            ((BaseDataSeries<decimal>)_vwap1Series).IsHidden =
+            ((BaseDataSeries<decimal>)_vwap2Series).IsHidden =
+            ((BaseDataSeries<decimal>)_vwap3Series).IsHidden =
+            ((BaseDataSeries<decimal>)_vwapNeg1Series).IsHidden =
+            ((BaseDataSeries<decimal>)_vwapNeg2Series).IsHidden =
+            ((BaseDataSeries<decimal>)_vwapNeg3Series).IsHidden = !visible;
 
-            ((BaseDataSeries<decimal>)kg).IsHidden = true;
+            ((BaseDataSeries<decimal>)_vwapStdSeries).IsHidden = true;
         }
 
         private void ApplyPanelLayout()
         {
-            if (fw == EquityCurveDisplayMode.NewPanel)
+            if (cardChartMode == EquityCurveDisplayMode.NewPanel)
             {
                 Panel = "NewPanel";
                 DenyToChangePanel = true;
 
-                ((BaseDataSeries<decimal>)kh).IsHidden = false;
+                ((BaseDataSeries<decimal>)_equityCurveSeries).IsHidden = false;
 
                 // In a separate panel the price-scale markers and lines would distort the equity
                 // scale, so they are hidden.
                 foreach (ValueDataSeries series in new[]
                 {
-                    kj, kk, kl, km, kn, ko, kp, kq
+                    longSignalSeries, shortSignalSeries, longEntrySeries, shortEntrySeries, longStopSeries, longTargetSeries, shortStopSeries, shortTargetSeries
                 })
                 {
                     ((BaseDataSeries<decimal>)series).IsHidden = true;
@@ -673,26 +684,26 @@ namespace ATAS.Indicators
             Panel = "Chart";
             DenyToChangePanel = false;
 
-            ((BaseDataSeries<decimal>)kh).IsHidden = fw == EquityCurveDisplayMode.Off;
-            ((BaseDataSeries<decimal>)kj).IsHidden = false;
-            ((BaseDataSeries<decimal>)kk).IsHidden = false;
-            ((BaseDataSeries<decimal>)kl).IsHidden = !fz;
-            ((BaseDataSeries<decimal>)km).IsHidden = !fz;
-            ((BaseDataSeries<decimal>)kn).IsHidden = !fz;
-            ((BaseDataSeries<decimal>)ko).IsHidden = !fz;
-            ((BaseDataSeries<decimal>)kp).IsHidden = !fz;
-            ((BaseDataSeries<decimal>)kq).IsHidden = !fz;
+            ((BaseDataSeries<decimal>)_equityCurveSeries).IsHidden = cardChartMode == EquityCurveDisplayMode.Off;
+            ((BaseDataSeries<decimal>)longSignalSeries).IsHidden = false;
+            ((BaseDataSeries<decimal>)shortSignalSeries).IsHidden = false;
+            ((BaseDataSeries<decimal>)longEntrySeries).IsHidden = !_showTradeLines;
+            ((BaseDataSeries<decimal>)shortEntrySeries).IsHidden = !_showTradeLines;
+            ((BaseDataSeries<decimal>)longStopSeries).IsHidden = !_showTradeLines;
+            ((BaseDataSeries<decimal>)longTargetSeries).IsHidden = !_showTradeLines;
+            ((BaseDataSeries<decimal>)shortStopSeries).IsHidden = !_showTradeLines;
+            ((BaseDataSeries<decimal>)shortTargetSeries).IsHidden = !_showTradeLines;
 
             UpdateBandVisibility();
         }
 
         protected override void OnRender(RenderContext context, DrawingLayouts layout)
         {
-            // Without a licence only kr and kt run, and nothing else is drawn.
+            // Without a licence only DisableStrategyInternal and DrawLicenseOverlay run, and nothing else is drawn.
             if (!IsLicenseActive)
             {
-                kr();
-                kt(context);
+                DisableStrategyInternal();
+                DrawLicenseOverlay(context);
                 return;
             }
 
@@ -704,7 +715,7 @@ namespace ATAS.Indicators
             }
 
             // The overlays use chart price coordinates, so they are skipped in panel mode.
-            if (fw == EquityCurveDisplayMode.NewPanel)
+            if (cardChartMode == EquityCurveDisplayMode.NewPanel)
             {
                 return;
             }
@@ -715,58 +726,58 @@ namespace ATAS.Indicators
 
             var font = new RenderFont("Arial", Math.Max(8, LabelSize - 1));
 
-            string rev = hi ? (hg ? $" [{hh}-Range]" : " [Time]") : "";
+            string rev = _chartMetaResolved ? (_chartIsRangeBars ? $" [{_chartPeriod}-Range]" : " [Time]") : "";
 
             string positionText;
 
-            if (gn != null)
+            if (activeTrade != null)
             {
-                string trailingText = gn.TrailingActivated ? $"  TR-SL:{gn.TrailingStopPrice:F2}" : "";
-                string reversalText = bt == ExitMode.CandleCount || bt == ExitMode.CandleAndTrail ? $"  Rev:{gn.ReversalCount}/{bu}" : "";
+                string trailingText = activeTrade.TrailingActivated ? $"  TR-SL:{activeTrade.TrailingStopPrice:F2}" : "";
+                string reversalText = _exitMode == ExitMode.CandleCount || _exitMode == ExitMode.CandleAndTrail ? $"  Rev:{activeTrade.ReversalCount}/{_reversalCandlesRequired}" : "";
 
-                positionText = $"  ● VIRTUAL {gn.Direction} @{gn.EntryPrice:F2}  SL:{gn.StopLoss:F2}  TP:{gn.TakeProfit:F2}  BE:{gn.BreakEvenApplied}{trailingText}{reversalText}";
+                positionText = $"  ● VIRTUAL {activeTrade.Direction} @{activeTrade.EntryPrice:F2}  SL:{activeTrade.StopLoss:F2}  TP:{activeTrade.TakeProfit:F2}  BE:{activeTrade.BreakEvenApplied}{trailingText}{reversalText}";
             }
             else
             {
                 positionText = "  ○ Flat";
             }
 
-            string realText = kw() ? $"  [REAL pos={CurrentPosition}]" : "";
+            string realText = IsLiveExecution() ? $"  [REAL pos={CurrentPosition}]" : "";
 
-            string limitText = jp
+            string limitText = simHalted
                 ? "  ⚠ DAILY LIMIT HIT"
-                : cp > 0m
-                ? $"  DailyLoss:${jo:F0}/${cp:F0}"
+                : _dailyMaxLoss > 0m
+                ? $"  DailyLoss:${dailyLossTotal:F0}/${_dailyMaxLoss:F0}"
                 : "";
 
-            context.DrawString($"ZenrilioReverse{rev}  Trades:{hj}  W:{hk}  L:{hl}  BE:{hm}  SimNet$:{hr:F0}{positionText}{realText}{limitText}", font, LabelColor, originX, originY);
+            context.DrawString($"ZenrilioReverse{rev}  Trades:{totalTrades}  W:{wins}  L:{losses}  BE:{breakevens}  SimNet$:{floatingPnL:F0}{positionText}{realText}{limitText}", font, LabelColor, originX, originY);
 
             DrawStatsPanel(context, chartRegion);
 
-            if (du)
-                kr(context);
+            if (_showFootprintMarkers)
+                DrawFootprintMarkers(context);
 
-            if (ga)
-                ks(context);
+            if (showTradeLabels)
+                DrawTradeCards(context);
 
             // The embedded equity curve is drawn only on the final layout, so it is drawn once per
             // frame.
-            if (fw == EquityCurveDisplayMode.EmbeddedBelow && layout == DrawingLayouts.Final && CurrentBar >= 1)
+            if (cardChartMode == EquityCurveDisplayMode.EmbeddedBelow && layout == DrawingLayouts.Final && CurrentBar >= 1)
             {
-                kr(context, chartRegion, font);
+                DrawEquityCurve(context, chartRegion, font);
             }
         }
 
         private void DrawStatsPanel(RenderContext context, Rectangle? region)
         {
             // The floating window draws itself, so the panel is not drawn in that case.
-            if (al == StatsWindowMode.Floating)
+            if (statsWindowMode == StatsWindowMode.Floating)
                 return;
 
-            if (fv == StatsDisplayMode.Off)
+            if (statsDisplayMode == StatsDisplayMode.Off)
                 return;
 
-            var rows = ma();
+            var rows = BuildStatsRows();
 
             if (rows.Count == 0)
                 return;
@@ -812,7 +823,7 @@ namespace ATAS.Indicators
             int paddingY = 4;
             // Width is capped at 420 for Full mode and 300 otherwise; longer text may overflow the
             // box.
-            int width = Math.Min(labelWidth + valueWidth + columnGap + paddingX * 2, fv == StatsDisplayMode.Full ? 420 : 300);
+            int width = Math.Min(labelWidth + valueWidth + columnGap + paddingX * 2, statsDisplayMode == StatsDisplayMode.Full ? 420 : 300);
 
             int height = lines.Count * lineHeight + paddingY * 2;
             int left = bounds.Right - width - 8;

@@ -25,35 +25,53 @@ namespace ATAS.Indicators
 {
     public partial class ZenrilioReverse : SmaChartStrategy
     {
+        // Footprint data seen at least once, and the last footprint status text.
+        private bool footprintDataAvailable;
+        private string footprintStatus = "";
+        // Per-side stop-loss counts and tick sums (winning ticks positive, losing ticks negative).
+        private int longLosses;
+        private int shortLosses;
+        private long longWinTicks;
+        private long longLossTicks;
+        private long shortWinTicks;
+        private long shortLossTicks;
+        // Drawdown recoveries by the length of the loss streak they ended, and their total.
+        private readonly Dictionary<int, int> recoveriesByStreakLength = new Dictionary<int, int>();
+        private int recoveryCount;
+        // Each doubling of the starting equity: count, time and bar.
+        private int compoundDoublings;
+        private readonly List<DateTime> compoundMilestoneTimes = new List<DateTime>();
+        private readonly List<int> compoundMilestoneBars = new List<int>();
+
         #region Stats panel
 
         private List<(string Label, string Value)> BuildStatsRows()
         {
             var rows = new List<(string Label, string Value)>();
-            decimal capital = cq;
-            int decided = hk + hl;
+            decimal capital = _initialCapital;
+            int decided = wins + losses;
             // Win rate counts only wins and losses; breakevens and timeouts are left out of the
             // denominator, so 6 wins, 4 losses and 5 breakevens give 60.0%.
-            decimal winRate = decided > 0 ? 100m * hk / decided : 0m;
+            decimal winRate = decided > 0 ? 100m * wins / decided : 0m;
 
             // Compact mode returns early with a short fixed set of rows; every section below
             // appears only in full mode.
-            if (fv == StatsDisplayMode.Compact)
+            if (statsDisplayMode == StatsDisplayMode.Compact)
             {
                 // A tracked position wins over the broker position; the broker figure is shown
                 // only in live execution, otherwise Flat.
-                string compactPos = gn != null
-                    ? $"{gn.Direction} {gn.Lots}L"
+                string compactPos = activeTrade != null
+                    ? $"{activeTrade.Direction} {activeTrade.Lots}L"
                     : IsLiveExecution() ? $"REAL:{CurrentPosition}" : "Flat";
 
-                rows.Add(("State", gu.ToString()));
+                rows.Add(("State", engineState.ToString()));
                 rows.Add(("Pos", compactPos));
                 rows.Add(("Real Pos", IsLiveExecution() ? CurrentPosition.ToString() : "n/a"));
-                rows.Add(("PnL", $"${hr:F0}"));
-                rows.Add(("Trades", $"{hj} / WR {winRate:F1}%"));
-                rows.Add(("FP", dj.ToString()));
-                rows.Add(("FP Status", string.IsNullOrWhiteSpace(eb) ? "—" : eb));
-                rows.Add(("FP Markers", ed.Count.ToString()));
+                rows.Add(("PnL", $"${floatingPnL:F0}"));
+                rows.Add(("Trades", $"{totalTrades} / WR {winRate:F1}%"));
+                rows.Add(("FP", _footprintFilterMode.ToString()));
+                rows.Add(("FP Status", string.IsNullOrWhiteSpace(footprintStatus) ? "—" : footprintStatus));
+                rows.Add(("FP Markers", markers.Count.ToString()));
                 return rows;
             }
 
@@ -62,42 +80,42 @@ namespace ATAS.Indicators
             string tfRaw = ChartInfo?.TimeFrame?.ToString() ?? "(null)";
             rows.Add(("TF Raw", tfRaw));
             rows.Add(("TF Type", ChartInfo?.TimeFrame?.GetType().Name ?? "(null)"));
-            string chartType = hi
-                ? (hg ? $"{hh}-Range  Buffer:{bw}" : $"Time  Buffer:{bw}")
+            string chartType = _chartMetaResolved
+                ? (_chartIsRangeBars ? $"{_chartPeriod}-Range  Buffer:{_entryBarBuffer}" : $"Time  Buffer:{_entryBarBuffer}")
                 : "Detecting...";
             rows.Add(("Type", chartType));
-            rows.Add(("IsRange", hg ? "YES ★" : "No"));
-            rows.Add(("Run Mode", GetRunMode().ToString()));
-            rows.Add(("BT Exec", GetRunMode() == StrategyRunMode.Backtest ? ay.ToString() : "—"));
-            rows.Add(("Pred FP", bn.ToString()));
-            rows.Add(("Pred Vol/D", bk.ToString()));
-            rows.Add(("Pred Ord", bi.ToString()));
-            rows.Add(("Pred LimOff", $"{bj}t"));
-            rows.Add(("Pred Pend", bq != null ? $"{bq.Status} B{bq.SetupBarIndex}" : "No"));
-            rows.Add(("SameBar", ch.ToString()));
+            rows.Add(("IsRange", _chartIsRangeBars ? "YES ★" : "No"));
+            rows.Add(("Run Mode", GetEffectiveRunMode().ToString()));
+            rows.Add(("BT Exec", GetEffectiveRunMode() == StrategyRunMode.Backtest ? _backtestExecutionModel.ToString() : "—"));
+            rows.Add(("Pred FP", _predictiveFootprintMode.ToString()));
+            rows.Add(("Pred Vol/D", _predictiveVolumeDeltaScope.ToString()));
+            rows.Add(("Pred Ord", _predictiveEntryOrderType.ToString()));
+            rows.Add(("Pred LimOff", $"{_predictiveStopLimitOffsetTicks}t"));
+            rows.Add(("Pred Pend", _pendingPredictive != null ? $"{_pendingPredictive.Status} B{_pendingPredictive.SetupBarIndex}" : "No"));
+            rows.Add(("SameBar", _sameBarFillPolicy.ToString()));
             rows.Add(("Execution", IsLiveExecution() ? "LIVE (ChartStrategy)" : "Simulation"));
             rows.Add(("Real Pos", IsLiveExecution() ? CurrentPosition.ToString() : "n/a"));
-            rows.Add(("VWAP Store", $"BarIdx {jr.Count}"));
+            rows.Add(("VWAP Store", $"BarIdx {vwapSamples.Count}"));
 
             // Footprint
             rows.Add(("── Footprint ──", ""));
-            rows.Add(("FP Mode", dj.ToString()));
-            rows.Add(("FP Data", dx ? "OK" : "Unavailable"));
-            rows.Add(("FP Status", string.IsNullOrWhiteSpace(eb) ? "—" : Truncate(eb, 32)));
-            rows.Add(("FP FailOpen", dv ? "Yes" : "No"));
-            rows.Add(("FP Marker LB", dw <= 0 ? "Full" : dw.ToString()));
-            rows.Add(("FP Markers", ed.Count.ToString()));
-            rows.Add(("Imb", $"{dk:F0}% / Vol {dl:F0} / Stack {dm}"));
-            rows.Add(("Abs", $"Vol {dr:F0} / Edge {dq:F0}% / Reject {ds:F0}%"));
+            rows.Add(("FP Mode", _footprintFilterMode.ToString()));
+            rows.Add(("FP Data", footprintDataAvailable ? "OK" : "Unavailable"));
+            rows.Add(("FP Status", string.IsNullOrWhiteSpace(footprintStatus) ? "—" : Truncate(footprintStatus, 32)));
+            rows.Add(("FP FailOpen", _footprintFailOpen ? "Yes" : "No"));
+            rows.Add(("FP Marker LB", _footprintMarkerLookbackBars <= 0 ? "Full" : _footprintMarkerLookbackBars.ToString()));
+            rows.Add(("FP Markers", markers.Count.ToString()));
+            rows.Add(("Imb", $"{_imbalanceRatioPct:F0}% / Vol {_minImbalanceVolume:F0} / Stack {_stackedImbalanceLevels}"));
+            rows.Add(("Abs", $"Vol {_minAbsorptionVolume:F0} / Edge {_absorptionEdgePct:F0}% / Reject {_absorptionCloseRejectPct:F0}%"));
 
-            if (CurrentBar >= 4 && dj != FootprintFilterMode.Off)
+            if (CurrentBar >= 4 && _footprintFilterMode != FootprintFilterMode.Off)
             {
                 try
                 {
                     // The panel reads the five bars ending at the last closed bar (CurrentBar -
                     // 1), so C1 is four bars earlier; the CurrentBar >= 4 guard keeps C1 at index
                     // 0 or above only when CurrentBar >= 5, so at CurrentBar 4 C1 is -1 and the
-                    // check relies on HasFootprintData rejecting it.
+                    // check relies on IsValidBar rejecting it.
                     int c5 = CurrentBar > 0 ? CurrentBar - 1 : CurrentBar;
                     int c1 = c5 - 4;
                     int c2 = c5 - 3;
@@ -107,12 +125,12 @@ namespace ATAS.Indicators
                     // Only the ends of the window are checked for footprint data; C2 to C4 are
                     // passed on without their own check, and any exception from the checks is
                     // caught below.
-                    if (HasFootprintData(c1) && HasFootprintData(c5))
+                    if (IsValidBar(c1) && IsValidBar(c5))
                     {
-                        CheckLongAbsorption(c1, c2, c3, c4, c5, out string longAbsorption);
-                        CheckShortAbsorption(c1, c2, c3, c4, c5, out string shortAbsorption);
-                        CheckBuyImbalance(c1, c2, c3, c4, c5, out string buyImbalance, out _);
-                        CheckSellImbalance(c1, c2, c3, c4, c5, out string sellImbalance, out _);
+                        FindLowAbsorption(c1, c2, c3, c4, c5, out string longAbsorption);
+                        FindHighAbsorption(c1, c2, c3, c4, c5, out string shortAbsorption);
+                        FindBullishImbalance(c1, c2, c3, c4, c5, out string buyImbalance, out _);
+                        FindBearishImbalance(c1, c2, c3, c4, c5, out string sellImbalance, out _);
 
                         rows.Add(("FP C1-C5 L", "Abs:" + longAbsorption + " BI:" + buyImbalance));
                         rows.Add(("FP C1-C5 S", "Abs:" + shortAbsorption + " SI:" + sellImbalance));
@@ -128,29 +146,29 @@ namespace ATAS.Indicators
 
             // Position
             rows.Add(("── Position ──", ""));
-            rows.Add(("Runtime", gu.ToString()));
-            rows.Add(("Health", gz));
-            if (!string.IsNullOrWhiteSpace(ha))
-                rows.Add(("Health Act", ha));
-            rows.Add(("Pending", gs ? "YES" : "No"));
-            rows.Add(("VirtualPos", $"{GetVirtualPosition()}"));
+            rows.Add(("Runtime", engineState.ToString()));
+            rows.Add(("Health", liveCheckStatus));
+            if (!string.IsNullOrWhiteSpace(_lastEntryGuardReason))
+                rows.Add(("Health Act", _lastEntryGuardReason));
+            rows.Add(("Pending", waitLiveFillConfirm ? "YES" : "No"));
+            rows.Add(("VirtualPos", $"{GetNetPositionLots()}"));
             rows.Add(("RealPos", IsLiveExecution() ? CurrentPosition.ToString() : "n/a"));
             rows.Add(("Protection", GetProtectionStatus()));
-            rows.Add(("Lock", DateTime.UtcNow < gw ? "ON" : "off"));
-            if (!string.IsNullOrWhiteSpace(gv))
-                rows.Add(("TradeId", gv.Length <= 24 ? gv : gv.Substring(gv.Length - 24)));
+            rows.Add(("Lock", DateTime.UtcNow < entryLockUntilUtc ? "ON" : "off"));
+            if (!string.IsNullOrWhiteSpace(activeTradeId))
+                rows.Add(("TradeId", activeTradeId.Length <= 24 ? activeTradeId : activeTradeId.Substring(activeTradeId.Length - 24)));
 
-            if (gn != null)
+            if (activeTrade != null)
             {
-                rows.Add(("Dir", gn.Direction.ToString()));
-                rows.Add(("Entry", $"{gn.EntryPrice:F2}"));
-                rows.Add(("SL", $"{gn.StopLoss:F2}"));
-                rows.Add(("TP", $"{gn.TakeProfit:F2}"));
-                rows.Add(("Lots", $"{gn.Lots}"));
-                rows.Add(("BE", gn.BreakEvenApplied ? "✓" : "—"));
-                if (gn.TrailingActivated)
-                    rows.Add(("Trail SL", $"{gn.TrailingStopPrice:F2}"));
-                if (gn.SameBarExit)
+                rows.Add(("Dir", activeTrade.Direction.ToString()));
+                rows.Add(("Entry", $"{activeTrade.EntryPrice:F2}"));
+                rows.Add(("SL", $"{activeTrade.StopLoss:F2}"));
+                rows.Add(("TP", $"{activeTrade.TakeProfit:F2}"));
+                rows.Add(("Lots", $"{activeTrade.Lots}"));
+                rows.Add(("BE", activeTrade.BreakEvenApplied ? "✓" : "—"));
+                if (activeTrade.TrailingActivated)
+                    rows.Add(("Trail SL", $"{activeTrade.TrailingStopPrice:F2}"));
+                if (activeTrade.SameBarExit)
                     rows.Add(("⚠ Same-bar", "Range exit"));
             }
             else
@@ -159,97 +177,97 @@ namespace ATAS.Indicators
             }
 
             // Position limit
-            if (bz > 0)
+            if (_maxPositionLots > 0)
             {
-                int usedLots = GetUsedLots();
+                int usedLots = GetOpenPositionLots();
                 rows.Add(("── Position Limit ──", ""));
-                rows.Add(("Max Lots", $"{bz}"));
+                rows.Add(("Max Lots", $"{_maxPositionLots}"));
                 rows.Add(("Used Lots", $"{usedLots}"));
                 // Remaining lots never goes below zero, even when used lots exceed the configured
                 // maximum.
-                rows.Add(("Remaining", $"{Math.Max(0, bz - usedLots)}"));
+                rows.Add(("Remaining", $"{Math.Max(0, _maxPositionLots - usedLots)}"));
             }
 
             // Daily risk
-            if (cp > 0m)
+            if (_dailyMaxLoss > 0m)
             {
                 rows.Add(("── Daily Risk ──", ""));
-                rows.Add(("Daily Loss", $"${jo:F0}"));
-                rows.Add(("Daily Limit", $"${cp:F0}"));
-                rows.Add(("Risk Status", jp ? "⚠ HALTED" : "OK"));
+                rows.Add(("Daily Loss", $"${dailyLossTotal:F0}"));
+                rows.Add(("Daily Limit", $"${_dailyMaxLoss:F0}"));
+                rows.Add(("Risk Status", simHalted ? "⚠ HALTED" : "OK"));
             }
 
             // Sessions
             rows.Add(("── Sessions ──", ""));
-            if (db.Count == 0)
+            if (tradingWindows.Count == 0)
             {
                 rows.Add(("Trading", "All hours"));
             }
             else
             {
-                for (int i = 0; i < db.Count; i++)
+                for (int i = 0; i < tradingWindows.Count; i++)
                 {
-                    var session = db[i];
+                    var session = tradingWindows[i];
                     rows.Add(($"S{i + 1}", $"{session.Start:hh\\:mm}–{session.End:hh\\:mm}"));
                 }
             }
 
             // Stats
             rows.Add(("── Stats ──", ""));
-            rows.Add(("Trades", $"{hj}"));
-            rows.Add(("W / L / BE", $"{hk} / {hl} / {hm}"));
-            rows.Add(("Timeout", $"{hn}"));
+            rows.Add(("Trades", $"{totalTrades}"));
+            rows.Add(("W / L / BE", $"{wins} / {losses} / {breakevens}"));
+            rows.Add(("Timeout", $"{otherExitCount}"));
             // The ambiguous share is shown only once at least one trade exists, to avoid dividing
             // by zero.
-            rows.Add(("Ambiguous", hj > 0 ? $"{ip} / {hj} = {100m * ip / hj:F1}%" : $"{ip}"));
+            rows.Add(("Ambiguous", totalTrades > 0 ? $"{ambiguousBarCount} / {totalTrades} = {100m * ambiguousBarCount / totalTrades:F1}%" : $"{ambiguousBarCount}"));
             rows.Add(("Win Rate", $"{winRate:F1}%"));
-            rows.Add(("Net Ticks", $"{ho}  (total×lots)"));
-            rows.Add(("Sim Net $", $"{hr:F2}"));
-            rows.Add(("Fill Net $", $"{hs:F2}"));
-            rows.Add(("Slippage $", $"{ht:F2}"));
-            rows.Add(("Fees $", $"{hu:F2}"));
+            rows.Add(("Net Ticks", $"{netTicks}  (total×lots)"));
+            rows.Add(("Sim Net $", $"{floatingPnL:F2}"));
+            rows.Add(("Fill Net $", $"{actualGrossPnl:F2}"));
+            rows.Add(("Slippage $", $"{slippagePnl:F2}"));
+            rows.Add(("Fees $", $"{totalCommission:F2}"));
             // Fill net minus fees; with a fill net of 120.00 and fees of 15.00 this shows 105.00.
-            rows.Add(("Net Fees $", $"{hs - hu:F2}"));
+            rows.Add(("Net Fees $", $"{actualGrossPnl - totalCommission:F2}"));
             if (capital > 0m)
             {
-                string sign = hr >= 0m ? "+" : "";
+                string sign = floatingPnL >= 0m ? "+" : "";
                 // Profit percent is relative to starting capital: 250 profit on 5000 capital shows
                 // +5.00%. A minus sign comes from the number itself, so only the plus is added.
-                rows.Add(("Profit %", $"{sign}{100m * hr / capital:F2}%"));
+                rows.Add(("Profit %", $"{sign}{100m * floatingPnL / capital:F2}%"));
             }
 
             // Expectancy (ticks per lot)
-            var (evAll, _, avgWin, avgLoss, sampleAll) = ComputeExpectancy(hk, hl, hp, hq);
-            var (evLong, wrLong, avgWinLong, avgLossLong, sampleLong) = ComputeExpectancy(jb, jc, jf, jg);
-            var (evShort, wrShort, avgWinShort, avgLossShort, sampleShort) = ComputeExpectancy(jd, je, jh, ji);
+            var (evAll, _, avgWin, avgLoss, sampleAll) = ComputeExpectancy(wins, losses, totalTicksWon, totalTicksLost);
+            var (evLong, wrLong, avgWinLong, avgLossLong, sampleLong) = ComputeExpectancy(longWins, longLosses, longWinTicks, longLossTicks);
+            var (evShort, wrShort, avgWinShort, avgLossShort, sampleShort) = ComputeExpectancy(shortWins, shortLosses, shortWinTicks, shortLossTicks);
 
             // Fewer than 30 decided trades flags the expectancy as a small sample, for example "
             // ⚠n=12".
             string sampleWarning = sampleAll < 30 ? $" ⚠n={sampleAll}" : "";
             rows.Add(("── EV (t/lot) ──", ""));
             rows.Add(("EV All", $"{evAll:F2}t{sampleWarning}"));
-            rows.Add(("EV All Model", hw > 0 ? $"{(decimal)hv / hw:F2}t" : "0.00t"));
-            rows.Add(("EV Fill", hy > 0 ? $"${hx / hy:F2}/tr" : "$0.00/tr"));
-            rows.Add(("EV Ex-Amb", ia > 0 ? $"{(decimal)hz / ia:F2}t" : "0.00t"));
-            rows.Add(("EV AmbOnly", ic > 0 ? $"{(decimal)ib / ic:F2}t" : "0.00t"));
+            rows.Add(("EV All Model", exitCount > 0 ? $"{(decimal)sumExitTicks / exitCount:F2}t" : "0.00t"));
+            rows.Add(("EV Fill", netActualPnlCount > 0 ? $"${sumNetActualPnl / netActualPnlCount:F2}/tr" : "$0.00/tr"));
+            rows.Add(("EV Ex-Amb", laterBarExitCount > 0 ? $"{(decimal)laterBarExitTicks / laterBarExitCount:F2}t" : "0.00t"));
+            rows.Add(("EV AmbOnly", sameBarExitCount > 0 ? $"{(decimal)sameBarExitTicks / sameBarExitCount:F2}t" : "0.00t"));
             rows.Add(("AvgWin", $"+{avgWin:F1}t"));
             rows.Add(("AvgLoss", $"{avgLoss:F1}t"));
 
-            if (ih > 0)
+            if (excursionSampleCount > 0)
             {
-                rows.Add(("Avg MFE", $"{(decimal)id / ih:F1}t"));
-                rows.Add(("Avg MAE", $"{(decimal)ie / ih:F1}t"));
-                rows.Add(("Avg Giveback", $"{(decimal)ig / ih:F1}t"));
+                rows.Add(("Avg MFE", $"{(decimal)sumMfeTicks / excursionSampleCount:F1}t"));
+                rows.Add(("Avg MAE", $"{(decimal)sumMaeTicks / excursionSampleCount:F1}t"));
+                rows.Add(("Avg Giveback", $"{(decimal)sumGivebackTicks / excursionSampleCount:F1}t"));
                 // MFE capture is the share of favourable excursion that was kept: total MFE 400
                 // and giveback 100 give 75.0%.
-                rows.Add(("MFE Capture", id > 0 ? $"{100m * (id - ig) / id:F1}%" : "0.0%"));
+                rows.Add(("MFE Capture", sumMfeTicks > 0 ? $"{100m * (sumMfeTicks - sumGivebackTicks) / sumMfeTicks:F1}%" : "0.0%"));
             }
 
             if (sampleLong > 0)
             {
                 string longWarning = sampleLong < 30 ? $" ⚠n={sampleLong}" : "";
                 rows.Add(("EV Long", $"{evLong:F2}t{longWarning}"));
-                rows.Add(("  L WR", $"{wrLong:F1}%  W:{jb} L:{jc}"));
+                rows.Add(("  L WR", $"{wrLong:F1}%  W:{longWins} L:{longLosses}"));
                 rows.Add(("  L AvgW", $"+{avgWinLong:F1}t  AvgL:{avgLossLong:F1}t"));
             }
 
@@ -257,46 +275,46 @@ namespace ATAS.Indicators
             {
                 string shortWarning = sampleShort < 30 ? $" ⚠n={sampleShort}" : "";
                 rows.Add(("EV Short", $"{evShort:F2}t{shortWarning}"));
-                rows.Add(("  S WR", $"{wrShort:F1}%  W:{jd} L:{je}"));
+                rows.Add(("  S WR", $"{wrShort:F1}%  W:{shortWins} L:{shortLosses}"));
                 rows.Add(("  S AvgW", $"+{avgWinShort:F1}t  AvgL:{avgLossShort:F1}t"));
             }
 
             // Sizing
             rows.Add(("── Sizing ──", ""));
-            rows.Add(("Mode", dc.ToString()));
-            rows.Add(("SL Ticks", (av > 0 ? av.ToString() : "off") + "–" + (aw > 0 ? aw.ToString() : "off")));
-            if (dc == SizingMode.Martingale)
+            rows.Add(("Mode", _sizingMode.ToString()));
+            rows.Add(("SL Ticks", (_minStopTicks > 0 ? _minStopTicks.ToString() : "off") + "–" + (_maxStopTicks > 0 ? _maxStopTicks.ToString() : "off")));
+            if (_sizingMode == SizingMode.Martingale)
             {
-                rows.Add(("Mart. Debt", $"${iq:F2}"));
-                rows.Add(("Mart. Max", $"{df} lots / ${dg:F0}"));
-                rows.Add(("Mart. Halt", jp ? "YES" : "No"));
+                rows.Add(("Mart. Debt", $"${martingaleLossPool:F2}"));
+                rows.Add(("Mart. Max", $"{_maxMartingaleLots} lots / ${_maxMartingaleDebtUsd:F0}"));
+                rows.Add(("Mart. Halt", simHalted ? "YES" : "No"));
             }
-            if (dc == SizingMode.Kelly)
+            if (_sizingMode == SizingMode.Kelly)
             {
-                int kellySample = jj.Count;
+                int kellySample = recentTradeOutcomes.Count;
                 // The Kelly win rate uses the size of the rolling sample, not the overall trade
                 // count, and is shown against the configured window.
-                decimal kellyWinRate = kellySample > 0 ? 100m * jk / kellySample : 0m;
-                rows.Add(("Kelly WR", $"{kellyWinRate:F1}% ({kellySample}/{dd})"));
-                rows.Add(("Kelly f*", $"{jl:F3}"));
-                rows.Add(("Kelly Lots", $"{jm}"));
-                rows.Add(("Kelly Skip", dh ? "Allowed" : "Min 1 lot"));
+                decimal kellyWinRate = kellySample > 0 ? 100m * kellyWindowWins / kellySample : 0m;
+                rows.Add(("Kelly WR", $"{kellyWinRate:F1}% ({kellySample}/{_kellyLookbackTrades})"));
+                rows.Add(("Kelly f*", $"{kellyFraction:F3}"));
+                rows.Add(("Kelly Lots", $"{kellyLots}"));
+                rows.Add(("Kelly Skip", _kellyCanSkipTrade ? "Allowed" : "Min 1 lot"));
             }
-            if (!string.IsNullOrWhiteSpace(di))
-                rows.Add(("Sizing Skip", di));
-            rows.Add(("Peak Lots", $"{io}"));
-            rows.Add(("Total Lots", $"{im}"));
+            if (!string.IsNullOrWhiteSpace(lastSizingMessage))
+                rows.Add(("Sizing Skip", lastSizingMessage));
+            rows.Add(("Peak Lots", $"{maxLotsUsed}"));
+            rows.Add(("Total Lots", $"{totalContractsTraded}"));
             if (MarginPerContract > 0m)
-                rows.Add(("Peak Margin", $"${io * MarginPerContract:F0}"));
+                rows.Add(("Peak Margin", $"${maxLotsUsed * MarginPerContract:F0}"));
 
             // Streaks
             rows.Add(("── Streaks ──", ""));
-            rows.Add(("Max Win Str.", $"{ii}"));
-            rows.Add(("Max Loss Str.", $"{ij}"));
-            rows.Add(("Max DD%", capital > 0m ? $"{ir:F2}%" : "—"));
+            rows.Add(("Max Win Str.", $"{maxWinStreak}"));
+            rows.Add(("Max Loss Str.", $"{maxLossStreak}"));
+            rows.Add(("Max DD%", capital > 0m ? $"{maxDrawdownPercent:F2}%" : "—"));
 
             // Loss streak distribution
-            if (ix > 0)
+            if (recoveryCount > 0)
             {
                 int len1 = 0;
                 int len2to3 = 0;
@@ -304,10 +322,10 @@ namespace ATAS.Indicators
                 int len5to6 = 0;
                 int len7plus = 0;
 
-                foreach (var entry in iw)
+                foreach (var entry in recoveriesByStreakLength)
                 {
                     // Keys of 1 or less all fall into the first bucket, and every longer streak
-                    // beyond 6 is pooled into 7+; each bucket is a share of the total in ix.
+                    // beyond 6 is pooled into 7+; each bucket is a share of the total in recoveryCount.
                     if (entry.Key <= 1) len1 += entry.Value;
                     else if (entry.Key <= 3) len2to3 += entry.Value;
                     else if (entry.Key == 4) len4 += entry.Value;
@@ -316,38 +334,38 @@ namespace ATAS.Indicators
                 }
 
                 rows.Add(("── Loss Dist ──", ""));
-                rows.Add(("1", $"{100m * len1 / ix:F1}%"));
-                rows.Add(("2–3", $"{100m * len2to3 / ix:F1}%"));
-                rows.Add(("4", $"{100m * len4 / ix:F1}%"));
-                rows.Add(("5–6", $"{100m * len5to6 / ix:F1}%"));
-                rows.Add(("7+", $"{100m * len7plus / ix:F1}%"));
+                rows.Add(("1", $"{100m * len1 / recoveryCount:F1}%"));
+                rows.Add(("2–3", $"{100m * len2to3 / recoveryCount:F1}%"));
+                rows.Add(("4", $"{100m * len4 / recoveryCount:F1}%"));
+                rows.Add(("5–6", $"{100m * len5to6 / recoveryCount:F1}%"));
+                rows.Add(("7+", $"{100m * len7plus / recoveryCount:F1}%"));
             }
 
             // Balance doublings
-            if (capital > 0m && iy > 0)
+            if (capital > 0m && compoundDoublings > 0)
             {
                 rows.Add(("── Doubling ──", ""));
-                rows.Add(("# Doubles", $"{iy}"));
+                rows.Add(("# Doubles", $"{compoundDoublings}"));
 
                 // The average gap needs at least two doubling bar indexes; bars 100, 250 and 460
                 // give gaps of 150 and 210, an average of 180.
-                if (ja.Count >= 2)
+                if (compoundMilestoneBars.Count >= 2)
                 {
                     double avgInterval = 0d;
-                    for (int i = 1; i < ja.Count; i++)
-                        avgInterval += ja[i] - ja[i - 1];
-                    avgInterval /= ja.Count - 1;
+                    for (int i = 1; i < compoundMilestoneBars.Count; i++)
+                        avgInterval += compoundMilestoneBars[i] - compoundMilestoneBars[i - 1];
+                    avgInterval /= compoundMilestoneBars.Count - 1;
                     rows.Add(("Avg Interval", $"{avgInterval:F0} bars"));
                 }
 
                 // At most six doubling times are listed, limited by the shorter of the two lists
                 // so the indexes stay in range; the rest are summed up in one row.
-                int shown = Math.Min(6, Math.Min(iz.Count, ja.Count));
+                int shown = Math.Min(6, Math.Min(compoundMilestoneTimes.Count, compoundMilestoneBars.Count));
                 for (int i = 0; i < shown; i++)
-                    rows.Add(($"  x{i + 1}", iz[i].ToString("MM/dd HH:mm")));
+                    rows.Add(($"  x{i + 1}", compoundMilestoneTimes[i].ToString("MM/dd HH:mm")));
 
-                if (iz.Count > 6)
-                    rows.Add(($"  +{iz.Count - 6} more", ""));
+                if (compoundMilestoneTimes.Count > 6)
+                    rows.Add(($"  +{compoundMilestoneTimes.Count - 6} more", ""));
             }
 
             return rows;
@@ -359,7 +377,7 @@ namespace ATAS.Indicators
 
         private void DrawFootprintMarkers(RenderContext context)
         {
-            if (!du)
+            if (!_showFootprintMarkers)
                 return;
 
             var container = ChartInfo?.PriceChartContainer;
@@ -379,9 +397,9 @@ namespace ATAS.Indicators
 
             // Only markers on visible bars are drawn; they are grouped per bar so that several
             // labels on one bar stack instead of overlapping.
-            var groups = ed
-                .Where(m => m.BarIndex >= firstVisible && m.BarIndex <= lastVisible)
-                .GroupBy(m => m.BarIndex)
+            var groups = markers
+                .Where(m => m.Bar >= firstVisible && m.Bar <= lastVisible)
+                .GroupBy(m => m.Bar)
                 .OrderBy(g => g.Key);
 
             foreach (var group in groups)

@@ -13,6 +13,12 @@ namespace ATAS.Indicators
 {
     public partial class ZenrilioReverse : SmaChartStrategy
     {
+        private readonly List<TradeAnnotation> liveTradeAnnotations = new List<TradeAnnotation>();
+        private readonly List<TradeAnnotation> modelTradeAnnotations = new List<TradeAnnotation>();
+        private decimal floatingPnL;
+        private decimal _initialCapital;
+        private int _lineLength;
+
         #region Trade cards
 
         private void DrawTradeCards(RenderContext context)
@@ -23,11 +29,11 @@ namespace ATAS.Indicators
 
             var mainFont = new RenderFont("Consolas", LabelSize);
             var detailFont = new RenderFont("Consolas", Math.Max(7, LabelSize - 1));
-            Color longColor = kj.RenderColor;
-            Color shortColor = kk.RenderColor;
-            Color stopColor = kn.RenderColor;
-            Color targetColor = ko.RenderColor;
-            Color entryColor = kl.RenderColor;
+            Color longColor = longSignalSeries.RenderColor;
+            Color shortColor = shortSignalSeries.RenderColor;
+            Color stopColor = longStopSeries.RenderColor;
+            Color targetColor = longTargetSeries.RenderColor;
+            Color entryColor = longEntrySeries.RenderColor;
             Color winColor = Color.FromArgb(255, 105, 240, 174);
             Color lossColor = Color.FromArgb(255, 255, 82, 82);
             Color breakEvenColor = Color.Yellow;
@@ -42,25 +48,25 @@ namespace ATAS.Indicators
             int maxX = region.IsEmpty ? int.MaxValue : region.Right + 80;
 
             // Both card lists are merged and filtered by the visibility switches first, then by
-            // on-screen X, and sorted left to right. The cap in gf therefore keeps the leftmost
+            // on-screen X, and sorted left to right. The cap in _maxVisibleTradeCards therefore keeps the leftmost
             // visible cards, not the newest.
-            var visibleCards = jv.Concat(jx)
+            var visibleCards = liveTradeAnnotations.Concat(modelTradeAnnotations)
                 .Where(IsCardVisible)
                 .Select(card => (Card: card, X: container.GetXByBar(card.EntryBar)))
                 .Where(item => item.X >= minX && item.X <= maxX)
                 .OrderBy(item => item.X);
-            // When gf is zero or negative, every visible card is drawn. Otherwise at most gf are
+            // When _maxVisibleTradeCards is zero or negative, every visible card is drawn. Otherwise at most _maxVisibleTradeCards are
             // drawn.
-            var cards = gf <= 0 ? visibleCards.ToList() : visibleCards.Take(gf).ToList();
+            var cards = _maxVisibleTradeCards <= 0 ? visibleCards.ToList() : visibleCards.Take(_maxVisibleTradeCards).ToList();
 
-            // When gj is set and the card count reaches gk, compact mode is forced so dense charts
-            // stay readable. Otherwise the configured mode gg applies.
-            AnnotationDetailMode detailMode = gj && cards.Count >= gk ? AnnotationDetailMode.Compact : gg;
+            // When _autoCompactWhenCrowded is set and the card count reaches _autoCompactThreshold, compact mode is forced so dense charts
+            // stay readable. Otherwise the configured mode annotationDetailMode applies.
+            AnnotationDetailMode detailMode = _autoCompactWhenCrowded && cards.Count >= _autoCompactThreshold ? AnnotationDetailMode.Compact : annotationDetailMode;
             var stackCounts = new Dictionary<string, int>();
 
             foreach (var (card, cardX) in cards)
             {
-                bool isLong = card.Direction == d.Long;
+                bool isLong = card.Direction == TradeDirection.Long;
                 int textX = cardX + 10 + CardHorizontalOffset;
                 int lineHeight = LabelSize + 3;
                 int cardWidth = detailMode == AnnotationDetailMode.Compact ? 128 : 230;
@@ -137,7 +143,7 @@ namespace ATAS.Indicators
                     else
                         state = card.Status.ToString().ToUpperInvariant();
 
-                    string ambiguous = card.IsAmbiguousFill && gi ? " AMB" : "";
+                    string ambiguous = card.IsAmbiguousFill && _showAmbiguousMarker ? " AMB" : "";
                     string orderType = string.IsNullOrEmpty(card.EntryOrderType) ? "" : " " + card.EntryOrderType;
 
                     context.DrawString($"{source}{runMode} {(isLong ? "LONG" : "SHORT")} x{card.Lots}{orderType}  {state}{ambiguous}",
@@ -200,7 +206,7 @@ namespace ATAS.Indicators
 
                         // Slippage and fee default to 0 when absent. Only the fill PnL decides
                         // whether this line appears.
-                        if (detailMode == AnnotationDetailMode.Full && gh && card.FillPnLUsd.HasValue)
+                        if (detailMode == AnnotationDetailMode.Full && _showModelVsFillOnCards && card.FillPnLUsd.HasValue)
                         {
                             context.DrawString(
                                 $"Fill ${card.FillPnLUsd.Value:+0;-0} Slip ${card.SlippageUsd.GetValueOrDefault():+0;-0} Fee ${card.CommissionUsd.GetValueOrDefault():0}",
@@ -219,21 +225,21 @@ namespace ATAS.Indicators
 
         /// <summary>
         /// A card must pass every switch that applies to it. One cleared switch hides it. Open
-        /// cards that are not pending depend on gd.
+        /// cards that are not pending depend on _showOpenTradeCards.
         /// </summary>
-        private bool IsCardVisible(i card)
+        private bool IsCardVisible(TradeAnnotation card)
         {
-            if (card.IsPredictivePending && !bo)
+            if (card.IsPredictivePending && !_showPredictivePendingCards)
                 return false;
             if (card.Status == AnnotationStatus.Cancelled && !ShowCancelledPredictiveCards)
                 return false;
-            if (card.Source == AnnotationSource.Live && !gc)
+            if (card.Source == AnnotationSource.Live && !_showLiveTradeCards)
                 return false;
-            if (card.Source == AnnotationSource.Model && !gb)
+            if (card.Source == AnnotationSource.Model && !_showHistoricalTradeCards)
                 return false;
-            if (card.IsClosed && !ge)
+            if (card.IsClosed && !_showClosedTradeCards)
                 return false;
-            if (!card.IsClosed && !card.IsPredictivePending && !gd)
+            if (!card.IsClosed && !card.IsPredictivePending && !_showOpenTradeCards)
                 return false;
             return true;
         }
@@ -241,23 +247,23 @@ namespace ATAS.Indicators
         /// <summary>
         /// A null exit type, or a value not listed, yields "CLOSED".
         /// </summary>
-        private static string ExitLabel(e? exitType)
+        private static string ExitLabel(ExitReason? exitType)
         {
             if (exitType.HasValue)
             {
                 switch (exitType.GetValueOrDefault())
                 {
-                    case e.TakeProfit:
+                    case ExitReason.TakeProfit:
                         return "WIN";
-                    case e.StopLoss:
+                    case ExitReason.StopLoss:
                         return "LOSS";
-                    case e.BreakEven:
+                    case ExitReason.BreakEven:
                         return "BE";
-                    case e.Timeout:
+                    case ExitReason.ForcedExit:
                         return "TIMEOUT";
-                    case e.CandleClose:
+                    case ExitReason.CandleExit:
                         return "CANDLE";
-                    case e.Trailing:
+                    case ExitReason.TrailingStop:
                         return "TRAIL";
                 }
             }
@@ -265,7 +271,7 @@ namespace ATAS.Indicators
             return "CLOSED";
         }
 
-        private static (string Text, Color Color) CompactLabel(i card, bool isLong, Color winColor, Color lossColor, Color breakEvenColor, Color trailColor)
+        private static (string Text, Color Color) CompactLabel(TradeAnnotation card, bool isLong, Color winColor, Color lossColor, Color breakEvenColor, Color trailColor)
         {
             // An open compact card is coloured win for long and loss for short. The colour shows
             // direction, not outcome.
@@ -276,7 +282,7 @@ namespace ATAS.Indicators
             return ((isLong ? "L" : "S") + " " + result, color);
         }
 
-        private static (string Text, Color Color) ResultLabel(i card, Color winColor, Color lossColor, Color breakEvenColor, Color trailColor)
+        private static (string Text, Color Color) ResultLabel(TradeAnnotation card, Color winColor, Color lossColor, Color breakEvenColor, Color trailColor)
         {
             if (!card.ExitType.HasValue)
                 return ("Open", Color.White);
@@ -289,19 +295,19 @@ namespace ATAS.Indicators
 
             switch (card.ExitType.Value)
             {
-                case e.TakeProfit:
+                case ExitReason.TakeProfit:
                     return ($"WIN  {sign}{ticks}t{dollars}{mfe}", winColor);
-                case e.StopLoss:
+                case ExitReason.StopLoss:
                     return ($"LOSS {sign}{ticks}t{dollars}", lossColor);
-                case e.BreakEven:
+                case ExitReason.BreakEven:
                     return ($"BE   {sign}{ticks}t{dollars}", breakEvenColor);
-                case e.Trailing:
+                case ExitReason.TrailingStop:
                     return ($"TRAIL {sign}{ticks}t{dollars}{mfe}", trailColor);
-                case e.CandleClose:
+                case ExitReason.CandleExit:
                     // Candle-close exits take their colour from the sign of the tick result, and
                     // zero counts as a win.
                     return ($"CANDLE {sign}{ticks}t{dollars}", ticks >= 0 ? winColor : lossColor);
-                case e.Timeout:
+                case ExitReason.ForcedExit:
                     return ($"TIMEOUT {sign}{ticks}t{dollars}", Color.Gray);
                 default:
                     return ($"EXIT {sign}{ticks}t{dollars}", Color.White);
@@ -317,7 +323,7 @@ namespace ATAS.Indicators
         /// </summary>
         private void DrawEquityCurve(RenderContext context, Rectangle? area, RenderFont font)
         {
-            List<j> points = lk();
+            List<EquityPoint> points = BuildEquityCurvePoints();
             if (points.Count < 2)
                 return;
 
@@ -337,15 +343,15 @@ namespace ATAS.Indicators
 
             context.FillRectangle(backgroundColor, new Rectangle(left, top, width, height));
 
-            double minEquity = points.Min(point => point.qc);
-            double maxEquity = points.Max(point => point.qc);
+            double minEquity = points.Min(point => point.Equity);
+            double maxEquity = points.Max(point => point.Equity);
             double range = maxEquity - minEquity;
             // The range is floored at 1 so a flat curve does not divide by zero. It is then drawn
             // as a line at the top.
             if (range < 1d)
                 range = 1d;
 
-            double startEquity = (double)cq;
+            double startEquity = (double)_initialCapital;
             // Y is inverted so the maximum maps to top + 2. With min 900, max 1100, start 1000 and
             // height 40, the baseline sits at top + 2 + 100/200·36 = top + 20.
             int baselineY = top + (int)((maxEquity - startEquity) / range * (height - 4)) + 2;
@@ -357,7 +363,7 @@ namespace ATAS.Indicators
             for (int index = 0; index < count; index++)
             {
                 int x = left + (int)((double)index / (count - 1) * width);
-                int y = top + (int)((maxEquity - points[index].qc) / range * (height - 4)) + 2;
+                int y = top + (int)((maxEquity - points[index].Equity) / range * (height - 4)) + 2;
                 y = Math.Max(top + 2, Math.Min(top + height - 2, y));
                 coordinates[index] = new Point(x, y);
             }
@@ -366,23 +372,23 @@ namespace ATAS.Indicators
             {
                 // Each segment is coloured by whether its end point is at or above the starting
                 // equity.
-                Color segmentColor = points[index].qc >= startEquity ? upColor : downColor;
+                Color segmentColor = points[index].Equity >= startEquity ? upColor : downColor;
                 context.DrawLine(new RenderPen(segmentColor, 2f),
                     coordinates[index - 1].X, coordinates[index - 1].Y, coordinates[index].X, coordinates[index].Y);
             }
 
-            decimal equity = cq + hr;
+            decimal equity = _initialCapital + floatingPnL;
             string text = $"Equity: ${equity:F0}";
             // The percentage is omitted when the starting equity is not positive, which avoids
             // dividing by zero.
-            if (cq > 0m)
+            if (_initialCapital > 0m)
             {
-                decimal percent = 100m * hr / cq;
+                decimal percent = 100m * floatingPnL / _initialCapital;
                 string sign = percent >= 0m ? "+" : "";
                 text += $"  ({sign}{percent:F1}%)";
             }
 
-            context.DrawString(text, font, equity >= cq ? upColor : downColor, left + 4, top + 2);
+            context.DrawString(text, font, equity >= _initialCapital ? upColor : downColor, left + 4, top + 2);
         }
 
         private void DrawLicenseOverlay(RenderContext context)
@@ -394,7 +400,7 @@ namespace ATAS.Indicators
             Rectangle bounds = region.Value;
             context.FillRectangle(Color.FromArgb(180, 20, 20, 20), bounds);
             var font = new RenderFont("Arial", 14f);
-            string text = "ZenrilioReverse — License required. Status: " + aj.Message;
+            string text = "ZenrilioReverse — License required. Status: " + license.Message;
             Size size = context.MeasureString(text, font);
             context.DrawString(text, font, Color.OrangeRed,
                 bounds.Left + (bounds.Width - size.Width) / 2,
@@ -406,14 +412,14 @@ namespace ATAS.Indicators
         #region Series / logging helpers
 
         /// <summary>
-        /// Writes fx + 1 bars from startBar. The loop also stops at CurrentBar + fx, so no bar is
+        /// Writes _lineLength + 1 bars from startBar. The loop also stops at CurrentBar + _lineLength, so no bar is
         /// written beyond that.
         /// </summary>
         private void FillBracketSeries(ValueDataSeries entrySeries, ValueDataSeries stopSeries, ValueDataSeries targetSeries,
             int startBar, decimal entryPrice, decimal stopPrice, decimal targetPrice)
         {
-            int endBar = startBar + fx;
-            for (int bar = startBar; bar <= endBar && bar <= CurrentBar + fx; bar++)
+            int endBar = startBar + _lineLength;
+            for (int bar = startBar; bar <= endBar && bar <= CurrentBar + _lineLength; bar++)
             {
                 entrySeries[bar] = entryPrice;
                 stopSeries[bar] = stopPrice;
@@ -421,13 +427,15 @@ namespace ATAS.Indicators
             }
         }
 
-        private void LogInfo(string message)
-        {
-        }
+        private void LogInfo(string message) => LogStr(message);
 
-        private void LogDebug(string message)
-        {
-        }
+        private void LogDebug(string message) => LogStr("DEBUG | " + message);
+
+        private void LogVerbose(string message) => LogDebug(message);
+
+        private void LogStartup(string message) => LogStr("STARTUP | " + message);
+
+        private void LogError(string message) => LogStr("ERROR | " + message);
 
         #endregion
 
@@ -470,13 +478,13 @@ namespace ATAS.Indicators
         }
 
         /// <summary>
-        /// Only runs when cc is set. The first property found among PointValue, TickValue and
-        /// TickCost is used, and only a positive decimal value is accepted. Otherwise cb is left
+        /// Only runs when _autoDetectTickValue is set. The first property found among PointValue, TickValue and
+        /// TickCost is used, and only a positive decimal value is accepted. Otherwise _pricePerTick is left
         /// unchanged.
         /// </summary>
-        private void AutoDetectTickValue()
+        private void ApplyResolvedPricePerTick()
         {
-            if (!cc)
+            if (!_autoDetectTickValue)
                 return;
 
             try
@@ -507,8 +515,8 @@ namespace ATAS.Indicators
                 if (pointValue > 0m)
                 {
                     // Tick value is point value times tick size, for example 50 × 0.25 = 12.5.
-                    cb = pointValue * tickSize;
-                    LogDebug($"AutoDetect TickValue: {cb:F4} (pointValue={pointValue} tick={tickSize})");
+                    _pricePerTick = pointValue * tickSize;
+                    LogDebug($"AutoDetect TickValue: {_pricePerTick:F4} (pointValue={pointValue} tick={tickSize})");
                 }
             }
             catch (Exception)
@@ -599,25 +607,30 @@ namespace ATAS.Indicators
         #region Pending orders
 
         /// <summary>
-        /// The guards run in order: license, then kw(), then kr. The order is marked Pass only
-        /// after kr accepts it.
+        /// The guards run in order: license, then IsLiveExecution(), then CanSubmitDelayedEntry. The order
+        /// is marked Pass only after CanSubmitDelayedEntry accepts it.
         /// </summary>
-        private void HandlePendingOrder(p pending)
+        private void HandlePendingOrder(PendingSignal pending)
         {
             if (!IsLicenseActive)
                 return;
 
-            if (!kw())
+            if (!IsLiveExecution())
                 return;
 
-            if (!kr(pending, out string reason))
+            if (!CanSubmitDelayedEntry(pending, out string reason))
             {
                 LogDebug("PENDING_BLOCKED | " + pending.Id + " | " + reason);
                 return;
             }
 
-            kr(pending, new o { Status = FootprintCheckStatus.Pass });
+            SubmitDelayedEntry(pending, new FootprintCheckResult { Status = FootprintCheckStatus.Pass });
         }
+
+        /// <summary>
+        /// Real orders are sent only while the strategy is started and on realtime bars of a live run mode.
+        /// </summary>
+        private bool IsLiveExecution() => StateIsRunning() && GetEffectiveRunMode() != StrategyRunMode.Backtest;
 
         #endregion
 
@@ -629,37 +642,37 @@ namespace ATAS.Indicators
         /// </summary>
         private void ApplyStatsWindowMode()
         {
-            if (ak != null)
+            if (statsWindow != null)
             {
                 try
                 {
-                    ak.Close();
+                    statsWindow.Close();
                 }
                 catch
                 {
                 }
 
-                ak = null;
+                statsWindow = null;
             }
 
-            if (al != StatsWindowMode.Floating)
+            if (statsWindowMode != StatsWindowMode.Floating)
                 return;
 
-            ak = new t("ZenrilioReverse", OnStatsCompactRequested, OnStatsFullRequested, OnStatsCloseRequested);
-            ak.Show();
-            kt();
+            statsWindow = new StatsWindow("ZenrilioReverse", OnStatsCompactRequested, OnStatsFullRequested, OnStatsCloseRequested);
+            statsWindow.Show();
+            RefreshStatsWindow();
         }
 
         private void OnStatsCompactRequested()
         {
             StatsDisplayMode = StatsDisplayMode.Compact;
-            kt();
+            RefreshStatsWindow();
         }
 
         private void OnStatsFullRequested()
         {
             StatsDisplayMode = StatsDisplayMode.Full;
-            kt();
+            RefreshStatsWindow();
         }
 
         private void OnStatsCloseRequested()
@@ -669,7 +682,7 @@ namespace ATAS.Indicators
             StatsWindowMode = StatsWindowMode.Off;
             try
             {
-                ak?.Close();
+                statsWindow?.Close();
             }
             catch
             {
@@ -678,18 +691,18 @@ namespace ATAS.Indicators
 
         private void CloseStatsWindow()
         {
-            if (ak == null)
+            if (statsWindow == null)
                 return;
 
             try
             {
-                ak.Close();
+                statsWindow.Close();
             }
             catch
             {
             }
 
-            ak = null;
+            statsWindow = null;
         }
 
         #endregion
@@ -705,11 +718,11 @@ namespace ATAS.Indicators
         }
 
         /// <summary>
-        /// Both the WPF colour and the render colour are set so the two stay in sync.
+        /// Only the render colour is set; the series' WPF colour is a view of it, so the two stay in
+        /// sync and this path never loads WPF.
         /// </summary>
         internal static void ApplySeriesStyle(ValueDataSeries series, Color color, int width)
         {
-            series.Color = ToMediaColor(color);
             series.RenderColor = color;
             series.Width = width;
         }
@@ -723,43 +736,43 @@ namespace ATAS.Indicators
         /// a tick of entry, for example within 0.125 at a 0.25 tick. With no valid tick size, a
         /// tolerance of 0.0001 is used.
         /// </summary>
-        private e ClassifyStopExit()
+        private ExitReason ClassifyStopExit()
         {
-            if (gn.TrailingActivated)
-                return e.Trailing;
+            if (activeTrade.TrailingActivated)
+                return ExitReason.TrailingStop;
 
-            if (!gn.BreakEvenApplied)
-                return e.StopLoss;
+            if (!activeTrade.BreakEvenApplied)
+                return ExitReason.StopLoss;
 
             decimal tickSize = GetTickSize();
             decimal tolerance = tickSize > 0m ? tickSize / 2m : 0.0001m;
-            if (!(Math.Abs(gn.StopLoss - gn.EntryPrice) <= tolerance))
-                return e.StopLoss;
+            if (!(Math.Abs(activeTrade.StopLoss - activeTrade.EntryPrice) <= tolerance))
+                return ExitReason.StopLoss;
 
-            return e.BreakEven;
+            return ExitReason.BreakEven;
         }
 
-        private e ClassifyStopExitOnClose()
+        private ExitReason ClassifyStopExitOnClose()
         {
-            if (gn.TrailingActivated)
-                return e.Trailing;
+            if (activeTrade.TrailingActivated)
+                return ExitReason.TrailingStop;
 
-            if (!gn.BreakEvenApplied)
-                return e.StopLoss;
+            if (!activeTrade.BreakEvenApplied)
+                return ExitReason.StopLoss;
 
             decimal tickSize = GetTickSize();
             decimal tolerance = tickSize > 0m ? tickSize / 2m : 0.0001m;
-            if (!(Math.Abs(gn.StopLoss - gn.EntryPrice) <= tolerance))
-                return e.StopLoss;
+            if (!(Math.Abs(activeTrade.StopLoss - activeTrade.EntryPrice) <= tolerance))
+                return ExitReason.StopLoss;
 
-            return e.BreakEven;
+            return ExitReason.BreakEven;
         }
 
         #endregion
 
-        private sealed partial class g
+        private sealed partial class VirtualTrade
         {
-            public d Direction { get; init; }
+            public TradeDirection Direction { get; init; }
 
             public int EntryBar { get; init; }
 

@@ -14,7 +14,7 @@ namespace ATAS.Indicators
     [Category("Custom Indicators")]
     public partial class ZenrilioReverse : SmaChartStrategy
     {
-        private LicenseStatus license;
+        private LicenseStatus license = new LicenseStatus { Message = "Not initialized" };
         private StatsWindow statsWindow;
         private StatsWindowMode statsWindowMode;
         private string _licenseKey;
@@ -46,7 +46,7 @@ namespace ATAS.Indicators
         private PredictiveFootprintMode _predictiveFootprintMode;
         private bool _showPredictivePendingCards;
         private bool _showCancelledPredictiveCards;
-        private PredictiveEntryArm predictiveEntryArm;
+        private PredictivePendingOrder predictiveEntryArm;
         private int predictiveEntryArmBar;
         private bool predictiveEntryArmActive;
         private ExitMode _exitMode;
@@ -82,7 +82,7 @@ namespace ATAS.Indicators
         private bool tertiaryNotificationEnabled;
         private string tertiaryNotificationTarget;
         private string tertiaryNotificationToken;
-        private readonly List<TradingWindow> tradingWindows;
+        private readonly List<SessionWindow> tradingWindows;
         private SizingMode _sizingMode;
         private int _sizingContracts;
         private decimal _sizingRiskAmount;
@@ -108,9 +108,9 @@ namespace ATAS.Indicators
         private int _footprintWindowEnd;
         private int _footprintMinTrades;
         private string _footprintNotes;
-        private readonly Dictionary<int, List<TradeArm>> predictiveEntryArmsByBar = new();
-        private readonly List<PredictiveEntryOrder> predictiveEntryOrdersInFlight = new();
-        private static readonly List<TradeArm> EmptyArms = new();
+        private readonly Dictionary<int, List<PredictivePendingOrder>> predictiveEntryArmsByBar = new();
+        private readonly List<PredictivePendingOrder> predictiveEntryOrdersInFlight = new();
+        private static readonly List<PredictivePendingOrder> EmptyArms = new();
         private bool executionCallbacksSubscribed;
         private int footprintAdapterSubscriptionId;
         private int tradeEpisode;
@@ -178,7 +178,7 @@ namespace ATAS.Indicators
         private string exitOrderComment;
         private bool positionTracked;
         private int positionDirection;
-        private OpenTrade openTrade;
+        private VirtualTrade openTrade;
         private string lastError;
         private DateTime lastSignalTimeUtc;
         private DateTime lastEntryTimeUtc;
@@ -254,9 +254,9 @@ namespace ATAS.Indicators
         private int barRecordCount;
         private bool markersDirty;
         private bool renderPending;
-        private readonly List<ChartMarker> markers;
+        private readonly List<FootprintMarker> markers;
         private readonly object markersLock;
-        private readonly List<ChartMarker> pendingMarkers;
+        private readonly List<FootprintMarker> pendingMarkers;
         private int markerVersion;
         private readonly ValueDataSeries signalLineSeries;
         private readonly ValueDataSeries rangeHighSeries;
@@ -354,6 +354,15 @@ namespace ATAS.Indicators
             app.Dispatcher.Invoke(UpdateAtasStatusPillFromUiThread);
         }
 
+        // Runs on the UI thread. The platform offers no status-pill hook, so the live status goes
+        // to the title of the floating stats window while it is open.
+        private void UpdateAtasStatusPillFromUiThread()
+        {
+            statusPublishes++;
+            if (statsWindow != null)
+                statsWindow.Title = $"ZenrilioReverse  Trades:{totalTrades}  W:{wins}  L:{losses}  BE:{breakevens}  Net:{netTicks}t";
+        }
+
         /// <summary>
         /// Pushes a stats snapshot and the equity curve to the separate stats window; does nothing
         /// while the window is closed.
@@ -371,10 +380,10 @@ namespace ATAS.Indicators
                 StatsDisplayMode savedMode = statsDisplayMode;
                 if (statsDisplayMode == StatsDisplayMode.Auto)
                     statsDisplayMode = StatsDisplayMode.Compact;
-                var statsSnapshot = BuildStatsSnapshot();
+                var statsSnapshot = BuildStatsRows();
                 statsDisplayMode = savedMode;
 
-                List<EquityPoint> points = GetEquityCurvePoints();
+                List<EquityPoint> points = BuildEquityCurvePoints();
                 // Before any bar is processed CurrentBar is negative, so the count falls back to
                 // the last calculated bar; it is clamped to at least one so the label never shows
                 // zero bars.
@@ -382,7 +391,7 @@ namespace ATAS.Indicators
                 if (barCount <= 0)
                     barCount = 1;
 
-                var barLabel = BuildBarCountLabel(barCount);
+                var barLabel = BarsAgoLabel(barCount);
                 // With no trades yet the last trade bar is reported as zero.
                 var lastTradeBar = points.Count > 0 ? points[points.Count - 1].BarIndex : 0;
 
@@ -413,6 +422,12 @@ namespace ATAS.Indicators
             app.Dispatcher.Invoke(RefreshStatsWindowFromUiThread);
         }
 
+        // Runs on the UI thread, where the dispatcher call inside the window push runs inline.
+        private void RefreshStatsWindowFromUiThread()
+        {
+            UpdateEquityCurveWindow();
+        }
+
         /// <summary>
         /// Sets colors and widths for all plot series; the main series gets both the WPF color and
         /// the render color so both drawing paths match.
@@ -429,25 +444,25 @@ namespace ATAS.Indicators
                 }
             }
 
-            StyleSeries(signalLineSeries, accent, 2);
+            ApplySeriesStyle(signalLineSeries, accent, 2);
             Color neutral = Color.FromArgb(255, 128, 128, 128);
-            StyleSeries(rangeHighSeries, neutral, 1);
-            StyleSeries(rangeLowSeries, neutral, 1);
-            StyleSeries(rangeMidSeries, neutral, 1);
-            StyleSeries(trendHighSeries, neutral, 1);
-            StyleSeries(trendLowSeries, neutral, 1);
-            StyleSeries(trendMidSeries, neutral, 1);
+            ApplySeriesStyle(rangeHighSeries, neutral, 1);
+            ApplySeriesStyle(rangeLowSeries, neutral, 1);
+            ApplySeriesStyle(rangeMidSeries, neutral, 1);
+            ApplySeriesStyle(trendHighSeries, neutral, 1);
+            ApplySeriesStyle(trendLowSeries, neutral, 1);
+            ApplySeriesStyle(trendMidSeries, neutral, 1);
             // Drawn transparent so this series can hold values without showing a line.
-            StyleSeries(hiddenAnchorSeries, Color.Transparent, 1);
-            StyleSeries(signalOverlaySeries, accent, 2);
-            StyleSeries(longSignalSeries, Color.FromArgb(255, 0, 230, 118), 3);
-            StyleSeries(shortSignalSeries, Color.FromArgb(255, 255, 23, 68), 3);
-            StyleSeries(longEntrySeries, Color.FromArgb(255, 64, 196, 255), 2);
-            StyleSeries(shortEntrySeries, Color.FromArgb(255, 64, 196, 255), 2);
-            StyleSeries(longStopSeries, Color.FromArgb(255, 255, 82, 82), 2);
-            StyleSeries(longTargetSeries, Color.FromArgb(255, 105, 240, 174), 2);
-            StyleSeries(shortStopSeries, Color.FromArgb(255, 255, 82, 82), 2);
-            StyleSeries(shortTargetSeries, Color.FromArgb(255, 105, 240, 174), 2);
+            ApplySeriesStyle(hiddenAnchorSeries, Color.Transparent, 1);
+            ApplySeriesStyle(signalOverlaySeries, accent, 2);
+            ApplySeriesStyle(longSignalSeries, Color.FromArgb(255, 0, 230, 118), 3);
+            ApplySeriesStyle(shortSignalSeries, Color.FromArgb(255, 255, 23, 68), 3);
+            ApplySeriesStyle(longEntrySeries, Color.FromArgb(255, 64, 196, 255), 2);
+            ApplySeriesStyle(shortEntrySeries, Color.FromArgb(255, 64, 196, 255), 2);
+            ApplySeriesStyle(longStopSeries, Color.FromArgb(255, 255, 82, 82), 2);
+            ApplySeriesStyle(longTargetSeries, Color.FromArgb(255, 105, 240, 174), 2);
+            ApplySeriesStyle(shortStopSeries, Color.FromArgb(255, 255, 82, 82), 2);
+            ApplySeriesStyle(shortTargetSeries, Color.FromArgb(255, 105, 240, 174), 2);
         }
 
         [Display(Name = "License Key", Description = "Enter your Cryptolens license key. Saved automatically by ATAS.",
@@ -468,7 +483,7 @@ namespace ATAS.Indicators
                 if (_licenseKey.Length > 10)
                 {
                     license = LicenseValidator.Validate(_licenseKey);
-                    debugPrint($"[License] Key updated: {license.Message}");
+                    LogDebug($"[License] Key updated: {license.Message}");
                     // A valid key reruns the calculation so signals appear at once; an invalid one
                     // hides every series and drops execution, pending orders, markers and
                     // subscriptions.
@@ -580,7 +595,7 @@ namespace ATAS.Indicators
                 _strategyRunMode = value;
                 // State is reset before recalculation so results from the old mode are not mixed
                 // into the new run.
-                resetForRunModeChange();
+                ResetStrategyState();
                 RecalculateValues();
             }
         }
@@ -999,7 +1014,7 @@ namespace ATAS.Indicators
                 _autoDetectTickValue = value;
                 // The resolved tick value is applied before recalculation so the rerun already
                 // uses the new per-tick price.
-                applyResolvedPricePerTick();
+                ApplyResolvedPricePerTick();
                 RecalculateValues();
             }
         }
