@@ -277,6 +277,13 @@ namespace ATAS.Indicators
         private readonly ValueDataSeries shortStopSeries;
         private readonly ValueDataSeries shortTargetSeries;
 
+        static ZenrilioReverse()
+        {
+            // The licence client is bundled in this assembly, so its resolver must be in place
+            // before the licence code first runs.
+            WelleRex.EmbeddedAssemblyResolver.Register();
+        }
+
         [Browsable(false)]
         public new int ShortPeriod
         {
@@ -332,7 +339,8 @@ namespace ATAS.Indicators
                 signalLineSeries, rangeHighSeries, rangeLowSeries, rangeMidSeries, trendHighSeries,
                 trendLowSeries, trendMidSeries, hiddenAnchorSeries, signalOverlaySeries, longSignalSeries,
                 shortSignalSeries, longEntrySeries, shortEntrySeries, longStopSeries, longTargetSeries,
-                shortStopSeries, shortTargetSeries
+                shortStopSeries, shortTargetSeries, _vwapSeries, _vwap1Series, _vwap2Series, _vwap3Series,
+                _vwapNeg1Series, _vwapNeg2Series, _vwapNeg3Series, _vwapStdSeries, _equityCurveSeries
             };
 
             foreach (ValueDataSeries series in allSeries)
