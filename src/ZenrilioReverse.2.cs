@@ -94,14 +94,14 @@ namespace ATAS.Indicators
         public string AutoCapitalInfo
         {
             // Builds the box text on each read from the current fields, so it never needs its own
-            // storage. With capital 5000, margin 0 and a tick size of 0.25 it shows "Capital:
-            // $5000  |  Tick$: $0.25"; with all three at 0 it shows "Not detected".
+            // storage. With capital 5000, margin 0 and a tick value of 12.5 it shows "Capital:
+            // $5000  |  Tick$: $12.5"; with all three at 0 it shows "Not detected".
             get
             {
                 var parts = new System.Collections.Generic.List<string>();
                 if (_initialCapital > 0) parts.Add($"Capital: ${_initialCapital:F0}");
                 if (_marginPerContract > 0) parts.Add($"Margin: ${_marginPerContract:F0}");
-                if (tickSize > 0) parts.Add($"Tick$: ${tickSize}");
+                if (_pricePerTick > 0) parts.Add($"Tick$: ${_pricePerTick}");
                 return parts.Count > 0 ? string.Join("  |  ", parts) : "Not detected";
             }
             // The setter accepts and discards any value so the settings grid can still bind the

@@ -363,6 +363,40 @@ namespace ATAS.Indicators
             markersLock = new object();
             pendingMarkers = new List<FootprintMarker>();
 
+            // Setting defaults, set on the backing fields so no setter side effect runs: both
+            // sides on; the floors the setters clamp to; the times of the setters' null
+            // fallbacks; display switches on. Filters, sessions and the footprint mode stay off.
+            _licenseKey = "";
+            _enableLong = _enableShort = true;
+            _riskRewardRatio = 1m;
+            _maxLookaheadBars = _reversalCandlesRequired = _trailingStopTicks = _lotSize = 1;
+            _trendCandleTicks = _reversalCandleTicks = _predictiveOrderExpiryBars = 1;
+            _healthIntervalSec = _waitingFlatTimeoutSec = _exitSubmittedTimeoutSec = 1;
+            _pricePerTick = 0.01m;
+            _autoDetectTickValue = true;
+            // default(OcoMode) is 0, which names no member.
+            _ocoMode = OcoMode.ClientSide;
+            _initialCapital = 5000m;
+            _session1Start = "21:30"; _session1End = "04:00";
+            _session2Start = "09:30"; _session2End = "16:00";
+            _session3Start = "00:00"; _session3End = "08:00";
+            _vwapSessionStart = "21:30"; _vwapSessionEnd = "04:00";
+            _vwapStdLevel1 = 1m; _vwapStdLevel2 = 2m; _vwapStdLevel3 = 3m;
+            _kellyLookbackTrades = 2;
+            _kellyMaxRiskPct = 0.1m;
+            _maxMartingaleLots = 1;
+            _imbalanceRatioPct = 300m;
+            _stackedImbalanceLevels = _imbalanceLookbackBars = _absorptionLookbackBars = 1;
+            _absorptionEdgePct = 25m;
+            _footprintRetryIntervalMs = 50;
+            _maxFootprintRetryCount = _footprintRetryRecentBars = 1;
+            _showTradeLines = showTradeLabels = _showVwap = _showFootprintMarkers = true;
+            _showPredictivePendingCards = _showCancelledPredictiveCards = _drawDelayedFootprintMarkers = true;
+            _labelColor = Color.White;
+            _labelSize = 10;
+            _tradeLineWidth = _lineLength = 1;
+            RebuildSessionWindows();
+
             signalLineSeries = new ValueDataSeries("Signal Line");
             rangeHighSeries = new ValueDataSeries("Range High");
             rangeLowSeries = new ValueDataSeries("Range Low");
@@ -408,6 +442,7 @@ namespace ATAS.Indicators
             longTargetSeries.DrawAbovePrice  = true;
             shortStopSeries.DrawAbovePrice   = true;
             shortTargetSeries.DrawAbovePrice = true;
+            ApplySeriesStyles();
 
             EnableCustomDrawing = true;
             // Custom drawing runs both on the latest bar and in the final layout pass.
@@ -669,7 +704,8 @@ namespace ATAS.Indicators
             if (!StateIsRunning())
                 return true;
 
-            var expected = GetOpenPositionLots();
+            // The real position the protective orders must cover.
+            var expected = (int)Math.Abs(CurrentPosition);
 
             if (expected <= 0)
                 return _slOrder == null && _tpOrder == null;
@@ -794,7 +830,7 @@ namespace ATAS.Indicators
             if (ProtectionIsHealthy())
                 return;
 
-            var actual = GetOpenPositionLots();
+            var actual = (int)Math.Abs(CurrentPosition);
 
             // With no lots left, the trade is treated as stopped out rather than re-protected, and
             // the reconcile flag stays set.

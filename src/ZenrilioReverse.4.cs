@@ -186,6 +186,30 @@ namespace ATAS.Indicators
             _pendingPredictive = null;
             _lastProcessedSetupBar = -1;
             _modeStartupLogged = false;
+            // Run state that the exits, sizing, VWAP bands and markers build up. The ledger sums
+            // reset by the bar-0 block of OnCalculate are not repeated here.
+            processedSignalBars.Clear();
+            processedSignalBarOrder.Clear();
+            recentTradeOutcomes.Clear();
+            kellyWindowWins = kellyLots = 0;
+            kellyFraction = 0m;
+            vwapSamples.Clear();
+            vwapSegmentId = -1;
+            longLosses = shortLosses = 0;
+            longWinTicks = longLossTicks = shortWinTicks = shortLossTicks = 0L;
+            recoveriesByStreakLength.Clear();
+            recoveryCount = compoundDoublings = 0;
+            compoundMilestoneTimes.Clear();
+            compoundMilestoneBars.Clear();
+            lock (markersLock)
+            {
+                markers.Clear();
+                pendingMarkers.Clear();
+            }
+            refreshedMarkerKeys.Clear();
+            footprintParseErrorCount = 0;
+            lastSizingMessage = lastAlertText = "";
+            activeTradeId = null;
             // The replay is history again; OnCalculate marks where it ends and live bars begin.
             historyLoadCompleted = liveBarsStarted = false;
         }

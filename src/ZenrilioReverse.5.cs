@@ -131,6 +131,7 @@ namespace ATAS.Indicators
                 refreshWickStatsCache();
                 updateLiveSessionAnchor(false);
                 UpdateDailyReset(bar);
+                UpdateDeviationBands(bar);
                 TryFillPredictiveVirtualOrder(bar);
                 CheckDailyLossIncludingUnrealized(bar);
 
@@ -211,12 +212,10 @@ namespace ATAS.Indicators
             finally
             {
                 // Equity tail and floating stats redraw live on every pass, BarsRequired or not.
-                // UpdateEquityCurveWindow itself skips a closed window; the WPF-typed window field
-                // stays out of this method so the bar path never loads WPF.
                 _equityCurveSeries[bar] = _initialCapital + floatingPnL;
                 if (bar > cardChartLastBar)
                     cardChartLastBar = bar;
-                if (statsWindowMode == StatsWindowMode.Floating && bar >= base.CurrentBar - 1)
+                if (statsWindowMode == StatsWindowMode.Floating && statsWindow != null && bar >= base.CurrentBar - 1)
                     UpdateEquityCurveWindow();
             }
         }
@@ -658,6 +657,14 @@ namespace ATAS.Indicators
             if (activeTrade == null)
                 return;
 
+            // A live trade books the same ledger plus its fill P/L, commission and slippage.
+            if (IsLiveExecution())
+            {
+                RecordLiveExitStats(bar, exitPrice, reason);
+                activeTrade = null;
+                return;
+            }
+
             decimal tickSize = GetTickSize();
             int tradeTicks = activeTrade.Direction == TradeDirection.Long
                 ? PriceToTicks(exitPrice - activeTrade.EntryPrice, tickSize)
@@ -957,8 +964,6 @@ namespace ATAS.Indicators
             bool useCandleExit = _exitMode == ExitMode.CandleCount || _exitMode == ExitMode.CandleAndTrail;
             if (useCandleExit)
                 UpdateReversalCount(bar);
-            if (useTrailing)
-                UpdateTrailingStop(bar);
 
             if (activeTrade == null)
                 return;
@@ -1016,6 +1021,11 @@ namespace ATAS.Indicators
                 ExitRealPositionIfNeeded();
                 CloseTradeLedger(bar, activeTrade.TakeProfit, ExitReason.TakeProfit);
             }
+
+            // The trail follows this bar's close, so it only guards the bars after it: the bar's
+            // own low came before that close.
+            if (useTrailing)
+                UpdateTrailingStop(bar);
         }
 
         // =================================================================================

@@ -747,6 +747,8 @@ namespace ATAS.Indicators
             bool highAbsorption = FindHighAbsorption(bar1, bar2, bar3, bar4, bar5, out _);
             bool bullishImbalance = FindBullishImbalance(bar1, bar2, bar3, bar4, bar5, out _, out _);
             bool bearishImbalance = FindBearishImbalance(bar1, bar2, bar3, bar4, bar5, out _, out _);
+            bool positiveDelta = c5.Delta > 0m;
+            bool negativeDelta = c5.Delta < 0m;
 
             bool longPass = true;
             bool shortPass = true;
@@ -761,8 +763,9 @@ namespace ATAS.Indicators
                     shortPass = highAbsorption;
                     break;
                 case FootprintFilterMode.ImbalanceOrAbsorption:
-                    longPass = bullishImbalance || lowAbsorption;
-                    shortPass = bearishImbalance || highAbsorption;
+                    // In the Or mode, the signal bar's delta sign alone is enough to pass.
+                    longPass = bullishImbalance || lowAbsorption || positiveDelta;
+                    shortPass = bearishImbalance || highAbsorption || negativeDelta;
                     break;
                 case FootprintFilterMode.ImbalanceAndAbsorption:
                     longPass = bullishImbalance && lowAbsorption;
@@ -946,8 +949,8 @@ namespace ATAS.Indicators
                     shortPass = highAbsorption;
                     break;
                 case FootprintFilterMode.ImbalanceOrAbsorption:
-                    longPass = bullishImbalance || lowAbsorption;
-                    shortPass = bearishImbalance || highAbsorption;
+                    longPass = bullishImbalance || lowAbsorption || positiveDelta;
+                    shortPass = bearishImbalance || highAbsorption || negativeDelta;
                     break;
                 case FootprintFilterMode.ImbalanceAndAbsorption:
                     longPass = bullishImbalance && lowAbsorption;

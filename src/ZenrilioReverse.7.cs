@@ -681,7 +681,7 @@ namespace ATAS.Indicators
                 return;
             }
 
-            Panel = "Chart";
+            Panel = IndicatorDataProvider.CandlesPanel;
             DenyToChangePanel = false;
 
             ((BaseDataSeries<decimal>)_equityCurveSeries).IsHidden = cardChartMode == EquityCurveDisplayMode.Off;
@@ -713,6 +713,8 @@ namespace ATAS.Indicators
             {
                 return;
             }
+
+            EnsureChartMeta();
 
             // The overlays use chart price coordinates, so they are skipped in panel mode.
             if (cardChartMode == EquityCurveDisplayMode.NewPanel)

@@ -718,13 +718,21 @@ namespace ATAS.Indicators
         }
 
         /// <summary>
-        /// Only the render colour is set; the series' WPF colour is a view of it, so the two stay in
-        /// sync and this path never loads WPF.
+        /// Only the render colour is set, so this path (run by the constructor) never loads WPF.
         /// </summary>
         internal static void ApplySeriesStyle(ValueDataSeries series, Color color, int width)
         {
             series.RenderColor = color;
             series.Width = width;
+        }
+
+        /// <summary>
+        /// Sets the WPF colour of a series from its render colour; WPF-typed, so no calculation or
+        /// render path calls it.
+        /// </summary>
+        internal static void ApplySeriesMediaColor(ValueDataSeries series, Color color)
+        {
+            series.Color = ToMediaColor(color);
         }
 
         #endregion

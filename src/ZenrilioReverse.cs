@@ -437,8 +437,8 @@ namespace ATAS.Indicators
         }
 
         /// <summary>
-        /// Sets colors and widths for all plot series; the main series gets both the WPF color and
-        /// the render color so both drawing paths match.
+        /// Sets colors and widths for all plot series (the trade cards draw in these colours). The
+        /// constructor runs it, so only render colours are set: ApplySeriesMediaColor holds the WPF setter.
         /// </summary>
         private void ApplySeriesStyles()
         {
@@ -447,7 +447,6 @@ namespace ATAS.Indicators
             {
                 if (DataSeries[0] is ValueDataSeries mainSeries)
                 {
-                    mainSeries.Color = ToMediaColor(accent);
                     mainSeries.RenderColor = accent;
                 }
             }

@@ -37,6 +37,9 @@ namespace ATAS.Indicators
         string Name { get; }
         bool IsHidden { get; set; }
         int Count { get; }
+
+        /// <summary>Drops every value; the platform does this before it recalculates.</summary>
+        void Clear();
     }
 
     /// <summary>One value per bar. Setting a bar past the end extends the series; reading past it gives default.</summary>
@@ -50,6 +53,12 @@ namespace ATAS.Indicators
         public int Count
         {
             get { lock (values) return values.Count; }
+        }
+
+        public void Clear()
+        {
+            lock (values)
+                values.Clear();
         }
 
         public T this[int bar]
@@ -220,7 +229,7 @@ namespace ATAS.Indicators
         }
 
         /// <summary>
-        /// Runs OnRecalculate, then OnCalculate for every bar 0..CurrentBar. An indicator the host has
+        /// Clears every series, runs OnRecalculate, then OnCalculate for every bar 0..CurrentBar. An indicator the host has
         /// not initialized yet is on no chart, so there is nothing to recalculate; a call made while a
         /// recalculation runs is part of it.
         /// </summary>
@@ -231,6 +240,8 @@ namespace ATAS.Indicators
             recalculating = true;
             try
             {
+                foreach (IDataSeries series in DataSeries)
+                    series.Clear();
                 OnRecalculate();
                 for (int bar = 0; bar <= CurrentBar; bar++)
                     OnCalculate(bar, GetCandle(bar).Close);
