@@ -726,15 +726,6 @@ namespace ATAS.Indicators
             series.Width = width;
         }
 
-        /// <summary>
-        /// Sets the WPF colour of a series from its render colour; WPF-typed, so no calculation or
-        /// render path calls it.
-        /// </summary>
-        internal static void ApplySeriesMediaColor(ValueDataSeries series, Color color)
-        {
-            series.Color = ToMediaColor(color);
-        }
-
         #endregion
 
         #region Stop exit classification

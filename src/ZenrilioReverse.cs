@@ -438,7 +438,8 @@ namespace ATAS.Indicators
 
         /// <summary>
         /// Sets colors and widths for all plot series (the trade cards draw in these colours). The
-        /// constructor runs it, so only render colours are set: ApplySeriesMediaColor holds the WPF setter.
+        /// constructor runs it, so it sets the render colours only; a series' WPF colour follows its
+        /// render colour.
         /// </summary>
         private void ApplySeriesStyles()
         {
