@@ -213,7 +213,7 @@ public enum StatsDisplayMode
     [Display(Name = "Full")]
     Full,
     /// <summary>
-    /// Chooses the layout when the stats are built; the floating window shows it as Compact.
+    /// The chart panel shows the full rows for it; the floating window shows it as Compact.
     /// </summary>
     [Display(Name = "Auto")]
     Auto,

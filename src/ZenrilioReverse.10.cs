@@ -424,7 +424,7 @@ namespace ATAS.Indicators
         }
 
         /// <summary>
-        /// Result of a licence check. DaysLeft is 0 when the licence server gave no expiry.
+        /// Result of a licence check. DaysLeft is int.MaxValue when the licence does not expire.
         /// </summary>
         private sealed class LicenseStatus
         {
@@ -449,7 +449,7 @@ namespace ATAS.Indicators
                     if (!response.Accepted)
                         return new LicenseStatus { IsValid = false, Message = response.Message };
 
-                    int daysLeft = response.ExpiresUtc.HasValue ? Math.Max(0, (int)(response.ExpiresUtc.Value - DateTime.UtcNow).TotalDays) : 0;
+                    int daysLeft = response.ExpiresUtc.HasValue ? Math.Max(0, (int)(response.ExpiresUtc.Value - DateTime.UtcNow).TotalDays) : int.MaxValue;
                     if (response.ExpiresUtc.HasValue && response.ExpiresUtc.Value <= DateTime.UtcNow)
                         return new LicenseStatus { IsValid = false, Message = "License expired." };
 

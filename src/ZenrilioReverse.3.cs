@@ -67,22 +67,6 @@ namespace ATAS.Indicators
         private bool _chartIsRangeBars;
         private int _chartPeriod;
 
-        private readonly List<string> sessionLog = new();
-
-        /// <summary>
-        /// Appends a timestamped line to the in-memory session log, which keeps the newest 5000
-        /// lines.
-        /// </summary>
-        private void LogStr(string message)
-        {
-            lock (sessionLog)
-            {
-                sessionLog.Add($"{DateTime.UtcNow:yyyy-MM-dd HH:mm:ss.fff} | {message}");
-                if (sessionLog.Count > 5000)
-                    sessionLog.RemoveRange(0, sessionLog.Count - 5000);
-            }
-        }
-
         [Browsable(false)]
         public bool MarkPastLabelsWithMarkerIcon { get; set; }
 

@@ -207,7 +207,6 @@ namespace ATAS.Indicators
                 pendingMarkers.Clear();
             }
             refreshedMarkerKeys.Clear();
-            footprintParseErrorCount = 0;
             lastSizingMessage = lastAlertText = "";
             activeTradeId = null;
             // The replay is history again; OnCalculate marks where it ends and live bars begin.
@@ -1225,13 +1224,11 @@ namespace ATAS.Indicators
         }
 
         /// <summary>
-        /// The trade is managed from its fill bar on, so the post-fill C5 check that follows can
-        /// still close it on that bar.
+        /// OpenVirtualTrade already starts the new trade at its fill bar (LastProcessedBar), so
+        /// there is nothing more to set here.
         /// </summary>
         private void UpdateFillBaseline(int fillBarIndex)
         {
-            if (activeTrade != null)
-                activeTrade.LastProcessedBar = fillBarIndex;
         }
 
         private void RunPostFillPredictiveFootprintValidationNow(int fillBarIndex, PredictivePendingOrder pending)
@@ -1275,20 +1272,6 @@ namespace ATAS.Indicators
             for (var i = liveTradeAnnotations.Count - 1; i >= 0; i--)
             {
                 if (liveTradeAnnotations[i].TradeId == tradeId)
-                    return liveTradeAnnotations[i];
-            }
-
-            return null;
-        }
-
-        /// <summary>
-        /// The newest live annotation that is still open, or null.
-        /// </summary>
-        private TradeAnnotation FindOpenLiveTradeAnnotation()
-        {
-            for (var i = liveTradeAnnotations.Count - 1; i >= 0; i--)
-            {
-                if (!liveTradeAnnotations[i].IsClosed)
                     return liveTradeAnnotations[i];
             }
 
@@ -1343,7 +1326,7 @@ namespace ATAS.Indicators
 
                 if (PredictiveFootprintMode == PredictiveFootprintMode.UseC1ToC4AndValidateAfterFill)
                 {
-                    var annotation = FindOpenLiveTradeAnnotation();
+                    var annotation = FindTradeViewModel();
                     if (annotation != null && annotation.EntryBar == barIndex && !annotation.IsClosed)
                         annotation.PostFillC5FootprintOk = realtimeCheck.Status == FootprintCheckStatus.Pass;
                 }
@@ -1425,7 +1408,7 @@ namespace ATAS.Indicators
         private void LogStartupOnce(string reason)
         {
             if (_startupLoggedReasons.Add(reason))
-                LogStr($"STARTUP | {reason}");
+                LogStartup(reason);
         }
     }
 }

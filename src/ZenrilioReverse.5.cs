@@ -189,6 +189,8 @@ namespace ATAS.Indicators
                 if (waitLiveFillConfirm && !liveOrderSubmitted)
                     return;
 
+                ProcessFootprintRetries();
+
                 // The forming bar is excluded, so entries only act on closed candles.
                 if (bar >= base.CurrentBar)
                     return;

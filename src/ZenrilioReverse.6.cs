@@ -21,7 +21,7 @@ namespace ATAS.Indicators
 
         private void RecordExitStatistics(TradeDirection direction, ExitReason exitType, int ticks)
         {
-            // TrailingStop and SignalExit count as profit exits only when ticks are positive. A
+            // TrailingStop and CandleExit count as profit exits only when ticks are positive. A
             // trailing stop that closes at a loss is recorded in neither bucket.
             bool isProfitExit = exitType == ExitReason.TakeProfit
                                 || exitType == ExitReason.TrailingStop
@@ -202,11 +202,11 @@ namespace ATAS.Indicators
 
         private void UpdateDailyReset(int currentBar)
         {
-            // On the first bar (or after a state reset) the reset anchor is set to this bar, so
-            // later bars have a valid candle to compare dates against.
-            if (currentBar == 0 || _lastSessionResetBar < 0)
+            // On the first bar the reset anchor is set to bar 0, so later bars have a valid candle
+            // to compare dates against.
+            if (currentBar == 0)
             {
-                _lastSessionResetBar = currentBar;
+                _lastSessionResetBar = 0;
                 return;
             }
 

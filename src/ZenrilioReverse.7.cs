@@ -46,7 +46,8 @@ namespace ATAS.Indicators
             }
 
             // When data is not ready and _footprintFailOpen is set, the signal is accepted without a footprint
-            // confirmation; otherwise it is marked resolved without entering.
+            // confirmation; otherwise it is queued for the footprint retry when that is enabled, or marked
+            // resolved without entering.
             if (check.Status == FootprintCheckStatus.DataNotReady)
             {
                 if (_footprintFailOpen)
@@ -55,7 +56,10 @@ namespace ATAS.Indicators
                     return;
                 }
 
-                _queuedPredictiveSetupIds.Add(signalId);
+                if (EffectiveEnableFastFootprintRetry)
+                    QueuePendingSignal(bar, direction, entryPrice, stopLoss, takeProfit, arrowOffset, check.Reason);
+                else
+                    _queuedPredictiveSetupIds.Add(signalId);
             }
         }
 

@@ -122,7 +122,7 @@ namespace ATAS.Indicators
                     int c3 = c5 - 2;
                     int c4 = c5 - 1;
 
-                    // Only the ends of the window are checked for footprint data; C2 to C4 are
+                    // Only the ends of the window are checked to be valid bars; C2 to C4 are
                     // passed on without their own check, and any exception from the checks is
                     // caught below.
                     if (IsValidBar(c1) && IsValidBar(c5))

@@ -427,9 +427,18 @@ namespace ATAS.Indicators
             }
         }
 
-        private void LogInfo(string message) => LogStr(message);
+        private void LogInfo(string message)
+        {
+        }
 
-        private void LogDebug(string message) => LogStr("DEBUG | " + message);
+        private void LogDebug(string message)
+        {
+        }
+
+        // Session log, start-up and error lines are kept the way LogInfo and LogDebug keep theirs.
+        private void LogStr(string message)
+        {
+        }
 
         private void LogVerbose(string message) => LogDebug(message);
 

@@ -427,13 +427,7 @@ namespace ATAS.Indicators
             if (app?.Dispatcher == null)
                 return;
 
-            app.Dispatcher.Invoke(RefreshStatsWindowFromUiThread);
-        }
-
-        // Runs on the UI thread, where the dispatcher call inside the window push runs inline.
-        private void RefreshStatsWindowFromUiThread()
-        {
-            UpdateEquityCurveWindow();
+            app.Dispatcher.Invoke(UpdateEquityCurveWindow);
         }
 
         /// <summary>

@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Threading;
 using OFT.Rendering.Context;
 using OFT.Rendering.Settings;
 
@@ -18,7 +17,6 @@ namespace ATAS.Indicators
     [Flags]
     public enum DrawingLayouts
     {
-        None = 0,
         LatestBar = 1,
         Final = 2,
     }
@@ -34,10 +32,6 @@ namespace ATAS.Indicators
 
     public interface IDataSeries
     {
-        string Name { get; }
-        bool IsHidden { get; set; }
-        int Count { get; }
-
         /// <summary>Drops every value; the platform does this before it recalculates.</summary>
         void Clear();
     }
@@ -49,11 +43,6 @@ namespace ATAS.Indicators
 
         public string Name { get; set; }
         public bool IsHidden { get; set; }
-
-        public int Count
-        {
-            get { lock (values) return values.Count; }
-        }
 
         public void Clear()
         {
@@ -89,13 +78,6 @@ namespace ATAS.Indicators
         public ValueDataSeries(string name)
         {
             Name = name;
-        }
-
-        /// <summary>The WPF colour; it is only a view of RenderColor, so no WPF type is held in a field.</summary>
-        public System.Windows.Media.Color Color
-        {
-            get => System.Windows.Media.Color.FromArgb(RenderColor.A, RenderColor.R, RenderColor.G, RenderColor.B);
-            set => RenderColor = System.Drawing.Color.FromArgb(value.A, value.R, value.G, value.B);
         }
 
         public System.Drawing.Color RenderColor { get; set; }
@@ -187,7 +169,6 @@ namespace ATAS.Indicators
         private readonly List<IndicatorCandle> candles = new List<IndicatorCandle>();
         private bool initialized;
         private bool recalculating;
-        private int redrawRequests;
 
         /// <summary>Index of the last (forming) bar: candle count - 1, so -1 with no candles.</summary>
         public int CurrentBar
@@ -202,12 +183,6 @@ namespace ATAS.Indicators
         public bool DenyToChangePanel { get; set; }
         public bool EnableCustomDrawing { get; set; }
 
-        /// <summary>The layouts the indicator asked to be drawn on.</summary>
-        public DrawingLayouts SubscribedLayouts { get; private set; }
-
-        /// <summary>How many times the indicator asked for a redraw.</summary>
-        public int RedrawRequests => Volatile.Read(ref redrawRequests);
-
         public IndicatorCandle GetCandle(int bar)
         {
             lock (candles)
@@ -218,14 +193,13 @@ namespace ATAS.Indicators
             }
         }
 
+        /// <summary>No renderer here: the host calls HostRender with the layout it draws.</summary>
         protected void SubscribeToDrawingEvents(DrawingLayouts layouts)
         {
-            SubscribedLayouts |= layouts;
         }
 
         public void RedrawChart(RedrawArg arg = null)
         {
-            Interlocked.Increment(ref redrawRequests);
         }
 
         /// <summary>

@@ -13,11 +13,9 @@ namespace OFT.Rendering.Tools
     {
         public RenderFont(string name, float size)
         {
-            Name = name;
             Size = size;
         }
 
-        public string Name { get; }
         public float Size { get; }
     }
 
@@ -40,7 +38,6 @@ namespace OFT.Rendering.Settings
     {
         Solid,
         Dash,
-        Dot,
     }
 }
 

@@ -1,6 +1,6 @@
 // Plain stand-in for the ATAS trading platform (not served by any registry): the chart strategy
 // base classes, holding only the members the strategy in src/ calls plus a host surface
-// (HostStart, HostStop, HostFill, Orders) so a host program or a test can play the platform's part.
+// (HostStart, HostStop, Orders) so a host program or a test can play the platform's part.
 using System;
 using System.Collections.Generic;
 using ATAS.DataFeedsCore;
@@ -37,7 +37,7 @@ namespace ATAS.Strategies.Chart
 
         /// <summary>
         /// Records the order as working. A market order fills at once; stop, limit and stop-limit
-        /// orders keep working until cancelled or filled by the host.
+        /// orders keep working until cancelled.
         /// </summary>
         protected void OpenOrder(Order order)
         {
@@ -79,17 +79,6 @@ namespace ATAS.Strategies.Chart
         {
             OnStopping();
             State = StrategyStates.Stopped;
-        }
-
-        /// <summary>Fills a working order of this strategy: the position moves by its quantity.</summary>
-        public void HostFill(Order order)
-        {
-            lock (orders)
-            {
-                if (order == null || order.State != OrderStates.Active || !orders.Contains(order))
-                    throw new InvalidOperationException("Only a working order of this strategy can be filled.");
-                Fill(order);
-            }
         }
 
         private void Fill(Order order)
