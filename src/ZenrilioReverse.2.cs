@@ -671,7 +671,7 @@ namespace ATAS.Indicators
         {
             get => _tradeLineWidth;
             // Line width is held within 1 to 5; 0 becomes 1 and 9 becomes 5.
-            set { int v = value < 1 ? 1 : (value > 5 ? 5 : value); if (v != _tradeLineWidth) { _tradeLineWidth = v; RecalculateValues(); } }
+            set { int v = value < 1 ? 1 : (value > 5 ? 5 : value); if (v != _tradeLineWidth) { _tradeLineWidth = v; ApplySeriesStyles(); RecalculateValues(); } }
         }
 
         [Display(Name = "Line Length (bars)", GroupName = "Display", Order = 111), Parameter]

@@ -349,11 +349,12 @@ namespace ATAS.Indicators
 
             // Setting defaults, set on the backing fields so no setter side effect runs: both
             // sides on; the floors the setters clamp to; the times of the setters' null
-            // fallbacks; display switches on. Filters, sessions and the footprint mode stay off.
+            // fallbacks; display switches on. Filters, sessions, the footprint mode and the time
+            // stop (Max Lookahead Bars 0) stay off.
             _licenseKey = "";
             _enableLong = _enableShort = true;
             _riskRewardRatio = 1m;
-            _maxLookaheadBars = _reversalCandlesRequired = _trailingStopTicks = _lotSize = 1;
+            _reversalCandlesRequired = _trailingStopTicks = _lotSize = 1;
             _trendCandleTicks = _reversalCandleTicks = _predictiveOrderExpiryBars = 1;
             _healthIntervalSec = _waitingFlatTimeoutSec = _exitSubmittedTimeoutSec = 1;
             _pricePerTick = 0.01m;
@@ -378,7 +379,8 @@ namespace ATAS.Indicators
             _showPredictivePendingCards = _showCancelledPredictiveCards = _drawDelayedFootprintMarkers = true;
             _labelColor = Color.White;
             _labelSize = 10;
-            _tradeLineWidth = _lineLength = 1;
+            _lineLength = 1;
+            _tradeLineWidth = 2;
             RebuildSessionWindows();
 
             signalLineSeries = new ValueDataSeries("Signal Line");

@@ -459,12 +459,12 @@ namespace ATAS.Indicators
             ApplySeriesStyle(signalOverlaySeries, accent, 2);
             ApplySeriesStyle(longSignalSeries, Color.FromArgb(255, 0, 230, 118), 3);
             ApplySeriesStyle(shortSignalSeries, Color.FromArgb(255, 255, 23, 68), 3);
-            ApplySeriesStyle(longEntrySeries, Color.FromArgb(255, 64, 196, 255), 2);
-            ApplySeriesStyle(shortEntrySeries, Color.FromArgb(255, 64, 196, 255), 2);
-            ApplySeriesStyle(longStopSeries, Color.FromArgb(255, 255, 82, 82), 2);
-            ApplySeriesStyle(longTargetSeries, Color.FromArgb(255, 105, 240, 174), 2);
-            ApplySeriesStyle(shortStopSeries, Color.FromArgb(255, 255, 82, 82), 2);
-            ApplySeriesStyle(shortTargetSeries, Color.FromArgb(255, 105, 240, 174), 2);
+            ApplySeriesStyle(longEntrySeries, Color.FromArgb(255, 64, 196, 255), _tradeLineWidth);
+            ApplySeriesStyle(shortEntrySeries, Color.FromArgb(255, 64, 196, 255), _tradeLineWidth);
+            ApplySeriesStyle(longStopSeries, Color.FromArgb(255, 255, 82, 82), _tradeLineWidth);
+            ApplySeriesStyle(longTargetSeries, Color.FromArgb(255, 105, 240, 174), _tradeLineWidth);
+            ApplySeriesStyle(shortStopSeries, Color.FromArgb(255, 255, 82, 82), _tradeLineWidth);
+            ApplySeriesStyle(shortTargetSeries, Color.FromArgb(255, 105, 240, 174), _tradeLineWidth);
         }
 
         [Display(Name = "License Key", Description = "Enter your Cryptolens license key. Saved automatically by ATAS.",

@@ -151,6 +151,16 @@ public class DrawingTests
     }
 
     [Fact]
+    public void TradeLineWidthSettingReachesTheSixTradeLineSeries()
+    {
+        var host = new Host();
+        string[] names = { "longEntrySeries", "shortEntrySeries", "longStopSeries", "longTargetSeries", "shortStopSeries", "shortTargetSeries" };
+        Assert.All(names, n => Assert.Equal(2, host.Get<ValueDataSeries>(n).Width));
+        host.Strategy.TradeLineWidth = 5;
+        Assert.All(names, n => Assert.Equal(5, host.Get<ValueDataSeries>(n).Width));
+    }
+
+    [Fact]
     public void LiveStatusLineShowsTheRealPositionAndTheDailyLoss()
     {
         var host = new Host();

@@ -158,6 +158,20 @@ public class ExitTests
     }
 
     [Fact]
+    public void WithDefaultSettingsNoTimeStopEndsATradeThatRunsSeveralBarsToItsTarget()
+    {
+        var host = new Host();
+        host.LongPattern(); // target 101 + 4.5 at the default risk:reward 1
+        for (int i = 0; i < 4; i++)
+            host.Bar(101m, 101.5m, 100.5m, 101.25m);
+        host.Bar(101.25m, 106m, 101m, 105.75m); // bar 9: target 105.5
+        host.Licensed();
+
+        object card = Assert.Single(host.Cards);
+        Assert.Equal((9, "TakeProfit", 18), (Host.Of<int?>(card, "ExitBar"), Host.Of<object>(card, "ExitType").ToString(), Host.Of<int?>(card, "ProfitLossTicksPerLot")));
+    }
+
+    [Fact]
     public void StopHitIsBreakEvenOnlyWithinHalfATickOfTheEntryAndTrailingWins()
     {
         var host = Make(ExitMode.FixedTpSl);
