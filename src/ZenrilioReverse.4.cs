@@ -912,7 +912,7 @@ namespace ATAS.Indicators
             };
 
             order.Annotation = annotation;
-            modelTradeAnnotations.Add(annotation);
+            lock (markersLock) modelTradeAnnotations.Add(annotation);
             RedrawChart();
         }
 
@@ -1077,10 +1077,10 @@ namespace ATAS.Indicators
                 return;
             }
 
-            // Expiry only counts after the setup bar, so a validity of 0 bars cannot cancel the
-            // order on the bar that created it.
-            if (barIndex >= pending.ExpiryBar && barIndex > pending.SetupBar)
-                CancelPredictivePendingOrTrade(PredictiveCancelReason.Expired, $"bar>={pending.ExpiryBar}");
+            // The order stays valid through its expiry bar, so a fill on that bar is still
+            // checked; it expires on the bar after, and never on the bar that created it.
+            if (barIndex > pending.ExpiryBar && barIndex > pending.SetupBar)
+                CancelPredictivePendingOrTrade(PredictiveCancelReason.Expired, $"bar>{pending.ExpiryBar}");
         }
 
         private void EvaluatePredictivePendingStructureBreak(int barIndex, PredictivePendingOrder pending)

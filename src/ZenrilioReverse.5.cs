@@ -474,7 +474,7 @@ namespace ATAS.Indicators
             if (isLive)
                 liveTradeAnnotations.Add(annotation);
             else
-                modelTradeAnnotations.Add(annotation);
+                lock (markersLock) modelTradeAnnotations.Add(annotation);
 
             SetEngineState(EngineState.InTrade, "virtual entry");
             // The virtual trade now exists, so the fill wait that blocks new entries is released.
@@ -507,6 +507,7 @@ namespace ATAS.Indicators
                 catch (Exception ex)
                 {
                     LogStr("REAL_ENTRY_ERROR | " + ex.Message);
+                    MarkTradeError(bar, entryPrice, TerminalTradeState.Error, "EntryFailed");
                 }
             }
 
@@ -640,6 +641,10 @@ namespace ATAS.Indicators
             if (activeTrade == null || activeTrade.LastProcessedBar >= bar)
                 return;
 
+            // With no trail to mark the bar as processed, the count marks it, so a bar
+            // calculated again on each tick is counted once.
+            if (_exitMode == ExitMode.CandleCount)
+                activeTrade.LastProcessedBar = bar;
             IndicatorCandle candle = GetCandle(bar);
             bool against = activeTrade.Direction == TradeDirection.Long ? candle.Close < candle.Open : candle.Close > candle.Open;
             if (against)

@@ -500,7 +500,7 @@ namespace ATAS.Indicators
                 vwapSegmentId = segmentId;
             }
 
-            TrimBandSamples(segmentId);
+            TrimBandSamples(bar);
 
             decimal volume = Math.Max(0m, candle.Volume);
 
@@ -580,8 +580,8 @@ namespace ATAS.Indicators
         }
 
         /// <summary>
-        /// Runs only when 5000 or more samples are held, and removes keys below limit - 5000. The
-        /// limit passed in is a segment id and is compared against bar keys.
+        /// Runs only when 5000 or more samples are held, and removes the samples of bars below
+        /// limit - 5000, where limit is the current bar.
         /// </summary>
         private void TrimBandSamples(int limit)
         {

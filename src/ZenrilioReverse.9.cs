@@ -507,6 +507,7 @@ namespace ATAS.Indicators
                     return;
 
                 decimal pointValue = 0m;
+                bool perTick = false;
                 try
                 {
                     var securityType = security.GetType();
@@ -515,7 +516,10 @@ namespace ATAS.Indicators
                         ?? securityType.GetProperty("TickCost");
                     object value = valueProperty?.GetValue(security);
                     if (value is decimal detected && detected > 0m)
+                    {
                         pointValue = detected;
+                        perTick = valueProperty.Name != "PointValue";
+                    }
                 }
                 catch
                 {
@@ -523,8 +527,9 @@ namespace ATAS.Indicators
 
                 if (pointValue > 0m)
                 {
-                    // Tick value is point value times tick size, for example 50 × 0.25 = 12.5.
-                    _pricePerTick = pointValue * tickSize;
+                    // Tick value is point value times tick size, for example 50 × 0.25 = 12.5;
+                    // TickValue and TickCost are already per tick.
+                    _pricePerTick = perTick ? pointValue : pointValue * tickSize;
                     LogDebug($"AutoDetect TickValue: {_pricePerTick:F4} (pointValue={pointValue} tick={tickSize})");
                 }
             }

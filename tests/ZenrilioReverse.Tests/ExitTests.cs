@@ -72,10 +72,12 @@ public class ExitTests
     {
         var host = Make(ExitMode.CandleCount, reversals: 2);
         host.Bar(101m, 101.5m, 100.75m, 100.75m);   // against: 1
-        host.Bar(100.75m, 102.75m, 100.5m, 102.5m); // with: the run starts again
-        host.Bar(102.5m, 102.75m, 101.75m, 102m);   // against: 1
-        host.Bar(102m, 102.25m, 101.5m, 101.75m);   // against: 2 -> exit at 101.75
         host.Licensed();
+        host.Strategy.HostCalculate(5);              // the forming bar's next tick counts no second bar
+        Assert.Equal(1, Host.Of<int>(Trade(host), "ReversalCount"));
+        Live(host, 100.75m, 102.75m, 100.5m, 102.5m); // with: the run starts again
+        Live(host, 102.5m, 102.75m, 101.75m, 102m);   // against: 1
+        Live(host, 102m, 102.25m, 101.5m, 101.75m);   // against: 2 -> exit at 101.75
 
         object card = AssertExit(host, 8, "CandleExit", 3, 15m, "CANDLE");
         // Best high 102.75 (+7 ticks), worst low 100.5 (-2 ticks), 7 - 3 ticks given back.
