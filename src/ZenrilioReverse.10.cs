@@ -21,48 +21,48 @@ namespace ATAS.Indicators
             /// Per-position state. TakeProfit and Lots are init-only, so they stay fixed for the
             /// life of the position; the remaining members change while it is managed.
             /// </summary>
-            public decimal TakeProfit { get => no; init => no = value; }
-            public int Lots { get => np; init => np = value; }
-            public bool BreakEvenApplied { get => nq; set => nq = value; }
-            public decimal TrailingStopPrice { get => nr; set => nr = value; }
-            public bool TrailingActivated { get => ns; set => ns = value; }
-            public int ReversalCount { get => nt; set => nt = value; }
-            public int LastProcessedBar { get => nu; set => nu = value; }
+            public decimal TakeProfit { get => takeProfit; init => takeProfit = value; }
+            public int Lots { get => lots; init => lots = value; }
+            public bool BreakEvenApplied { get => breakEvenApplied; set => breakEvenApplied = value; }
+            public decimal TrailingStopPrice { get => trailingStopPrice; set => trailingStopPrice = value; }
+            public bool TrailingActivated { get => trailingActivated; set => trailingActivated = value; }
+            public int ReversalCount { get => reversalCount; set => reversalCount = value; }
+            public int LastProcessedBar { get => lastProcessedBar; set => lastProcessedBar = value; }
 
             /// <summary>
             /// True when the position is closed on the same bar it was entered on.
             /// </summary>
-            public bool SameBarExit { get => nv; set => nv = value; }
+            public bool SameBarExit { get => sameBarExit; set => sameBarExit = value; }
 
             /// <summary>
             /// Marks that exit statistics have already been recorded for this position, so a
             /// repeated exit event does not count the trade twice.
             /// </summary>
-            public bool ExitStatsRecorded { get => nw; set => nw = value; }
+            public bool ExitStatsRecorded { get => exitStatsRecorded; set => exitStatsRecorded = value; }
             /// <summary>
             /// Marks that an exit order is already working, so it is not submitted a second time.
             /// </summary>
-            public bool ExitOrderSubmitted { get => nx; set => nx = value; }
+            public bool ExitOrderSubmitted { get => exitOrderSubmitted; set => exitOrderSubmitted = value; }
 
-            public int MfeTicks { get => ny; set => ny = value; }
+            public int MfeTicks { get => mfeTicks; set => mfeTicks = value; }
 
-            public int MaeTicks { get => nz; set => nz = value; }
+            public int MaeTicks { get => maeTicks; set => maeTicks = value; }
 
-            public int GivebackTicks { get => oa; set => oa = value; }
+            public int GivebackTicks { get => givebackTicks; set => givebackTicks = value; }
 
-            private decimal no;
-            private int np;
-            private bool nq;
-            private decimal nr;
-            private bool ns;
-            private int nt;
-            private int nu;
-            private bool nv;
-            private bool nw;
-            private bool nx;
-            private int ny;
-            private int nz;
-            private int oa;
+            private decimal takeProfit;
+            private int lots;
+            private bool breakEvenApplied;
+            private decimal trailingStopPrice;
+            private bool trailingActivated;
+            private int reversalCount;
+            private int lastProcessedBar;
+            private bool sameBarExit;
+            private bool exitStatsRecorded;
+            private bool exitOrderSubmitted;
+            private int mfeTicks;
+            private int maeTicks;
+            private int givebackTicks;
         }
 
         /// <summary>
