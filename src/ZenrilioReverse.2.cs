@@ -374,7 +374,7 @@ namespace ATAS.Indicators
             set { if (value != _deltaShortMaxThreshold) { _deltaShortMaxThreshold = value; RecalculateValues(); } }
         }
 
-        // ===== Footprint Filters (D1-D5) =====
+        // ===== Footprint Filters =====
 
         [Display(Name = "Footprint Filter Mode", GroupName = "Footprint Filters", Order = 130), Parameter]
         public FootprintFilterMode FootprintFilterMode
@@ -649,12 +649,12 @@ namespace ATAS.Indicators
         [Display(Name = "Equity Curve", GroupName = "Display", Order = 102), Parameter]
         public EquityCurveDisplayMode EquityCurveDisplay
         {
-            get => cardChartMode;
+            get => equityCurveDisplayMode;
             set
             {
-                if (value != cardChartMode)
+                if (value != equityCurveDisplayMode)
                 {
-                    cardChartMode = value;
+                    equityCurveDisplayMode = value;
                     // The curve mode is applied before the recalculation so values are rebuilt
                     // under the new mode.
                     ApplyPanelLayout();

@@ -572,7 +572,7 @@ namespace ATAS.Indicators
             OpenOrder(order);
         }
 
-        private string BuildSessionOrderId(string role, ZenrilioReverse.TradeDirection direction, int qty)
+        private string BuildOrderComment(string role, ZenrilioReverse.TradeDirection direction, int qty)
         {
             // The comment tags each order with instance, role, direction, OCO group and size, for
             // example "3+4|abc|SL|Long|OCO-NA|Q2". Missing ids fall back to UNKNOWN or OCO-NA so
@@ -667,17 +667,15 @@ namespace ATAS.Indicators
         }
 
         /// <summary>
-        /// Despite the name, this reads the order's requested size (QuantityToFill first), not the
+        /// Reads the order's requested size (QuantityToFill first), not the
         /// executed amount. Negative values are raised to 0.
         /// </summary>
-        private int GetFilledQuantity(Order order)
+        private int GetRequestedQuantity(Order order)
         {
             if (order == null)
                 return 0;
 
-            var filled = TryReadIntProperty(order, "QuantityToFill", "Quantity", "Volume", "Lots");
-
-            return Math.Max(0, filled);
+            return Math.Max(0, TryReadIntProperty(order, "QuantityToFill", "Quantity", "Volume", "Lots"));
         }
 
         /// <summary>
@@ -696,8 +694,8 @@ namespace ATAS.Indicators
             if (expected <= 0)
                 return _slOrder == null && _tpOrder == null;
 
-            var slQty = GetFilledQuantity(_slOrder);
-            var tpQty = GetFilledQuantity(_tpOrder);
+            var slQty = GetRequestedQuantity(_slOrder);
+            var tpQty = GetRequestedQuantity(_tpOrder);
 
             // A missing order counts as fine here. Only an order whose size differs from the
             // expected lots makes protection unhealthy, so a trade with no TP stays healthy.
@@ -769,7 +767,7 @@ namespace ATAS.Indicators
                 SetState(ZenrilioReverse.TradeState.Protected, "submitting protection");
 
                 var sl = BuildOrder(side, activeTrade.StopLoss, qty);
-                sl.Comment = BuildSessionOrderId("SL", activeTrade.Direction, qty);
+                sl.Comment = BuildOrderComment("SL", activeTrade.Direction, qty);
 
                 SetOrderQuantity(sl, qty);
                 _slOrder = sl;
@@ -780,7 +778,7 @@ namespace ATAS.Indicators
                 if (TpOrderType == ProtectiveTargetOrderType.Limit)
                 {
                     var tp = BuildLimitOrder(side, activeTrade.TakeProfit, qty);
-                    tp.Comment = BuildSessionOrderId("TP", activeTrade.Direction, qty);
+                    tp.Comment = BuildOrderComment("TP", activeTrade.Direction, qty);
 
                     SetOrderQuantity(tp, qty);
                     _tpOrder = tp;
@@ -858,7 +856,7 @@ namespace ATAS.Indicators
             // The replacement is sent even if the cancel above threw. activeTrade.StopLoss is
             // not updated here.
             var be = BuildOrder(side, activeTrade.EntryPrice, qty);
-            be.Comment = BuildSessionOrderId("BE-SL", activeTrade.Direction, qty);
+            be.Comment = BuildOrderComment("BE-SL", activeTrade.Direction, qty);
 
             SetOrderQuantity(be, qty);
             _slOrder = be;
@@ -887,7 +885,7 @@ namespace ATAS.Indicators
             }
 
             var trailingOrder = BuildOrder(side, stopPrice, qty);
-            trailingOrder.Comment = BuildSessionOrderId("TR-SL", activeTrade.Direction, qty);
+            trailingOrder.Comment = BuildOrderComment("TR-SL", activeTrade.Direction, qty);
 
             SetOrderQuantity(trailingOrder, qty);
             _slOrder = trailingOrder;
@@ -981,8 +979,8 @@ namespace ATAS.Indicators
                 var m = Regex.Match(up, @"(\d+)\s*(RANGE|RENKO|RNG)");
                 // Takes the number written right before the keyword, for example "200 RANGE" gives
                 // 200. Without such a number the period stays 0 until the property scan below.
-                if (m.Success && int.TryParse(m.Groups[1].Value, out var p2))
-                    _chartPeriod = p2;
+                if (m.Success && int.TryParse(m.Groups[1].Value, out var parsedPeriod))
+                    _chartPeriod = parsedPeriod;
 
                 // Secondary heuristic: inspect every TimeFrame property for the same keywords
                 if (tf != null)
@@ -1030,11 +1028,11 @@ namespace ATAS.Indicators
             }
         }
         /// <summary>
-        /// Despite the name, this checks elapsed bars since entry. It is true once MaxLookaheadBars
+        /// This checks elapsed bars since entry. It is true once MaxLookaheadBars
         /// bars have passed, for example entry 100 with MaxLookaheadBars 5 gives true from bar 105. It
         /// is false when there is no trade.
         /// </summary>
-        private bool TimestampIsInSession(int barIndex)
+        private bool MaxLookaheadBarsElapsed(int barIndex)
         {
             if (activeTrade == null)
                 return false;
@@ -1043,7 +1041,7 @@ namespace ATAS.Indicators
         }
         private bool IsEntryContextWarmedUp(int barIndex)
         {
-            return TimestampIsInSession(barIndex);
+            return MaxLookaheadBarsElapsed(barIndex);
         }
         protected override void OnInitialize()
         {
@@ -1189,7 +1187,7 @@ namespace ATAS.Indicators
         private void MarkTradeError(int bar, decimal price, TerminalTradeState terminalState, string reason)
         {
             SetState(TradeState.Error, reason);
-            var annotation = FindTradeViewModel();
+            var annotation = FindActiveTradeAnnotation();
             if (annotation != null)
                 annotation.ErrorText = reason;
             LogStr($"TRADE_ERROR | {terminalState} | {reason} | bar={bar} | price={price}");
@@ -1199,11 +1197,10 @@ namespace ATAS.Indicators
         {
             if (activeTrade == null)
                 return;
-            var viewModel = FindTradeViewModel();
-            if (viewModel == null)
+            var annotation = FindActiveTradeAnnotation();
+            if (annotation == null)
                 return;
 
-            var annotation = viewModel;
             AnnotationStatus mappedStatus;
 
             // All three exit-hit states map to Closing on the card. States not listed keep the
@@ -1241,14 +1238,14 @@ namespace ATAS.Indicators
                     mappedStatus = AnnotationStatus.Error;
                     break;
                 default:
-                    mappedStatus = viewModel.Status;
+                    mappedStatus = annotation.Status;
                     break;
             }
 
             annotation.Status = mappedStatus;
         }
 
-        private TradeAnnotation FindTradeViewModel()
+        private TradeAnnotation FindActiveTradeAnnotation()
         {
             if (activeTrade == null)
                 return null;
@@ -1257,9 +1254,9 @@ namespace ATAS.Indicators
             // with the same entry bar. Closed cards are never returned.
             if (!string.IsNullOrWhiteSpace(_strategyInstanceId))
             {
-                var viewModel = FindTradeAnnotation(_strategyInstanceId);
-                if (viewModel != null && !viewModel.IsClosed)
-                    return viewModel;
+                var annotation = FindTradeAnnotation(_strategyInstanceId);
+                if (annotation != null && !annotation.IsClosed)
+                    return annotation;
             }
 
             for (var i = liveTradeAnnotations.Count - 1; i >= 0; i--)

@@ -17,9 +17,9 @@ namespace ATAS.Indicators
     public partial class ZenrilioReverse : SmaChartStrategy
     {
         private PredictivePendingOrder _pendingPredictive;
-        private readonly HashSet<string> _queuedPredictiveSetupIds = new();
+        private readonly HashSet<string> _handledSignalIds = new();
         private readonly HashSet<string> _livePredictiveDelayedEntryCooldown = new();
-        private readonly List<PendingSignal> _orderRetryState = new();
+        private readonly List<PendingSignal> _footprintRetryQueue = new();
         private readonly HashSet<string> _passedSetups = new();
         private int _lastProcessedSetupBar = -1;
         private bool _isFirstCalculation = true;
@@ -115,7 +115,7 @@ namespace ATAS.Indicators
             _entryGuardLogCount = 0;
             _lastPositionIdWithoutTradeId = null;
             lastEntryBar = -1;
-            _orderRetryState.Clear();
+            _footprintRetryQueue.Clear();
             _passedSetups.Clear();
             _alwaysOnline = false;
             sessionTradeCount = _sessionWinCount = sessionLosses = currentWinStreak = consecutiveLosses = 0;
@@ -181,7 +181,7 @@ namespace ATAS.Indicators
             _writtenTakeProfitKeyByTradeId.Clear();
             _chartRectanglesByTakeProfitKey.Clear();
             _writtenFinalPredictiveSkipByBar.Clear();
-            _queuedPredictiveSetupIds.Clear();
+            _handledSignalIds.Clear();
             _livePredictiveDelayedEntryCooldown.Clear();
             _pendingPredictive = null;
             _lastProcessedSetupBar = -1;
@@ -346,8 +346,7 @@ namespace ATAS.Indicators
         {
             get
             {
-                var m = GetEffectiveRunMode();
-                if (m == StrategyRunMode.LiveStrict)
+                if (GetEffectiveRunMode() == StrategyRunMode.LiveStrict)
                     return 0;
                 return MaxFootprintRetryCount;
             }
@@ -448,18 +447,18 @@ namespace ATAS.Indicators
         /// A tick size that is not positive returns the price unrounded. The clamp toward one tick
         /// inside C4 applies only to critical adjustments made in realtime.
         /// </summary>
-        private decimal AdjustBuyStopPriceToTickSize(TradeDirection direction, decimal predictedC3Entry, IndicatorCandle c4)
+        private decimal AdjustStopEntryPriceToTickSize(TradeDirection direction, decimal entryPrice, IndicatorCandle c4)
         {
             var tickSize = GetTickSize();
             if (tickSize <= 0m)
-                return predictedC3Entry;
+                return entryPrice;
 
-            var adjustedPrice = predictedC3Entry;
+            var adjustedPrice = entryPrice;
             if (AllowCriticalSlTpAdjustments && IsRealtimePortionOfMixedProcess())
             {
                 adjustedPrice = direction == TradeDirection.Long
-                    ? Math.Min(predictedC3Entry, c4.Low + tickSize)
-                    : Math.Max(predictedC3Entry, c4.High - tickSize);
+                    ? Math.Min(entryPrice, c4.Low + tickSize)
+                    : Math.Max(entryPrice, c4.High - tickSize);
             }
 
             return RoundToTick(adjustedPrice);
@@ -475,14 +474,14 @@ namespace ATAS.Indicators
             return c1.Close > c1.Open && c2.Close > c2.Open && c3.Close > c3.Open && c4.Close < c4.Open;
         }
 
-        private bool IsC5ConfirmingLongBreak(IndicatorCandle c4, IndicatorCandle c5)
+        private bool IsC5ConfirmingLongBreak(IndicatorCandle c1, IndicatorCandle c5)
         {
-            return c5.Close > c5.Open && c5.Close > c4.Open;
+            return c5.Close > c5.Open && c5.Close > c1.Open;
         }
 
-        private bool IsC5ConfirmingShortBreak(IndicatorCandle c4, IndicatorCandle c5)
+        private bool IsC5ConfirmingShortBreak(IndicatorCandle c1, IndicatorCandle c5)
         {
-            return c5.Close < c5.Open && c5.Close < c4.Open;
+            return c5.Close < c5.Open && c5.Close < c1.Open;
         }
 
         /// <summary>
@@ -526,7 +525,7 @@ namespace ATAS.Indicators
         /// True once no new entry may start: the daily limit has halted trading, or a trade is
         /// already open.
         /// </summary>
-        private bool HasReachedTradingStart()
+        private bool IsNewEntryBlocked()
         {
             return simHalted || activeTrade != null;
         }
@@ -714,12 +713,12 @@ namespace ATAS.Indicators
                 return new FootprintCheckResult { Status = FootprintCheckStatus.Pass, Reason = "FilterOff" };
             }
 
-            var bar = c4BarIndex - 3;
-            if (!IsValidBar(bar) || !IsValidBar(c4BarIndex))
+            var c1Bar = c4BarIndex - 3;
+            if (!IsValidBar(c1Bar) || !IsValidBar(c4BarIndex))
                 return new FootprintCheckResult { Status = FootprintCheckStatus.DataNotReady, Reason = "InvalidBars" };
 
-            // P2 SM8: predictive setup context must wait for C1-C4 to be ready, not only C4.
-            for (var b = bar; b <= c4BarIndex; b++)
+            // Predictive setup context must wait for C1-C4 to be ready, not only C4.
+            for (var b = c1Bar; b <= c4BarIndex; b++)
             {
                 string reason;
                 if (!ValidateFootprintData(b, out reason))
@@ -730,7 +729,7 @@ namespace ATAS.Indicators
             var shortOk = true;
             ApplyC1ToC4HistoricalFootprintFilters(
                 c4BarIndex,
-                GetCandle(bar),
+                GetCandle(c1Bar),
                 GetCandle(c4BarIndex - 2),
                 GetCandle(c4BarIndex - 1),
                 c4,
@@ -790,7 +789,7 @@ namespace ATAS.Indicators
             var setupId = BuildSetupId(setupBarIndex, direction);
 
             // Each setup id is queued at most once per recalculation.
-            if (_queuedPredictiveSetupIds.Contains(setupId))
+            if (_handledSignalIds.Contains(setupId))
                 return;
 
             if (!HasMinimumBarsBetweenTrades(setupBarIndex))
@@ -799,16 +798,16 @@ namespace ATAS.Indicators
                 return;
             }
 
-            if (HasReachedTradingStart())
+            if (IsNewEntryBlocked())
                 return;
 
             var predictedEntryPrice = CalculatePredictedEntryPrice(direction, c4.Close);
             var predictedStopPrice = direction == TradeDirection.Long ? c4.Low : c4.High;
-            predictedEntryPrice = AdjustBuyStopPriceToTickSize(direction, predictedEntryPrice, c4);
+            predictedEntryPrice = AdjustStopEntryPriceToTickSize(direction, predictedEntryPrice, c4);
             predictedStopPrice = RoundToTick(predictedStopPrice);
             var predictedTakeProfitPrice = RoundToTick(CalculatePredictedTakeProfitPrice(direction, predictedEntryPrice, predictedStopPrice));
 
-            // P1 SL0: cancel the virtual model instead of drawing 0-tick geometry.
+            // Cancel the virtual model instead of drawing 0-tick geometry.
             var tickSize = GetTickSize();
             var slTicks = direction == TradeDirection.Long
                 ? PriceToTicks(predictedEntryPrice - predictedStopPrice, tickSize)
@@ -860,7 +859,7 @@ namespace ATAS.Indicators
             // Only one virtual order exists at a time. TryDetectLivePredictiveSetup refuses new
             // setups while this is set.
             _pendingPredictive = virtualOrder;
-            _queuedPredictiveSetupIds.Add(setupId);
+            _handledSignalIds.Add(setupId);
 
             if (direction == TradeDirection.Long)
                 longSignalSeries[setupBarIndex] = c4.Low - arrowOffset;
@@ -1171,7 +1170,7 @@ namespace ATAS.Indicators
                 // logged. Every other case cancels before anything opens.
                 if (carried && PredictiveEntryOrderType == PredictiveEntryOrderType.StopMarket)
                 {
-                    // P2 SM-LIVE: accept slippage at real fill — do not cancel / reverse signal.
+                    // Accept slippage at real fill — do not cancel / reverse signal.
                     LogPredictive($"Slippage {slippageTicks}t exceeds max (StopMarket — post-fill only)");
                 }
                 else
@@ -1300,7 +1299,7 @@ namespace ATAS.Indicators
                 // The setup id uses the previous bar as C4, so it must match the id queued by
                 // TryQueueLivePredictiveSetup for that bar.
                 var setupId = BuildSetupId(confirmBar, direction);
-                if (!_queuedPredictiveSetupIds.Contains(setupId))
+                if (!_handledSignalIds.Contains(setupId))
                     continue;
 
                 var cooldownKey = BuildMarkerRefreshKey(barIndex, direction);
@@ -1326,7 +1325,7 @@ namespace ATAS.Indicators
 
                 if (PredictiveFootprintMode == PredictiveFootprintMode.UseC1ToC4AndValidateAfterFill)
                 {
-                    var annotation = FindTradeViewModel();
+                    var annotation = FindActiveTradeAnnotation();
                     if (annotation != null && annotation.EntryBar == barIndex && !annotation.IsClosed)
                         annotation.PostFillC5FootprintOk = realtimeCheck.Status == FootprintCheckStatus.Pass;
                 }
@@ -1341,7 +1340,7 @@ namespace ATAS.Indicators
         {
             var c4 = TryGetCandle(barIndex - 1);
             var c5 = TryGetCandle(barIndex);
-            if (c4 == null || c5 == null || HasReachedTradingStart())
+            if (c4 == null || c5 == null || IsNewEntryBlocked())
                 return;
 
             var entry = c5.Close;
@@ -1371,7 +1370,7 @@ namespace ATAS.Indicators
 
             if (EnableLong && longSideValid && IsClearBullishC1ToC4DownCandles(c1, c2, c3, c4) && IsC5ConfirmingLongBreak(c1, c5))
             {
-                if (HasReachedTradingStart())
+                if (IsNewEntryBlocked())
                     return;
 
                 var entry    = c5.Close;
@@ -1386,7 +1385,7 @@ namespace ATAS.Indicators
             }
             else if (EnableShort && shortSideValid && IsClearBearishC1ToC4UpCandles(c1, c2, c3, c4) && IsC5ConfirmingShortBreak(c1, c5))
             {
-                if (HasReachedTradingStart())
+                if (IsNewEntryBlocked())
                     return;
 
                 var entry     = c5.Close;

@@ -107,7 +107,7 @@ namespace ATAS.Indicators
                     entryOrder = null;
                     exitOrder = null;
                     // The ledger totals this file books start again from zero as well.
-                    floatingPnL = martingaleLossPool = actualGrossPnl = slippagePnl = totalCommission = sumNetActualPnl = drawdownPeakEquity = drawdownDepth = maxDrawdownPercent = 0m;
+                    realizedPnL = martingaleLossPool = actualGrossPnl = slippagePnl = totalCommission = sumNetActualPnl = drawdownPeakEquity = drawdownDepth = maxDrawdownPercent = 0m;
                     losses = breakevens = otherExitCount = ambiguousBarCount = totalContractsTraded = maxLotsUsed = exitCount = netActualPnlCount = sameBarExitCount = laterBarExitCount = excursionSampleCount = currentLossStreak = endedLossStreak = 0;
                     sumExitTicks = sameBarExitTicks = laterBarExitTicks = sumMfeTicks = sumMaeTicks = sumGivebackTicks = 0L;
                     waitLiveFillConfirm = false;
@@ -214,9 +214,9 @@ namespace ATAS.Indicators
             finally
             {
                 // Equity tail and floating stats redraw live on every pass, BarsRequired or not.
-                _equityCurveSeries[bar] = _initialCapital + floatingPnL;
-                if (bar > cardChartLastBar)
-                    cardChartLastBar = bar;
+                _equityCurveSeries[bar] = _initialCapital + realizedPnL;
+                if (bar > equityCurveLastBar)
+                    equityCurveLastBar = bar;
                 if (statsWindowMode == StatsWindowMode.Floating && statsWindow != null && bar >= base.CurrentBar - 1)
                     UpdateEquityCurveWindow();
             }
@@ -257,7 +257,7 @@ namespace ATAS.Indicators
                 // by more than one cent. This keeps a flat curve from gaining a duplicate point.
                 if (ordered.Count == 0)
                 {
-                    double currentEquity = (double)(_initialCapital + floatingPnL);
+                    double currentEquity = (double)(_initialCapital + realizedPnL);
                     if (Math.Abs(currentEquity - equity) > 0.01)
                         points.Add(new EquityPoint { Equity = currentEquity, TradeIndex = 0 });
                     return points;
@@ -271,7 +271,7 @@ namespace ATAS.Indicators
                     points.Add(new EquityPoint { Equity = equity, TradeIndex = tradeIndex, BarIndex = trade.ExitBar ?? trade.EntryBar });
                 }
 
-                points[points.Count - 1] = new EquityPoint { Equity = (double)(_initialCapital + floatingPnL), TradeIndex = tradeIndex, BarIndex = points[points.Count - 1].BarIndex };
+                points[points.Count - 1] = new EquityPoint { Equity = (double)(_initialCapital + realizedPnL), TradeIndex = tradeIndex, BarIndex = points[points.Count - 1].BarIndex };
                 return points;
             }
             catch (Exception) { return new List<EquityPoint>(); }
@@ -520,8 +520,8 @@ namespace ATAS.Indicators
                 return "n/a";
 
             int position = GetOpenPositionLots();
-            int stopQty = GetFilledQuantity(_slOrder);
-            int targetQty = GetFilledQuantity(_tpOrder);
+            int stopQty = GetRequestedQuantity(_slOrder);
+            int targetQty = GetRequestedQuantity(_tpOrder);
             if (!ProtectionIsHealthy())
                 return $"MISMATCH pos:{position} SL:{stopQty} TP:{targetQty}";
             return $"OK pos:{position} SL:{stopQty} TP:{targetQty}";
@@ -684,9 +684,9 @@ namespace ATAS.Indicators
                 maxLotsUsed = lots;
 
             decimal dollarPnl = totalTicks * _pricePerTick;
-            // The closed trade's dollar result is added to floatingPnL, and equity is read as
-            // _initialCapital + floatingPnL.
-            floatingPnL += dollarPnl;
+            // The closed trade's dollar result is added to realizedPnL, and equity is read as
+            // _initialCapital + realizedPnL.
+            realizedPnL += dollarPnl;
             if (bar == activeTrade.EntryBar)
                 activeTrade.SameBarExit = true;
 
@@ -725,7 +725,7 @@ namespace ATAS.Indicators
                 maxLotsUsed = lots;
 
             decimal dollarPnl = totalTicks * _pricePerTick;
-            floatingPnL += dollarPnl;
+            realizedPnL += dollarPnl;
 
             decimal actualPnl = CalculateActualDollarPnl(exitPrice);
             // Commission uses the filled lot count when known, otherwise the planned lots, and
@@ -1163,7 +1163,7 @@ namespace ATAS.Indicators
         /// <summary>
         /// Runs after UpdateStreaks, so currentLossStreak == 1 marks the first loss of a run. The
         /// peak adds back this loss because CloseTradeLedger has already subtracted it from
-        /// floatingPnL. The depth is recorded as a percentage once the streak ends.
+        /// realizedPnL. The depth is recorded as a percentage once the streak ends.
         /// </summary>
         private void UpdateDrawdownRecovery(ExitReason reason, decimal dollarPnl)
         {
@@ -1171,7 +1171,7 @@ namespace ATAS.Indicators
             {
                 if (currentLossStreak == 1)
                 {
-                    drawdownPeakEquity = (_initialCapital > 0m ? _initialCapital : 0m) + (floatingPnL - dollarPnl);
+                    drawdownPeakEquity = (_initialCapital > 0m ? _initialCapital : 0m) + (realizedPnL - dollarPnl);
                     drawdownDepth = 0m;
                 }
                 drawdownDepth += -dollarPnl;
@@ -1200,7 +1200,7 @@ namespace ATAS.Indicators
             if (_initialCapital <= 0m)
                 return;
 
-            decimal equity = _initialCapital + floatingPnL;
+            decimal equity = _initialCapital + realizedPnL;
             decimal target = _initialCapital * (decimal)Math.Pow(2d, compoundDoublings + 1);
             if (equity >= target)
             {

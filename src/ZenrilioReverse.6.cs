@@ -181,7 +181,7 @@ namespace ATAS.Indicators
             if (tradingWindows.Count == 0) return true;
 
             DateTime marketTime = ToChinaTime(time);
-            TimeSpan currentTod = marketTime.TimeOfDay;
+            TimeSpan timeOfDay = marketTime.TimeOfDay;
 
             foreach (var window in tradingWindows)
             {
@@ -190,11 +190,11 @@ namespace ATAS.Indicators
                 // start and end takes this branch and accepts every time of day.
                 if (window.Start < window.End)
                 {
-                    if (currentTod >= window.Start && currentTod < window.End) return true;
+                    if (timeOfDay >= window.Start && timeOfDay < window.End) return true;
                 }
                 else
                 {
-                    if (currentTod >= window.Start || currentTod < window.End) return true;
+                    if (timeOfDay >= window.Start || timeOfDay < window.End) return true;
                 }
             }
             return false;
@@ -235,19 +235,19 @@ namespace ATAS.Indicators
             IndicatorCandle c2,
             IndicatorCandle c3,
             IndicatorCandle c4,
-            IndicatorCandle window5,
+            IndicatorCandle c5,
             out bool longOk,
             out bool shortOk)
         {
             longOk = true;
             shortOk = true;
 
-            decimal totalWindowVol = c1.Volume + c2.Volume + c3.Volume + c4.Volume + window5.Volume;
+            decimal totalWindowVol = c1.Volume + c2.Volume + c3.Volume + c4.Volume + c5.Volume;
             // Returning false here rejects both directions when the five-bar window volume is at
             // or below the minimum. The check is active only when the threshold is positive.
             if (_enableVolumeFilter && _minTotalVolume > 0m && totalWindowVol <= _minTotalVolume) return false;
 
-            decimal totalWindowDelta = c1.Delta + c2.Delta + c3.Delta + c4.Delta + window5.Delta;
+            decimal totalWindowDelta = c1.Delta + c2.Delta + c3.Delta + c4.Delta + c5.Delta;
             if (_enableDeltaLongFilter && totalWindowDelta < _deltaLongMinThreshold)
                 longOk = false;
 
@@ -263,7 +263,7 @@ namespace ATAS.Indicators
             // In backtests with fast footprint retry enabled, the footprint filter is skipped
             // here.
             if (!EffectiveEnableFastFootprintRetry || IsLiveExecution())
-                ApplyFootprintFilter(currentBar, c1, c2, c3, c4, window5, ref longOk, ref shortOk);
+                ApplyFootprintFilter(currentBar, c1, c2, c3, c4, c5, ref longOk, ref shortOk);
 
             return longOk || shortOk;
         }

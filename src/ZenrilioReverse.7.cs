@@ -24,11 +24,11 @@ namespace ATAS.Indicators
             if (!IsLicenseActive)
                 return;
 
-            // _queuedPredictiveSetupIds holds every signal id already resolved, whether accepted, failed or expired, so
+            // _handledSignalIds holds every signal id already resolved, whether accepted, failed or expired, so
             // each bar and direction is decided only once.
             string signalId = BuildMarkerRefreshKey(bar, direction);
 
-            if (_queuedPredictiveSetupIds.Contains(signalId))
+            if (_handledSignalIds.Contains(signalId))
                 return;
 
             FootprintCheckResult check = CheckFootprint(bar, direction, candle);
@@ -41,7 +41,7 @@ namespace ATAS.Indicators
 
             if (check.Status == FootprintCheckStatus.Fail)
             {
-                _queuedPredictiveSetupIds.Add(signalId);
+                _handledSignalIds.Add(signalId);
                 return;
             }
 
@@ -59,7 +59,7 @@ namespace ATAS.Indicators
                 if (EffectiveEnableFastFootprintRetry)
                     QueuePendingSignal(bar, direction, entryPrice, stopLoss, takeProfit, arrowOffset, check.Reason);
                 else
-                    _queuedPredictiveSetupIds.Add(signalId);
+                    _handledSignalIds.Add(signalId);
             }
         }
 
@@ -67,17 +67,17 @@ namespace ATAS.Indicators
         {
             // Checked again here because the retry path calls this method directly, without going
             // through EvaluateFootprintSignal.
-            if (!IsLicenseActive || _queuedPredictiveSetupIds.Contains(signalId))
+            if (!IsLicenseActive || _handledSignalIds.Contains(signalId))
                 return;
 
             // The id is recorded before any order work, so a re-entrant or repeated call returns
             // early.
-            _queuedPredictiveSetupIds.Add(signalId);
+            _handledSignalIds.Add(signalId);
 
             if (direction == TradeDirection.Long)
-                ((BaseDataSeries<decimal>)longSignalSeries)[bar] = GetCandle(bar).Low - arrowOffset;
+                longSignalSeries[bar] = GetCandle(bar).Low - arrowOffset;
             else
-                ((BaseDataSeries<decimal>)shortSignalSeries)[bar] = GetCandle(bar).High + arrowOffset;
+                shortSignalSeries[bar] = GetCandle(bar).High + arrowOffset;
 
             if (!HasMinimumBarsBetweenTrades(bar))
                 return;
@@ -88,7 +88,7 @@ namespace ATAS.Indicators
             {
                 // Prices are recomputed from the candle: entry first, then take-profit from the
                 // adjusted entry and stop, so that order must be kept.
-                entryPrice = AdjustBuyStopPriceToTickSize(direction, entryPrice, candle);
+                entryPrice = AdjustStopEntryPriceToTickSize(direction, entryPrice, candle);
                 stopLoss = RoundToTick(stopLoss);
                 takeProfit = RoundToTick(CalculatePredictedTakeProfitPrice(direction, entryPrice, stopLoss));
             }
@@ -105,10 +105,10 @@ namespace ATAS.Indicators
 
             // Duplicates are rejected both for resolved ids and for ids already waiting in the
             // queue.
-            if (_queuedPredictiveSetupIds.Contains(signalId) || _orderRetryState.Any(pending => pending.Id == signalId))
+            if (_handledSignalIds.Contains(signalId) || _footprintRetryQueue.Any(pending => pending.Id == signalId))
                 return;
 
-            _orderRetryState.Add(new PendingSignal
+            _footprintRetryQueue.Add(new PendingSignal
             {
                 Id = signalId,
                 SignalBar = bar,
@@ -216,7 +216,7 @@ namespace ATAS.Indicators
 
         private void SubmitDelayedEntry(PendingSignal signal, FootprintCheckResult check)
         {
-            if (!IsLicenseActive || _queuedPredictiveSetupIds.Contains(signal.Id))
+            if (!IsLicenseActive || _handledSignalIds.Contains(signal.Id))
                 return;
 
             IndicatorCandle candle = TryGetCandle(signal.SignalBar);
@@ -225,30 +225,30 @@ namespace ATAS.Indicators
                 return;
 
             if (signal.Direction == TradeDirection.Long)
-                ((BaseDataSeries<decimal>)longSignalSeries)[signal.SignalBar] = candle.Low - signal.ArrowOffset;
+                longSignalSeries[signal.SignalBar] = candle.Low - signal.ArrowOffset;
             else
-                ((BaseDataSeries<decimal>)shortSignalSeries)[signal.SignalBar] = candle.High + signal.ArrowOffset;
+                shortSignalSeries[signal.SignalBar] = candle.High + signal.ArrowOffset;
 
             _lastProcessedSetupBar = signal.SignalBar;
 
             OpenVirtualTrade(signal.SignalBar, signal.Direction, signal.PlannedEntryPrice, signal.StopLossPrice, signal.TakeProfitPrice, null);
             // Here the id is added after the order, unlike AcceptFootprintSignal, so the guard at
             // the top is the only duplicate check before submission.
-            _queuedPredictiveSetupIds.Add(signal.Id);
+            _handledSignalIds.Add(signal.Id);
         }
 
         private void ProcessFootprintRetries()
         {
-            if (!IsLicenseActive || !EffectiveEnableFastFootprintRetry || _orderRetryState.Count == 0)
+            if (!IsLicenseActive || !EffectiveEnableFastFootprintRetry || _footprintRetryQueue.Count == 0)
                 return;
 
             DateTime now = DateTime.UtcNow;
 
             // The loop runs backwards so RemoveAt(index) does not shift entries that are still to
             // be visited.
-            for (int index = _orderRetryState.Count - 1; index >= 0; index--)
+            for (int index = _footprintRetryQueue.Count - 1; index >= 0; index--)
             {
-                PendingSignal pending = _orderRetryState[index];
+                PendingSignal pending = _footprintRetryQueue[index];
 
                 // Throttles each pending signal to one check per _footprintRetryIntervalMs milliseconds;
                 // DateTime.MinValue marks a signal that has never been retried, so its first pass
@@ -276,8 +276,8 @@ namespace ATAS.Indicators
                 {
                     if (pending.RetryCount >= EffectiveMaxFootprintRetryCount)
                     {
-                        _queuedPredictiveSetupIds.Add(pending.Id);
-                        _orderRetryState.RemoveAt(index);
+                        _handledSignalIds.Add(pending.Id);
+                        _footprintRetryQueue.RemoveAt(index);
                     }
 
                     continue;
@@ -327,36 +327,36 @@ namespace ATAS.Indicators
                         }
                     }
 
-                    // Marking the id in _queuedPredictiveSetupIds after submission also blocks QueuePendingSignal and
+                    // Marking the id in _handledSignalIds after submission also blocks QueuePendingSignal and
                     // EvaluateFootprintSignal from handling this bar and direction again.
-                    _queuedPredictiveSetupIds.Add(pending.Id);
-                    _orderRetryState.RemoveAt(index);
+                    _handledSignalIds.Add(pending.Id);
+                    _footprintRetryQueue.RemoveAt(index);
                     continue;
                 }
 
                 if (check.Status == FootprintCheckStatus.Fail)
                 {
-                    _queuedPredictiveSetupIds.Add(pending.Id);
-                    _orderRetryState.RemoveAt(index);
+                    _handledSignalIds.Add(pending.Id);
+                    _footprintRetryQueue.RemoveAt(index);
                     continue;
                 }
 
                 if (pending.RetryCount >= EffectiveMaxFootprintRetryCount)
                 {
-                    _queuedPredictiveSetupIds.Add(pending.Id);
-                    _orderRetryState.RemoveAt(index);
+                    _handledSignalIds.Add(pending.Id);
+                    _footprintRetryQueue.RemoveAt(index);
                 }
             }
         }
 
-        private int GetOrderQuantity(int stopTicks, int martingaleStopTicks)
+        private int GetOrderQuantity(int stopTicks, int targetTicks)
         {
             // Base size is at least 1 even when _lotSize is zero or negative.
             int baseQuantity = Math.Max(1, _lotSize);
 
             return _sizingMode switch
             {
-                SizingMode.Martingale => GetMartingaleQuantity(martingaleStopTicks, baseQuantity),
+                SizingMode.Martingale => GetMartingaleQuantity(targetTicks, baseQuantity),
                 SizingMode.Kelly => GetKellyQuantity(stopTicks),
                 _ => baseQuantity
             };
@@ -364,9 +364,9 @@ namespace ATAS.Indicators
 
         private int GetKellyQuantity(int stopTicks)
         {
-            // Equity is _initialCapital plus floatingPnL only when _initialCapital is positive; otherwise sizing cannot use equity
+            // Equity is _initialCapital plus realizedPnL only when _initialCapital is positive; otherwise sizing cannot use equity
             // and falls back.
-            decimal equity = _initialCapital > 0m ? _initialCapital + floatingPnL : 0m;
+            decimal equity = _initialCapital > 0m ? _initialCapital + realizedPnL : 0m;
 
             if (equity <= 0m || stopTicks <= 0 || _pricePerTick <= 0m)
             {
@@ -396,9 +396,9 @@ namespace ATAS.Indicators
             return quantity;
         }
 
-        private int GetMartingaleQuantity(int stopTicks, int baseQuantity)
+        private int GetMartingaleQuantity(int targetTicks, int baseQuantity)
         {
-            if (martingaleLossPool <= 0m || stopTicks <= 0)
+            if (martingaleLossPool <= 0m || targetTicks <= 0)
                 return baseQuantity;
 
             // Once martingaleLossPool exceeds the cap _maxMartingaleDebtUsd, trading is halted and the daily-limit flag simHalted is set, so
@@ -412,14 +412,14 @@ namespace ATAS.Indicators
                 return 0;
             }
 
-            decimal riskPerContract = stopTicks * _pricePerTick;
+            decimal rewardPerContract = targetTicks * _pricePerTick;
 
-            if (riskPerContract <= 0m)
+            if (rewardPerContract <= 0m)
                 return baseQuantity;
 
-            // Size is enough contracts to cover martingaleLossPool in one stop, never below the base size and
+            // Size is enough contracts to cover martingaleLossPool in one target hit, never below the base size and
             // capped at _maxMartingaleLots. Example: martingaleLossPool 600, 250 per contract gives Ceiling 2.4 = 3.
-            return Math.Min(Math.Max(baseQuantity, (int)Math.Ceiling(martingaleLossPool / riskPerContract)), _maxMartingaleLots);
+            return Math.Min(Math.Max(baseQuantity, (int)Math.Ceiling(martingaleLossPool / rewardPerContract)), _maxMartingaleLots);
         }
 
         private void UpdateKellyFraction()
@@ -567,16 +567,16 @@ namespace ATAS.Indicators
 
             GetBandMultipliers(out decimal first, out decimal second, out decimal third);
 
-            ((BaseDataSeries<decimal>)_vwapSeries)[bar] = mean;
-            ((BaseDataSeries<decimal>)_vwapStdSeries)[bar] = stdDev;
+            _vwapSeries[bar] = mean;
+            _vwapStdSeries[bar] = stdDev;
 
-            ((BaseDataSeries<decimal>)_vwap1Series)[bar] = mean + first * stdDev;
-            ((BaseDataSeries<decimal>)_vwap2Series)[bar] = mean + second * stdDev;
-            ((BaseDataSeries<decimal>)_vwap3Series)[bar] = mean + third * stdDev;
+            _vwap1Series[bar] = mean + first * stdDev;
+            _vwap2Series[bar] = mean + second * stdDev;
+            _vwap3Series[bar] = mean + third * stdDev;
 
-            ((BaseDataSeries<decimal>)_vwapNeg1Series)[bar] = mean - first * stdDev;
-            ((BaseDataSeries<decimal>)_vwapNeg2Series)[bar] = mean - second * stdDev;
-            ((BaseDataSeries<decimal>)_vwapNeg3Series)[bar] = mean - third * stdDev;
+            _vwapNeg1Series[bar] = mean - first * stdDev;
+            _vwapNeg2Series[bar] = mean - second * stdDev;
+            _vwapNeg3Series[bar] = mean - third * stdDev;
         }
 
         /// <summary>
@@ -594,14 +594,14 @@ namespace ATAS.Indicators
 
         private void ClearBands(int bar)
         {
-            ((BaseDataSeries<decimal>)_vwapSeries)[bar] =
-            ((BaseDataSeries<decimal>)_vwapStdSeries)[bar] =
-            ((BaseDataSeries<decimal>)_vwap1Series)[bar] =
-            ((BaseDataSeries<decimal>)_vwap2Series)[bar] =
-            ((BaseDataSeries<decimal>)_vwap3Series)[bar] =
-            ((BaseDataSeries<decimal>)_vwapNeg1Series)[bar] =
-            ((BaseDataSeries<decimal>)_vwapNeg2Series)[bar] =
-            ((BaseDataSeries<decimal>)_vwapNeg3Series)[bar] = 0m;
+            _vwapSeries[bar] =
+            _vwapStdSeries[bar] =
+            _vwap1Series[bar] =
+            _vwap2Series[bar] =
+            _vwap3Series[bar] =
+            _vwapNeg1Series[bar] =
+            _vwapNeg2Series[bar] =
+            _vwapNeg3Series[bar] = 0m;
         }
 
         private void GetBandMultipliers(out decimal first, out decimal second, out decimal third)
@@ -649,27 +649,27 @@ namespace ATAS.Indicators
         {
             // The bands draw on price scale, so they are hidden when the strategy moves to its own
             // panel; the deviation series is never shown.
-            bool visible = _showVwap && cardChartMode != EquityCurveDisplayMode.NewPanel;
+            bool visible = _showVwap && equityCurveDisplayMode != EquityCurveDisplayMode.NewPanel;
 
-            ((BaseDataSeries<decimal>)_vwapSeries).IsHidden =
-            ((BaseDataSeries<decimal>)_vwap1Series).IsHidden =
-            ((BaseDataSeries<decimal>)_vwap2Series).IsHidden =
-            ((BaseDataSeries<decimal>)_vwap3Series).IsHidden =
-            ((BaseDataSeries<decimal>)_vwapNeg1Series).IsHidden =
-            ((BaseDataSeries<decimal>)_vwapNeg2Series).IsHidden =
-            ((BaseDataSeries<decimal>)_vwapNeg3Series).IsHidden = !visible;
+            _vwapSeries.IsHidden =
+            _vwap1Series.IsHidden =
+            _vwap2Series.IsHidden =
+            _vwap3Series.IsHidden =
+            _vwapNeg1Series.IsHidden =
+            _vwapNeg2Series.IsHidden =
+            _vwapNeg3Series.IsHidden = !visible;
 
-            ((BaseDataSeries<decimal>)_vwapStdSeries).IsHidden = true;
+            _vwapStdSeries.IsHidden = true;
         }
 
         private void ApplyPanelLayout()
         {
-            if (cardChartMode == EquityCurveDisplayMode.NewPanel)
+            if (equityCurveDisplayMode == EquityCurveDisplayMode.NewPanel)
             {
                 Panel = "NewPanel";
                 DenyToChangePanel = true;
 
-                ((BaseDataSeries<decimal>)_equityCurveSeries).IsHidden = false;
+                _equityCurveSeries.IsHidden = false;
 
                 // In a separate panel the price-scale markers and lines would distort the equity
                 // scale, so they are hidden.
@@ -678,7 +678,7 @@ namespace ATAS.Indicators
                     longSignalSeries, shortSignalSeries, longEntrySeries, shortEntrySeries, longStopSeries, longTargetSeries, shortStopSeries, shortTargetSeries
                 })
                 {
-                    ((BaseDataSeries<decimal>)series).IsHidden = true;
+                    series.IsHidden = true;
                 }
 
                 UpdateBandVisibility();
@@ -688,15 +688,15 @@ namespace ATAS.Indicators
             Panel = IndicatorDataProvider.CandlesPanel;
             DenyToChangePanel = false;
 
-            ((BaseDataSeries<decimal>)_equityCurveSeries).IsHidden = cardChartMode == EquityCurveDisplayMode.Off;
-            ((BaseDataSeries<decimal>)longSignalSeries).IsHidden = false;
-            ((BaseDataSeries<decimal>)shortSignalSeries).IsHidden = false;
-            ((BaseDataSeries<decimal>)longEntrySeries).IsHidden = !_showTradeLines;
-            ((BaseDataSeries<decimal>)shortEntrySeries).IsHidden = !_showTradeLines;
-            ((BaseDataSeries<decimal>)longStopSeries).IsHidden = !_showTradeLines;
-            ((BaseDataSeries<decimal>)longTargetSeries).IsHidden = !_showTradeLines;
-            ((BaseDataSeries<decimal>)shortStopSeries).IsHidden = !_showTradeLines;
-            ((BaseDataSeries<decimal>)shortTargetSeries).IsHidden = !_showTradeLines;
+            _equityCurveSeries.IsHidden = equityCurveDisplayMode == EquityCurveDisplayMode.Off;
+            longSignalSeries.IsHidden = false;
+            shortSignalSeries.IsHidden = false;
+            longEntrySeries.IsHidden = !_showTradeLines;
+            shortEntrySeries.IsHidden = !_showTradeLines;
+            longStopSeries.IsHidden = !_showTradeLines;
+            longTargetSeries.IsHidden = !_showTradeLines;
+            shortStopSeries.IsHidden = !_showTradeLines;
+            shortTargetSeries.IsHidden = !_showTradeLines;
 
             UpdateBandVisibility();
         }
@@ -721,7 +721,7 @@ namespace ATAS.Indicators
             EnsureChartMeta();
 
             // The overlays use chart price coordinates, so they are skipped in panel mode.
-            if (cardChartMode == EquityCurveDisplayMode.NewPanel)
+            if (equityCurveDisplayMode == EquityCurveDisplayMode.NewPanel)
             {
                 return;
             }
@@ -732,7 +732,7 @@ namespace ATAS.Indicators
 
             var font = new RenderFont("Arial", Math.Max(8, LabelSize - 1));
 
-            string rev = _chartMetaResolved ? (_chartIsRangeBars ? $" [{_chartPeriod}-Range]" : " [Time]") : "";
+            string chartTypeText = _chartMetaResolved ? (_chartIsRangeBars ? $" [{_chartPeriod}-Range]" : " [Time]") : "";
 
             string positionText;
 
@@ -756,7 +756,7 @@ namespace ATAS.Indicators
                 ? $"  DailyLoss:${dailyLossTotal:F0}/${_dailyMaxLoss:F0}"
                 : "";
 
-            context.DrawString($"ZenrilioReverse{rev}  Trades:{totalTrades}  W:{wins}  L:{losses}  BE:{breakevens}  SimNet$:{floatingPnL:F0}{positionText}{realText}{limitText}", font, LabelColor, originX, originY);
+            context.DrawString($"ZenrilioReverse{chartTypeText}  Trades:{totalTrades}  W:{wins}  L:{losses}  BE:{breakevens}  SimNet$:{realizedPnL:F0}{positionText}{realText}{limitText}", font, LabelColor, originX, originY);
 
             DrawStatsPanel(context, chartRegion);
 
@@ -768,7 +768,7 @@ namespace ATAS.Indicators
 
             // The embedded equity curve is drawn only on the final layout, so it is drawn once per
             // frame.
-            if (cardChartMode == EquityCurveDisplayMode.EmbeddedBelow && layout == DrawingLayouts.Final && CurrentBar >= 1)
+            if (equityCurveDisplayMode == EquityCurveDisplayMode.EmbeddedBelow && layout == DrawingLayouts.Final && CurrentBar >= 1)
             {
                 DrawEquityCurve(context, chartRegion, font);
             }
@@ -788,7 +788,7 @@ namespace ATAS.Indicators
             if (rows.Count == 0)
                 return;
 
-            var bounds = region ?? (Container as IIndicatorContainer)?.Region ?? Rectangle.Empty;
+            var bounds = region ?? Container?.Region ?? Rectangle.Empty;
 
             if (bounds.IsEmpty)
                 return;

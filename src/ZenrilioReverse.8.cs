@@ -67,7 +67,7 @@ namespace ATAS.Indicators
                 rows.Add(("State", engineState.ToString()));
                 rows.Add(("Pos", compactPos));
                 rows.Add(("Real Pos", IsLiveExecution() ? CurrentPosition.ToString() : "n/a"));
-                rows.Add(("PnL", $"${floatingPnL:F0}"));
+                rows.Add(("PnL", $"${realizedPnL:F0}"));
                 rows.Add(("Trades", $"{totalTrades} / WR {winRate:F1}%"));
                 rows.Add(("FP", _footprintFilterMode.ToString()));
                 rows.Add(("FP Status", string.IsNullOrWhiteSpace(footprintStatus) ? "—" : footprintStatus));
@@ -77,8 +77,7 @@ namespace ATAS.Indicators
 
             // Chart
             rows.Add(("── Chart ──", ""));
-            string tfRaw = ChartInfo?.TimeFrame?.ToString() ?? "(null)";
-            rows.Add(("TF Raw", tfRaw));
+            rows.Add(("TF Raw", ChartInfo?.TimeFrame?.ToString() ?? "(null)"));
             rows.Add(("TF Type", ChartInfo?.TimeFrame?.GetType().Name ?? "(null)"));
             string chartType = _chartMetaResolved
                 ? (_chartIsRangeBars ? $"{_chartPeriod}-Range  Buffer:{_entryBarBuffer}" : $"Time  Buffer:{_entryBarBuffer}")
@@ -222,7 +221,7 @@ namespace ATAS.Indicators
             rows.Add(("Ambiguous", totalTrades > 0 ? $"{ambiguousBarCount} / {totalTrades} = {100m * ambiguousBarCount / totalTrades:F1}%" : $"{ambiguousBarCount}"));
             rows.Add(("Win Rate", $"{winRate:F1}%"));
             rows.Add(("Net Ticks", $"{netTicks}  (total×lots)"));
-            rows.Add(("Sim Net $", $"{floatingPnL:F2}"));
+            rows.Add(("Sim Net $", $"{realizedPnL:F2}"));
             rows.Add(("Fill Net $", $"{actualGrossPnl:F2}"));
             rows.Add(("Slippage $", $"{slippagePnl:F2}"));
             rows.Add(("Fees $", $"{totalCommission:F2}"));
@@ -230,10 +229,10 @@ namespace ATAS.Indicators
             rows.Add(("Net Fees $", $"{actualGrossPnl - totalCommission:F2}"));
             if (capital > 0m)
             {
-                string sign = floatingPnL >= 0m ? "+" : "";
+                string sign = realizedPnL >= 0m ? "+" : "";
                 // Profit percent is relative to starting capital: 250 profit on 5000 capital shows
                 // +5.00%. A minus sign comes from the number itself, so only the plus is added.
-                rows.Add(("Profit %", $"{sign}{100m * floatingPnL / capital:F2}%"));
+                rows.Add(("Profit %", $"{sign}{100m * realizedPnL / capital:F2}%"));
             }
 
             // Expectancy (ticks per lot)

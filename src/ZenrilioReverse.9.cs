@@ -15,7 +15,7 @@ namespace ATAS.Indicators
     {
         private readonly List<TradeAnnotation> liveTradeAnnotations = new List<TradeAnnotation>();
         private readonly List<TradeAnnotation> modelTradeAnnotations = new List<TradeAnnotation>();
-        private decimal floatingPnL;
+        private decimal realizedPnL;
         private decimal _initialCapital;
         private int _lineLength;
 
@@ -377,13 +377,13 @@ namespace ATAS.Indicators
                     coordinates[index - 1].X, coordinates[index - 1].Y, coordinates[index].X, coordinates[index].Y);
             }
 
-            decimal equity = _initialCapital + floatingPnL;
+            decimal equity = _initialCapital + realizedPnL;
             string text = $"Equity: ${equity:F0}";
             // The percentage is omitted when the starting equity is not positive, which avoids
             // dividing by zero.
             if (_initialCapital > 0m)
             {
-                decimal percent = 100m * floatingPnL / _initialCapital;
+                decimal percent = 100m * realizedPnL / _initialCapital;
                 string sign = percent >= 0m ? "+" : "";
                 text += $"  ({sign}{percent:F1}%)";
             }

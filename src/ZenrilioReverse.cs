@@ -154,8 +154,8 @@ namespace ATAS.Indicators
         private bool useCustomFontSize;
         private decimal fontSize;
         private StatsDisplayMode statsDisplayMode;
-        private EquityCurveDisplayMode cardChartMode;
-        private int cardChartLastBar;
+        private EquityCurveDisplayMode equityCurveDisplayMode;
+        private int equityCurveLastBar;
         private int cardChartMaxPoints;
         private bool annotateEntries;
         private bool annotateExits;
@@ -359,12 +359,12 @@ namespace ATAS.Indicators
                 return;
 
             // Invoke blocks the calling thread until the UI thread has finished the update.
-            app.Dispatcher.Invoke(UpdateAtasStatusPillFromUiThread);
+            app.Dispatcher.Invoke(UpdateStatsWindowTitleFromUiThread);
         }
 
         // Runs on the UI thread. The platform offers no status-pill hook, so the live status goes
         // to the title of the floating stats window while it is open.
-        private void UpdateAtasStatusPillFromUiThread()
+        private void UpdateStatsWindowTitleFromUiThread()
         {
             statusPublishes++;
             if (statsWindow != null)
@@ -407,9 +407,9 @@ namespace ATAS.Indicators
                 if (app?.Dispatcher == null)
                     return;
 
-                // The window takes doubles, so decimal equity is converted here, before the
+                // The window takes doubles, so the equity values are copied here, before the
                 // dispatcher call, to avoid touching the point list from the UI thread.
-                List<double> equityCurve = points.Select(point => (double)point.Equity).ToList();
+                List<double> equityCurve = points.Select(point => point.Equity).ToList();
                 app.Dispatcher.Invoke(() => statsWindow.Update(statsSnapshot, equityCurve, lastTradeBar, barLabel));
             }
             catch (Exception)

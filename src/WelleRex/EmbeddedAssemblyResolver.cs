@@ -23,8 +23,7 @@ namespace WelleRex
                     return;
                 }
                 registered = true;
-                global::System.Runtime.Loader.AssemblyLoadContext context = global::System.Runtime.Loader.AssemblyLoadContext.Default;
-                context.Resolving += ResolveFromResources;
+                global::System.Runtime.Loader.AssemblyLoadContext.Default.Resolving += ResolveFromResources;
             }
         }
 

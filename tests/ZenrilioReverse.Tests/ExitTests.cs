@@ -213,7 +213,7 @@ public class ExitTests
         Assert.Equal(new int?[] { 5, 11, 17 }, cards.Select(c => Host.Of<int?>(c, "ExitBar")));
         Assert.Equal(new decimal?[] { -18m, -18m, 90m }, cards.Select(c => Host.Of<decimal?>(c, "DollarProfit")));
         Assert.Equal(new[] { "LOSS", "LOSS", "WIN" }, host.Render().Texts.Where(t => t.StartsWith("MODEL LONG")).Select(t => t.Split("  ").Last()));
-        Assert.Equal(54m, host.Get<decimal>("floatingPnL"));
+        Assert.Equal(54m, host.Get<decimal>("realizedPnL"));
         Assert.Equal((1, 2, 0), (host.Get<int>("maxWinStreak"), host.Get<int>("maxLossStreak"), host.Get<int>("currentLossStreak")));
 
         // The two-loss run from 50 down 36 was recovered: one recovery of length 2, 72% deep.

@@ -28,7 +28,7 @@ public class FootprintRetryTests
         host.Licensed();
 
         // No clusters yet: the bar-4 signal waits in the queue (created at bar 5), tried once on the forming bar.
-        var queue = (System.Collections.IList)host.Member("_orderRetryState");
+        var queue = (System.Collections.IList)host.Member("_footprintRetryQueue");
         Assert.Single(queue);
         Assert.Equal((4, 5, 1), (Host.Of<int>(queue[0], "SignalBar"), Host.Of<int>(queue[0], "CreatedAtBar"), Host.Of<int>(queue[0], "RetryCount")));
         Assert.Equal(0m, host.Get<ValueDataSeries>("longSignalSeries")[4]);

@@ -76,7 +76,7 @@ public class TradeTests
 
         Assert.Equal((2, 1, 1, 0), (host.Get<int>("totalTrades"), host.Get<int>("wins"), host.Get<int>("losses"), host.Get<int>("breakevens")));
         Assert.Equal(10L, host.Get<long>("netTicks"));
-        Assert.Equal(125m, host.Get<decimal>("floatingPnL"));
+        Assert.Equal(125m, host.Get<decimal>("realizedPnL"));
         Assert.Equal((1, 1, 0, 1), (host.Get<int>("maxWinStreak"), host.Get<int>("maxLossStreak"), host.Get<int>("currentWinStreak"), host.Get<int>("currentLossStreak")));
         // MFE long 24 (high 107), short 8 (low 103); MAE long 2 (low 100.5), short 20 (high 110); giveback 1 + 8.
         Assert.Equal((32L, 22L, 9L), (host.Get<long>("sumMfeTicks"), host.Get<long>("sumMaeTicks"), host.Get<long>("sumGivebackTicks")));
@@ -185,6 +185,6 @@ public class TradeTests
         Assert.Equal(exitType, Host.Of<object>(card, "ExitType").ToString());
         Assert.Equal(ticks, Host.Of<int?>(card, "ProfitLossTicksPerLot"));
         Assert.Equal(1, host.Get<int>("ambiguousBarCount"));
-        Assert.Equal(ticks * 12.5m, host.Get<decimal>("floatingPnL"));
+        Assert.Equal(ticks * 12.5m, host.Get<decimal>("realizedPnL"));
     }
 }
