@@ -78,7 +78,7 @@ namespace ATAS.Indicators
 
         #region === 3+4 Drawing Chart Additions (properties) ===
         
-        #region === 3+4 Chart Annotation Visibility (new) ===
+        #region === 3+4 Chart Annotation Visibility ===
 
         [Display(Name = "Show Trade Labels", GroupName = "Display", Order = 113)]
         [Parameter]
