@@ -156,7 +156,7 @@ namespace ATAS.Indicators
         private StatsDisplayMode statsDisplayMode;
         private EquityCurveDisplayMode equityCurveDisplayMode;
         private int equityCurveLastBar;
-        private int cardChartMaxPoints;
+        private int equityCurveMaxPoints;
         private bool annotateEntries;
         private bool annotateExits;
         private bool annotateStops;
